@@ -1,0 +1,11 @@
+namespace Telvanex.Drivers;
+
+/// <summary>
+/// Outcome of checking a reply, reported separately from any error code the device itself sends.
+/// </summary>
+internal enum ResponseStates
+{
+    Success,
+    ResponseCrcFailed,
+    UnexpectedPayloadSize,
+}

@@ -1,0 +1,27 @@
+using Telvanex.Classes;
+using Telvanex.Drivers.Motor;
+using Telvanex.PPI;
+using Telvanex.Settings;
+using Telvanex.Shared.Units;
+using ScottPlot.Drawing.Colormaps;
+using System.Windows;
+using System.Windows.Controls;
+using Telvanex.Shared.Units.Extensions;
+
+namespace Telvanex.Actions
+{
+    /// <summary>
+    /// Interaction logic for InitialCalibrationOffsetDescription.xaml
+    /// </summary>
+    public partial class InitialCalibrationOffsetDescription : UserControl
+    {
+        /// <summary>
+        /// Has no logic of its own. PrepareUI sets its DataContext to the action, and all bindings
+        /// resolve against that.
+        /// </summary>
+        public InitialCalibrationOffsetDescription()
+        {
+            InitializeComponent();
+        }
+    }
+}

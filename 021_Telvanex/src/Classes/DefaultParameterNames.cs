@@ -1,0 +1,10 @@
+namespace Telvanex.Classes
+{
+    public class DefaultParameterNames
+    {
+        /// <summary>
+        /// Fallback operator name when none is given.
+        /// </summary>
+        public const string DefaultOperatorName = "???";
+    }
+}

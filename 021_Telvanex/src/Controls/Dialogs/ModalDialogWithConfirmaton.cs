@@ -1,0 +1,55 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Telvanex.Controls.Dialogs
+{
+    /// <summary>
+    /// OK/Cancel manager: both buttons are visible and Cancel is always enabled. OK stays disabled
+    /// until IsModalDialogTrueEnabled is set to true.
+    /// </summary>
+    public class ModalDialogWithConfirmaton : IModalContentManager, INotifyPropertyChanged
+    {
+        public bool ShowModalDialogTrue { get; } = true;
+        public bool ShowModalDialogFalse { get; } = true;
+        public bool IsModalDialogFalseEnabled { get; } = true;
+
+        private bool isModalDialogTrueEnabled;
+        public bool IsModalDialogTrueEnabled
+        {
+            get => isModalDialogTrueEnabled;
+            set
+            {
+                isModalDialogTrueEnabled = value;
+                NotifyPropertyChanged("IsModalDialogTrueEnabled");
+            }
+        }
+
+        /// <summary>
+        /// Never assigned, so OK is not the default button.
+        /// </summary>
+        public bool IsModalDialogTrueDefault { get; }
+
+        public string ContentForModalDialogTrue => "OK";
+        public string ContentForModalDialogFalse => "Cancel";
+
+        public event Action<bool> CloseRequested;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public ModalDialogWithConfirmaton()
+        { }
+
+        public void ModalDialogCancelled()
+        {
+            // Call only while a dialog is waiting. The presenter subscribes only then, and
+            // invoking with no subscriber throws.
+            CloseRequested(false);
+        }
+
+        protected void NotifyPropertyChanged([CallerMemberName] string name = "")
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Telvanex.ProjectViewer
+{
+    /// <summary>
+    /// None is 0 and the default.
+    /// </summary>
+    public enum ControlVisibility
+    {
+        None,
+        Time,
+        Force
+    }
+}

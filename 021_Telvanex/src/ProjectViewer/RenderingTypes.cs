@@ -1,0 +1,13 @@
+namespace Telvanex.ProjectViewer
+{
+    /// <summary>
+    /// None is 0 and the default.
+    /// </summary>
+    public enum RenderingTypes
+    {
+        None,
+        Lines,
+        Points,
+        Squares
+    }
+}
