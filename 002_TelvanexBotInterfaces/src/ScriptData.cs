@@ -12,7 +12,7 @@ public struct ScriptData
     public const int REASON_AGAIN_BIT = 3; // can "retrigger"
     public const int REASON_WAIT_BIT = 6; // need to wait till previous command is finished
     public int State { get; set; }
-    public float Deflection { get; set; }
+    public double Deflection { get; set; }
     public double ZPos { get; set; }
 
     public int GetScriptId()

@@ -15,7 +15,7 @@ namespace Telvanex.Data
 
         /// <summary>
         /// Maps the stored type hint string back to the enum by comparing against every value's
-        /// hint; returns None if none match.
+        /// hint; returns Empty if none match.
         /// </summary>
         public override ProtoResultType TypeHint
         {
@@ -28,7 +28,7 @@ namespace Telvanex.Data
                         return (ProtoResultType)value;
                     }
                 }
-                return ProtoResultType.None;
+                return ProtoResultType.Empty;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Telvanex.Data
 		public DBResult SaveEmptyGroup()
 		{
 			var insertedId = HelperAddEmptyGroup(null);
-			return dbAccess.WrapProtoResultXml(insertedId, DBTypesExtension.ProtoResultType.None);
+			return dbAccess.WrapProtoResultXml(insertedId, DBTypesExtension.ProtoResultType.Empty);
 		}
 
 		/// <summary>
@@ -116,6 +116,15 @@ namespace Telvanex.Data
 				case AcqCol.Intentions.ResonanceSpectrum:
 					intention = Ex.AcqCol.Intentions.ResonanceSpectrum;
 					break;
+				case AcqCol.Intentions.Sweep:
+					intention = Ex.AcqCol.Intentions.Sweep;
+					break;
+				case AcqCol.Intentions.Curve:
+					intention = Ex.AcqCol.Intentions.Curve;
+					break;
+				case AcqCol.Intentions.MultiMeasurementUnit:
+					intention = Ex.AcqCol.Intentions.MultiMeasurementUnit;
+					break;
 				default:
 					throw new ArgumentException("Unsupported intention");
 			}
@@ -180,6 +189,12 @@ namespace Telvanex.Data
 					return AcqCol.Intentions.Recording;
 				case global::Telvanex.DB.AcqCol.Intentions.ResonanceSpectrum:
 					return AcqCol.Intentions.ResonanceSpectrum;
+				case global::Telvanex.DB.AcqCol.Intentions.Sweep:
+					return AcqCol.Intentions.Sweep;
+				case global::Telvanex.DB.AcqCol.Intentions.Curve:
+					return AcqCol.Intentions.Curve;
+				case global::Telvanex.DB.AcqCol.Intentions.MultiMeasurementUnit:
+					return AcqCol.Intentions.MultiMeasurementUnit;
 			}
 			throw new ArgumentException("intention");
 		}

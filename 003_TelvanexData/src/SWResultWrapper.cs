@@ -42,7 +42,7 @@ namespace Telvanex.Data
 
 		/// <summary>
 		/// When both are set, the collection wins over the image; with neither set the type is
-		/// None, which SaveResult rejects.
+		/// Empty, which SaveResult rejects.
 		/// </summary>
 		public override DBTypesExtension.ProtoResultType TypeHint
 		{
@@ -52,7 +52,7 @@ namespace Telvanex.Data
 					return DBTypesExtension.ProtoResultType.AcqCol;
 				if (PngImage != null)
 					return DBTypesExtension.ProtoResultType.Image;
-				return DBTypesExtension.ProtoResultType.None;
+				return DBTypesExtension.ProtoResultType.Empty;
 			}
 		}
 	}

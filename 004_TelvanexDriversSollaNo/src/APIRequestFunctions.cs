@@ -34,9 +34,9 @@ namespace Telvanex.Drivers.SollaNo
             Lock = new object();
 
             logger.Debug("Trying to connect to pressure controller");
-            // Fixed link-local address; every relative path below is resolved against it through
-            // BaseAddress.
-            APIServerURL = "http://169.254.100.134/";
+            // Link-local address by default (SollaNoDriver.ApiServerUrl); every relative path below
+            // is resolved against it through BaseAddress.
+            APIServerURL = SollaNoDriver.ApiServerUrl;
 
             Client = new HttpClient();
             // A stalled device can block a caller for up to a minute while Lock is held, and every
@@ -124,7 +124,7 @@ namespace Telvanex.Drivers.SollaNo
         }
 
 
-        internal void SetMode(string mode, bool drain)
+        internal void SetMode(string mode, bool drain = false)
         {
             try
             {

@@ -45,6 +45,11 @@ namespace Telvanex.Drivers.SollaNo
 
         private readonly ILog logger;
 
+        /// <summary>
+        /// Base address of the controller's HTTP API, read when a driver is created.
+        /// </summary>
+        public static string ApiServerUrl { get; set; } = "http://169.254.100.134/";
+
         public bool DoesChangePressureGradually { get; private set; }
         private APIRequestFunctions APIRequestFunctions { get; set; }
         public PressureControllerFeatures Features { get; private set; }
@@ -106,7 +111,7 @@ namespace Telvanex.Drivers.SollaNo
             EnableFlowSensor();
             // The flag is set even if EnableFlowSensor returned false because the device was not
             // idle.
-            Features |= PressureControllerFeatures.PressureFlowSensor;
+            Features |= PressureControllerFeatures.FlowSensor;
 
             InitializePressureRange();
             InitializeReservoirRange();
@@ -171,7 +176,7 @@ namespace Telvanex.Drivers.SollaNo
             logger.Debug("Stopped observing pressure");
         }
 
-        private async void InitializePressureRange()
+        private void InitializePressureRange()
         {
             logger.Debug("Initializing pressure range");
 
@@ -190,8 +195,8 @@ namespace Telvanex.Drivers.SollaNo
             PressureReservoirRange = new Range<float>(configuredPressureAndVacuumReservoirrange.rpmin,
                 configuredPressureAndVacuumReservoirrange.rpmax);
             VacuumReservoirRange = new Range<float>(
-                configuredPressureAndVacuumReservoirrange.rvmax,
-                configuredPressureAndVacuumReservoirrange.rvmin);
+                configuredPressureAndVacuumReservoirrange.rvmin,
+                configuredPressureAndVacuumReservoirrange.rvmax);
             
         }
 

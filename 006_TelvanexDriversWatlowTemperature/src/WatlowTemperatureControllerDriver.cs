@@ -16,10 +16,15 @@ namespace Telvanex.Drivers.WatlowTemperatureController
 
         private bool inPositivTemp = true;
         private bool inPositivPow = true;
+
+        /// <summary>
+        /// Modbus TCP port of the controller; 502 is the standard Modbus TCP port.
+        /// </summary>
+        public static int Port { get; set; } = 502;
+
         public void Connect(string ipAddress)
         {
-            // Port 502 is the standard Modbus TCP port.
-            ModbusClient = new EasyModbus.ModbusClient(ipAddress, 502);
+            ModbusClient = new EasyModbus.ModbusClient(ipAddress, Port);
             ModbusClient.Connect();
         }
 
@@ -42,7 +47,9 @@ namespace Telvanex.Drivers.WatlowTemperatureController
 
         public void SetTemperatureSetpoint(float temp)
         {
-            ModbusClient.WriteMultipleRegisters(2160, BitConverter.GetBytes(temp)); // 32 Bit value
+            // 32 Bit value as two 16-bit registers, low word first like the reads (LowHigh).
+            int bits = BitConverter.SingleToInt32Bits(temp);
+            ModbusClient.WriteMultipleRegisters(2160, [bits & 0xFFFF, bits >>> 16]);
         }
 
         public float GetTemperatureSetpoint()

@@ -42,6 +42,11 @@ namespace Telvanex.Drivers
 
 		public Encoding Encoding => Encoding.UTF8;
 
+		/// <summary>
+		/// DTR on opening the port; a pseudo-terminal (Linux tests) refuses it.
+		/// </summary>
+		internal bool DtrEnable { get; set; } = COM_DTR_ENABLE;
+
 		public CommandDispatcher()
 		{
 			InitFirmwareInterface();
@@ -385,7 +390,7 @@ namespace Telvanex.Drivers
 		private void OpenPort(string portId)
 		{
 			port = new SerialPort(portId, COM_BAUD_RATE);
-			port.DtrEnable = true;
+			port.DtrEnable = DtrEnable;
 			port.ReadTimeout = COM_READ_TIMEOUT;
 			port.Open();
 

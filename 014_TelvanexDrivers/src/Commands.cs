@@ -20,18 +20,18 @@ namespace Telvanex.Drivers
 		private readonly bool hasCrc;
 		private readonly int additionalDummyBytes;
 
-		public Command(string commandId, int payloadSize, int additionalDummyBytes, string description, Response? response = null, bool hasCrc = true)
+		public Command(string commandId, int payloadSize, int additionalDummyBytes, string name, Response? response = null, bool hasCrc = true)
 		{
 			this.commandId = Encoding.UTF8.GetBytes(commandId);
 			PayloadSize = payloadSize;
-			Description = description;
+			Description = name;
 			this.hasCrc = hasCrc;
 			Response = response;
 			this.additionalDummyBytes = additionalDummyBytes;
 		}
 
-		public Command(string commandId, int payloadSize, string description, Response? response = null, bool hasCrc = true)
-			: this(commandId, payloadSize, 0, description, response, hasCrc)
+		public Command(string commandId, int payloadSize, string name, Response? response = null, bool hasCrc = true)
+			: this(commandId, payloadSize, 0, name, response, hasCrc)
 		{ }
 
 		public byte[] Encode(byte[] payload)

@@ -44,10 +44,10 @@ public sealed class LensAsMicroscopeDriver : IConnectableMicroscopeDriver, ILens
 
     public string Id => lensDriver!.Id;
 
-    public LensAsMicroscopeDriver(string port)
+    public LensAsMicroscopeDriver(string port, bool dtrEnable = true)
     {
         logger = LogFactory.GetLogger(typeof(LensAsMicroscopeDriver));
-        lensDriver = new(port);
+        lensDriver = new(port, dtrEnable);
     }
 
     public event Action? OnExternalZPositionChange;

@@ -5,7 +5,7 @@ namespace Telvanex.Drivers;
 /// </summary>
 internal enum ResponseStates
 {
-    Success,
-    ResponseCrcFailed,
+    Ok,
+    CrcCheckFailed,
     UnexpectedPayloadSize,
 }

@@ -69,7 +69,7 @@ namespace Telvanex.Shared
             }
             if (ExposureTime != null)
             {
-                if (AutoExposure == null || AutoExposure.SelectedValue == OnOff.Disabled.ToString())
+                if (AutoExposure == null || AutoExposure.SelectedValue == OnOff.Off.ToString())
                 {
                     list.Add(ExposureTime);
                 }
@@ -80,7 +80,7 @@ namespace Telvanex.Shared
             }
             if (Gain != null)
             {
-                if (AutoGain == null || AutoGain.SelectedValue == OnOff.Disabled.ToString())
+                if (AutoGain == null || AutoGain.SelectedValue == OnOff.Off.ToString())
                 {
                     list.Add(Gain);
                 }
@@ -109,7 +109,7 @@ namespace Telvanex.Shared
                     t => t.ToMilliseconds(),   // Base-value conversion
                     v => Time.FromMilliseconds(v),
                     CalcQuickExposureRange(driver),
-                    AutoExposure.GetValue() == OnOff.Disabled);
+                    AutoExposure.GetValue() == OnOff.Off);
         }
 
         public bool GlobalConfigChanged => false;
@@ -204,7 +204,7 @@ namespace Telvanex.Shared
             {
                 // The slider follows the auto mode, so it can be moved only while auto exposure is
                 // off.
-                quickExposure!.IsEnabled = AutoExposure!.GetValue() == OnOff.Disabled;
+                quickExposure!.IsEnabled = AutoExposure!.GetValue() == OnOff.Off;
                 Invalidate();
             }
         }

@@ -11,15 +11,15 @@ public static class ImageExport
     /// Resolved once when the class is first touched, so on an unsupported Windows version the
     /// PlatformNotSupportedException surfaces as a TypeInitializationException.
     /// </summary>
-    public static readonly ImageFormat Format = ImageExport.GetImageFormat();
+    public static readonly System.Drawing.Imaging.ImageFormat Format = ImageExport.GetImageFormat();
 
     public static readonly string Extension = ".png";
 
-    private static ImageFormat GetImageFormat()
+    private static System.Drawing.Imaging.ImageFormat GetImageFormat()
     {
         if (OperatingSystem.IsWindowsVersionAtLeast(6, 1, 0, 0))
         {
-            return ImageFormat.Png;
+            return System.Drawing.Imaging.ImageFormat.Png;
         }
         throw new PlatformNotSupportedException("PNG format is only supported on Windows 6.1 and later.");
     }

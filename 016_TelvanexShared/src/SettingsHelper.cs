@@ -15,7 +15,7 @@ public static class SettingsHelper
         /// must invoke those actions to detach from the settings value. A null value registers
         /// nothing.
         /// </summary>
-        public static void RegisterSyncHandler<T>(QuantifiedValueT<T> value, Action<T> syncHandler, IList<Action> unregisterActions) where T : struct, IComparable<T>
+        public static void RegisterSyncHandler<T>(this QuantifiedValueT<T> value, Action<T> syncHandler, IList<Action> unregisterActions) where T : struct, IComparable<T>
         {
             if (value == null)
                 return;
@@ -40,7 +40,7 @@ public static class SettingsHelper
             unregisterActions.Add(unregisterAction);
         }
 
-        public static void RegisterSyncHandler<E>(QuantifiedEnumNames<E> value, Action<E> syncHandler, IList<Action> unregisterActions) where E : struct
+        public static void RegisterSyncHandler<E>(this QuantifiedEnumNames<E> value, Action<E> syncHandler, IList<Action> unregisterActions) where E : struct
         {
             if (value == null)
                 return;

@@ -15,9 +15,9 @@ public class ShowMoreObject : QuantifiedValue, INotifyPropertyChanged
     private string vrednost = "";
 
     /// <summary>
-    /// Every column name returns Value, so this object never reports a validation error per column.
+    /// Every column name returns null, so this object never reports a validation error per column.
     /// </summary>
-    public override string this[string columnName] => Value;
+    public override string this[string columnName] => null;
     public override string Value
     {
         get => vrednost;

@@ -9,7 +9,7 @@ using Telvanex.Shared;
 using Telvanex.Shared.Data;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
-using uEye;
+using static Telvanex.Drivers.uEye;
 
 namespace Telvanex.Drivers
 {

@@ -6,7 +6,7 @@ using Telvanex.Drivers;
 
 namespace Telvanex.Drivers
 {
-    internal static class uEye
+    internal static partial class uEye
     {
         internal struct SENSORINFO
         {

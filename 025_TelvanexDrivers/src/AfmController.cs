@@ -337,14 +337,14 @@ namespace Telvanex.Drivers
             // 256. A missing key leaves its field unchanged, and a key with no digits after it
             // makes int.Parse throw.
             int pos = ascii.IndexOf("latest:");
-            if (pos > 0)
+            if (pos >= 0)
             {
                 var latestAscii = ascii.Skip(pos + "latest:".Length).TakeWhile(char.IsDigit).ToArray();
                 latestPos = int.Parse(new string(latestAscii));
             }
 
             pos = ascii.IndexOf("size:");
-            if (pos > 0)
+            if (pos >= 0)
             {
                 var latestAscii = ascii.Skip(pos + "size:".Length).TakeWhile(char.IsDigit).ToArray();
                 ringSize = int.Parse(new string(latestAscii));
@@ -862,7 +862,7 @@ namespace Telvanex.Drivers
             {
                 SendReceive(PrinterCommand.CtrlsaBeginMove, payload);
             }
-            catch (BotException ex) when (!PrinterError.AxisMoveOutOfRange.Equals(ex.ErrorCode))
+            catch (BotException ex) when (ex.ErrorCode != (int)PrinterError.AxisMoveOutOfRange)
             {
                 throw new BotException("A bot exception occurred. Check if you are using navigation with wrong camera view (Error code: " + ex.ErrorCode + ")");
             }

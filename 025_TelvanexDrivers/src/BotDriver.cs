@@ -24,7 +24,7 @@ namespace Telvanex.Drivers
 
 		public enum StageAxes { X = 0, Y = 1, Z = 2 }
 
-		public enum AlignerAxes { LaserX, LaserY, Mirror }
+		public enum AlignerAxes { LaserX, LaserY, Mirror, X = LaserX, Y = LaserY }
 
 		/// <summary>
 		/// The queue containing log. 

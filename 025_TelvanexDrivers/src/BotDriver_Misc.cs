@@ -122,7 +122,7 @@ namespace Telvanex.Drivers
 		/// <summary>
 		/// A cached answer may be null, and then the live value is queried instead.
 		/// </summary>
-		public bool IsAxisInitialized(StageAxes axis, bool fromCache)
+		public bool IsAxisInitialized(StageAxes axis, bool fromCache = false)
 		{
 			if (fromCache)
 			{

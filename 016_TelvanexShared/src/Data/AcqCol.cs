@@ -8,7 +8,7 @@ namespace Telvanex.Shared.Data
         /// <summary>
         /// Intention records what kind of measurement produced the groups in this collection.
         /// </summary>
-        public enum Intentions { StdSpec, Sweep, Any };
+        public enum Intentions { StdSpec, Sweep, Any, Preview, Recording, ResonanceSpectrum, Curve, MultiMeasurementUnit };
         public Intentions Intention { get; }
 
         public AcqCol(Intentions intention)

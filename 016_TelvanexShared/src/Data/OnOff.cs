@@ -2,11 +2,11 @@ using System;
 
 namespace Telvanex.Shared.Data {
     /// <summary>
-    /// Disabled is 0, so a HasFlag(Disabled) check is always true. Compare with == instead.
+    /// Off is 0, so a HasFlag(Off) check is always true. Compare with == instead.
     /// </summary>
     [Flags]
     public enum OnOff {
-        Enabled = 1,
-        Disabled = 0
+        On = 1,
+        Off = 0
     }
 }

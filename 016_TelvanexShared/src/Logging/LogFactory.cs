@@ -1,3 +1,4 @@
+using System.IO;
 using log4net;
 
 namespace Telvanex.Shared.Logging;

@@ -1,6 +1,5 @@
 using Telvanex.Shared.Commands;
 using Telvanex.Shared.Controls;
-using Telvanex.Shared.Infrastructure;
 using System;
 using System.Globalization;
 using System.Windows;

@@ -1,6 +1,5 @@
 using Telvanex.Shared.Commands;
-using Telvanex.Shared.Infrastructure;
-using Shared.Controls;
+using Telvanex.Shared.Controls;
 using System;
 using System.Globalization;
 using System.Windows;

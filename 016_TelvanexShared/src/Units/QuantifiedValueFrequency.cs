@@ -1,4 +1,3 @@
-using Telvanex.Shared.Infrastructure;
 using System;
 using System.Xml;
 

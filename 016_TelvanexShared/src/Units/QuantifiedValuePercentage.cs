@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Xml;
-using Telvanex.Shared.Infrastructure;
 
 namespace Telvanex.Shared.Units
 {

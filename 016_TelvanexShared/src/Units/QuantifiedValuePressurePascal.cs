@@ -1,4 +1,3 @@
-using Telvanex.Shared.Infrastructure;
 
 namespace Telvanex.Shared.Units
 {

@@ -16,6 +16,30 @@ namespace Telvanex.Shared.Units {
         /// <summary>
         /// Synch the GUI with the settings, but wait for the GUI to be synched by the user.
         /// </summary>
-        SynchAndWaitForResynch
+        SynchAndWaitForResynch,
+        /// <summary>
+        /// The device takes the value later and reports it back; the value is busy until then.
+        /// </summary>
+        Async,
+        /// <summary>
+        /// Values reported by the device are ignored.
+        /// </summary>
+        IgnoreExternal,
+        /// <summary>
+        /// While a change is pending, other values reported by the device are ignored.
+        /// </summary>
+        IgnoreYoungerValues,
+        /// <summary>
+        /// SynchRequired is raised later, on a worker thread.
+        /// </summary>
+        Delayed,
+        /// <summary>
+        /// Kept in step by hand: no SynchRequired.
+        /// </summary>
+        Manual,
+        /// <summary>
+        /// Not synchronised: no SynchRequired.
+        /// </summary>
+        NoSynch
     }
 }

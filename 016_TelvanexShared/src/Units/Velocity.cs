@@ -19,6 +19,8 @@ public struct Velocity : IComparable<Velocity>
         return new Velocity(distance);
     }
 
+    public Length ToDistancePerSecond() => Distance;
+
     #region Comparison
 
     /// <summary>

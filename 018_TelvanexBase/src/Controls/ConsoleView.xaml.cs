@@ -30,7 +30,7 @@ namespace Telvanex.Base.Controls
             // Unhooks the previous view model so its output no longer scrolls this view.
             if (Console != null)
             {
-                Console.Output.CollectionChanged -= OutputChanged;
+                ((INotifyCollectionChanged)Console.Output).CollectionChanged -= OutputChanged;
             }
 
             Console = this.DataContext as ConsoleVM;
@@ -38,7 +38,7 @@ namespace Telvanex.Base.Controls
             {
                 // Passes this view's dispatcher to the view model.
                 Console.SetDispatcher(this.Dispatcher);
-                Console.Output.CollectionChanged += OutputChanged;
+                ((INotifyCollectionChanged)Console.Output).CollectionChanged += OutputChanged;
             }
         }
         

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Telvanex.Base.Colors;
-using Telvanex.Base.Converters;
 
 namespace Telvanex.Base.Controls
 {

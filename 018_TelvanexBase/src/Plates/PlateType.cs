@@ -50,6 +50,12 @@ namespace Telvanex.Base.Plates
 		/// <param name="correctedPos">position in the samples area</param>
 		/// <returns>true if the position was already in samples area (no correction required); otherwise false</returns>
 		bool SnapInSampleArea(PlatePos2D bbOffset, out PlatePos2D correctedPos);
+
+		/// <summary>
+		/// The plate position under a point of the drawn plate, given as fractions of its width
+		/// and height with y pointing down.
+		/// </summary>
+		PlatePos2D GetPosFromUIPoint(System.Windows.Point uiPoint);
 	}
 
 	public interface IProbePlate : IPlate

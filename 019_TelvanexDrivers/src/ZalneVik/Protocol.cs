@@ -1,4 +1,4 @@
-using Cytosurge;
+using Lanlefen;
 using Telvanex.Shared;
 using Telvanex.Shared.Logging;
 using log4net;

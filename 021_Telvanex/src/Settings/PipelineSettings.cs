@@ -53,7 +53,7 @@ public class PipelineSettings : IDriverSettings, IXmlSerializable
     {
         IsPipelineEnabled = true;
         // Defaults that are kept when the XML lacks the matching element.
-        Rotation = RotationSettings.Settings90;
+        Rotation = RotationSettings.DEG90;
         Cameras = new List<CameraInfo>();
         GlobalConfigChanged = true;
     }

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Telvanex.Base.Commands;
-using Telvanex.Base.Plates;
+using PlateLoader = Telvanex.Base.Plates.PlateLoader;
 using Telvanex.PlateEditor.Controls;
 using Telvanex.PlateEditor.DataTypes;
 using Telvanex.PlateEditor.Properties;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Telvanex.Base.Commands;
 using Telvanex.Base.Controls;
-using Telvanex.Base.Plates;
 using Telvanex.PlateEditor.Controls;
 using Telvanex.PlateEditor.DataTypes;
 using Telvanex.PlateEditor.Properties;

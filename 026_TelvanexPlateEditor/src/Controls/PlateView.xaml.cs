@@ -17,7 +17,7 @@ namespace Telvanex.PlateEditor.Controls
              nameof(PatternClicked), RoutingStrategy.Bubble, typeof(PatternClickedEventHandler), typeof(PlateView));
 
         // Provide CLR accessors for the event
-        public event RoutedEventHandler PatternClicked
+        public event PatternClickedEventHandler PatternClicked
         {
             add { AddHandler(PatternClickedEvent, value); }
             remove { RemoveHandler(PatternClickedEvent, value); }

@@ -1,5 +1,4 @@
 using System.Windows;
-using Telvanex.PlateEditor.Data;
 
 namespace Telvanex.PlateEditor.Controls
 {

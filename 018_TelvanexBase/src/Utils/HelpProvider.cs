@@ -1,0 +1,15 @@
+namespace Telvanex.Base.Utils
+{
+    /// <summary>
+    /// Holds whether the program runs as a development build, for the help it offers.
+    /// </summary>
+    public static class HelpProvider
+    {
+        public static bool DevMode { get; private set; }
+
+        public static void IsDevModeOn(bool isDevMode)
+        {
+            DevMode = isDevMode;
+        }
+    }
+}

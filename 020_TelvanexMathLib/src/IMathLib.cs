@@ -1,0 +1,7 @@
+namespace Telvanex.MathLibInterface
+{
+    public interface IMathLib
+    {
+        double Erf(double x);
+    }
+}

@@ -1,0 +1,215 @@
+using System.Collections.Concurrent;
+using System.Text;
+using Lanlefen;
+using NUnit.Framework;
+using Telvanex.BotInterfaces;
+using Telvanex.Drivers;
+using Telvanex.FirmwareUpdater;
+using Telvanex.FirmwareUpdater.ViewModel;
+using Telvanex.PPI;
+using Telvanex.Shared.Exceptions;
+using Telvanex.ViewInterfaces;
+
+namespace Telvanex.Tests;
+
+[NonParallelizable]
+public class BotTests
+{
+    private AfmBoard board;
+
+    [SetUp]
+    public void AttachBoard()
+    {
+        board = new AfmBoard();
+        UsbBoards.Attach(AfmBoard.DeviceInterfaceGuid, board);
+    }
+
+    [TearDown]
+    public void DetachBoard()
+    {
+        UsbBoards.Detach(AfmBoard.DeviceInterfaceGuid);
+        BotDriver.UseSimulatedBackend = false;
+    }
+
+    /// <summary>The updater as App joins it, with a file dialog that picks <paramref name="file"/>; returns its log.</summary>
+    private static (MainViewModel, IEnumerable<string>) Updater(string file = null)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
+        try
+        {
+            var viewModel = new MainViewModel(new FileChooser { FileName = file }, new ProdFactory());
+            return (viewModel, viewModel.LogCollection.Collection.Select(i => i.Message));
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    [Test]
+    public void UpdateFirmwareWritesImageAndCrcToTheBoard()
+    {
+        var image = Enumerable.Range(0, 1300).Select(i => (byte)(i * 7)).ToArray();
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, image);
+        var (updater, log) = Updater(path);
+
+        updater.CmdUpdateFirmware.Execute(null);
+
+        var crc = new AfmController(null).Crc32(image);
+        Assert.That(board.Files["afmctrl.bin"], Is.EqualTo(image));
+        Assert.That(board.Files["crcref.bin"], Is.EqualTo(BitConverter.GetBytes(crc).Reverse().ToArray()));
+        Assert.That(new AfmController(null).Crc32(Encoding.ASCII.GetBytes("123456789")), Is.EqualTo(0xCBF43926));
+        Assert.That(board.Mode, Is.EqualTo((byte)PrinterAfmStateRequestResponse.Idle));
+        Assert.That(log, Does.Contain("Firmware update completed."));
+        File.Delete(path);
+    }
+
+    [Test]
+    public void ShowVersionLogsTheBoardInfo()
+    {
+        board.ErrInfo = "AFM ctrl fw 5.2 (build 77)";
+        var (updater, log) = Updater();
+
+        updater.CmdShowVersion.Execute(null);
+
+        Assert.That(log, Does.Contain("AFM ctrl fw 5.2 (build 77)"));
+    }
+
+    [Test]
+    public void RebootResetsTheBoard()
+    {
+        var (updater, log) = Updater();
+
+        updater.CmdReboot.Execute(null);
+
+        Assert.That(board.ResetRequested, Is.True);
+        Assert.That(log, Does.Contain("Done. Please reboot the printer as follows:"));
+    }
+
+    [Test]
+    public void JobWithoutBoardReportsDeviceNotFound()
+    {
+        UsbBoards.Detach(AfmBoard.DeviceInterfaceGuid);
+        var (updater, log) = Updater();
+
+        updater.CmdShowVersion.Execute(null);
+
+        Assert.That(log, Does.Contain("Device not found. Make sure the printer is turned on and connected."));
+    }
+
+    [Test]
+    public void MoveOutOfRangeKeepsItsErrorCodeOthersAreWrapped()
+    {
+        var controller = new AfmController(ex => { });
+        controller.Connect();
+        try
+        {
+            board.Replies[PrinterCommand.CtrlsaBeginMove] = (PrinterError.AxisMoveOutOfRange, new byte[0]);
+            var ex = Assert.Throws<BotException>(() => controller.BeginMove(0, 500, 1));
+            Assert.That(ex.ErrorCode, Is.EqualTo((int)PrinterError.AxisMoveOutOfRange));
+
+            board.Replies[PrinterCommand.CtrlsaBeginMove] = ((PrinterError)40, new byte[0]);
+            ex = Assert.Throws<BotException>(() => controller.BeginMove(0, 500, 1));
+            Assert.That(ex.Message, Does.Contain("wrong camera view"));
+        }
+        finally
+        {
+            controller.Disconnect();
+        }
+    }
+
+    [Test]
+    public void GetDataContinuesFromTheLatestPositionTheBoardReports()
+    {
+        var controller = new AfmController(ex => { });
+        controller.Connect();
+        try
+        {
+            board.Replies[PrinterCommand.GetData] = (PrinterError.NoError, Encoding.ASCII.GetBytes("latest:12 size:256"));
+            controller.UpdateLatestPos();
+            board.Replies[PrinterCommand.GetData] = (PrinterError.NoError, new byte[16]);
+            controller.GetData();
+
+            Assert.That(BitConverter.ToInt32(board.Requests.Last().Payload, 2), Is.EqualTo(12));
+        }
+        finally
+        {
+            controller.Disconnect();
+        }
+    }
+
+    [Test]
+    public void SimulatedBotMovesTheStage()
+    {
+        BotDriver.UseSimulatedBackend = true;
+        using var bot = new BotDriver(ex => { }, null);
+
+        bot.BeginSetPosition(BotDriver.StageAxes.Z, 12.5, 1);
+        bot.BeginSetPosition(40, 60, 5);
+        bot.GetCurrentPos(out var x, out var y, out var z);
+
+        Assert.That((x, y, z), Is.EqualTo((40d, 60d, 12.5d)));
+        bot.Close();
+    }
+
+    [Test]
+    public void ScriptRunSamplesDecodeToScriptActionAndTrigger()
+    {
+        BotDriver.UseSimulatedBackend = true;
+        using var bot = new BotDriver(ex => { }, null);
+        bot.EnterScripting();
+        var states = new ConcurrentQueue<int>();
+        bot.SetDeviceOutput((deflection, z, state) => states.Enqueue(state));
+
+        bot.SetAndRunScriptConfig(new List<Tuple<string, string>>
+        {
+            Tuple.Create("{op:keep_pos}", "hold"),
+            Tuple.Create("{op:keep_pos,triggers:[{name:trg_timespan,timespan:1,inclusive:1,exitaction:16}]}", "wait"),
+        }, true);
+        var run = Task.Run(() => (bot.WaitForActionEnd("hold"), bot.WaitForActionEnd("wait"), bot.WaitForScriptResult()));
+        Assert.That(run.Wait(5000), Is.True);
+        bot.CloseDeviceOutput();
+        bot.Close();
+
+        var (hold, wait, result) = run.Result;
+        var ids = states.Select(s => new ScriptData { State = s }).Where(d => d.GetScriptId() != 0)
+            .Select(d => (d.GetScriptId(), d.GetActionId())).Distinct();
+        Assert.That(ids, Is.EqualTo(new[] { (1, 1), (1, 2) }));
+        Assert.That((hold.TriggerId, wait.TriggerId), Is.EqualTo((0, 1)));
+        Assert.That(result.Select(g => g.UserTag), Is.EqualTo(new[] { "hold", "wait" }));
+    }
+
+    [Test]
+    public void BarcodeParsesVersionOneAndTwoAndRefusesMalformed()
+    {
+        static CantileverBarcodeV1 Parse(string s) => new CantileverBarcodeV1(Encoding.ASCII.GetBytes(s));
+
+        var v1 = Parse("1<Lanlefen<probes/a<1234<Tip A<2<200<30<75000<30000<100<5<");
+        Assert.That((v1.Manufacturer, v1.CantileverName, v1.LanlefenSerialNumber, v1.SpringConstant, v1.QLiquid),
+            Is.EqualTo(("Lanlefen", "Tip A", 1234u, 2d, 5d)));
+
+        var v2 = Parse("2<WAFER-01<T77<4321<300<LOT9<2024-05-01<");
+        Assert.That((v2.WaferLongName, v2.IontipId, v2.LanlefenSerialNumber, v2.AperatureSizeNanoMeters, v2.ManufacturedDate),
+            Is.EqualTo(("WAFER-01", "T77", 4321u, 300d, "2024-05-01")));
+
+        Assert.Throws<ArgumentException>(() => Parse("1<Lanlefen<probes/a<"));
+        Assert.Throws<ArgumentException>(() => Parse("3<x<"));
+    }
+
+    private class FileChooser : IViewFactory, IOpenFileDialog
+    {
+        public string Title { get; set; }
+        public string InitialDirectory { get; set; }
+        public string FileName { get; set; }
+        public string Filter { get; set; }
+        public bool? ShowDialog() => FileName != null;
+        public IOpenFileDialog CreateOpenFileDialog() => this;
+    }
+
+    private class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => d(state);
+    }
+}
