@@ -27,12 +27,12 @@ internal class Response
     public byte[] GetResponseId() => (byte[])responseId.Clone();
 
     /// <summary>
-    /// False with no package when data does not start with this id; otherwise the decoded
-    /// package, whose State tells whether CRC and length were right.
+    /// False with no package when data does not start with this id or is not as long as this
+    /// reply; otherwise the decoded package, whose State tells whether the CRC was right.
     /// </summary>
     public bool TryDecode(byte[] data, out ResponsePackage? package)
     {
-        if (data.Length < responseId.Length || !data.AsSpan(0, responseId.Length).SequenceEqual(responseId))
+        if (data.Length != responseId.Length + payloadSize + (hasCrc ? 2 : 0) || !data.AsSpan(0, responseId.Length).SequenceEqual(responseId))
         {
             package = null;
             return false;
