@@ -13,10 +13,10 @@ namespace Telvanex.Shared {
         Default = Global,
         StageControl = Global,
         ChamberTemperatureController = Global,
+        Local = Global,
 
         Experimenter = User,
         System = User,
-        Local = User,
         Except = User,
         Persistent = User,
         View = User,

@@ -68,9 +68,7 @@ namespace Telvanex.Shared
             Check(camera.MV_CC_GetIntValue_NET("Height", ref height));
             imageSettings = new ImageSettings((int)width.nCurValue, (int)height.nCurValue, (int)width.nCurValue * 3, 96, 96, PixelFormats.Bgr24, null, false);
 
-            var exposure = GetFloat("ExposureTime");
-            ExposureTime = FromMicroseconds(exposure.fCurValue);
-            ExposureRange = new Range<Time>(FromMicroseconds(exposure.fMin), FromMicroseconds(exposure.fMax));
+            ReadExposure();
             var gain = GetFloat("Gain");
             Gain = gain.fCurValue;
             GainRange = new Range<float>(gain.fMin, gain.fMax);
@@ -131,27 +129,40 @@ namespace Telvanex.Shared
         {
             Check(camera.MV_CC_SetFloatValue_NET("ExposureTime", (float)(exposureTime.ToMilliseconds() * 1000)));
             ExposureTime = exposureTime;
+            settings?.ExposureTime?.SynchFromExtern(exposureTime);
         }
 
         public void SetGain(float gain)
         {
             Check(camera.MV_CC_SetFloatValue_NET("Gain", gain));
             Gain = gain;
+            settings?.Gain?.SynchFromExtern(gain);
         }
 
         /// <summary>
-        /// Enabled switches the camera to continuous auto mode (2), Disabled to off (0).
+        /// On switches the camera to continuous auto mode (2), Off to off (0). Each setter reports
+        /// the value back to the settings, whose values wait for that (SynchAndWaitForResynch).
         /// </summary>
         public void SetAutoGain(OnOff b)
         {
             Check(camera.MV_CC_SetEnumValue_NET("GainAuto", b == OnOff.On ? 2u : 0u));
             AutoGain = b;
+            settings?.AutoGain?.SynchFromExtern(b);
         }
 
+        /// <summary>
+        /// Switching auto exposure off makes the exposure it settled on the manual value.
+        /// </summary>
         public void SetAutoExposure(OnOff b)
         {
             Check(camera.MV_CC_SetEnumValue_NET("ExposureAuto", b == OnOff.On ? 2u : 0u));
             AutoExposure = b;
+            settings?.AutoExposure?.SynchFromExtern(b);
+            if (b == OnOff.Off && settings != null)
+            {
+                ReadExposure();
+                settings.UpdateExposureRange();
+            }
         }
 
         public void SendDisplayStatusFunctions(Action<Exception> displayStatusError = null, Action<Exception> displayStatusWarning = null)
@@ -213,6 +224,13 @@ namespace Telvanex.Shared
             var value = new MyCamera.MVCC_FLOATVALUE();
             Check(camera.MV_CC_GetFloatValue_NET(key, ref value));
             return value;
+        }
+
+        private void ReadExposure()
+        {
+            var exposure = GetFloat("ExposureTime");
+            ExposureTime = FromMicroseconds(exposure.fCurValue);
+            ExposureRange = new Range<Time>(FromMicroseconds(exposure.fMin), FromMicroseconds(exposure.fMax));
         }
 
         private OnOff GetAuto(string key)

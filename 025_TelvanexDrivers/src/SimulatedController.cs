@@ -32,8 +32,6 @@ namespace Telvanex.Drivers
         private readonly float[] motorPos = new float[3];
         private readonly Dictionary<byte, string> scripts = new Dictionary<byte, string>();
         private readonly ConcurrentQueue<ScriptData> samples = new ConcurrentQueue<ScriptData>();
-        private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
-        private readonly HashSet<uint> userSignals = new HashSet<uint>();
         private AfmController.HeadCfg headCfg = new AfmController.HeadCfg { Header = "SIMHEAD ", FormatVersion = 4, Type = "SIM ", Serial = 1 };
         private byte mode = (byte)PrinterAfmStateRequestResponse.Idle;
         private byte lastScriptId;
@@ -171,8 +169,8 @@ namespace Telvanex.Drivers
         public byte GetPrintingChamberTemperatureSensorVersion() => 1;
         public float GetPrintingChamberTemperatureSensorRead() => 25;
         public void SetNetworkConfig(uint ip, uint netmask, uint xyzIP) { }
-        public void SetUserSignal(uint p) { lock (userSignals) userSignals.Add(p); }
-        public void ClearUserSignal(uint p) { lock (userSignals) userSignals.Remove(p); }
+        public void SetUserSignal(uint p) { }
+        public void ClearUserSignal(uint p) { }
         #endregion
 
         #region Thresholds, motion controller, logs
@@ -208,14 +206,8 @@ namespace Telvanex.Drivers
         #endregion
 
         #region Files and scripts
-        public void WriteFile(string fileName, byte[] content) { lock (files) files[fileName] = content.ToArray(); }
-
-        public void WriteFile(string fileName, Stream r)
-        {
-            var content = new MemoryStream();
-            r.CopyTo(content);
-            WriteFile(fileName, content.ToArray());
-        }
+        public void WriteFile(string fileName, byte[] content) { }
+        public void WriteFile(string fileName, Stream r) { }
 
         public void WriteScript(string script, out char newId)
         {

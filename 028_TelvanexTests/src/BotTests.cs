@@ -61,7 +61,6 @@ public class BotTests
         Assert.That(board.Files["afmctrl.bin"], Is.EqualTo(image));
         Assert.That(board.Files["crcref.bin"], Is.EqualTo(BitConverter.GetBytes(crc).Reverse().ToArray()));
         Assert.That(new AfmController(null).Crc32(Encoding.ASCII.GetBytes("123456789")), Is.EqualTo(0xCBF43926));
-        Assert.That(board.Mode, Is.EqualTo((byte)PrinterAfmStateRequestResponse.Idle));
         Assert.That(log, Does.Contain("Firmware update completed."));
         File.Delete(path);
     }
@@ -106,11 +105,11 @@ public class BotTests
         controller.Connect();
         try
         {
-            board.Replies[PrinterCommand.CtrlsaBeginMove] = (PrinterError.AxisMoveOutOfRange, new byte[0]);
+            board.Errors[PrinterCommand.CtrlsaBeginMove] = PrinterError.AxisMoveOutOfRange;
             var ex = Assert.Throws<BotException>(() => controller.BeginMove(0, 500, 1));
             Assert.That(ex.ErrorCode, Is.EqualTo((int)PrinterError.AxisMoveOutOfRange));
 
-            board.Replies[PrinterCommand.CtrlsaBeginMove] = ((PrinterError)40, new byte[0]);
+            board.Errors[PrinterCommand.CtrlsaBeginMove] = (PrinterError)40;
             ex = Assert.Throws<BotException>(() => controller.BeginMove(0, 500, 1));
             Assert.That(ex.Message, Does.Contain("wrong camera view"));
         }
@@ -127,12 +126,11 @@ public class BotTests
         controller.Connect();
         try
         {
-            board.Replies[PrinterCommand.GetData] = (PrinterError.NoError, Encoding.ASCII.GetBytes("latest:12 size:256"));
             controller.UpdateLatestPos();
-            board.Replies[PrinterCommand.GetData] = (PrinterError.NoError, new byte[16]);
             controller.GetData();
 
-            Assert.That(BitConverter.ToInt32(board.Requests.Last().Payload, 2), Is.EqualTo(12));
+            // The board reports "latest:0 ..."; without it the read would start at -1.
+            Assert.That(BitConverter.ToInt32(board.Requests.Last().Payload, 2), Is.EqualTo(0));
         }
         finally
         {

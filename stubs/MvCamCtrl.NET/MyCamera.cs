@@ -19,8 +19,6 @@ namespace MvCamCtrl.NET
         [StructLayout(LayoutKind.Sequential)]
         public struct MV_CC_DEVICE_INFO
         {
-            public ushort nMajorVer;
-            public ushort nMinorVer;
             public uint nMacAddrHigh;
             public uint nMacAddrLow;
             public uint nTLayerType;
@@ -39,9 +37,6 @@ namespace MvCamCtrl.NET
         public struct MVCC_INTVALUE
         {
             public uint nCurValue;
-            public uint nMax;
-            public uint nMin;
-            public uint nInc;
         }
 
         public struct MVCC_FLOATVALUE

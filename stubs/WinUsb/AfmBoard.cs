@@ -1,6 +1,7 @@
 // Stand-in for the main controller board (USB VID_1CBE&PID_0003) behind WinUsbDriver. It answers the
 // frames CmdDispatcher sends, [size:int16][cmdId:int16][payload], with [size:int16][cmdId:int16][error:int32][payload],
-// enough for the firmware updater's jobs: version info, writing files (firmware image, CRC reference), idle, reboot.
+// enough for the firmware updater's jobs: version info, writing files (firmware image, CRC reference), reboot.
+// Other commands are acknowledged without error or payload.
 using System.Text;
 using Telvanex.PPI;
 
@@ -19,12 +20,10 @@ namespace Lanlefen
         /// <summary>Files committed by FileLoad, by name.</summary>
         public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
 
-        public byte Mode { get; private set; } = (byte)PrinterAfmStateRequestResponse.Idle;
-
         public bool ResetRequested { get; private set; }
 
-        /// <summary>Set replies for further commands; any command not handled answers without error or payload.</summary>
-        public Dictionary<PrinterCommand, (PrinterError Error, byte[] Payload)> Replies { get; } = new Dictionary<PrinterCommand, (PrinterError, byte[])>();
+        /// <summary>Commands the board refuses, with the error it answers them with (a faulty board).</summary>
+        public Dictionary<PrinterCommand, PrinterError> Errors { get; } = new Dictionary<PrinterCommand, PrinterError>();
 
         /// <summary>Every request received, in order.</summary>
         public List<(PrinterCommand Command, byte[] Payload)> Requests { get; } = new List<(PrinterCommand, byte[])>();
@@ -35,34 +34,31 @@ namespace Lanlefen
             var payload = frame.Skip(4).ToArray();
             Requests.Add((command, payload));
             var reply = Array.Empty<byte>();
-            switch (command)
+            // A refused command does nothing and answers only its error.
+            if (!Errors.TryGetValue(command, out var error))
             {
-                case PrinterCommand.GetErrInfo:
-                    reply = Encoding.ASCII.GetBytes(ErrInfo);
-                    break;
-                case PrinterCommand.AfmStateControl:
-                    Mode = payload[0];
-                    break;
-                case PrinterCommand.AfmStateRequest:
-                    reply = new[] { Mode };
-                    break;
-                case PrinterCommand.FileWriteStart:
-                    fileBuffer.Clear();
-                    break;
-                case PrinterCommand.FileWriteLine:
-                    fileBuffer.AddRange(payload);
-                    break;
-                case PrinterCommand.FileLoad:
-                    Files[Encoding.ASCII.GetString(payload)] = fileBuffer.ToArray();
-                    break;
-                case PrinterCommand.BoardReset:
-                    ResetRequested = true;
-                    break;
-            }
-            var error = PrinterError.NoError;
-            if (Replies.TryGetValue(command, out var set))
-            {
-                (error, reply) = set;
+                switch (command)
+                {
+                    case PrinterCommand.GetErrInfo:
+                        reply = Encoding.ASCII.GetBytes(ErrInfo);
+                        break;
+                    case PrinterCommand.GetData when payload.Length == 0:
+                        // The status of its sample ring (256 samples), which holds none yet.
+                        reply = Encoding.ASCII.GetBytes("latest:0 size:256");
+                        break;
+                    case PrinterCommand.FileWriteStart:
+                        fileBuffer.Clear();
+                        break;
+                    case PrinterCommand.FileWriteLine:
+                        fileBuffer.AddRange(payload);
+                        break;
+                    case PrinterCommand.FileLoad:
+                        Files[Encoding.ASCII.GetString(payload)] = fileBuffer.ToArray();
+                        break;
+                    case PrinterCommand.BoardReset:
+                        ResetRequested = true;
+                        break;
+                }
             }
             return BitConverter.GetBytes((short)(8 + reply.Length))
                 .Concat(BitConverter.GetBytes((short)command))

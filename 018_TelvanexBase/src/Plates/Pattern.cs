@@ -36,6 +36,14 @@ namespace Telvanex.Base.Plates
 			YSpacing * (YRepetition - 1) + Repeatable.Size.Y);
 
 		/// <summary>
+		/// The centre of the copy in column x and row y, both counted from 1.
+		/// </summary>
+		public PlatePos2D GetOrigin(int x, int y)
+		{
+			return Shape.GetOrigin(this, x, y);
+		}
+
+		/// <summary>
 		/// Finds the copy nearest to pos and gives its centre. Returns true when pos lies inside
 		/// that copy, which needs the repeatable to be a shape.
 		/// </summary>
