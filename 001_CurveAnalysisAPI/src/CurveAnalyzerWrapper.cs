@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace CurveAnalysisAPI
 {
-    public class CurveAnalyzerWrapper : IDisposable
+    public partial class CurveAnalyzerWrapper : IDisposable
     {
         /// <summary>
         /// Byte sizes of the native objects; the same value must go to both new and delete.

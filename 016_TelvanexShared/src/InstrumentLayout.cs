@@ -29,6 +29,11 @@ public class InstrumentLayout
         public string PressureControllerVersion { get; private set; } = "MFCS2";
         public string LightPath { get; private set; }
         public string BarcodeReaderPort { get; private set; }
+
+        /// <summary>
+        /// COM port of the tunable lens; null when no lens is attached.
+        /// </summary>
+        public string LensPort { get; private set; }
         public string TempDir { get; private set; }
         public string NetworkConfig { get; private set; }
 
@@ -60,6 +65,9 @@ public class InstrumentLayout
                         break;
                     case "BarcodeReaderPort":
                         BarcodeReaderPort = kv.Value;
+                        break;
+                    case "LensPort":
+                        LensPort = kv.Value;
                         break;
                     case "TempDir":
                         TempDir = kv.Value;

@@ -74,7 +74,7 @@ namespace Telvanex.Shared
                 _ = type.Namespace;
                 return true;
             }
-            catch (FileNotFoundException)
+            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException)
             {
                 return false;
             }

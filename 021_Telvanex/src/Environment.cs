@@ -8,25 +8,18 @@ using System.Windows;
 using System.Windows.Input;
 
 using Telvanex.Actions;
-using Telvanex.Actions.ActionWhileMove;
 using Telvanex.Actions.Print3D;
-using Telvanex.Actions.Trigger;
 using Telvanex.Base.Controls;
 using Telvanex.Base.Utils;
-using Telvanex.Camera;
 using Telvanex.Classes;
 using Telvanex.Controls;
 using Telvanex.Controls.Dialogs;
-using Telvanex.Controls.HardwareItems;
 using Telvanex.Data;
 using Telvanex.Devices;
 using Telvanex.Initialization;
-using Telvanex.Log;
-using Telvanex.Script;
 using Telvanex.Services;
 using Telvanex.Settings;
 using Telvanex.Shared;
-using Telvanex.Shared.Helper;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
 using Telvanex.StatusManager;
@@ -36,7 +29,6 @@ using Telvanex.Updater;
 using Telvanex.Worktable;
 
 using log4net;
-using PalmSens;
 
 namespace Telvanex
 {
@@ -479,8 +471,15 @@ namespace Telvanex
                 // Set in finally so the state reaches ShutDown even when building or showing the
                 // dialog throws. Shutdown() then does nothing.
                 this.LiveMode = LiveModeState.ShutDown;
+                ShutdownFinished?.Invoke();
             }
         }
+
+        /// <summary>
+        /// Raised on the shutdown thread once the shutdown progress has ended; the main window
+        /// closes then.
+        /// </summary>
+        public event Action ShutdownFinished;
 
         private void InitOfClasses()
         {
@@ -843,7 +842,7 @@ namespace Telvanex
             catch (Exception ex)
             {
                 this.logger?.Error("Error during shutdown preparation", ex);
-                ex.ShowAndLog(ErrorSeverityLevels.Error);
+                StatusManagerVM.ShowAndLog(ex, ErrorSeverityLevels.Error);
             }
         }
 

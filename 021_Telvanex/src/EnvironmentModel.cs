@@ -1,4 +1,3 @@
-using CurveAnalysisAPI.Enums;
 using Telvanex.CollisionChecking;
 using Telvanex.Classes;
 using Telvanex.DataManager;

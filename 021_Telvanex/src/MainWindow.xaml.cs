@@ -5,7 +5,6 @@ using Telvanex.Devices;
 using Telvanex.Shared.Logging;
 using Telvanex.Settings;
 using Telvanex.StatusManager;
-using Telvanex.DataManager.ResultHandling;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,6 +81,23 @@ namespace Telvanex
             // closeNumberPadCommand.
             numberPad.DataContext = new NumberPadVM(args.QuantifiedValue, closeNumberPadCommand);
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// Joins the window to the environment and starts the live mode. The WPF resource is
+        /// registered here because the init steps that show dialogs wait for it.
+        /// </summary>
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            env = (Environment)DataContext;
+            ModalDialogManager.GetInstance().RegisterPresentationUI(c => modalContentOverlay.Children.Add(c), c => modalContentOverlay.Children.Remove(c), Dispatcher);
+            NumberPadManager.AddRequestNumberPadHandler(this, OnRequestNumberPad);
+            toolPanels.ItemsSource = env.ToolPool.ToolPanels;
+            statusBar.DataContext = env.StatusManager;
+            env.SetDataAccess(new Data.DBConnector(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Telvanex", "CAPA", "DB"), false));
+            env.ShutdownFinished += FinishShutdown;
+            env.InitManager.Register("_internal_wpf", Initialization.InitializationManager.Resources.WPF, Initialization.InitializationManager.Resources.None, () => { }, () => { });
+            env.StartLiveMode();
         }
 
         protected override void OnSourceInitialized(EventArgs e)

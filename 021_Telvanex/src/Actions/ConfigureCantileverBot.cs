@@ -61,8 +61,7 @@ namespace Telvanex.Actions
             vm.HasError = false;
             vm.CurrentState = "";
             Description = new ConfigureCantileverDescription() { DataContext = vm };
-            // These handlers are attached on every PrepareUI, and ResetUI detaches only
-            // ScanBarcodeRequest.
+            // These handlers are attached on every PrepareUI and detached in ResetUI.
             vm.ScanBarcodeRequest += StartStopScanBarcode;
             vm.OkButtonAvailabilityAction += OkButtonAvailableOrNot;
 
@@ -98,7 +97,7 @@ namespace Telvanex.Actions
                 bot.ActiveCantilever.Type = properties.Type.Value;
             
             e.Settings.CantileverSettings.IontipID = properties.IontipID.Value;
-            e.Settings.CantileverSettings.CytosurgeSerialNumber = properties.CytosurgeSerialNumber.Value;
+            e.Settings.CantileverSettings.LanlefenSerialNumber = properties.LanlefenSerialNumber.Value;
 
             if (vm.HasImage)
             {
@@ -122,6 +121,7 @@ namespace Telvanex.Actions
             if (scanCancelEvent == null) return;
             if (vm == null) return;
             vm.ScanBarcodeRequest -= StartStopScanBarcode;
+            vm.OkButtonAvailabilityAction -= OkButtonAvailableOrNot;
             // Signals the cancel event so a running scan loop exits before the event is disposed.
             StartStopScanBarcode(false);
             scanCancelEvent.Dispose();

@@ -6,7 +6,7 @@ namespace Telvanex.Actions
     public partial class DefaultBusyDescription : UserControl
     {
         /// <summary>
-        /// Busy view bound to BusyMessage, BusyProgress from 0 to 1 and BusyIsIndeterminate.
+        /// Busy view bound to the action's CurrentState, ProgressPercentage from 0 to 100 and DoShowInfinityProgress.
         /// </summary>
         public DefaultBusyDescription()
         {

@@ -6,7 +6,7 @@ namespace Telvanex.Actions
     public partial class DefaultDescription : UserControl
     {
         /// <summary>
-        /// Shows the bound Description text, wrapped and centred.
+        /// Shows the action's CurrentState text, wrapped and centred.
         /// </summary>
         public DefaultDescription()
         {

@@ -8,7 +8,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using static Telvanex.Settings;
+using Telvanex.Settings;
 
 namespace Telvanex.Actions
 {

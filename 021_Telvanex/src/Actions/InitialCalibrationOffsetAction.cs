@@ -7,7 +7,6 @@ using Telvanex.Shared.Classes;
 using Telvanex.Shared.Commands;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
-using Telvanex.Shared.Units.Extensions;
 using Telvanex.Tools;
 using log4net;
 using System;
@@ -406,6 +405,7 @@ namespace Telvanex.Actions
         {
             RemovePreview();
             var selectorTool = e.ToolPool.GetTool<SelectorTool>();
+            selectorTool.LeftMouseButtonUp -= SelectorTool_PositionSelected;
             selectorTool.Hide();
             previewTool.Hide();
 

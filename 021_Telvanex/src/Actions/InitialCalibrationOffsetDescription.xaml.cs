@@ -1,12 +1,9 @@
 using Telvanex.Classes;
-using Telvanex.Drivers.Motor;
 using Telvanex.PPI;
 using Telvanex.Settings;
 using Telvanex.Shared.Units;
-using ScottPlot.Drawing.Colormaps;
 using System.Windows;
 using System.Windows.Controls;
-using Telvanex.Shared.Units.Extensions;
 
 namespace Telvanex.Actions
 {

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Telvanex.Base.Commands;
-using Telvanex.Data.Core;
 
 namespace Telvanex.Actions
 {

@@ -183,7 +183,7 @@ namespace Telvanex.Actions
             }
             else
             {
-                transferButtonVisibility = Visibility.Visible;
+                TransferButtonVisibility = Visibility.Visible;
             }
         }
 

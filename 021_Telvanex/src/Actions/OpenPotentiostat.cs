@@ -44,7 +44,7 @@ namespace Telvanex.Actions
                 env.ToolPool.GetTool<PotentiostatUtensil>().Hide();
             }
 
-            base.PerformAction(env);
+            base.ResetUI(env);
         }
     }
 }

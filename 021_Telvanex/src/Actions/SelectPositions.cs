@@ -1,4 +1,3 @@
-using Telvanex.Base.Actions;
 using Telvanex.Base.Commands;
 using Telvanex.Devices;
 using Telvanex.Settings;
@@ -851,7 +850,7 @@ namespace Telvanex.Actions
         private IResult PerformStageMove(PreviewPoint point)
         {
             // The command itself is passed as origin of the move.
-            BotChauffeur.CurrentCamToXYSameWell(bot: deviceManager.Bot, worktable: worktable, point: point.Position, origin: MoveToPointCmd);
+            BotChauffeur.CurrentCamToXYSameWell(sc: deviceManager.Bot, wt: worktable, pos: point.Position, lockCmd: MoveToPointCmd);
             return null;
         }
 
@@ -895,7 +894,7 @@ namespace Telvanex.Actions
                     var topCamTest = this.instrumentController.ActiveCamera;
                     // Switches from bright field to the top camera before the Bot is locked for
                     // the move.
-                    if (topCamTest == VideoMode.BrightField)
+                    if (topCamTest == CameraPositions.Bottom)
                     {
                         this.instrumentController.ToTopCam();
                     }
@@ -904,7 +903,7 @@ namespace Telvanex.Actions
                     using (botTest.Lock())
                     {
                         var origin = this.worktable.GetAbsolutePosition(lPlate, pattern.GetOrigin(1, 1));
-                        BotChauffeur.CamToXY(bot: botTest, worktable: this.worktable, camera: CameraPositions.Top, point: origin, retract: RetractCantileverOptions.Retract);
+                        BotChauffeur.CamToXY(sc: botTest, wt: this.worktable, cameraPos: CameraPositions.Top, pos: origin, retractOption: RetractCantileverOptions.Retract);
                     }
                 }
                 else

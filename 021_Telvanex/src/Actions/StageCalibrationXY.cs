@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using CAPA;
 using Telvanex.Base.Commands;
 using Telvanex.Controls;
 using Telvanex.Devices;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Telvanex.Base.DeviceOperations;
 using Telvanex.Devices;
 using Telvanex.Shared.Classes;
 

@@ -28,7 +28,7 @@ namespace Telvanex.Actions
             ClickableText = clickableText;
             Url = url;
 
-            MyCommand = new Command(ExecuteMethod, canExecuteMethod);
+            MyCommand = new Base.Commands.DelegateCmd(ExecuteMethod);
         }
 
 

@@ -26,9 +26,7 @@ namespace Telvanex.Classes
         public CollisionChecker CollisionChecker { get; }
 
 
-        internal IConsumableGeometry ConsumableGeometry;
-
-        public Func<BatchItem<PrintJobBase>, BatchItem<PrintJobBase>.States> ValidateIfStructureIsInSubstrate;
+        public Func<BatchItem<PrintJobBase>, ValidationOutcome> ValidateIfStructureIsInSubstrate;
 
         private bool checkForCollisionsBeforePrint = false;
 
@@ -66,9 +64,8 @@ namespace Telvanex.Classes
             }
         }
 
-        public FunctionsUsedInPrinting3DAndListTool(InstrumentController.InstrumentController instrumentController, DeviceManager deviceManager, Worktable.Worktable worktable, IConsumableGeometry consumableGeometry, CollisionChecker collisionChecker)
+        public FunctionsUsedInPrinting3DAndListTool(InstrumentController.InstrumentController instrumentController, DeviceManager deviceManager, Worktable.Worktable worktable, CollisionChecker collisionChecker)
         {
-            ConsumableGeometry = consumableGeometry;
             InstrumentController = instrumentController;
             DeviceManager = deviceManager;
             Worktable = worktable;

@@ -1,5 +1,6 @@
 using Telvanex.Controls.Dialogs;
 using Telvanex.Shared.Logging;
+using log4net;
 using OpenCvSharp;
 using System;
 using System.Diagnostics;
@@ -14,16 +15,12 @@ using Rect = OpenCvSharp.Rect;
 
 namespace Telvanex.Classes
 {
-    using Devices.IntegratedCamera;
     using Devices;
     using InstrumentController;
-    using Logging;
     using Properties;
     using Shared;
     using Shared.Logging;
-    using Shared.SettingsDependencyInjection;
     using Shared.Units;
-    using Worktable;
 
 
     /// <summary>

@@ -14,7 +14,6 @@ using Telvanex.Devices;
 using Telvanex.Shared;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
-using Telvanex.Windows;
 using Telvanex.Worktable;
 using log4net;
 

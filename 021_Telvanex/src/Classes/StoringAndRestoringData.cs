@@ -1,6 +1,5 @@
 using Telvanex.Actions.Print3D;
 using Telvanex.Actions.Print3D.Logging;
-using Telvanex.AppBase;
 using Telvanex.Classes;
 using Telvanex.Settings;
 using Telvanex.Shared;
@@ -46,7 +45,7 @@ public class StoringAndRestoringData
     {
         // The storing root is created at construction, so later GetDirectories calls on it do not
         // fail because the folder is missing.
-        string UserPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string UserPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
         FolderPath = UserPath + "\\SubstrateStoring\\";
         if (!Directory.Exists(FolderPath))
         {

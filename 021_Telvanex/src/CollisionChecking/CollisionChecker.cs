@@ -1,7 +1,6 @@
 using Telvanex.Actions.Print3D;
 using Telvanex.Controls.Dialogs;
 using Telvanex.Shared;
-using Telvanex.Shared.Geometry;
 using Telvanex.Shared.Logging;
 using log4net;
 using System;
@@ -150,7 +149,7 @@ namespace Telvanex.CollisionChecking
         }
 
         /// <summary>
-        /// Renders an attribution set as readable part names (e.g. "Substrate, Pillar"),
+        /// Renders an attribution set as readable part names (e.g. "Pyramid tip, Cantilever"),
         /// in their canonical order so the log reads consistently.
         /// </summary>
         private static string DescribeParts(ICollection<ClearancePart> parts)
@@ -197,7 +196,7 @@ namespace Telvanex.CollisionChecking
                 }
                 else
                 {
-                    ExtendedBoundingBox extendedBoundingBox = model.GetExpandedBoundingBox(batchItems[i].Job.GetBoundingBox());
+                    BoundingBox extendedBoundingBox = model.GetExpandedBoundingBox(batchItems[i].Job.GetBoundingBox());
                     if (!newBatchItem.Job.GetBoundingBox().CheckForCollisionBetweenTwoBases(extendedBoundingBox))
                     {
                         batchItems.RemoveAt(i);

@@ -67,7 +67,7 @@ namespace Telvanex.Controls
         }
     }
 
-    public class ListToolEmptyContext
+    public class ListToolEmptyContext : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         protected void NotifyPropertyChanged([CallerMemberName] string propertyName = "")

@@ -130,7 +130,7 @@ namespace Telvanex.Controls
             set
             {
                 stepSizeInMicrometers = value;
-                NotifyPropertyChanged("stepSizeInMicrometers");
+                NotifyPropertyChanged(nameof(StepSizeInMicrometers));
                 StepSize = Length.FromMicrometer(value);
             }
         }

@@ -82,7 +82,7 @@ namespace Telvanex.Controls
         internal void EnableMovementAndRecheckCommands(bool value)
         {
             movementEnabled = value;
-            NotifyPropertyChanged();
+            NotifyPropertyChanged(nameof(MovementEnabled));
             UpdateCommands();
         }
 

@@ -160,6 +160,22 @@ public partial class OrderableListBox
 
     private void Thumb_Drop(object sender, DragEventArgs e)
     {
+        // Moves the dragged item to the place of the item it is dropped on (or to the end).
+        if (startIndexList < 0 || !e.Data.GetDataPresent("object"))
+            return;
+        var target = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+        int targetIndex = target == null ? List.Count - 1 : lstView.ItemContainerGenerator.IndexFromContainer(target);
+        lock (INDEX_LOCK)
+        {
+            if (targetIndex >= 0 && targetIndex != startIndexList)
+            {
+                object item = List[startIndexList];
+                List.RemoveAt(startIndexList);
+                List.Insert(targetIndex, item);
+            }
+            startIndexList = -1;
+        }
+        e.Handled = true;
     }
     #endregion
 
@@ -191,6 +207,10 @@ public partial class OrderableListBox
     {
         Thumb thmb = sender as Thumb;
         lstView = FindAnchestor<OrderableListBox>(thmb);
+        lstView.DragEnter -= Thumb_DragEnter;
+        lstView.DragOver -= lstView_DragOver;
+        lstView.Drop -= Thumb_Drop;
+        lstView.DragLeave -= Thumb_DragLeave;
         lstView.DragEnter += Thumb_DragEnter;
         lstView.DragOver += lstView_DragOver;
         lstView.Drop += Thumb_Drop;
@@ -220,7 +240,7 @@ public partial class OrderableListBox
                 }
 
                 // If we're processing a job, dragging is not allowed
-                var batchItem = (Actions.Print3D.BatchItem<Actions.Print3D.PrintJobBase>)draggedListViewItem.Content;
+                var batchItem = draggedListViewItem.Content as Actions.Print3D.BatchItem<Actions.Print3D.PrintJobBase>;
                 if (batchItem != null)
                 {
                     // Jobs that have started, completed, been cancelled or faulted stay in place.

@@ -1,4 +1,4 @@
-using Telvanex.Base.Utils;
+using Telvanex.Shared;
 
 namespace Telvanex.Controls
 {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Telvanex.Exceptions;
 using Telvanex.Shared.Units;
 
 namespace Telvanex.Controls

@@ -111,8 +111,9 @@ namespace Telvanex.Controls
                         // configuration, not from the editor's copy.
                         var config = new SpectroscopyConfiguration(editorVm.SpecPhases, prevConfig.UserSettingsInit);
 
-                        quantifiedValue.SetConfig(editorVm.Builder, config);
+                        // SelectedBuilder raises nothing, so it is set before SetConfig refreshes the summary.
                         quantifiedValue.SelectedBuilder = editorVm.Builder;
+                        quantifiedValue.SetConfig(editorVm.Builder, config);
                     }
                     else if(editorVms != null)
                     {
@@ -124,8 +125,8 @@ namespace Telvanex.Controls
                         var prevConfig = quantifiedValue.Configuration.Single(x => x.Builder == selectedEditorVm.Builder).Config;
                         var config = new SpectroscopyConfiguration(selectedEditorVm.SpecPhases, prevConfig.UserSettingsInit);
 
-                        quantifiedValue.SetConfig(selectedEditorVm.Builder, config);
                         quantifiedValue.SelectedBuilder = editorVms.SelectedEditor.Builder;
+                        quantifiedValue.SetConfig(selectedEditorVm.Builder, config);
                     }
                 }
             });

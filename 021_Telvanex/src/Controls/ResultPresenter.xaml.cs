@@ -460,7 +460,7 @@ namespace Telvanex.Controls
 
         private void SetDetailedSweepPresenter(List<AcqCol> acqCols, ComputableParameters analysisParameters, ICantileverProperties cantileverProperties)
         {
-            var spectroscopyVM = new SweepPresenterVM(analysisParameters, acqCols, cantileverProperties);
+            var spectroscopyVM = new SweepPresenterVM(analysisParameters, acqCols, cantileverProperties, resultsvisible: true);
             BeginDispatch(() => this.Content = new SweepPresenter() { DataContext = spectroscopyVM });
         }
 
@@ -471,7 +471,7 @@ namespace Telvanex.Controls
 
         private void SetDetailedCurvePresenter(DBResult dbResult, ComputableParameters analysisParameters)
         {
-            var spectroscopyVM = new CurvePresenterVM(dbResult, analysisParameters);
+            var spectroscopyVM = new CurvePresenterVM(dbResult, analysisParameters, sensitivitycontrol: false);
             BeginDispatch(() => this.Content = new CurvePresenter(spectroscopyVM) { DataContext = spectroscopyVM });
         }
 

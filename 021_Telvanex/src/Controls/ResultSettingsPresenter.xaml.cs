@@ -1,7 +1,6 @@
 using Telvanex.Data;
 using Telvanex.Data.Entities;
 using Telvanex.Data.Results;
-using Telvanex.Shared.Collections;
 using Telvanex.Shared.Units;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,6 +15,7 @@ namespace Telvanex.Controls
 
 	using Path = System.IO.Path;
 	using Point = System.Windows.Point;
+	using Shape = System.Windows.Shapes.Shape;
 	using Size = System.Windows.Size;
 	using Brushes = System.Windows.Media.Brushes;
 	using Telvanex.Shared.Units;

@@ -13,11 +13,9 @@ using Telvanex.Shared.Units;
 using Telvanex.Devices;
 using Telvanex.Shared.Logging;
 using Telvanex.Controls.Dialogs;
-using Telvanex.Worktable.PipettePositioningSupport;
 using Telvanex.Base.Plates;
-using Telvanex.Controls.QuantifiedSpectroscopy;
+using static Telvanex.Controls.QuantifiedSpectroscopy;
 using Telvanex.PPI;
-using ScanMatConfig = CurveAnalysisAPI.Config;
 
 using Telvanex.Data;
 using System.ComponentModel;
@@ -31,8 +29,7 @@ using log4net;
 using System.Diagnostics;
 using System.Reflection;
 using static Telvanex.Drivers.BotDriver;
-using Telvanex.Tools.Scanmat;
-using static Telvanex.Classes.Helpers.LockManager;
+using static Telvanex.Devices.LockManager;
 using Telvanex.Worktable;
 using Telvanex.ScriptManager;
 
@@ -743,7 +740,7 @@ namespace Telvanex.Devices
 
         public Action<bool>? CmdsAreEnabledOrDisabled;
 
-        private readonly ScriptManager ScriptManager;
+        private readonly ScriptManager.ScriptManager ScriptManager;
 
         private Worktable.Worktable worktable;
 
@@ -760,7 +757,7 @@ namespace Telvanex.Devices
         public AfmCmd RetractCmd { get; }
         #endregion
 
-        public Bot(SoftwareFlavor flavor, ScriptManager scriptManager)
+        public Bot(SoftwareFlavor flavor, ScriptManager.ScriptManager scriptManager)
         {
 
             lm = new LockManager();

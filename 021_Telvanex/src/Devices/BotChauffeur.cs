@@ -200,7 +200,7 @@ namespace Telvanex.Devices
         /// <summary>
         ///   XY Position of the current or given camera. Retracts the Cantilever if demanded.
         /// </summary>
-        public static Pos2D CamToXY(IStageController sc, Worktable.Worktable wt, CameraPositions cameraPos, Pos2D pos, RetractCantileverOptions retractOption, CancellationToken? ct = null)
+        public static Pos2D CamToXY(IStageController sc, Worktable.Worktable wt, CameraPositions cameraPos, Pos2D pos, RetractCantileverOptions retractOption = RetractCantileverOptions.Keep, CancellationToken? ct = null)
         {
             // Retracts fully to the special Z position, unlike CurrentCamToXY, which only goes to
             // travel height.

@@ -112,7 +112,7 @@ namespace Telvanex.Devices
             return $"{{op:move_lin_rel,axis:0,delta:{delta.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}{triggerArg}}}";
         }
 
-        public static string KeepPos(string[] triggers)
+        public static string KeepPos(params string[] triggers)
         {
             if (triggers == null || triggers.Length == 0)
                 throw new ArgumentException("triggers");

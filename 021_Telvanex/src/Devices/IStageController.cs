@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Bot;
+using static Telvanex.Devices.Bot;
 using Telvanex.Actions.Print3D;
 using Telvanex.PPI;
 using Telvanex.ProjectViewer;
@@ -11,7 +11,7 @@ using Telvanex.Shared.Spectroscopy;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
 using Telvanex.Worktable;
-using LockManager;
+using static Telvanex.Devices.LockManager;
 
 namespace Telvanex.Devices
 {

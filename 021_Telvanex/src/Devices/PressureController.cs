@@ -554,6 +554,18 @@ namespace Telvanex.Devices
             driver.SetDoesChangePressureGradually(ActiveConfiguration.DoesChangePressureGradually.SelectedValue);
         }
 
+        /// <summary>
+        /// Later changes of the settings are sent to the controller as they are made.
+        /// </summary>
+        public void BindSettings()
+        {
+            ActiveConfiguration.PressureStepPositive.SynchRequired += driver.SetPressureStepPositive;
+            ActiveConfiguration.PressureStepNegative.SynchRequired += driver.SetPressureStepNegative;
+            ActiveConfiguration.TimeStepPositive.SynchRequired += driver.SetTimeStepPositive;
+            ActiveConfiguration.TimeStepNegative.SynchRequired += driver.SetTimeStepNegative;
+            ActiveConfiguration.DoesChangePressureGradually.SynchRequired += driver.SetDoesChangePressureGradually;
+        }
+
         internal void ConfigureDefaults()
         {
             ActiveConfiguration = new PressureControllerSettingsV1()

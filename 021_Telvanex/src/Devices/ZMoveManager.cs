@@ -1,5 +1,4 @@
-using CAPA.Helper;
-using Telvanex.Drivers.BotDriver;
+using static Telvanex.Drivers.BotDriver;
 
 namespace Telvanex.Devices
 {
@@ -22,7 +21,7 @@ namespace Telvanex.Devices
         { 
             if (axis == StageAxes.Z)
             {
-                double zPos = StageController.GetCurrentStagePos();
+                double zPos = StageController.GetCurrentStagePos().Z.ToMillimeter();
 
             }
         }

@@ -70,7 +70,10 @@ namespace Telvanex.Export
 
         public override object GetUserControl()
         {
-            return new PictureExportConfig();
+            return new PictureExportConfig()
+            {
+                DataContext = this
+            };
         }
 
         public override void Export(IResult r, IExportStreamCreator f)

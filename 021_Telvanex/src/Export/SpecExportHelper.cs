@@ -18,8 +18,8 @@ namespace Telvanex.Export
             acqCol = timeData;
             wrapper = new CurveAnalyzerWrapper();
 
-            // IsForceCapable is set here through the out parameter, before the wrapper is loaded.
-            SharpPackage data = HelperFunctions.LoadTXYPhase(acqCol, out IsForceCapable);
+            // IsForceCapable is set here through the ref parameter, before the wrapper is loaded.
+            List<SharpPhase> data = HelperFunctions.LoadTXYPhase(acqCol, ref IsForceCapable);
             wrapper.LoadFromSharpAndInitCpp(data);
         }
 

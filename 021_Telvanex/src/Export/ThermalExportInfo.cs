@@ -39,9 +39,9 @@ namespace Telvanex.Export
     const string ERROR_NOVALUE = "Cannot be null";
     const string ERROR_PIXRANGE = "Must be > 20.";
     const string WARNING_CWIDTHRANGE = "Must have value ∈ [1e-6, 2e-4] m";
-    const string WARNING_CLENGTHRANGE = "Must have value ∈ [5e-6, 1e-3] m";
+    const string WARNING_CLENGTHRANGE = "Must have value ∈ [5e-6, 2e-4] m";
     const string WARNING_TEMPRANGE = "Must have value ∈ [273, 343] K";
-    const string WARNING_PRESSRANGE = "Must have value ∈ [800, 1500] K";
+    const string WARNING_PRESSRANGE = "Must have value ∈ [800, 1500] mbar";
     #endregion
     #endregion
     #region AttributeDefaultValues

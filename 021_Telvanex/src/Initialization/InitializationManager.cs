@@ -401,7 +401,7 @@ namespace Telvanex.Initialization
             this.initGraph = new InitializationGraph();
         }
 
-        public void Register(string uiName, Resources resource, Resources dependencies, Action initialize, Action shutdown, bool showProgressInUI, bool allowRetry)
+        public void Register(string uiName, Resources resource, Resources dependencies, Action initialize, Action shutdown, bool showProgressInUI = false, bool allowRetry = false)
         {
             // The same callback ends both init and shutdown progress. Without UI progress it is
             // null, and the pending list is never touched.

@@ -1,5 +1,4 @@
 using CurveAnalysisAPI;
-using Telvanex.Data.Projects;
 using Telvanex.Shared.Units;
 using System;
 using System.Collections.Generic;

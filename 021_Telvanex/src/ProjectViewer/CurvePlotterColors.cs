@@ -1,12 +1,7 @@
 using Telvanex.Data;
-using ScottPlot;
-using ScottPlot.Plottables;
-using ScottPlot.WPF;
 using System.Windows;
 using System.Windows.Controls;
-using ScatterPlot = ScottPlot.Plottables.Scatter;
 using Color = System.Drawing.Color;
-using ProjViewer = Telvanex.ProjectViewer.Properties.Resources;
 
 namespace Telvanex.ProjectViewer;
 

@@ -32,7 +32,7 @@ namespace Telvanex.ProjectViewer
 
         // The plotter receives the list later, on the UI thread, so this setter can run on any
         // thread; PropertyChanged fires before the plotter has the new list.
-        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.innerCurvePlotter.SelectedContents = value), null);
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.innerCurvePlotter.PlottedContents = value), null);
         
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof (SelectedContents)));
       }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ScottPlot;
 
 namespace Telvanex.ProjectViewer
 {  

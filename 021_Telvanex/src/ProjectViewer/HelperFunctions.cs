@@ -1,6 +1,5 @@
 using CurveAnalysisAPI;
 using Telvanex.Shared.Data;
-using LanguageResource;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,6 +6,7 @@ namespace Telvanex.ProjectViewer
     public enum OscillatorZoomFactor
     {
         Auto = 0,
+        Adaptive = Auto,
          
         X1 = 1,
         X2 = 2,

@@ -12,6 +12,7 @@ namespace Telvanex.ProjectViewer
         ForceRoll,
         ForceReal,
         Sweeping,
-        Sensitivity
+        Sensitivity,
+        Any
     }
 }

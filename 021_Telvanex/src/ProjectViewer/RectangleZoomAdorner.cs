@@ -87,7 +87,7 @@ internal class RectangleZoomAdorner : Adorner
         var rectinterval = new Interval(rectOfInterest.Y, rectOfInterest.Y + rectOfInterest.Height);
         var dpiScale = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         int counter = 0;
-        foreach (var element in coordsyslist.Where(x => x.IsVisible && x.WhichSide != YAxisSide.Hidden))
+        foreach (var element in coordsyslist.Where(x => x.IsVisible && x.WhichSide != GraphSide.None))
         {
             var minY = element.displayedRanges.PlotYmin!.Value * element.scalingFactorY;
             var unitsPerSizeY = (element.displayedRanges.PlotYmax!.Value * element.scalingFactorY - minY) / pixelHeight;

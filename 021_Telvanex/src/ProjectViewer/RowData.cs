@@ -10,7 +10,6 @@ namespace Telvanex.ProjectViewer
     using CurveAnalysisAPI;
     using Telvanex.Shared.Data;
     using Telvanex.Shared.Units;
-    using PalmSens;
     #endregion
 
     /// <summary>

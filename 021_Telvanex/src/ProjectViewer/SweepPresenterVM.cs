@@ -72,12 +72,16 @@ namespace Telvanex.ProjectViewer
            LoadContents(acqcols);
             // Must be created before CopyParameters, whose assignment of ComputableParameters
             // calls UpdateResults, which uses this command.
-            UseSpringConstCmd = new UseSpringConstCommand(this, null);
+            UseSpringConstCmd = new UseSpringConstCommand(this, ProjectSummaryVM.Instance);
 
             /// copy settings
 
             // Analysis parameters for calculation; Cantilever properties for display variables
             AnalysisParameters = analysisparams;
+            // Changes of the project summary rebuild the parameters (unsubscribed in Dispose).
+            source = analysisparams as ProjectSummaryVM;
+            if (source != null)
+                source.PropertyChanged += SweepPresenterVM_PropertyChanged;
             // Needs AnalysisParameters, which is set on the previous line.
             CopyParameters();
             CantileverProperties = cantileverprops;
@@ -150,7 +154,7 @@ namespace Telvanex.ProjectViewer
             ComputableParameters cp = new(AnalysisParameters);
             if (ComputableParameters != null)
             {
-                if (!ComputableParameters.ProjSpringConst.HasValue)
+                if (ComputableParameters.ProjSpringConst.HasValue)
                     cp.ProjSpringConst = ComputableParameters.ProjSpringConst;
                 // Fitted values survive the rebuild from the analysis parameters.
                 cp.ResonanceFrequency = ComputableParameters.ResonanceFrequency;

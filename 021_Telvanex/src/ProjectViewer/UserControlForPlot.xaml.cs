@@ -1,9 +1,5 @@
 using CurveAnalysisAPI;
-using Telvanex.Lib;
-using Telvanex.Shared.Config;
 using Telvanex.Shared.Data;
-using ScottPlot;
-using ScottPlot.Plottables;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -98,9 +94,9 @@ public class PlotInput
 
 public struct PlotIntervals
 {
-    public ScottPlot.Interval IntervalZ;
-    public ScottPlot.Interval IntervalV;
-    public PlotIntervals(ScottPlot.Interval myZInterval, ScottPlot.Interval myVInterval)
+    public Interval IntervalZ;
+    public Interval IntervalV;
+    public PlotIntervals(Interval myZInterval, Interval myVInterval)
     {
         IntervalZ = new Interval(myZInterval.Min, myZInterval.Max);
         IntervalV = new Interval(myVInterval.Min, myVInterval.Max);

@@ -21,7 +21,7 @@ namespace Telvanex.Settings
         /// <summary>
         /// Resolved to the user's Documents folder when the object is created.
         /// </summary>
-        public string OutputFolderPath { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        public string OutputFolderPath { get; set; } = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
         public Time TimeBetweenIntervals { get; set; } = Time.FromMinutes(1);
         /// <summary>
         /// With the defaults, one hour with one minute between intervals gives 60 intervals.

@@ -7,7 +7,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
-using Range = Telvanex.Shared.Units.Range;
 
 namespace Telvanex.Settings
 {

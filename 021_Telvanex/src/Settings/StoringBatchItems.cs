@@ -1,11 +1,8 @@
 using Telvanex.Actions.Print3D;
 using Telvanex.Actions.Print3D.Logging;
 using Telvanex.Classes;
-using Telvanex.General;
 using Telvanex.Shared;
 using Telvanex.Shared.Units;
-using Telvanex.SubSystems;
-using Telvanex.SubSystems.Drivers;
 using Telvanex.Tools;
 using System;
 using System.Runtime.Serialization;

@@ -89,7 +89,7 @@ namespace Telvanex.Settings
         /// folder under the user's Documents, and help lines show during selection.
         /// </summary>
         public SystemSettings() {
-            this.BaseExportDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Telvanex");
+            this.BaseExportDirectory = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "Telvanex");
             rangeLineVisibility = new QuantifiedEnumNames<RangeLinesVisibilities>("Show Help Lines", RangeLinesVisibilities.DuringSelection);
             UserPressures = new List<QuantifiedValuePressure>();
         }

@@ -1,11 +1,10 @@
 using Telvanex.Base.Plates;
 using Telvanex.Classes;
 using Telvanex.Devices;
-using Telvanex.Devices.Bot;
+using static Telvanex.Devices.Bot;
 using Telvanex.Initialization;
 using Telvanex.Settings;
 using Telvanex.Shared;
-using Telvanex.Shared.Chopper;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
 
@@ -15,7 +14,6 @@ using System.Threading.Tasks;
 using System.Timers;
 
 using static Telvanex.Tools.PotentiostatToolVM;
-using Environment = Telvanex.PPI.Environment;
 
 namespace Telvanex.StatusManager
 {
@@ -96,7 +94,7 @@ namespace Telvanex.StatusManager
           InitializationManager.Resources.InitClasses |
           InitializationManager.Resources.CoordinateSystems,
           Init, Shutdown,
-          continueInit: false, executeOnThread: false);
+          showProgressInUI: false, allowRetry: false);
     }
 
     internal void UpdateCurrentValue(double value)
@@ -106,10 +104,10 @@ namespace Telvanex.StatusManager
       currentStatus.Text = "Current: " + Math.Round(value, 0).ToString() + " μA";
       if (Math.Abs(value) < 10)
       {
-        currentStatus.State = Chopper.ComponentState.Faulted;
+        currentStatus.State = ComponentState.Faulted;
       }
       else
-        currentStatus.State = Chopper.ComponentState.Running;
+        currentStatus.State = ComponentState.Running;
     }
 
     internal void UpdateInkEjection(double ei)
@@ -123,18 +121,18 @@ namespace Telvanex.StatusManager
       if ((tempCelsious <= 0.0F) || float.IsNaN(tempCelsious))
       {
         this.temperatureStatus.Text = "Temperature: -";
-        this.temperatureStatus.State = Chopper.ComponentState.Faulted;
+        this.temperatureStatus.State = ComponentState.Faulted;
       }
       else
       {
         temperatureStatus.Text = $"Temperature: {tempCelsious:F2} °C";
         if (TemperatureGrabber.IsTemperatureOutsideOfScope(tempCelsious))
         {
-          this.temperatureStatus.State = Chopper.ComponentState.Faulted;
+          this.temperatureStatus.State = ComponentState.Faulted;
         }
         else
         {
-          this.temperatureStatus.State = Chopper.ComponentState.Running;
+          this.temperatureStatus.State = ComponentState.Running;
         }
       }
     }
@@ -148,12 +146,12 @@ namespace Telvanex.StatusManager
       try
       {
         this.contentHeightStatus.Text = $"Content height: {BotChauffeur.GetCurrentContentHeight(this.stageController, this.worktable).ToMillimeter():F2} mm";
-        this.contentHeightStatus.State = Chopper.ComponentState.Running;
+        this.contentHeightStatus.State = ComponentState.Running;
       }
       catch (Exception ex)
       {
         this.contentHeightStatus.Text = $"Content height: " + ex.Message;
-        this.contentHeightStatus.State = Chopper.ComponentState.Faulted;
+        this.contentHeightStatus.State = ComponentState.Faulted;
       }
     }
 
@@ -165,7 +163,7 @@ namespace Telvanex.StatusManager
             else
             tipSerialStatus.Text = "Iontip serial: ";
       
-      tipSerialStatus.State = Chopper.ComponentState.Running;
+      tipSerialStatus.State = ComponentState.Running;
     }
 
     /// <summary>
@@ -179,44 +177,44 @@ namespace Telvanex.StatusManager
       {
         if (value < potentiostatToolVM.RecommendedMinCopper || value > potentiostatToolVM.RecommendedMaxCopper)
         {
-          potentialStatus.State = Chopper.ComponentState.Faulted;
+          potentialStatus.State = ComponentState.Faulted;
         }
         else
         {
-          potentialStatus.State = Chopper.ComponentState.Running;
+          potentialStatus.State = ComponentState.Running;
         }
       }
       else if (printingSolution == goldSolution)
       {
         if (value < potentiostatToolVM.RecommendedMinGold || value > potentiostatToolVM.RecommendedMaxGold)
         {
-          potentialStatus.State = Chopper.ComponentState.Faulted;
+          potentialStatus.State = ComponentState.Faulted;
         }
         else
         {
-          potentialStatus.State = Chopper.ComponentState.Running;
+          potentialStatus.State = ComponentState.Running;
         }
       }
       else if (printingSolution == copper_pH0_Solution)
       {
         if (value < potentiostatToolVM.RecommendedMinCopper_pH0 || value > potentiostatToolVM.RecommendedMaxCopper_pH0)
         {
-          potentialStatus.State = Chopper.ComponentState.Faulted;
+          potentialStatus.State = ComponentState.Faulted;
         }
         else
         {
-          potentialStatus.State = Chopper.ComponentState.Running;
+          potentialStatus.State = ComponentState.Running;
         }
       }
       else if (printingSolution == otherSolution)
       {
         if (value < potentiostatToolVM.AllowedMinOther || value > potentiostatToolVM.AllowedMaxOther)
         {
-          potentialStatus.State = Chopper.ComponentState.Faulted;
+          potentialStatus.State = ComponentState.Faulted;
         }
         else
         {
-          potentialStatus.State = Chopper.ComponentState.Running;
+          potentialStatus.State = ComponentState.Running;
         }
       }
     }
@@ -449,7 +447,7 @@ namespace Telvanex.StatusManager
       {
         flag = true;
       }
-      adcStatus.State = warning ? Chopper.ComponentState.Faulted : Chopper.ComponentState.Running;
+      adcStatus.State = warning ? ComponentState.Faulted : ComponentState.Running;
 
 
       UpdatePressure();

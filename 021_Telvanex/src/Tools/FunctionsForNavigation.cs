@@ -1,17 +1,14 @@
 using Telvanex.Base.Plates;
 using Telvanex.Devices;
 using static Telvanex.Devices.Bot;
-using Telvanex.Devices.LockManager;
-using Telvanex.Devices.Motion.EvasiveMotion;
+using static Telvanex.Devices.LockManager;
 using Telvanex.InstrumentController;
 using Telvanex.Settings;
 using Telvanex.Shared;
 using Telvanex.Shared.Units;
 using Telvanex.StatusManager;
 using Telvanex.Worktable;
-using Telvanex.Controls.PlatePresenter;
-using Telvanex.Data.Measurements.Recipes;
-using Telvanex.Useful;
+using static Telvanex.Controls.PlatePresenter;
 
 namespace Telvanex.Tools
 {

@@ -1,12 +1,9 @@
 using Telvanex.Controls;
 using Telvanex.Worktable;
 using Telvanex.DataManager;
-using Telvanex.Settings.SubSettings;
-using Telvanex.UserManagement;
 using System;
 using System.Windows;
 using Telvanex.ScriptManager;
-using Telvanex.Logging;
 using Telvanex.Classes;
 using Telvanex.Devices;
 

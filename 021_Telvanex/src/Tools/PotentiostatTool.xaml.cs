@@ -13,13 +13,9 @@ using System.Windows.Threading;
 
 
 using System.Windows.Documents;
-using Telvanex.Base.SetterData;
-using PalmSens.Data;
-using PalmSens.Utilities;
 using Telvanex.Classes;
 using Telvanex.Devices;
 using System.IO.Packaging;
-using static Telvanex.Devices.FileCopy;
 using Telvanex.Base.Resources;
 using System.Windows.Media.Animation;
 
@@ -49,7 +45,7 @@ namespace Telvanex.Tools
             // Tuple compares by value, so this new pair selects the equal entry in ComboboxItems.
             // It also raises SelectionChanged with the same solution, so no check is requested at
             // construction.
-            printSolutionComboBox.SelectedItem = new Tuple<Enum, string>(PotentiostatToolVM.PrintingSolution, PotentiostatToolVM.PrintingSolution.GetDescription());
+            printSolutionComboBox.SelectedItem = new Tuple<Enum, string>(PotentiostatToolVM.PrintingSolution, EnumHelper.GetDescription(PotentiostatToolVM.PrintingSolution));
             // The speed control panel starts hidden, matching the unchecked toggle.
             PotentiostatToolVM.SpeedControlVisib = Visibility.Hidden;
         }

@@ -688,7 +688,7 @@ namespace Telvanex.Tools
 
             // A call already on the comm thread runs inline, because waiting there for work queued
             // to that same thread would block it forever.
-            if (Environment.CurrentManagedThreadId == this.commThreadId)
+            if (System.Environment.CurrentManagedThreadId == this.commThreadId)
             {
                 deviceCommand.Invoke();
                 return;
@@ -714,7 +714,7 @@ namespace Telvanex.Tools
                 throw new InvalidOperationException("The potentiostat is not connected.");
             }
 
-            if (Environment.CurrentManagedThreadId == this.commThreadId)
+            if (System.Environment.CurrentManagedThreadId == this.commThreadId)
             {
                 return deviceCommand.Invoke();
             }
@@ -880,7 +880,7 @@ namespace Telvanex.Tools
                         this.comm = new CommManager(this.devices[i], 1000);
                         // Records which thread the client connection runs its work on. RunOnComm
                         // compares against it, so it must be set before the first RunOnComm below.
-                        this.comm.ClientConnection.Run(() => this.commThreadId = Environment.CurrentManagedThreadId).Wait();
+                        this.comm.ClientConnection.Run(() => this.commThreadId = System.Environment.CurrentManagedThreadId).Wait();
                         this.firstStatusReceived = false;
                         this.comm.ReceiveStatus += this.Comm_ReceiveStatus;
                         //turn cell on!

@@ -21,7 +21,7 @@ namespace Telvanex.Tools
         public event EventHandler<PositionSelectedEventArgs>? PositionSelected;
         public event EventHandler<PositionSelectedEventArgs>? LeftMouseButtonUp;
 
-        public SelectorTool(ToolPool toolPool, InstrumentController.InstrumentController instrumentController, DisplayManager displayManager, VideoFeed videoFeed, bool isIndependent) : base(toolPool, VideoTool.VideoToolMode.Unscaled, "Selector", isIndependent)
+        public SelectorTool(ToolPool toolPool, InstrumentController.InstrumentController instrumentController, DisplayManager displayManager, VideoFeed videoFeed, bool isIndependent) : base(toolPool, VideoToolMode.Unscaled, "Selector", isIndependent)
         {
             this.instrumentController = instrumentController;
             this.displayManager = displayManager;

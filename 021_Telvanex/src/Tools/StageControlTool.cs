@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using Telvanex.Controls;
 using Telvanex.Devices;
 using Telvanex.InstrumentController;
-using Telvanex.ProjectViewer.vmHelpers;
 using Telvanex.Worktable;
 
 namespace Telvanex.Tools

@@ -1,6 +1,6 @@
 using Telvanex.Base.Controls;
 using Telvanex.Devices;
-using Telvanex.Devices.Bot;
+using static Telvanex.Devices.Bot;
 
 namespace Telvanex.Tools
 {

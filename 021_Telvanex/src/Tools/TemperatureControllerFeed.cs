@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Media;
-using Telvanex.Base.Interfaces;
 using Telvanex.Base.Resources;
 using Telvanex.Controls;
 using Telvanex.InstrumentController;
 using Telvanex.ProjectViewer;
-using Telvanex.ProjectViewer.vmHelpers;
 
 namespace Telvanex.Tools
 {

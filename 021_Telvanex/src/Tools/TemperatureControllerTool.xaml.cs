@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Telvanex.Base.Resources;
 using Telvanex.ProjectViewer;
-using Telvanex.ProjectViewer.vmHelpers;
 
 namespace Telvanex.Tools
 {

@@ -6,15 +6,11 @@ using System.Windows.Shapes;
 using Telvanex.Base;
 using Telvanex.Controls;
 using Telvanex.Devices;
-using Telvanex.InstrumentController.Operational;
 using Telvanex.InstrumentController;
-using Telvanex.Mapping;
-using Telvanex.Scripting;
 using Telvanex.Settings;
 using Telvanex.StatusManager;
 using Telvanex.Tools.ShortcutTools;
 using Telvanex.Worktable;
-using Environment = Telvanex.Base.Environment;
 using Telvanex.Tools.IontipFlowMonitoring;
 
 namespace Telvanex.Tools

@@ -14,6 +14,7 @@ using Telvanex.Shared.Extensions;
 using Telvanex.Shared.Units;
 using Telvanex.Utilities;
 using Telvanex.Worktable;
+using Point = System.Windows.Point;
 
 namespace Telvanex.Tools {
     /// <summary>

@@ -1,5 +1,4 @@
 using Telvanex.Base.Plates;
-using Telvanex.Base.Sequences;
 using Telvanex.Classes;
 using Telvanex.Controls.Dialogs;
 using Telvanex.Devices;

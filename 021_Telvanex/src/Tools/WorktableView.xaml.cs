@@ -17,13 +17,12 @@ using Telvanex.Worktable;
 using Telvanex.Shared;
 using Telvanex.Shared.Units;
 using Telvanex.Controls;
-using Telvanex.Data.Json;
 using Telvanex.Base.Plates;
 using Telvanex.Actions;
 using System.Windows.Controls.Primitives;
-using Telvanex.Shared.Unit;
-using Telvanex.Devices.Bot;
+using static Telvanex.Devices.Bot;
 using System.Windows.Shapes;
+using Shape = System.Windows.Shapes.Shape;
 using Telvanex.Data;
 using System.Threading.Channels;
 
@@ -255,6 +254,26 @@ namespace Telvanex.Tools
         private void OnPosUpdate(ChoppedInfo<Pos3D> update)
         {
             ActionHelper.BeginDispatch(System.Windows.Application.Current, DispatcherPriority.Normal, () => UpdatePos(update));
+        }
+
+        /// <summary>
+        /// Places the probe and top camera dots (canvas units are mm, mirrored like the allowed
+        /// movement rectangle) or hides them while the position or the plates are unknown.
+        /// </summary>
+        private void UpdatePos(ChoppedInfo<Pos3D> update)
+        {
+            var wt = DataContext as Worktable.Worktable;
+            var visibility = CanShowProbePos(update, wt) ? Visibility.Visible : Visibility.Hidden;
+            probePos.Visibility = visibility;
+            topCameraPos.Visibility = visibility;
+            if (visibility != Visibility.Visible)
+                return;
+
+            double x = update.Value.X.ToMillimeter(), y = update.Value.Y.ToMillimeter();
+            Canvas.SetLeft(probePos, -x - probePos.Width / 2);
+            Canvas.SetTop(probePos, -y - probePos.Height / 2);
+            Canvas.SetLeft(topCameraPos, -(x + wt.TopCameraOffset.X.ToMillimeter()) - topCameraPos.Width / 2);
+            Canvas.SetTop(topCameraPos, -(y + wt.TopCameraOffset.Y.ToMillimeter()) - topCameraPos.Height / 2);
         }
 
         

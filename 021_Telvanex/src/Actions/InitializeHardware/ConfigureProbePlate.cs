@@ -2,12 +2,11 @@ using System;
 using System.Windows;
 using Telvanex.Actions;
 using Telvanex.Devices;
-using Telvanex.Devices.Bot;
+using static Telvanex.Devices.Bot;
 using Telvanex.Base;
 using Telvanex.Worktable;
 using Telvanex.Shared.Units;
 using Telvanex.Base.Plates;
-using Telvanex.Data.Plates;
 
 namespace Telvanex.Actions.InitializeHardware
 {
@@ -16,8 +15,8 @@ namespace Telvanex.Actions.InitializeHardware
         private IPlate plate;
         private PlateHeightEditor plateEditor;
 
-        public ConfigureProbePlate()
-            : base("Configure Plate")
+        public ConfigureProbePlate(string name = "Configure Plate")
+            : base(name)
         {
             IsRepeatable = true;
             IsSkippable = true;
@@ -110,7 +109,7 @@ namespace Telvanex.Actions.InitializeHardware
 
         protected override bool IsAtPort()
         {
-            var specialPosition = SpecialXYPositions.RightLoadingPort.GetAbsPos(bot.XYRange, bot.CoordinateSystem);
+            var specialPosition = SpecialXYPositions.RightLoadingPort.GetAbsPos(bot.GetXYRange(), bot.CoordinateSystem);
             Length currentPos = bot.GetCurrentStagePos().X;
 
             // Treats any X at or below the loading port's X as being at the port, so every

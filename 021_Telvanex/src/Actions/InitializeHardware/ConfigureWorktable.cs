@@ -1,7 +1,7 @@
 using Telvanex.Base.Plates;
 using Telvanex.Devices;
-using Telvanex.Devices.Bot;
-using Telvanex.Devices.LockManager;
+using static Telvanex.Devices.Bot;
+using static Telvanex.Devices.LockManager;
 using Telvanex.Settings;
 using Telvanex.Shared;
 using Telvanex.Shared.Logging;

@@ -5,7 +5,7 @@ namespace Telvanex.Actions.InitializeHardware
     public partial class ConfigureWorktableDescription : UserControl
     {      
         /// <summary>
-        /// An empty view that ConfigureWorktable sets as its Description.
+        /// The plate choice of ConfigureWorktable, which sets it as its Description.
         /// </summary>
         public ConfigureWorktableDescription()
         {

@@ -1,14 +1,10 @@
 using Telvanex.Classes;
-using Telvanex.Classes.AppConfiguration;
-using Telvanex.Classes.LevelController;
-using Telvanex.Classes.MotorController;
 using Telvanex.Devices;
-using Telvanex.Enumerations;
 using Telvanex.InstrumentController;
-using Telvanex.Shared.Geometry;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
 using OpenCvSharp;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -722,7 +718,7 @@ namespace Telvanex.Actions.InitializeHardware
                 DateTime today = DateTime.Now;
                 string timestampForFilename = today.ToString("yyyyMMdd_HHmmss");
                 string outputPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
                     "CAPA", "DetectionResults",
                     $"DarkArea_{timestampForFilename}.png");
 

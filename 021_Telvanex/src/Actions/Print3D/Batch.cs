@@ -12,7 +12,6 @@ using Telvanex.Devices;
 using Telvanex.Shared.Logging;
 using Telvanex.Tools;
 using log4net;
-using PalmSens.Plottables;
 
 namespace Telvanex.Actions.Print3D
 {

@@ -1,13 +1,11 @@
 using Telvanex.Actions.Print3D.Logging;
 using Telvanex.Base.Commands;
-using Telvanex.Base.FullScreenDialogs;
 using Telvanex.Classes;
 using Telvanex.Devices;
 using Telvanex.PPI;
 using Telvanex.Settings;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
-using Telvanex.UIHelpers;
 using Telvanex.Worktable;
 using log4net;
 using System;

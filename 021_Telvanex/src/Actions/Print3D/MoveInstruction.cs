@@ -17,7 +17,7 @@ namespace Telvanex.Actions.Print3D
             double x,
             double y,
             double z,
-            double pressure,
+            double pressure = 0,
             VoxelDetection howWasTheVoxelDetected = VoxelDetection.VoxelWasNotDetectedYet,
             double zHeightFromLast10Voxels = 0,
             bool isProcessed = false)

@@ -1,5 +1,4 @@
 using Telvanex.Shared.Units;
-using Telvanex.Shared.Helper;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

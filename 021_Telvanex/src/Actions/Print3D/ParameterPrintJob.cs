@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using Telvanex.LanguageSpecific;
 using Telvanex.Classes.Models;
 using Telvanex.Controls;
 using Telvanex.Controls.Dialogs;

@@ -6,6 +6,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Timers;
 using DispatcherPriority = System.Windows.Threading.DispatcherPriority;
+using Timer = System.Timers.Timer;
 
 namespace Telvanex.Actions.Print3D
 {

@@ -13,7 +13,6 @@ using System.Windows.Media.Media3D;
 
 using Telvanex.Base.Commands;
 
-using Telvanex.Actions.File_IO.Files;
 
 namespace Telvanex.Actions.Print3D
 {

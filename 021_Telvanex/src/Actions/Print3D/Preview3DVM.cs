@@ -429,7 +429,7 @@ namespace Telvanex.Actions.Print3D
                 var isLastVoxel = latestProcessedVoxel + skipVoxels + 1 >= MoveInstructions.Count;
 
                 /*
-                 CollisionFreeAndNotOccupied - BLUE
+                 Normal - BLUE
                  Collision - RED
                  PointAlreadyThere - YELLOW
                  */
@@ -439,11 +439,9 @@ namespace Telvanex.Actions.Print3D
                     // draws. isLastVoxel is true when the next drawn index would be past the list:
                     // with 10 instructions and skipVoxels 2, points are drawn at 0, 3, 6 and 9,
                     // and 9 is last because 9 + 3 ≥ 10.
-                    case VoxelDetection.CollisionFreeAndNotOccupied:
+                    case VoxelDetection.Normal:
                         //Blue is given in constructor
                         setVoxelDetect(latestProcessedVoxel, VoxelDetection.Normal);
-                        // The instruction is recorded as Normal, not as
-                        // CollisionFreeAndNotOccupied.
                         AddSphere(
                             new Point3D(firstMoveInstruction.X - MoveInstructions[latestProcessedVoxel].X,
                                 firstMoveInstruction.Y - MoveInstructions[latestProcessedVoxel].Y,
@@ -659,7 +657,7 @@ namespace Telvanex.Actions.Print3D
                     // kind other than the three coloured ones lands in the plain structure mesh.
                     switch (MoveInstructions[i].HowWasTheVoxelDetected)
                     {
-                        case VoxelDetection.CollisionFreeAndNotOccupied:
+                        case VoxelDetection.Normal:
                             // X and Y are mirrored relative to the first instruction, so the first
                             // point lands at X = Y = 0, while Z is used unchanged. First at (100,
                             // 50) and point at (90, 55) gives (10, -5, z).

@@ -1,6 +1,5 @@
 using Telvanex.Actions.Print3D.Logging;
 using Telvanex.Classes;
-using Telvanex.PPI.Drivers.UniversalMotionController;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
@@ -12,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using static Telvanex.Actions.Print3D.PrintStructure;
-using static Telvanex.PPI.Drivers.UniversalMotionController.PiezoMotionController;
 using static log4net.Appender.RollingFileAppender;
 
 namespace Telvanex.Actions.Print3D

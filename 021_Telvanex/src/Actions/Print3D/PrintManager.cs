@@ -11,17 +11,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Telvanex.Actions.Print3D.Logging;
-using Telvanex.Actions.Print3D.Threshold;
 using Telvanex.Classes;
 using Telvanex.Devices;
 using Telvanex.Settings;
-using Telvanex.Devices;
 using Telvanex.Shared.Exceptions;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
-using Telvanex.Shared.Utils;
 using Telvanex.Tools;
 using Telvanex.Worktable;
+using log4net;
 using Timer = System.Timers.Timer;
 
 namespace Telvanex.Actions.Print3D

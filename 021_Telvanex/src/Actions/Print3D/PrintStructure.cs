@@ -45,6 +45,7 @@ namespace Telvanex.Actions.Print3D
                 this.MinX = Length.FromMicrometer(moveInstructions.Min(m => m.X));
                 this.MinY = Length.FromMicrometer(moveInstructions.Min(m => m.Y));
                 this.HighestRelativeZ = Length.FromMicrometer(moveInstructions.Max(m => m.Z));
+                this.LowestRelativeZ = Length.FromMicrometer(moveInstructions.Min(m => m.Z));
             }
 
             // The extent adds half a micrometre on each side for the voxel itself. For example, X
@@ -71,6 +72,7 @@ namespace Telvanex.Actions.Print3D
                 this.MinX = Length.FromMicrometer(moveInstructions.Min(m => m.X));
                 this.MinY = Length.FromMicrometer(moveInstructions.Min(m => m.Y));
                 this.HighestRelativeZ = Length.FromMicrometer(moveInstructions.Max(m => m.Z));
+                this.LowestRelativeZ = Length.FromMicrometer(moveInstructions.Min(m => m.Z));
             }
 
             this.Width = this.MaxX - this.MinX + 2 * PrintStructure.VoxelOffset.X;
@@ -81,6 +83,8 @@ namespace Telvanex.Actions.Print3D
         }
 
         public Length HighestRelativeZ { get; }
+
+        public Length LowestRelativeZ { get; }
 
         public Length MaxX { get; }
 

@@ -195,7 +195,7 @@ namespace Telvanex.Actions.Print3D
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Printing3D vm = this.DataContext as Printing3D;
-            if (vm != null && SelectedItems.Count > 0)
+            if (vm != null && SelectedItems != null && SelectedItems.Count > 0)
             {
                 // Only the first selected job is changed. UseTransformation decides between
                 // applying and resetting.

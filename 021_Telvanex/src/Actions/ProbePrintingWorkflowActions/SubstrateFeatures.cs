@@ -2,22 +2,12 @@ using System;
 using System.Windows.Controls;
 using System.ComponentModel;
 using Telvanex.Devices;
-using Telvanex.Base.Devices;
 using Telvanex.Shared.Classes;
-using Telvanex.Base.DeviceOperations;
 using Telvanex.Base.Plates;
-using Telvanex.Plates;
-using Telvanex.Base.Motion;
 using Telvanex.Base;
 using Telvanex.Shared.Units;
 using Telvanex.Worktable;
 using Telvanex.Classes;
-using Telvanex.Devices.OperationProperties_;
-using Telvanex.Shared.Classes.Conversion;
-using Telvanex.DispenserTool;
-using Telvanex.Miscellaneous;
-using Telvanex.Base.Video;
-using Telvanex.Video.Class;
 using System.Linq;
 
 

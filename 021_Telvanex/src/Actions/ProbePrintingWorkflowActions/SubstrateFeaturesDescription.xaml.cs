@@ -1,5 +1,3 @@
-using Telvanex.Base.Devices;
-using Telvanex.Base.DeviceOperations;
 using Telvanex.Base.Plates;
 using Telvanex.Classes;
 using System.Windows.Controls;

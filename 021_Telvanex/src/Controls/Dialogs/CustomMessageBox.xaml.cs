@@ -1,4 +1,3 @@
-using CAPA.Assets.Language;
 using System;
 using System.Threading;
 using System.Windows;
@@ -320,7 +319,7 @@ namespace Telvanex.Controls.Dialogs
         /// <param name="imageName">Image name that need to be shown in the image control</param>
         private void SetImage(string imageName)
         {
-            Uri imagePath = new Uri(string.Format("../../Assets/Images/{0}", imageName), UriKind.RelativeOrAbsolute);
+            Uri imagePath = new Uri(string.Format("pack://application:,,,/Telvanex;component/src/Assets/Images/{0}", imageName), UriKind.Absolute);
             img.Source = new BitmapImage(imagePath);
         }
     }

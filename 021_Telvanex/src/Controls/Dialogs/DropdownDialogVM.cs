@@ -1,4 +1,3 @@
-using Telvanex.Shared.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -84,7 +84,8 @@ namespace Telvanex.Controls.Dialogs
 
         private void UICancellationRequest(InputEventArgs e)
         {
-            if (e.Source != presenter)
+            // The backdrop grid lives in the content template, so a tap on it has the grid as source.
+            if (e.Source != presenter && (e.Source as FrameworkElement)?.Name != "backdrop")
                 return; //user may have clicked on other UI controls in the dialog containing the presenter. In those cases don't absorb the event
 
             if (ModalContentManager == null)

@@ -33,9 +33,9 @@ namespace Telvanex.Controls.Dialogs
         public void RegisterPresentationUI(Action<UIElement> addElement, Action<UIElement> removeElement,
             Dispatcher dispatcher)
         {
-            this.addElement = addElement ?? throw new ArgumentNullException("addElement");
-            this.removeElement = removeElement ?? throw new ArgumentNullException("removeElement");
-            this.dispatcher = dispatcher ?? throw new ArgumentNullException("dispatcher");
+            this.addElement = addElement ?? throw new ArgumentNullException(nameof(addElement));
+            this.removeElement = removeElement ?? throw new ArgumentNullException(nameof(removeElement));
+            this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
             this.HasPresentationUI = true;
         }
 

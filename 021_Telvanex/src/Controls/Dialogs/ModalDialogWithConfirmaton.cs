@@ -44,7 +44,7 @@ namespace Telvanex.Controls.Dialogs
         {
             // Call only while a dialog is waiting. The presenter subscribes only then, and
             // invoking with no subscriber throws.
-            CloseRequested(false);
+            CloseRequested?.Invoke(false);
         }
 
         protected void NotifyPropertyChanged([CallerMemberName] string name = "")

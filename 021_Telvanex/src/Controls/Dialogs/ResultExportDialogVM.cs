@@ -53,7 +53,7 @@ namespace Telvanex.Controls.Dialogs
         private int exportedCount;
         private int totalExportCount;
 
-        public ResultExportDialogVM( string baseExportDir, DataManager dataManager, IEnumerable<IResult> results )
+        public ResultExportDialogVM( string baseExportDir, DataManager.DataManager dataManager, IEnumerable<IResult> results )
         {
             BaseExportDir = baseExportDir;
             ResultContainers = new ObservableCollection<IGroupResultContainer>();
@@ -92,7 +92,7 @@ namespace Telvanex.Controls.Dialogs
             SelectedFileNamePartsOption = FileNamePartsOptions[ 0 ];
         }
 
-        private void PopulateResultContainersAsync( IEnumerable<IResult> results, DataManager dataManager )
+        private void PopulateResultContainersAsync( IEnumerable<IResult> results, DataManager.DataManager dataManager )
         {
             // The summary exists only for more than one result. In the single-result path
             // ResultInfo stays null and is never written.
@@ -498,7 +498,7 @@ namespace Telvanex.Controls.Dialogs
             /// </summary>
             public bool AllResultsLoaded => PointResults.Count == 1;
 
-            public void BeginLoadGroupResults( DataManager dataManager )
+            public void BeginLoadGroupResults( DataManager.DataManager dataManager )
             {
                 // Clearing first means a repeat call starts empty. The resulting Reset event is
                 // ignored by the load handlers.
@@ -626,7 +626,7 @@ namespace Telvanex.Controls.Dialogs
             string Name { get; }
             ObservableCollection<ResultCollectionContainer> PointResults { get; }
 
-            void BeginLoadGroupResults( DataManager dataManager );
+            void BeginLoadGroupResults( DataManager.DataManager dataManager );
             void ExportMetaData( string directory );
         }
     }

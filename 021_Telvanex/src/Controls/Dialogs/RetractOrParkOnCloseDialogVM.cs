@@ -162,6 +162,7 @@ namespace Telvanex.Controls.Dialogs
             IsModalDialogFalseEnabled = false;
             IsModalDialogTrueEnabled = false;
 
+            AskUser = false;
             IsParking = true;
             Status = "Parking...";
             NotifyPropertyChanged(nameof(AskUser));

@@ -23,6 +23,9 @@ namespace Telvanex.Controls.Dialogs
             // The starting count is taken as the total. Devices leave the collection as they
             // finish, and progress is measured against this number.
             deviceCount = InitializingDevices.Count;
+            // With nothing left to initialize no change would ever arrive, so progress is 100 now.
+            if (deviceCount == 0)
+                UpdateProgress(InitializingDevices);
         }
 
         public double Percentage

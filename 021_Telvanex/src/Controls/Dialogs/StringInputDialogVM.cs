@@ -129,7 +129,7 @@ namespace Telvanex.Controls.Dialogs
 
         public void ModalDialogCancelled()
         {
-            CloseRequested(false);
+            CloseRequested?.Invoke(false);
         }
 
         protected void NotifyPropertyChanged([CallerMemberName] string name = "")

@@ -27,7 +27,7 @@ namespace Telvanex.Controls.Dialogs
                 {
                     new ReadHwState(stateInfo),
                     new HardstopInit(stateInfo),
-                    new ConfigureWorktable(addFings: false)
+                    new ConfigureWorktable(loadDefault: false)
                 }, null), e, false);
             // Handlers are attached before Activate so the first IsActive change is not missed.
             foreach (ActionBase action in ScriptVm.Actions)

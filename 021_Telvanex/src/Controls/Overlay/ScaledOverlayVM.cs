@@ -3,8 +3,6 @@ using Telvanex.InstrumentController;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
 using Telvanex.Worktable;
-using Telvanex.Worktable.ElementProperties;
-using Telvanex.Worktable.Elements;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -49,7 +47,7 @@ namespace Telvanex.Controls.Overlay
         /// </summary>
         public ScaledContent AddContent(ContentScaler content, Pos2D pos, Vector2D offset)
         {
-            Pos2D point = ScaledElement.CalcScaledPoint(pos, offset, worktable, parentScaleMode, displayManager);
+            Point point = ScaledElement.CalcScaledPoint(pos, offset, worktable, parentScaleMode, displayManager);
             ScaledContent scaledContent = new ScaledContent(point, content, pos, offset);
             scaledContent.PropertyChanged += ScaledContent_PropertyChanged;
 

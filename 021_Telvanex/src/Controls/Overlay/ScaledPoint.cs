@@ -1,9 +1,6 @@
-using Telvanex.Controls.Other;
 using Telvanex.PPI;
 using Telvanex.Shared.Units;
 using Telvanex.Worktable;
-using Telvanex.Worktable.ElementProperties;
-using Telvanex.Worktable.Elements;
 using System.Windows;
 using System.Windows.Controls;
 

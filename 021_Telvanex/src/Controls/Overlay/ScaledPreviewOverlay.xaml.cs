@@ -1,7 +1,4 @@
-using Telvanex.Assets;
 using Telvanex.Tools;
-using Telvanex.Worktable.ElementProperties;
-using Telvanex.Worktable.Elements;
 using System.Windows;
 using System.Windows.Controls;
 

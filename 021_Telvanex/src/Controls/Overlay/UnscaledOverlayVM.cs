@@ -1,12 +1,9 @@
-using Telvanex.Assets;
 using Telvanex.Devices;
 using Telvanex.InstrumentController;
 using Telvanex.PPI;
 using Telvanex.Shared.Units;
 using Telvanex.Tools;
 using Telvanex.Worktable;
-using Telvanex.Worktable.ElementProperties;
-using Telvanex.Worktable.Elements;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,9 +1,4 @@
 using Telvanex.Classes;
-using Telvanex.Controls.Controls.OperatorDocumentation.DataGridClasses;
-using Telvanex.Controls.ShortcutTools;
-using Telvanex.Controls.VideoView;
-using Telvanex.SharedInterfaces.BaseClassesAndInterfaces;
-using OpenCvSharp;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -75,7 +70,7 @@ namespace Telvanex.Tools.ShortcutTools
 
                 // The active camera picks both the sharpness metric and the coarse sweep range,
                 // and each fine pass reuses the metric of its own coarse pass.
-                if (RequiredByShortcuts.InstrumentController.ActiveCamera == Classes.Camera.ErrorImageCamera)
+                if (RequiredByShortcuts.InstrumentController.ActiveCamera == Settings.CameraPositions.Bottom)
                 {
                     double startFineFocus = -45;
                     double endFineFocus = 60;

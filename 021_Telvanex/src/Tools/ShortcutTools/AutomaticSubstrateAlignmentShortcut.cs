@@ -43,7 +43,7 @@ namespace Telvanex.Tools.ShortcutTools
         public AutomaticSubstrateAlignmentShortcut(IRequiredByShortcuts requiredByShortcuts, AutofocusShortcut autofocusShort)
         {
             this.requiredByShortcuts = requiredByShortcuts;
-            this.logger = LogFactory.GetLogger(typeof(CheckFlowWorkflow));
+            this.logger = LogFactory.GetLogger(typeof(AutomaticSubstrateAlignmentShortcut));
             this.cancellationTokenSource = new CancellationTokenSource();
             this.autofocusShortcut = autofocusShort;
 

@@ -1,4 +1,3 @@
-using Telvanex.Shared.Geometry;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

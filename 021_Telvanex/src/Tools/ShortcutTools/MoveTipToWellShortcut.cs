@@ -90,8 +90,8 @@ namespace Telvanex.Tools.ShortcutTools
 			double x0 = 23.5;
 			double y0 = 15.8;
 
-			double x = Shared.Units.Length.FromMillimeter(x0 + (wellName[1] - '1') * 27);
-			double y = Shared.Units.Length.FromMillimeter(y0 + (2 - (wellName[0] - 'A')) * 27);
+			var x = Shared.Units.Length.FromMillimeter(x0 + (wellName[1] - '1') * 27);
+			var y = Shared.Units.Length.FromMillimeter(y0 + (2 - (wellName[0] - 'A')) * 27);
 
 			return new PlatePos2D(x, y);
 		}
@@ -109,7 +109,7 @@ namespace Telvanex.Tools.ShortcutTools
 			/// MOVE TO SELECTED WELL
 			var pos = GetPosFromWellName((string)ListOfWells.SelectedItem);
 			// The camera switch comes before the move, matching the tooltip order.
-			var args = new Controls.PlatePresenter.PlateMoveRequestArgs(Worktable.RightPlate, pos, moveInSubgrid: true);
+			var args = new Controls.PlatePresenter.PlateMoveRequestArgs(Worktable.RightPlate, pos, snap: true);
 			FuncNavigation.GetMoveCommand().Execute(args);
 		}
 	}

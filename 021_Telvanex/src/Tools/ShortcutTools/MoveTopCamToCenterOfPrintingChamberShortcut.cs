@@ -79,7 +79,7 @@ namespace Telvanex.Tools.ShortcutTools
 			/// MOVE TO CENTER OF PRINTING CHAMBER
 			var pos = Shape.GetOrigin(pattern, 1, 1);
 			// The camera switch is issued before the move, in the order the tooltip lists.
-			var args = new Controls.PlatePresenter.PlateMoveRequestArgs(plate, pos, moveInSubgrid: true);
+			var args = new Controls.PlatePresenter.PlateMoveRequestArgs(plate, pos, snap: true);
 			FuncNavigation.GetMoveCommand().Execute(args);
 		}
 	}

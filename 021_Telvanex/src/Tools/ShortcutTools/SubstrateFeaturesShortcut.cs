@@ -1,7 +1,6 @@
 using Telvanex.Classes;
 using Telvanex.Controls.Dialogs;
 using Telvanex.Settings;
-using Telvanex.Shared.CoordinateSystems;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
 using Telvanex.Worktable;

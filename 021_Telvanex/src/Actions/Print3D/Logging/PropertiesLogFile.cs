@@ -1,0 +1,34 @@
+using System;
+using System.Globalization;
+
+namespace Telvanex.Actions.Print3D.Logging
+{
+    /// <summary>
+    /// The parameters a print ran with, one "name,value" line per <see cref="PrintProperties"/> property.
+    /// </summary>
+    public class PropertiesLogFile : PrintLogFile
+    {
+        private const int CurrentVersion = 1;
+        private const string Name = "PropertiesLog";
+        public const string Suffix = "_PL.txt";
+
+        protected override string Header { get; } = "Property,Value";
+
+        public PropertiesLogFile(string exportDirectory, string tempDirectory, string fileName)
+            : base(exportDirectory, tempDirectory, fileName, CurrentVersion, Name)
+        { }
+
+        public static string GetLogFileName(DateTime startTime, string printStructureName)
+        {
+            return startTime.ToString(FileDateFormat) + "_" + printStructureName + Suffix;
+        }
+
+        public void Write(PrintProperties properties)
+        {
+            foreach (var property in typeof(PrintProperties).GetProperties())
+            {
+                Append(property.Name + "," + Convert.ToString(property.GetValue(properties), CultureInfo.InvariantCulture));
+            }
+        }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using CurveAnalysisAPI;
+using NUnit.Framework;
+using Telvanex.Data;
+using Telvanex.Export;
+using Telvanex.ProjectViewer;
+using Telvanex.Shared.Data;
+
+namespace Telvanex.Tests
+{
+    [TestFixture]
+    public class ProjectViewerExportTests
+    {
+        private string folder = "";
+
+        [SetUp]
+        public void SetUp()
+        {
+            folder = Path.Combine(Path.GetTempPath(), "telvanex-export-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+        }
+
+        [TearDown]
+        public void TearDown() => Directory.Delete(folder, true);
+
+        /// <summary>
+        /// Thermal noise of a cantilever: a resonator at f0 with quality q driven by white noise (volts).
+        /// </summary>
+        private static double[] Thermal(double rate, double f0, double q, int n, int seed)
+        {
+            var random = new Random(seed);
+            double r = Math.Exp(-Math.PI * f0 / (q * rate)), c = 2 * r * Math.Cos(2 * Math.PI * f0 / rate);
+            var y = new double[n];
+            for (int i = 2; i < n; i++)
+            {
+                y[i] = c * y[i - 1] - r * r * y[i - 2] + 1e-4 * (random.NextDouble() - 0.5);
+            }
+            return y;
+        }
+
+        private DBResultWrapper Store(AcqCol col)
+        {
+            var helper = new ResultToDBHelper(new DBConnector(folder, false));
+            int id = helper.SaveResult(new SWResultWrapper { AcqCol = col }, null, null).Id;
+            return new DBResultWrapper { InnerResult = new DBConnector(folder, false).GetResultXml(id) };
+        }
+
+        private static double HeaderValue(string file, string name) =>
+            double.Parse(File.ReadLines(file).First(l => l.StartsWith("#" + name)).Split(',')[1]);
+
+        [Test]
+        public void ThermalTuningOfAStoredSweepExportsTablesAndPlots()
+        {
+            var sweep = new AcqCol(AcqCol.Intentions.Sweep);
+            for (int i = 0; i < 3; i++)
+            {
+                sweep.Add(new AcqGrp(AcqGrp.TagFreqSweep, new[] { new AcqDat("d", Thermal(1e6, 60000, 30, 1 << 15, i)) }, 1e6));
+            }
+            var export = new ThermalExportInfo { IsExportActive = true };
+            export.ThermalOps = ThermalExportOptions.Samples | ThermalExportOptions.Spectrum | ThermalExportOptions.Fit | ThermalExportOptions.SpectrumSvg | ThermalExportOptions.FitSvg;
+
+            export.Export(Store(sweep), folder, "tune");
+
+            string F(string suffix) => Path.Combine(folder, "tune" + suffix);
+            Assert.That(File.Exists(F(".sample3.csv")) && File.Exists(F(".spectrum.csv")), Is.True);
+            Assert.That(HeaderValue(F(".fit.csv"), "Resonance frequency"), Is.EqualTo(60000).Within(1500));
+            Assert.That(HeaderValue(F(".fit.csv"), "Quality factor"), Is.EqualTo(30).Within(12));
+            Assert.That(HeaderValue(F(".fit.csv"), "Spring constant"), Is.InRange(0.05, 50));
+            Assert.That(File.ReadAllText(F(".spectrum.svg")), Does.Contain("<polyline").And.EndsWith("</svg>" + System.Environment.NewLine));
+            Assert.That(File.ReadAllText(F(".fit.svg")), Does.Contain("Lorentzian fit"));
+        }
+
+        [Test]
+        public void ThermalExportRefusesInvalidFieldsAndOtherResults()
+        {
+            var curve = new AcqCol(AcqCol.Intentions.Curve) { new AcqGrp(AcqGrp.TagFwd, new[] { new AcqDat("z", new[] { 0.0 }), new AcqDat("d", new[] { 0.0 }) }, 100) };
+            var export = new ThermalExportInfo { IsExportActive = true };
+            var result = Store(curve);
+            Assert.That(export.SupportsType(result), Is.False);
+            Assert.Throws<ArgumentException>(() => export.Export(result, folder, "x"));
+
+            export.CantLength = 500;
+            Assert.That(export.HasErrors, Is.True);
+            export.CantLength = 150;
+            Assert.That(export.HasErrors, Is.False);
+        }
+
+        // Approach from 2 µm to -1 µm (contact at 0), retract back with a 0.05 V adhesion dip; offset 0.1 V,
+        // sensitivity 50 nm/V.
+        private const double S = 5e-8, Offset = 0.1;
+
+        private static AcqCol ForceCurve()
+        {
+            var z = Enumerable.Range(0, 301).Select(i => 2e-6 - i * 1e-8).ToArray();
+            var dFwd = z.Select(x => Offset + Math.Max(0, -x) / S).ToArray();
+            var zBwd = z.Reverse().ToArray();
+            var dBwd = zBwd.Select(x => Offset + (x < 0 ? -x / S : x < 2e-7 ? -0.05 * (1 - x / 2e-7) : 0)).ToArray();
+            return new AcqCol(AcqCol.Intentions.Curve)
+            {
+                new AcqGrp(AcqGrp.TagFwd, new[] { new AcqDat("z", z), new AcqDat("d", dFwd) }, 100),
+                new AcqGrp(AcqGrp.TagBwd, new[] { new AcqDat("z", zBwd), new AcqDat("d", dBwd) }, 100)
+            };
+        }
+
+        [Test]
+        public void SpectroscopyExportWritesTablesAndPlots()
+        {
+            var export = new SpecExportInfo { IsExportActive = true, RefSpringConstant = 0.2 };
+            export.SpecOps = SpecExportOptions.Time | SpecExportOptions.Adhesion | SpecExportOptions.TimeSvg | SpecExportOptions.RawSvg;
+            export.Export(Store(ForceCurve()), folder, "spec");
+
+            string F(string suffix) => Path.Combine(folder, "spec" + suffix);
+            Assert.That(File.ReadLines(F(".time.csv")).Count(), Is.EqualTo(4 + 2 * (3 + 301)));
+            Assert.That(HeaderValue(F(".adhesion.csv"), "Adhesion force"), Is.EqualTo(0.2 * 0.05 * S).Within(5e-11));
+            Assert.That(File.ReadAllText(F(".raw.svg")), Does.Contain("Approach").And.Contain("Retract"));
+            Assert.That(File.ReadAllText(F(".time.svg")), Does.Contain("Height above sample"));
+
+            // Without a retract phase there is no force curve: the plot file holds a note instead.
+            var approachOnly = new AcqCol(AcqCol.Intentions.Curve) { ForceCurve().First() };
+            export.SpecOps = SpecExportOptions.RawSvg;
+            export.Export(Store(approachOnly), folder, "fwd");
+            Assert.That(File.ReadAllText(Path.Combine(folder, "fwd.raw.svg")), Does.StartWith("Insufficient data"));
+        }
+
+        [Test]
+        public void ForceCurveGivesSensitivityAndAdhesion()
+        {
+            bool forceCapable = false;
+            using var wrapper = new CurveAnalyzerWrapper();
+            wrapper.LoadFromSharpAndInitCpp(HelperFunctions.LoadTXYPhase(ForceCurve(), ref forceCapable));
+
+            var meta = wrapper.Calculate(CalcOptions.Sens, null, 0.2, "mm", "mV").sharpMetaData;
+
+            Assert.That(forceCapable, Is.True);
+            Assert.That(meta.sharpSensitivity, Is.EqualTo(S).Within(1e-10));
+            Assert.That(meta.sharpOffsetB, Is.EqualTo(Offset).Within(0.01));
+            Assert.That(meta.sharpAdhesionForce, Is.EqualTo(0.2 * 0.05 * S).Within(5e-11));
+            Assert.That(meta.sharpAdhesionInterval, Is.EqualTo(2e-7).Within(2e-8));
+        }
+    }
+}
