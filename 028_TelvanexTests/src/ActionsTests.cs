@@ -75,5 +75,26 @@ namespace Telvanex.Tests
             Assert.That(found.Single().Detection, Is.EqualTo(VoxelDetection.EarlyCollision));
             Assert.That(found.Single().SetpointZLevel, Is.EqualTo(3));
         }
+
+        /// <summary>
+        /// Chamber log: lines are kept until Write (or the interval has passed) and appended to the
+        /// file, which keeps its header across restarts.
+        /// </summary>
+        [Test]
+        public void BackgroundLogAppendsBufferedLinesBelowItsHeader()
+        {
+            string dir = Path.Combine(NewDir(), "Background log");
+            var log = new BackgroundLogger(dir, "T.txt", 1, "ChamberLog", "Temperature [°C], Time [Unix]", 600000);
+            log.Open();
+            log.Append("21.50, 1");
+            Assert.That(File.ReadAllLines(Path.Combine(dir, "T.txt")), Has.Length.EqualTo(2));
+            log.Write();
+
+            var again = new BackgroundLogger(dir, "T.txt", 1, "ChamberLog", "Temperature [°C], Time [Unix]", 0);
+            again.Open();
+            again.Append("22.00, 2");
+            Assert.That(File.ReadAllLines(Path.Combine(dir, "T.txt")),
+                        Is.EqualTo(new[] { "ChamberLog V1", "Temperature [°C], Time [Unix]", "21.50, 1", "22.00, 2" }));
+        }
     }
 }

@@ -83,5 +83,10 @@ public class QuantifiedEnumNames<E> : QuantifiedSelection<string> where E : stru
 
     public E GetValue() => (E)Enum.Parse(typeof(E), SelectedValue);
 
+    /// <summary>
+    /// Selects the name of value, as a choice made in the program.
+    /// </summary>
+    public void SetValue(E value) => SelectedValue = value.ToString();
+
     public void SynchFromExtern(E value) => SynchFromExtern(value.ToString());
 }

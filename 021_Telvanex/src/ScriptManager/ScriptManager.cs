@@ -167,7 +167,7 @@ public class ScriptManager
                     [
                         prepareSystemScript,
                         new Script(1, "Exchange Plates", CatPlateHandling, [
-                            new ConfigureWorktable(waitWithBotAtFixedPosition: true),
+                            new ConfigureWorktable(true),
                             ],
                             "workflows/exchangeplates/",
                             true

@@ -24,6 +24,7 @@ namespace Telvanex.Actions.Print3D
         private const string CancelAndContinue = "Cancel and continue";
         private const string CancelAndPause = "Cancel and pause";
         private const string TipBreathingYes = "Yes";
+        private const string TipBreathingNo = "No";
 
         private static readonly log4net.ILog logger = LogFactory.GetLogger(typeof(Printing3D));
         private Environment environment;
@@ -33,6 +34,14 @@ namespace Telvanex.Actions.Print3D
         /// Set by the view while it removes jobs, so the selection change does not reload the preview.
         /// </summary>
         internal bool deletionInProgress;
+
+        /// <summary>
+        /// The time-out actions this step can take; the print settings accept only these names.
+        /// </summary>
+        static Printing3D()
+        {
+            Printer3DSettingsV1.SetStaticDisplayNamesOfTimeOutActions(new[] { CancelAndContinue, CancelAndPause }, new[] { TipBreathingNo, TipBreathingYes });
+        }
 
         public Printing3D() : base("3D Printing")
         {
@@ -87,8 +96,8 @@ namespace Telvanex.Actions.Print3D
         }
 
         /// <summary>
-        /// Makes jobs of the files and puts them at the end of the list; a file that cannot be read
-        /// is listed as unreadable.
+        /// Makes jobs of the files and puts them at the end of the list; a print file that cannot be
+        /// read is listed as unreadable.
         /// </summary>
         public void AddFiles(string[] paths)
         {
