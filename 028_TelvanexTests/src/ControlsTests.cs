@@ -49,5 +49,17 @@ namespace Telvanex.Tests
 
             Assert.That(new DropdownDialogVM<string>("Select", "Name", new List<string>()).IsValid, Is.False);
         }
+
+        [Test]
+        public void CancellingAConfirmationDialogClosesItWithFalseEvenWithoutAWaitingPresenter()
+        {
+            var manager = new ModalDialogWithConfirmaton();
+            Assert.DoesNotThrow(manager.ModalDialogCancelled);
+
+            bool? result = null;
+            manager.CloseRequested += r => result = r;
+            manager.ModalDialogCancelled();
+            Assert.That(result, Is.False);
+        }
     }
 }

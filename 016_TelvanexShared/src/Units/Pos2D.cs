@@ -81,6 +81,15 @@ public readonly struct Pos3D
 
     public Pos2D ToXY() => new(X, Y, CoordinateSystem);
 
+    /// <summary>
+    /// The same point with X and Y in another system of the same tree; Z is kept.
+    /// </summary>
+    public Pos3D To(CoordinateSystem target)
+    {
+        var xy = ToXY().To(target);
+        return new Pos3D(xy.X, xy.Y, Z, target);
+    }
+
     public Pos3D Translate(Vector3D v) => new(X + v.X, Y + v.Y, Z + v.Z, CoordinateSystem);
 
     public override string ToString() => $"({X}, {Y}, {Z})";

@@ -23,7 +23,7 @@ namespace Telvanex.Devices
 
         public IEnumerable<QuickSetting> QuickSettings => activeSettings?.QuickSettings ?? Enumerable.Empty<QuickSetting>();
 
-        public bool GlobalConfigChanged => settings.Any(s => s != null && s.GlobalConfigChanged);
+        public bool GlobalConfigChanged => settings.Any(s => s.GlobalConfigChanged);
 
         public void AddSettings(IEnumerable<ICameraSettings> newSettings) => settings.AddRange(newSettings);
 

@@ -143,11 +143,11 @@ namespace Telvanex.Export
             // Each settings entry can yield several name/value pairs. Example: pairs (Gain, 2) and
             // (Mode, A) give "Name;Value", "Gain;2" and "Mode;A" on separate lines. With no pairs,
             // the file is the header plus a trailing newline.
-            string metaData_csvPart = string.Join(Environment.NewLine, result.Settings
+            string metaData_csvPart = string.Join(System.Environment.NewLine, result.Settings
                 .SelectMany(MetaDataHelper.DeserializeStringTuple)
                 .Select(t => $"{t.Item1};{t.Item2}")
                 .ToList());
-            string metaDataCsvString = string.Join(Environment.NewLine, CSV_HEADER, metaData_csvPart);
+            string metaDataCsvString = string.Join(System.Environment.NewLine, CSV_HEADER, metaData_csvPart);
             using (var writer = new BinaryWriterWrapper(getOutputStream, CSV_SUFFIX))
             {
                 // Encoding.GetBytes writes no byte-order mark.

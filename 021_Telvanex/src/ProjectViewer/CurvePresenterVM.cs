@@ -333,7 +333,7 @@ namespace Telvanex.ProjectViewer
         catch (Exception e)
         {
             this.ErrorState = true;
-            this.ErrorString = Environment.StackTrace + e.ToString();
+            this.ErrorString = System.Environment.StackTrace + e.ToString();
         }
     }
     

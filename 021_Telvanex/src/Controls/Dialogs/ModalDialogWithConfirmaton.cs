@@ -42,8 +42,7 @@ namespace Telvanex.Controls.Dialogs
 
         public void ModalDialogCancelled()
         {
-            // Call only while a dialog is waiting. The presenter subscribes only then, and
-            // invoking with no subscriber throws.
+            // The presenter subscribes only while a dialog is waiting; otherwise nothing happens.
             CloseRequested?.Invoke(false);
         }
 
