@@ -94,7 +94,10 @@ namespace Telvanex
             NumberPadManager.AddRequestNumberPadHandler(this, OnRequestNumberPad);
             toolPanels.ItemsSource = env.ToolPool.ToolPanels;
             statusBar.DataContext = env.StatusManager;
-            env.SetDataAccess(new Data.DBConnector(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Telvanex", "CAPA", "DB"), false));
+            // The result store (XML files) lives in %LocalAppData%\Telvanex\CAPA\DB.
+            var dbFolder = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Telvanex", "CAPA", "DB");
+            System.IO.Directory.CreateDirectory(dbFolder);
+            env.SetDataAccess(new Data.DBConnector(dbFolder, false));
             env.ShutdownFinished += FinishShutdown;
             env.InitManager.Register("_internal_wpf", Initialization.InitializationManager.Resources.WPF, Initialization.InitializationManager.Resources.None, () => { }, () => { });
             env.StartLiveMode();
