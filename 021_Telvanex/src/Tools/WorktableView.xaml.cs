@@ -23,6 +23,7 @@ using System.Windows.Controls.Primitives;
 using static Telvanex.Devices.Bot;
 using System.Windows.Shapes;
 using Shape = System.Windows.Shapes.Shape;
+using Point = System.Windows.Point;
 using Telvanex.Data;
 using System.Threading.Channels;
 
@@ -84,6 +85,10 @@ namespace Telvanex.Tools
         /// </summary>
         public SpecialXYPositions LeftPort => SpecialXYPositions.LeftLoadingPort;
         public SpecialXYPositions RightPort => SpecialXYPositions.RightLoadingPort;
+
+        // Named inside the button's resources, which get no generated fields.
+        private Storyboard toggleCameraStoryBoard => (Storyboard)toggleCamera.Resources["toggleCameraStoryBoard"];
+        private DoubleAnimation animationToggleCamera => (DoubleAnimation)toggleCameraStoryBoard.Children[0];
 
         public WorktableView()
         {
@@ -531,7 +536,7 @@ namespace Telvanex.Tools
         {
             if (clickedShape != null)
             {
-                UserPlatePresenter.SetIsShapeSelected(clickedShape, isSelected: false);
+                UserPlatePresenter.SetIsShapeSelected(clickedShape, false);
             }
         }
 
@@ -539,7 +544,7 @@ namespace Telvanex.Tools
         {
             if (clickedShape != null)
             {
-                UserPlatePresenter.SetIsShapeSelected(clickedShape, isSelected: true);
+                UserPlatePresenter.SetIsShapeSelected(clickedShape, true);
             }
         }
 
