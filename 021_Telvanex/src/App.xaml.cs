@@ -9,7 +9,6 @@ using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
-using Telvanex.Drivers;
 using Telvanex.Shared;
 using Telvanex.Shared.Logging;
 using Telvanex.StatusManager;
@@ -19,7 +18,7 @@ namespace Telvanex
     /// <summary>
     /// The program's start: one instance only, logging, the handlers of unhandled errors, then the
     /// environment and the main window, which starts the live mode once loaded.
-    /// Arguments: /dev (development), /maintenance, /simulate (simulated controller, no hardware).
+    /// Arguments: /dev (development), /maintenance.
     /// </summary>
     public partial class App : Application
     {
@@ -52,7 +51,6 @@ namespace Telvanex
                 a.SetObserved();
             };
 
-            BotDriver.UseSimulatedBackend = e.Args.Contains("/simulate", StringComparer.OrdinalIgnoreCase);
             var env = new Environment(ParseFlavor(e.Args));
             var window = new MainWindow { DataContext = env };
             MainWindow = window;
