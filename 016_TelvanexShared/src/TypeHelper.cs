@@ -14,11 +14,11 @@ namespace Telvanex.Shared
     public static class TypeHelper
     {
         /// <summary>
-        /// Creatable classes in namespace <c>nameSpace</c> that implement or derive from T.
+        /// Creatable classes in namespace <c>nameSpace</c> or one under it that implement or derive from T.
         /// </summary>
         public static IEnumerable<Type> FindTypesImplementing<T>(string nameSpace, string assemblyPrefix)
         {
-            return GetTypes(assemblyPrefix).Where(t => t.Namespace == nameSpace && t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t));
+            return GetTypes(assemblyPrefix).Where(t => (t.Namespace == nameSpace || t.Namespace?.StartsWith(nameSpace + ".") == true) && t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t));
         }
 
         /// <summary>
