@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 using NUnit.Framework;
 using Telvanex.Settings;
 using Telvanex.Shared;
@@ -14,56 +16,40 @@ namespace Telvanex.Tests
 {
     public class StartAndSettingsTests
     {
-        /// <summary>The production database's REST API on 127.0.0.1; records the reports posted to it.</summary>
+        /// <summary>The stand-in production database on a free port of 127.0.0.1, with a copy of its data folder.</summary>
         private sealed class ProductionDatabase : IDisposable
         {
-            private readonly HttpListener listener = new HttpListener();
-            public readonly List<string> Posted = new List<string>();
-            public readonly string Url;
+            private readonly ProductionDatabaseServer.Server server;
+            public readonly string Data = Path.Combine(Path.GetTempPath(), "PdbData_" + Guid.NewGuid().ToString("N"));
 
             public ProductionDatabase()
             {
+                Directory.CreateDirectory(Data);
+                foreach (var file in Directory.GetFiles(Path.Combine(TestContext.CurrentContext.TestDirectory, "ProductionDatabaseData")))
+                {
+                    File.Copy(file, Path.Combine(Data, Path.GetFileName(file)));
+                }
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
-                Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+                server = new ProductionDatabaseServer.Server(((IPEndPoint)probe.LocalEndpoint).Port, Data);
                 probe.Stop();
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(Serve);
+                server.Start();
             }
 
-            private async Task Serve()
+            public string Url => server.Url;
+
+            public JArray Posted => JArray.Parse(new HttpClient().GetStringAsync(Url + "api/events").Result);
+
+            public void Dispose()
             {
-                while (true)
-                {
-                    HttpListenerContext c;
-                    try { c = await listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    string reply = (c.Request.HttpMethod + " " + c.Request.Url!.AbsolutePath) switch
-                    {
-                        "GET /api/version" => "{\"version\":\"2.4\"}",
-                        "GET /api/operators" => "[{\"name\":\"Ada Lovelace\",\"shortName\":\"AL\"},{\"name\":\"Alan Turing\",\"shortName\":\"AT\"}]",
-                        "GET /api/chambers" => "[{\"id\":7,\"name\":\"07\"}]",
-                        "POST /api/events" => "{}",
-                        _ => null,
-                    };
-                    if (c.Request.HttpMethod == "POST")
-                    {
-                        lock (Posted) Posted.Add(body);
-                    }
-                    c.Response.StatusCode = reply == null ? 404 : 200;
-                    c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply ?? ""));
-                    c.Response.Close();
-                }
+                server.Dispose();
+                Directory.Delete(Data, true);
             }
-
-            public void Dispose() => listener.Close();
         }
 
         /// <summary>
-        /// Production database: operators, chambers and version are read from the server, and a
-        /// queued report is posted before Shutdown returns.
+        /// Production database (the stand-in): operators, chambers and version come from its data files,
+        /// and a queued report is posted before Shutdown returns and served back.
         /// </summary>
         [Test]
         public void ProductionDatabaseListsOperatorsAndChambersAndPostsQueuedReports()
@@ -72,15 +58,17 @@ namespace Telvanex.Tests
             var caller = new ProductionDatabaseAPICaller(new SystemSettings { PDBServerURL = server.Url }, false);
 
             var operators = caller.GetPrinterOperatorsAsync().Result;
-            Assert.That(operators.ConvertAll(o => o.ShortName), Is.EqualTo(new[] { "AL", "AT" }));
+            var stored = JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "operators.json")));
+            Assert.That(operators.ConvertAll(o => o.ShortName), Is.EqualTo(stored.Select(o => (string)o["shortName"])));
             var chambers = caller.GetPrintingChamberIDsAsync().Result;
-            Assert.That(chambers[0].Id, Is.EqualTo(7));
-            Assert.That(caller.GetVersionAsync().Result, Is.EqualTo("2.4"));
+            Assert.That(chambers[1].Id, Is.EqualTo((int)JArray.Parse(File.ReadAllText(Path.Combine(server.Data, "chambers.json")))[1]["id"]));
+            Assert.That(caller.GetVersionAsync().Result, Is.EqualTo((string)JObject.Parse(File.ReadAllText(Path.Combine(server.Data, "version.json")))["version"]));
 
-            caller.EnqueueCall(() => caller.ReportRailLubricationStart("AL", "CAPA 1.0", "C-12"));
+            caller.EnqueueCall(() => caller.ReportRailLubricationStart("OP1", "CAPA 1.0", "C-12"));
             caller.Shutdown();
             Assert.That(server.Posted, Has.Count.EqualTo(1));
-            Assert.That(server.Posted[0], Does.Contain("RailLubricationStart").And.Contain("C-12"));
+            Assert.That((string)server.Posted[0]["event"], Is.EqualTo("RailLubricationStart"));
+            Assert.That((string)server.Posted[0]["ceresSerialNumber"], Is.EqualTo("C-12"));
         }
 
         /// <summary>
