@@ -56,6 +56,14 @@ namespace Telvanex
             return list.Select(c => new PrintingChamber((int)c["id"], (string)c["name"])).ToList();
         }
 
+        /// <summary>
+        /// The file the server holds at path (relative to its address), e.g. a probe's image.
+        /// </summary>
+        public Task<byte[]> GetFileAsync(string path)
+        {
+            return client.GetByteArrayAsync(path);
+        }
+
         public Task ReportRailLubricationStart(string operatorShortName, string capaVersion, string ceresSerialNumber)
         {
             return ReportAsync("RailLubricationStart", operatorShortName, capaVersion, ceresSerialNumber);

@@ -20,7 +20,8 @@ namespace Telvanex.Tests
             wt.SetupCoordinateSystems(CoordinateSystem.CreateRoot("stage"));
             wt.SetProbeOffset(new Vector2D(Mm(1), Mm(2)));
             wt.SetBottomCameraOffset(new Vector2D(Mm(-5), Length.Zero));
-            wt.Init();
+            wt.LeftPlate = new EmptyPlate();
+            wt.RightPlate = new EmptyPlate();
             var target = new Pos2D(Mm(10), Mm(20), wt.StageCoordinates);
 
             // The stage goes to the target minus the probe offset, so the tip lands on the target.

@@ -88,7 +88,7 @@ namespace Telvanex.Base.Plates
 	/// </summary>
 	public class EmptyPlate : PlateBase
 	{
-		public EmptyPlate() : base("Empty", PlateType.Empty, DefaultSize)
+		public EmptyPlate() : base("EmptyPlate", PlateType.Empty, DefaultSize)
 		{
 		}
 	}

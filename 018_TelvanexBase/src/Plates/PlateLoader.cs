@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Telvanex.Base.Plates
 {
 	/// <summary>
-	/// Loads the plates the control software offers: the empty plate holder and the plate files
-	/// the plate editor saved into CustomPlatesDirectory.
+	/// Loads the plates the control software offers: the empty plate holder, the plate files shipped
+	/// with the program (ShippedPlatesDirectory) and those the plate editor saved into
+	/// CustomPlatesDirectory. A plate file of type Probe opens as a ProbePlate.
 	/// </summary>
 	public class PlateLoader
 	{
@@ -14,6 +16,8 @@ namespace Telvanex.Base.Plates
 
 		public static string CustomPlatesDirectory { get; } =
 			Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Telvanex", "Plates");
+
+		public static string ShippedPlatesDirectory { get; } = Path.Combine(AppContext.BaseDirectory, "Plates");
 
 		public List<IPlate> Plates { get; } = new List<IPlate>();
 		public List<IPlate> LeftPlates { get; } = new List<IPlate>();
@@ -32,13 +36,14 @@ namespace Telvanex.Base.Plates
 				list.Clear();
 			}
 			var plates = new List<IPlate> { new EmptyPlate() };
-			if (Directory.Exists(CustomPlatesDirectory))
+			foreach (var directory in new[] { ShippedPlatesDirectory, CustomPlatesDirectory }.Where(Directory.Exists))
 			{
-				foreach (var file in Directory.GetFiles(CustomPlatesDirectory, "*" + FileExtension))
+				foreach (var file in Directory.GetFiles(directory, "*" + FileExtension))
 				{
 					try
 					{
-						var plate = UserPlate.Open(file);
+						IPlate plate = UserPlate.Open(file);
+						plate = plate.Type == PlateType.Probe ? new ProbePlate((UserPlate)plate) : plate;
 						(plate.Type == PlateType.Debug ? DebugPlates : plates).Add(plate);
 					}
 					catch (Exception e)

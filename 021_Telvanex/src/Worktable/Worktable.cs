@@ -91,12 +91,10 @@ namespace Telvanex.Worktable
         }
 
         /// <summary>
-        /// Puts empty plates on the worktable until the configured ones are mounted.
+        /// Leaves both plates unset, so that ConfigureWorktable mounts the configured default plates.
         /// </summary>
         public void Init()
         {
-            LeftPlate ??= new EmptyPlate();
-            RightPlate ??= new EmptyPlate();
         }
 
         #region Coordinate systems

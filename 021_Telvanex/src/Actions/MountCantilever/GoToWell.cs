@@ -1,6 +1,6 @@
 using Telvanex.Base.Plates;
 using Telvanex.Devices;
-using Telvanex.Shared.Units;
+using System.Linq;
 
 namespace Telvanex.Actions.MountCantilever
 {
@@ -9,11 +9,6 @@ namespace Telvanex.Actions.MountCantilever
     /// </summary>
     public class GoToWell : ActionBase
     {
-        /// <summary>
-        /// Centre of well A1 on a 12-well plate (wells 27 mm apart, three rows).
-        /// </summary>
-        private static readonly PlatePos2D WellA1 = new PlatePos2D(Length.FromMillimeter(23.5), Length.FromMillimeter(15.8 + 2 * 27));
-
         public GoToWell() : base("Go To Well")
         {
             IsRepeatable = true;
@@ -35,7 +30,9 @@ namespace Telvanex.Actions.MountCantilever
             {
                 throw new System.InvalidOperationException("Insert the 12-well plate on the right plate holder first.");
             }
-            BotChauffeur.RetractTipToXYContentHeight(e.DeviceManager.Bot, e.Worktable, e.Worktable.GetAbsolutePosition(plate, WellA1));
+            // Well A1 as the installed plate names it: the left well of its top row.
+            var wellA1 = ((IWashPlate)plate).WashWellSet.First(w => w.UIName == "A1").WashPosition;
+            BotChauffeur.RetractTipToXYContentHeight(e.DeviceManager.Bot, e.Worktable, e.Worktable.GetAbsolutePosition(plate, wellA1));
             CurrentState = "The probe is in well A1.";
         }
     }

@@ -191,11 +191,13 @@ namespace Telvanex.Actions.Print3D
         }
 
         /// <summary>
-        /// Shows the parameters (or other content) in a modal dialog.
+        /// Shows the parameters (or other content) in a modal dialog. ModalDialogManager refuses to
+        /// wait on the UI thread, so the dialog is shown from the thread pool.
         /// </summary>
         protected void ShowConfigDialog(UIElement content, string title)
         {
-            ModalDialogManager.GetInstance().ShowDialog(title, content, new ModalDialogWithConfirmaton { IsModalDialogTrueEnabled = true });
+            var vm = new ModalDialogWithConfirmaton { IsModalDialogTrueEnabled = true };
+            System.Threading.ThreadPool.QueueUserWorkItem(_ => ModalDialogManager.GetInstance().ShowDialog(title, content, vm));
         }
     }
 }
