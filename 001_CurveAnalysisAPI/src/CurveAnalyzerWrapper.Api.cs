@@ -42,11 +42,13 @@ namespace CurveAnalysisAPI
 
         /// <summary>
         /// Scales the curves of the views the options name to a pxWidth x pxHeight area, within the range of the
-        /// unit pair (the curves' own bounds where that range is missing or open).
+        /// unit pair (the curves' own bounds where that range is missing or open), with their special points
+        /// and, for the position-corrected view, the offset lines (pixel rows of the approach and retract offsets).
         /// </summary>
         public BetaResult SubSample(CalcOptions options, uint pxWidth, uint pxHeight, List<BetaPlotRanges> ranges, string xUnit, string yUnit)
         {
             betaResult.sharpSubSampledCurves = new SubSampledCurves();
+            betaResult.sharpPoints = new List<SharpPoint>();
             foreach (CurveView view in CurveEngine.ViewsOf(options))
             {
                 List<(SharpPhase, List<double>, List<double>)> curves = Curves(view);
@@ -56,6 +58,12 @@ namespace CurveAnalysisAPI
                     range = CurveEngine.Bounds(curves, xUnit, yUnit);
                 }
                 CurveEngine.Target(betaResult.sharpSubSampledCurves, view).AddRange(curves.Select(c => CurveEngine.ToPixels(c, range, pxWidth, pxHeight, view)));
+                betaResult.sharpPoints.AddRange(CurveEngine.Points(curves, view, thermal, betaResult.sharpMetaData, range, pxWidth, pxHeight));
+                if (view == CurveView.Real && betaResult.sharpMetaData.sharpOffsetF.HasValue && betaResult.sharpMetaData.sharpOffsetB.HasValue)
+                {
+                    betaResult.sharpSubSampledCurves.SubSampOffsetF = (int)CurveEngine.Pixel(0.0, betaResult.sharpMetaData.sharpOffsetF.Value, range, pxWidth, pxHeight).y;
+                    betaResult.sharpSubSampledCurves.SubSampOffsetB = (int)CurveEngine.Pixel(0.0, betaResult.sharpMetaData.sharpOffsetB.Value, range, pxWidth, pxHeight).y;
+                }
             }
             return betaResult;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the native C++ curve analyser that the original CurveAnalysisAPI wrapped (it is not in the tree).
 // A plain managed version of what its callers need: force-curve views, sensitivity fit, adhesion, scaling to
-// pixels, and thermal tuning (spectra, resonance peak, Sader spring constant).
+// pixels, special points and offset lines, and thermal tuning (spectra, resonance peak, Sader spring constant).
 using System.Numerics;
 
 namespace CurveAnalysisAPI
@@ -23,6 +23,8 @@ namespace CurveAnalysisAPI
         internal SharpPhase Corrected;
         internal SharpPhase Fit;
         internal SharpMetaData Meta = new SharpMetaData();
+        /// <summary> Indices into the corrected spectrum of the peak and of its half-maximum points; -1 when no fit. </summary>
+        internal int Peak = -1, Lo, Hi;
     }
 
     internal static class CurveEngine
@@ -138,12 +140,9 @@ namespace CurveAnalysisAPI
             SharpPhase p = new SharpPhase { phaseName = c.src.phaseName, description = c.src.description, refinement = c.src.refinement, sampRateT = c.src.sampRateT, sampRateX = c.src.sampRateX, sampRateY = c.src.sampRateY };
             List<double> hOut = view is CurveView.Raw or CurveView.Real or CurveView.Roll or CurveView.Sens ? p.xValues : p.tValues;
             List<double> vOut = view == CurveView.TimeZ ? p.xValues : p.yValues;
-            double sx = width / Math.Max(r.PlotXmax.Value - r.PlotXmin.Value, double.Epsilon);
-            double sy = height / Math.Max(r.PlotYmax.Value - r.PlotYmin.Value, double.Epsilon);
             for (int i = 0; i < Math.Min(c.h.Count, c.v.Count); i++)
             {
-                double px = Math.Round((c.h[i] - r.PlotXmin.Value) * sx);
-                double py = Math.Round((c.v[i] - r.PlotYmin.Value) * sy);
+                (double px, double py) = Pixel(c.h[i], c.v[i], r, width, height);
                 if (hOut.Count == 0 || px != hOut[^1] || py != vOut[^1])
                 {
                     hOut.Add(px);
@@ -151,6 +150,56 @@ namespace CurveAnalysisAPI
                 }
             }
             return p;
+        }
+
+        /// <summary> One value pair in pixels of a width x height area showing the range r (y upwards). </summary>
+        internal static (double x, double y) Pixel(double h, double v, BetaPlotRanges r, uint width, uint height)
+        {
+            double sx = width / Math.Max(r.PlotXmax.Value - r.PlotXmin.Value, double.Epsilon);
+            double sy = height / Math.Max(r.PlotYmax.Value - r.PlotYmin.Value, double.Epsilon);
+            return (Math.Round((h - r.PlotXmin.Value) * sx), Math.Round((v - r.PlotYmin.Value) * sy));
+        }
+
+        /// <summary>
+        /// Special points of a view's curves, in the view's range: on the position-corrected force curve the start
+        /// of the sensitivity fit (approach) and the adhesion start, largest adhesion and detachment (retract); on
+        /// the sweep the resonance peak and its half-maximum points. The raw pixels map the recorded height.
+        /// </summary>
+        internal static List<SharpPoint> Points(List<(SharpPhase p, List<double> h, List<double> v)> curves, CurveView view, ThermalAnalysis thermal, SharpMetaData meta, BetaPlotRanges r, uint width, uint height)
+        {
+            List<SharpPoint> points = new List<SharpPoint>();
+            void Add(string name, string description, (SharpPhase p, List<double> h, List<double> v) c, int i, double xRaw)
+            {
+                (double x, double y) real = Pixel(c.h[i], c.v[i], r, width, height), raw = Pixel(xRaw, c.v[i], r, width, height);
+                points.Add(new SharpPoint { name = name, description = description, context = c.p.phaseName, index = i, Xreal = c.h[i], Yreal = c.v[i],
+                    pixelXreal = (int)real.x, pixelYreal = (int)real.y, pixelXraw = (int)raw.x, pixelYraw = (int)raw.y, initialized = true, successfullyDetermined = true });
+            }
+            if (view == CurveView.Real)
+            {
+                var fwd = curves.FirstOrDefault(c => c.p.phaseName == Approach && c.v.Count > 2);
+                var bwd = curves.FirstOrDefault(c => c.p.phaseName == Retract && c.v.Count > 2);
+                if (fwd.p != null && meta.sharpOffsetF.HasValue)
+                {
+                    double limit = FitLimit(fwd.p, meta.sharpOffsetF.Value);
+                    int i = fwd.v.FindIndex(y => y > limit);
+                    if (i >= 0) Add("Sensitivity fit start", "First approach point of the contact part the sensitivity is fitted to", fwd, i, fwd.p.xValues[i]);
+                }
+                var dip = bwd.p != null && meta.sharpOffsetB.HasValue ? AdhesionIndices(bwd.p.yValues, meta.sharpOffsetB.Value) : null;
+                if (dip.HasValue)
+                {
+                    Add("Adhesion start", "Last retract point at the offset before the adhesion dip", bwd, dip.Value.start, bwd.p.xValues[dip.Value.start]);
+                    Add("Maximum adhesion", "Retract point of the largest adhesion force", bwd, dip.Value.min, bwd.p.xValues[dip.Value.min]);
+                    Add("Detachment", "First retract point back at the offset after the adhesion dip", bwd, dip.Value.end, bwd.p.xValues[dip.Value.end]);
+                }
+            }
+            else if (view == CurveView.Sweep && thermal != null && thermal.Peak >= 0)
+            {
+                var corrected = curves.First(c => c.p == thermal.Corrected);
+                Add("Resonance", "Peak of the noise-corrected spectrum", corrected, thermal.Peak, corrected.h[thermal.Peak]);
+                Add("Lower half maximum", "Half of the peak's power below the resonance", corrected, thermal.Lo, corrected.h[thermal.Lo]);
+                Add("Upper half maximum", "Half of the peak's power above the resonance", corrected, thermal.Hi, corrected.h[thermal.Hi]);
+            }
+            return points;
         }
 
         /// <summary>
@@ -190,7 +239,7 @@ namespace CurveAnalysisAPI
         /// </summary>
         private static (double a, double b, List<double> x)? FitLine(SharpPhase fwd, double offset)
         {
-            double limit = offset + 0.3 * (fwd.yValues.Max() - offset);
+            double limit = FitLimit(fwd, offset);
             var pts = fwd.xValues.Zip(fwd.yValues).Where(p => p.Second > limit).ToList();
             double mx = pts.Count > 0 ? pts.Average(p => p.First) : 0, my = pts.Count > 0 ? pts.Average(p => p.Second) : 0;
             double sxx = pts.Sum(p => (p.First - mx) * (p.First - mx));
@@ -201,6 +250,8 @@ namespace CurveAnalysisAPI
             double b = pts.Sum(p => (p.First - mx) * (p.Second - my)) / sxx;
             return (my - b * mx, b, pts.Select(p => p.First).ToList());
         }
+
+        private static double FitLimit(SharpPhase fwd, double offset) => offset + 0.3 * (fwd.yValues.Max() - offset);
 
         /// <summary> Mean over the sample and up to two neighbours on each side. </summary>
         private static List<double> Rolling(List<double> v) =>
@@ -227,15 +278,11 @@ namespace CurveAnalysisAPI
         {
             List<double> x = bwd.xValues, y = bwd.yValues;
             double offset = meta.sharpOffsetB.Value;
-            int min = y.IndexOf(y.Min());
-            if (y[min] >= offset)
+            if (AdhesionIndices(y, offset) is not (int start, int min, int end))
             {
                 return;
             }
             Func<int, double> force = i => Math.Max(0.0, springConstant * (offset - y[i]) * meta.sharpSensitivity.Value);
-            int start = min, end = min;
-            while (start > 0 && y[start] < offset) start--;
-            while (end < y.Count - 1 && y[end] < offset) end++;
             double energy = 0.0;
             for (int i = start; i < end; i++)
             {
@@ -244,6 +291,23 @@ namespace CurveAnalysisAPI
             meta.sharpAdhesionForce = force(min);
             meta.sharpAdhesionInterval = Math.Abs(x[end] - x[min]);
             meta.sharpAdhesionEnergy = energy;
+        }
+
+        /// <summary>
+        /// The dip of the retract deflection below its offset: the last point at the offset before it, its lowest
+        /// point and the first point back at the offset after it; null without a dip.
+        /// </summary>
+        private static (int start, int min, int end)? AdhesionIndices(List<double> y, double offset)
+        {
+            int min = y.IndexOf(y.Min());
+            if (y[min] >= offset)
+            {
+                return null;
+            }
+            int start = min, end = min;
+            while (start > 0 && y[start] < offset) start--;
+            while (end < y.Count - 1 && y[end] < offset) end++;
+            return (start, min, end);
         }
 
         /// <summary>
@@ -289,6 +353,7 @@ namespace CurveAnalysisAPI
             t.Meta.sharpResonantFreq = f0;
             t.Meta.sharpQualityFactor = q;
             t.Meta.sharpSpringConstant = Sader(parameters, f0, q);
+            (t.Peak, t.Lo, t.Hi) = (peak, lo, hi);
             return t;
         }
 

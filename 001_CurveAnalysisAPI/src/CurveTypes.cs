@@ -178,6 +178,9 @@ namespace CurveAnalysisAPI
         }
     }
 
+    /// <summary>
+    /// Kept because the wrapper's constructor makes one; the managed stand-in needs no conversions.
+    /// </summary>
     internal class APIConverters
     {
     }

@@ -1,25 +1,24 @@
 // Stand-in for the native half of the curve analyser: the original assembly was C++/CLI with the C++ analyser
-// compiled into it, and that code is not in the tree. These members only allocate and free the blocks the
-// wrapper holds; the analysis itself is done by the managed stand-in CurveEngine.
-using System.Runtime.InteropServices;
-
+// compiled into it, and that code is not in the tree. The analysis is done by the managed stand-in CurveEngine,
+// so no native object is made: the wrapper's calls stay, and its native pointers stay null.
 namespace CurveAnalysisAPI
 {
-    [StructLayout(LayoutKind.Sequential, Size = 168)]
     internal struct CurveAnalyzer
     {
     }
 
-    [StructLayout(LayoutKind.Sequential, Size = 592)]
     internal struct CurveResult
     {
     }
 
     internal static unsafe class NativeModule
     {
-        internal static void* @new(ulong size) => NativeMemory.AllocZeroed((nuint)size);
+        /// <summary> Allocates nothing: nothing reads the native objects. </summary>
+        internal static void* @new(ulong size) => null;
 
-        internal static void delete(void* block, ulong size) => NativeMemory.Free(block);
+        internal static void delete(void* block, ulong size)
+        {
+        }
 
         internal static CurveAnalyzer* ConstructCurveAnalyzer(CurveAnalyzer* block) => block;
 

@@ -12,10 +12,7 @@ namespace Telvanex.Shared.Data
             AcqCol = 2,
             AcqGrp = 3,
             AcqDat = 4,
-            CantileverInfo = 5,
-            SingleValue = 6,
-            Unknown = 7,
-            syWAAppliedParameterResult = 8
+            CantileverInfo = 5
         }
 
         /// <summary>

@@ -83,6 +83,36 @@ namespace Telvanex.Controls
             // change builds it again.
             this.Unloaded += ResultPresenter_Unloaded;
             this.IsVisibleChanged += ResultPresenter_IsVisibleChanged;
+            this.MouseDoubleClick += ResultPresenter_MouseDoubleClick;
+            this.ToolTip = "Double-click for details";
+        }
+
+        /// <summary>
+        /// A double-clicked tile opens the detailed view of its result in a modal dialog, with
+        /// buttons that raise the export and media bar commands for the result.
+        /// </summary>
+        private void ResultPresenter_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (this.DisplayMode != DisplayModes.Compact || this.Result == null)
+                return;
+            e.Handled = true;
+
+            IResult result = this.Result;
+            var detailed = new ResultPresenter() { DisplayMode = DisplayModes.Detailed, CantileverProperties = this.CantileverProperties, Result = result, ToolTip = null };
+            var export = new System.Windows.Controls.Button() { Content = "Export...", Command = Telvanex.ApplicationCommands.ExportResultCommand, CommandParameter = result, Margin = new Thickness(2) };
+            // Only a result that is not stored yet can go to the media bar; stored ones are there already.
+            var add = new System.Windows.Controls.Button() { Content = "Add to media bar", Command = Telvanex.ApplicationCommands.AddToMediaBarCommand, CommandParameter = result, Margin = new Thickness(2),
+                Visibility = result is SWResultWrapper ? Visibility.Visible : Visibility.Collapsed };
+            var buttons = new System.Windows.Controls.StackPanel() { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(export);
+            buttons.Children.Add(add);
+            System.Windows.Controls.DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Top);
+            var content = new System.Windows.Controls.DockPanel() { Width = 900, Height = 600 };
+            content.Children.Add(buttons);
+            content.Children.Add(detailed);
+
+            // ShowDialog waits for the dialog to close, which must not happen on the UI thread.
+            Task.Run(() => Dialogs.ModalDialogManager.GetInstance().ShowDialog("Result", content, new Dialogs.ModalDialogWithConfirmaton() { IsModalDialogTrueEnabled = true }));
         }
 
         void ResultPresenter_Unloaded(object sender, RoutedEventArgs e)
@@ -181,11 +211,11 @@ namespace Telvanex.Controls
                     this.Content = new CantileverInfoItem();
                     break;
 
-                case DBTypesExtension.ProtoResultType.SingleValue:
+                case DBTypesExtension.ProtoResultType.AcqCol:
                     LoadAndUpdateCompactAcqCol(result);
                     break;
 
-                case DBTypesExtension.ProtoResultType.Unknown:
+                case DBTypesExtension.ProtoResultType.Empty:
                     LoadAndUpdateCompactEmpty(result);
                     break;
                 default:
@@ -230,7 +260,7 @@ namespace Telvanex.Controls
         }
         
         /// <summary>
-        /// A result of unknown type is shown as a group. Children load on the loader thread, and
+        /// An Empty result (a group) is shown as a group. Children load on the loader thread, and
         /// the tile shows their count.
         /// </summary>
         private void LoadAndUpdateCompactEmpty(ProtoResultWrapper result)
@@ -319,12 +349,12 @@ namespace Telvanex.Controls
                     SetDetailedCantileverInfo(item);
                     break;
 
-                case DBTypesExtension.ProtoResultType.SingleValue:
+                case DBTypesExtension.ProtoResultType.AcqCol:
                     // Possible are SWS, Curves
                     UpdateDetailedAcqCol(dbresultWrapper);
                     break;
 
-                case DBTypesExtension.ProtoResultType.Unknown:
+                case DBTypesExtension.ProtoResultType.Empty:
                     // Could possibly also be a group with some CapaCurves.
                     UpdateDetailedEmpty(dbresultWrapper, dbResult);
                     break;
@@ -359,8 +389,9 @@ namespace Telvanex.Controls
 
                 var result = new ComputableParameters();
 
-                // Any intention other than Curve or Sweep leaves the current content unchanged.
-                if (acqCol.Intention == AcqCol.Intentions.Curve)
+                // Any intention other than Curve, MultiMeasurementUnit (the bot's scripted curves) or
+                // Sweep leaves the current content unchanged.
+                if (acqCol.Intention == AcqCol.Intentions.Curve || acqCol.Intention == AcqCol.Intentions.MultiMeasurementUnit)
                 {
                     List<CurvePlotContent> plotContents = [new(acqCol, 0)];
 
@@ -379,9 +410,9 @@ namespace Telvanex.Controls
         private void UpdateDetailedEmpty(ProtoResultWrapper dbresultWrapper, DBResult dbResult)
         {
             // The curve presenter is used only when there is at least one child, every child is
-            // SingleValue, and every child loads as a Curve. Anything else, zero children
-            // included, falls back to the group presenter.
-            var acqCount = dbresultWrapper.Childs.Count(c => c.TypeHint == DBTypesExtension.ProtoResultType.SingleValue);
+            // AcqCol, and every child loads as a curve (Curve or MultiMeasurementUnit). Anything
+            // else, zero children included, falls back to the group presenter.
+            var acqCount = dbresultWrapper.Childs.Count(c => c.TypeHint == DBTypesExtension.ProtoResultType.AcqCol);
 
             if (acqCount > 0 && acqCount == dbresultWrapper.Childs.Count())
             {
@@ -390,7 +421,7 @@ namespace Telvanex.Controls
                 foreach (var dbrw in dbresultWrapper.Childs)
                 {
                     // Loads each child in turn and stops at the first one that is not a curve.
-                    if (dbrw.LoadAsAcqCol().Intention != AcqCol.Intentions.Curve)
+                    if (dbrw.LoadAsAcqCol().Intention is not (AcqCol.Intentions.Curve or AcqCol.Intentions.MultiMeasurementUnit))
                     {
                         SetDetailedGroupPresenter(dbresultWrapper);
                         return;
@@ -412,6 +443,7 @@ namespace Telvanex.Controls
                 switch (acqCol.Intention)
                 {
                     case AcqCol.Intentions.Curve:
+                    case AcqCol.Intentions.MultiMeasurementUnit:
                         this.Content = new SingleSpecItem();
                         break;
                     case AcqCol.Intentions.Sweep:

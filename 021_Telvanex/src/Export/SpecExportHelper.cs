@@ -48,17 +48,22 @@ namespace Telvanex.Export
             }
 
             BetaResult Initialdata = wrapper.Calculate(option, xUnit: xunit, yUnit: yunit);
-            // The padded ranges, not the calculated ones, go to SubSample. A range of 0 to 10
-            // becomes -0.5 to 10.5.
-            AddSpaceToRanges(ref Initialdata.sharpPlotRangesList);
+            // The padded range, not the calculated one, goes to SubSample. A range of 0 to 10
+            // becomes -0.5 to 10.5. Only the entry just calculated is padded: the list is the
+            // analyser's own, and entries of earlier calls are padded already.
+            AddSpaceToRanges(ref Initialdata.sharpPlotRangesList, xunit, yunit);
 
             return wrapper.SubSample(option, pixelwidth, pixellength, Initialdata.sharpPlotRangesList, xUnit: xunit, yUnit: yunit);
         }
 
-        private void AddSpaceToRanges(ref List<BetaPlotRanges> ranges)
+        private void AddSpaceToRanges(ref List<BetaPlotRanges> ranges, string xunit, string yunit)
         {
             for (int i = 0; i < ranges.Count; i++)
             {
+                if (ranges[i].xUnit != xunit || ranges[i].yUnit != yunit)
+                {
+                    continue;
+                }
                 double? sizex = ranges[i].PlotXmax - ranges[i].PlotXmin;
                 double? sizey = ranges[i].PlotYmax - ranges[i].PlotYmin;
 

@@ -106,13 +106,14 @@ namespace Telvanex.Export
         }
 
         /// <summary>
-        /// Only database results holding an acquisition collection recorded as a curve qualify.
+        /// Only database results holding an acquisition collection recorded as a curve (or as the bot's
+        /// scripted forward/backward curves) qualify.
         /// </summary>
         public override bool SupportsType(IResult r)
         {
             return r is DBResultWrapper result
                 && result.TypeHint == DBTypesExtension.ProtoResultType.AcqCol
-                && ((ProtoResult)result.InnerResult.GetResultData()).AcqCol.intention == DB.AcqCol.Intentions.Curve;
+                && ((ProtoResult)result.InnerResult.GetResultData()).AcqCol.intention is DB.AcqCol.Intentions.Curve or DB.AcqCol.Intentions.MultiMeasurementUnit;
         }
 
         public override void Export(IResult r, IExportStreamCreator f)

@@ -195,8 +195,11 @@ namespace Telvanex.ProjectViewer
             var staticInfo = toBeDisplayed.Single();
             BetaResult output = state.newContents.Single(x => x.plotInputs.Any(y => y.plotHandle == staticInfo.StaticInfo.Handle)).LoadSweep(state.newProperties);
             
-            // Only values the fit produced overwrite newParameters; a missing one keeps its
-            // earlier value.
+            // The fit goes into a copy: handing the bound object back unchanged in reference raises
+            // no change, so the view model would never see the values. Only values the fit produced
+            // overwrite the copy; a missing one keeps its earlier value.
+            ComputableParameters old = state.newParameters;
+            state.newParameters = new ComputableParameters(old) { ResonanceFrequency = old.ResonanceFrequency, QualityFactor = old.QualityFactor, FitOffset = old.FitOffset };
             if (output.sharpMetaData.sharpResonantFreq.HasValue)
                 state.newParameters.ResonanceFrequency = Frequency.FromHertz(output.sharpMetaData.sharpResonantFreq.Value);
             if (output.sharpMetaData.sharpQualityFactor.HasValue)

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using Telvanex.DataManager;
@@ -48,7 +47,8 @@ namespace Telvanex.Tools
         private void Reload()
         {
             Results.Clear();
-            foreach (var result in dataManager.GetAllResultsXml().Reverse())
+            // The store lists its results newest first, as new ones are inserted in front.
+            foreach (var result in dataManager.GetAllResultsXml())
                 Results.Add(result);
         }
 

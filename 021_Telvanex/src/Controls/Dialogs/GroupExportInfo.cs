@@ -65,7 +65,7 @@ namespace Telvanex.Controls.Dialogs
             if (r is not DBResultWrapper dBResult)
                 return false;
 
-            return dBResult.TypeHint == Shared.Data.DBTypesExtension.ProtoResultType.syWAAppliedParameterResult;
+            return dBResult.TypeHint == Shared.Data.DBTypesExtension.ProtoResultType.Empty;
         }
     }
 }
