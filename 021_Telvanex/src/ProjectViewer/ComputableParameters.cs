@@ -1,3 +1,4 @@
+using CurveAnalysisAPI;
 using Telvanex.Shared.Units;
 
 namespace Telvanex.ProjectViewer
@@ -15,6 +16,19 @@ namespace Telvanex.ProjectViewer
         {
             ProjSensitivity = other?.ProjSensitivity;
             ProjSpringConst = other?.ProjSpringConst;
+        }
+
+        /// <summary>
+        /// A copy of other with the values a thermal tuning fit produced; a value the fit did not
+        /// produce keeps other's.
+        /// </summary>
+        public ComputableParameters(ComputableParameters other, SharpMetaData fit)
+            : this(other)
+        {
+            ResonanceFrequency = fit.sharpResonantFreq.HasValue ? Frequency.FromHertz(fit.sharpResonantFreq.Value) : other.ResonanceFrequency;
+            QualityFactor = fit.sharpQualityFactor ?? other.QualityFactor;
+            ProjSpringConst = fit.sharpSpringConstant.HasValue ? SpringConstant.FromNewtonPerMeter(fit.sharpSpringConstant.Value) : other.ProjSpringConst;
+            FitOffset = other.FitOffset;
         }
 
         public Sensitivity? ProjSensitivity { get; set; }

@@ -196,16 +196,8 @@ namespace Telvanex.ProjectViewer
             BetaResult output = state.newContents.Single(x => x.plotInputs.Any(y => y.plotHandle == staticInfo.StaticInfo.Handle)).LoadSweep(state.newProperties);
             
             // The fit goes into a copy: handing the bound object back unchanged in reference raises
-            // no change, so the view model would never see the values. Only values the fit produced
-            // overwrite the copy; a missing one keeps its earlier value.
-            ComputableParameters old = state.newParameters;
-            state.newParameters = new ComputableParameters(old) { ResonanceFrequency = old.ResonanceFrequency, QualityFactor = old.QualityFactor, FitOffset = old.FitOffset };
-            if (output.sharpMetaData.sharpResonantFreq.HasValue)
-                state.newParameters.ResonanceFrequency = Frequency.FromHertz(output.sharpMetaData.sharpResonantFreq.Value);
-            if (output.sharpMetaData.sharpQualityFactor.HasValue)
-                state.newParameters.QualityFactor = output.sharpMetaData.sharpQualityFactor;
-            if (output.sharpMetaData.sharpSpringConstant.HasValue)
-                state.newParameters.ProjSpringConst = SpringConstant.FromNewtonPerMeter(output.sharpMetaData.sharpSpringConstant.Value);
+            // no change, so the view model would never see the values.
+            state.newParameters = new ComputableParameters(state.newParameters, output.sharpMetaData);
         }
 
         /// <summary> Applies the updated parameters on the UI thread. </summary>
