@@ -138,8 +138,9 @@ public sealed class LensAsMicroscopeDriver : IConnectableMicroscopeDriver, ILens
     internal OptotuneLens? CalibratedLens { get; private set; } = null;
 
     /// <summary>
-    /// Only CalibratedLens is kept from the parsed settings; the parsed object is not stored in the
-    /// settings field, and errorReporter is never used.
+    /// The parsed lens becomes CalibratedLens and the lens of the settings (ReadActiveSettings seeds
+    /// new ones with it), so the active lens is the one the settings calibrate and store.
+    /// errorReporter is never used.
     /// </summary>
     public void ApplySettings(XmlNode node, Action<string> errorReporter)
     {
@@ -150,6 +151,7 @@ public sealed class LensAsMicroscopeDriver : IConnectableMicroscopeDriver, ILens
             settings.ReadXml(reader);
         }
         CalibratedLens = settings.MagnifyingLens;
+        this.settings?.SetLens(CalibratedLens);
     }
 
     public void BindSettings(IMicroscopeSettings settings)
@@ -172,13 +174,18 @@ public sealed class LensAsMicroscopeDriver : IConnectableMicroscopeDriver, ILens
     }
 
     /// <summary>
-    /// Creates default settings on first call when none were bound, so this never returns null.
+    /// Creates settings on first call when none were bound, holding the calibrated lens if one was
+    /// applied, so this never returns null.
     /// </summary>
     public IMicroscopeSettings ReadActiveSettings()
     {
         if (settings == null)
         {
             settings = new LensAsMicroscopeSettingsV1(Id);
+            if (CalibratedLens != null)
+            {
+                settings.SetLens(CalibratedLens);
+            }
         }
         return settings;
     }

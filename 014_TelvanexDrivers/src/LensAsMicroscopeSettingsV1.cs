@@ -104,7 +104,7 @@ public sealed class LensAsMicroscopeSettingsV1 : IMicroscopeSettings
     {
     }
 
-    private void SetLens(OptotuneLens lens)
+    internal void SetLens(OptotuneLens lens)
     {
         MagnifyingLens = lens;
         TargetLens = new QuantifiedSelectionR<LensInfo>("Lens", lens, new LensInfo[] { lens });
