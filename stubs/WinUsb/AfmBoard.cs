@@ -1,8 +1,17 @@
 // Stand-in for the main controller board (USB VID_1CBE&PID_0003) behind WinUsbDriver. It answers the
 // frames CmdDispatcher sends, [size:int16][cmdId:int16][payload], with [size:int16][cmdId:int16][error:int32][payload],
-// enough for the firmware updater's jobs: version info, writing files (firmware image, CRC reference), reboot.
-// Other commands are acknowledged without error or payload.
+// with the payload AfmController reads, from the state it keeps:
+// - the three stage axes (X, Y, Z): initialised by the init command (homing to 0), ranges 0..150, 0..150, 0..50
+//   in the callers' unit, moves that run at the given speed (busy until the target is reached, stoppable);
+// - the AFM mode (idle/scripting), the script slots and a ring of samples that runs at the scripting rate
+//   (a run script gives, per action, samples tagged with its script and action id, then a script-id-0 sample);
+// - the print list: points added (up to its free space), processed once the list runs, moving the stage to each;
+// - the motion controller's retract handshake, the probe, the ADC values;
+// - the updater's jobs: version info, writing files (firmware image, CRC reference), reboot.
+// Other commands are acknowledged without error or payload. Its identity texts are fixed.
+using System.Diagnostics;
 using System.Text;
+using Telvanex.BotInterfaces;
 using Telvanex.PPI;
 
 namespace Lanlefen
@@ -12,7 +21,25 @@ namespace Lanlefen
         /// <summary>The device interface GUID the driver looks the board up by.</summary>
         public static readonly Guid DeviceInterfaceGuid = new Guid("6E45736A-2B1B-4078-B772-B3AF2B6FDE1C");
 
+        private const int InterfaceVersion = 5;
+        private const int ScriptingFrequency = 1000;
+        private const int RawFrequency = 300000;
+        private const int RingSize = 256;
+        private const int SamplesPerAction = 3;
+        private const int PrintListSize = 64;
+
         private readonly List<byte> fileBuffer = new List<byte>();
+        private readonly Axis[] axes = { new Axis(150), new Axis(150), new Axis(50) };
+        private readonly Dictionary<byte, string> scripts = new Dictionary<byte, string>();
+        private readonly Queue<int> scriptStates = new Queue<int>();
+        private readonly (int State, float Deflection, double Z)[] ring = new (int, float, double)[RingSize];
+        private readonly Queue<double[]> printList = new Queue<double[]>();
+        private readonly Stopwatch clock = Stopwatch.StartNew();
+        private double sampledUntil;
+        private int writeIndex;
+        private byte mode = (byte)PrinterAfmStateRequestResponse.Idle;
+        private bool printListRunning, retractSet;
+        private int printListAdded, printListProcessed;
 
         /// <summary>Text GetErrInfo answers (the updater shows it as the version info).</summary>
         public string ErrInfo { get; set; } = "AFM controller stand-in, firmware 0.0";
@@ -22,49 +49,262 @@ namespace Lanlefen
 
         public bool ResetRequested { get; private set; }
 
+        public bool ProbePresent { get; set; } = true;
+
+        /// <summary>What the two ADC channels (the laser's photodiode) read.</summary>
+        public int Adc0 { get; set; }
+        public int Adc1 { get; set; }
+
         /// <summary>Commands the board refuses, with the error it answers them with (a faulty board).</summary>
         public Dictionary<PrinterCommand, PrinterError> Errors { get; } = new Dictionary<PrinterCommand, PrinterError>();
 
-        /// <summary>Every request received, in order.</summary>
-        public List<(PrinterCommand Command, byte[] Payload)> Requests { get; } = new List<(PrinterCommand, byte[])>();
-
         public byte[] Answer(byte[] frame)
         {
-            var command = (PrinterCommand)BitConverter.ToInt16(frame, 2);
-            var payload = frame.Skip(4).ToArray();
-            Requests.Add((command, payload));
-            var reply = Array.Empty<byte>();
-            // A refused command does nothing and answers only its error.
-            if (!Errors.TryGetValue(command, out var error))
+            lock (axes)
             {
-                switch (command)
+                var command = (PrinterCommand)BitConverter.ToInt16(frame, 2);
+                var payload = frame.Skip(4).ToArray();
+                var reply = Array.Empty<byte>();
+                // A refused command does nothing and answers only its error.
+                if (!Errors.TryGetValue(command, out var error))
                 {
-                    case PrinterCommand.GetErrInfo:
-                        reply = Encoding.ASCII.GetBytes(ErrInfo);
-                        break;
-                    case PrinterCommand.GetData when payload.Length == 0:
-                        // The status of its sample ring (256 samples), which holds none yet.
-                        reply = Encoding.ASCII.GetBytes("latest:0 size:256");
-                        break;
-                    case PrinterCommand.FileWriteStart:
-                        fileBuffer.Clear();
-                        break;
-                    case PrinterCommand.FileWriteLine:
-                        fileBuffer.AddRange(payload);
-                        break;
-                    case PrinterCommand.FileLoad:
-                        Files[Encoding.ASCII.GetString(payload)] = fileBuffer.ToArray();
-                        break;
-                    case PrinterCommand.BoardReset:
-                        ResetRequested = true;
-                        break;
+                    (reply, error) = Execute(command, payload);
+                }
+                return BitConverter.GetBytes((short)(8 + reply.Length))
+                    .Concat(BitConverter.GetBytes((short)command))
+                    .Concat(BitConverter.GetBytes((int)error))
+                    .Concat(reply)
+                    .ToArray();
+            }
+        }
+
+        private (byte[], PrinterError) Execute(PrinterCommand command, byte[] payload)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            switch (command)
+            {
+                case PrinterCommand.GetErrInfo:
+                    return (Encoding.ASCII.GetBytes(ErrInfo), 0);
+                case PrinterCommand.GetFwVersion:
+                case PrinterCommand.GetAcsVersion:
+                    return (Encoding.ASCII.GetBytes("0.0"), 0);
+                case PrinterCommand.RequestInterfaceVersion:
+                    return (BitConverter.GetBytes((short)InterfaceVersion).Concat(new byte[10]).ToArray(), 0);
+                case PrinterCommand.FileWriteStart:
+                    fileBuffer.Clear();
+                    break;
+                case PrinterCommand.FileWriteLine:
+                    fileBuffer.AddRange(payload);
+                    break;
+                case PrinterCommand.FileLoad:
+                    Files[Encoding.ASCII.GetString(payload)] = fileBuffer.ToArray();
+                    break;
+                case PrinterCommand.BoardReset:
+                    ResetRequested = true;
+                    break;
+
+                case PrinterCommand.AfmStateControl:
+                    mode = payload[0];
+                    break;
+                case PrinterCommand.AfmStateRequest:
+                    return (new[] { mode }, 0);
+                case PrinterCommand.ReadSamplingFrequency:
+                    return (BitConverter.GetBytes(payload[0] == 3 ? RawFrequency : ScriptingFrequency), 0);
+
+                case PrinterCommand.CtrlsaInitStage:
+                    axes[payload[0]].Home();
+                    break;
+                case PrinterCommand.CtrlsaGetInitStatus:
+                    return (new[] { (byte)(axes[payload[0]].Initialized ? 1 : 0) }, 0);
+                case PrinterCommand.CtrlsaReadAxisRange:
+                    return (BitConverter.GetBytes(0f).Concat(BitConverter.GetBytes(axes[payload[0]].Max)).ToArray(), 0);
+                case PrinterCommand.CtrlsaBeginMove:
+                    if (!axes[payload[0]].Holds(BitConverter.ToSingle(payload, 1)))
+                    {
+                        return (Array.Empty<byte>(), PrinterError.AxisMoveOutOfRange);
+                    }
+                    axes[payload[0]].MoveTo(now, BitConverter.ToSingle(payload, 1), BitConverter.ToSingle(payload, 5));
+                    break;
+                case PrinterCommand.CtrlsaBeginMoveXY:
+                    double x = BitConverter.ToDouble(payload, 0), y = BitConverter.ToDouble(payload, 8), speed = BitConverter.ToDouble(payload, 16);
+                    if (!axes[0].Holds(x) || !axes[1].Holds(y))
+                    {
+                        return (Array.Empty<byte>(), PrinterError.AxisMoveOutOfRange);
+                    }
+                    axes[0].MoveTo(now, x, speed);
+                    axes[1].MoveTo(now, y, speed);
+                    break;
+                case PrinterCommand.CtrlsaIsBusy:
+                    return (new[] { (byte)(axes[payload[0]].IsMoving(now) ? 1 : 0) }, 0);
+                case PrinterCommand.CtrlsaStop:
+                    axes[payload[0]].Stop(now);
+                    break;
+                case PrinterCommand.CtrlsaReadPosData:
+                    return (axes.SelectMany(a => BitConverter.GetBytes((float)a.Position(now))).ToArray(), 0);
+                case PrinterCommand.ReadADCs:
+                    return (BitConverter.GetBytes(Adc0).Concat(BitConverter.GetBytes(Adc1)).ToArray(), 0);
+                case PrinterCommand.IsProbePresent:
+                    return (new[] { (byte)(ProbePresent ? 1 : 0), (byte)0, (byte)0 }, 0);
+                case PrinterCommand.GripperAutoGrip when payload.Length == 1:
+                    ProbePresent = false;
+                    break;
+
+                case PrinterCommand.FreeScriptSpace:
+                    var free = Enumerable.Range(1, 15).Select(i => (byte)i).FirstOrDefault(i => !scripts.ContainsKey(i));
+                    return free == 0 ? (Array.Empty<byte>(), (PrinterError)1) : (new[] { free }, 0);
+                case PrinterCommand.AddScript:
+                    scripts[payload[0]] = Encoding.ASCII.GetString(payload, 1, payload.Length - 1);
+                    break;
+                case PrinterCommand.DeleteScript:
+                    scripts.Remove(payload[0]);
+                    break;
+                case PrinterCommand.RunScriptCommand:
+                    if (!scripts.TryGetValue(payload[0], out var script))
+                    {
+                        return (Array.Empty<byte>(), (PrinterError)1);
+                    }
+                    Run(payload[0], script);
+                    break;
+                case PrinterCommand.GetData when payload.Length == 0:
+                    return (Encoding.ASCII.GetBytes($"latest:{writeIndex} size:{RingSize}"), 0);
+                case PrinterCommand.GetData:
+                    Sample(now);
+                    return (ReadRing(BitConverter.ToInt16(payload, 0), BitConverter.ToInt32(payload, 2)), 0);
+
+                case PrinterCommand.PrintListControl:
+                    // Starting the list begins a new count; stopping it drops the points not yet processed.
+                    printListRunning = payload[0] == 1;
+                    if (printListRunning)
+                    {
+                        printListAdded = printListProcessed = 0;
+                    }
+                    printList.Clear();
+                    retractSet = false;
+                    break;
+                case PrinterCommand.PrintListAddPoints:
+                    int accepted = Math.Min(payload.Length / 24, PrintListSize - printList.Count);
+                    for (int i = 0; i < accepted; i++)
+                    {
+                        printList.Enqueue(new[] { 0, 8, 16 }.Select(o => BitConverter.ToDouble(payload, i * 24 + o)).ToArray());
+                    }
+                    printListAdded += accepted;
+                    return (new[] { (byte)accepted }, 0);
+                case PrinterCommand.PrintListGetProgress:
+                    ProcessPrintList(now);
+                    return (new[] { (byte)(printListRunning ? 1 : 0) }.Concat(BitConverter.GetBytes(printListAdded)).Concat(BitConverter.GetBytes(printListProcessed)).ToArray(), 0);
+                case PrinterCommand.CtrlbAcsGetStateBuffer5:
+                    // While the print list runs, the motion controller waits for the retract height.
+                    return (new[] { (byte)(printListRunning && !retractSet ? AcsBufferState.WaitingForInput : 0) }, 0);
+                case PrinterCommand.CtrlsaRetractSet:
+                    retractSet = true;
+                    break;
+                case PrinterCommand.CtrlbAcsGetApproachZ:
+                    return (BitConverter.GetBytes((float)axes[2].Position(now)), 0);
+            }
+            return (Array.Empty<byte>(), 0);
+        }
+
+        /// <summary>
+        /// Queues the samples of a run of the script: each top-level action of its JSON list gives
+        /// SamplesPerAction samples, the last of which ends it (trigger 1 if it has triggers, else 0).
+        /// </summary>
+        private void Run(byte id, string script)
+        {
+            int depth = 0, action = 0;
+            for (int i = 0; i < script.Length; i++)
+            {
+                depth += script[i] == '{' || script[i] == '[' ? 1 : script[i] == '}' || script[i] == ']' ? -1 : 0;
+                if (script[i] == '{' && depth == 2)
+                {
+                    action++;
+                    int end = i, d = 0;
+                    do { d += script[end] == '{' ? 1 : script[end] == '}' ? -1 : 0; end++; } while (d > 0);
+                    int trigger = script.Substring(i, end - i).Contains("triggers:[{") ? 1 : 0;
+                    for (int s = 1; s <= SamplesPerAction; s++)
+                    {
+                        int reason = s < SamplesPerAction ? 1 << ScriptData.REASON_WAIT_BIT : trigger << 8 | 0x01;
+                        scriptStates.Enqueue(id << 20 | action << 14 | reason);
+                    }
                 }
             }
-            return BitConverter.GetBytes((short)(8 + reply.Length))
-                .Concat(BitConverter.GetBytes((short)command))
-                .Concat(BitConverter.GetBytes((int)error))
-                .Concat(reply)
-                .ToArray();
+            scriptStates.Enqueue(0);
+        }
+
+        /// <summary>Writes the samples due since the last call (at the scripting rate) into the ring, script samples first.</summary>
+        private void Sample(double now)
+        {
+            int due = (int)Math.Min(RingSize - 1, (now - sampledUntil) * ScriptingFrequency);
+            sampledUntil = due == RingSize - 1 ? now : sampledUntil + (double)due / ScriptingFrequency;
+            due = Math.Min(RingSize - 1, Math.Max(due, scriptStates.Count));
+            for (int i = 0; i < due; i++)
+            {
+                ring[writeIndex] = (scriptStates.Count > 0 ? scriptStates.Dequeue() : 0, 0f, axes[2].Position(now));
+                writeIndex = (writeIndex + 1) % RingSize;
+            }
+        }
+
+        /// <summary>Records from <paramref name="from"/> up to the newest or the end of the ring, at most <paramref name="max"/>.</summary>
+        private byte[] ReadRing(int max, int from)
+        {
+            if (from < 0 || from >= RingSize)
+            {
+                return Array.Empty<byte>();
+            }
+            int count = Math.Min(max, (writeIndex >= from ? writeIndex : RingSize) - from);
+            return Enumerable.Range(from, count).SelectMany(i => BitConverter.GetBytes(ring[i].State)
+                .Concat(BitConverter.GetBytes(ring[i].Deflection)).Concat(BitConverter.GetBytes(ring[i].Z))).ToArray();
+        }
+
+        /// <summary>A running list takes its points in order, each once the stage has reached the one before.</summary>
+        private void ProcessPrintList(double now)
+        {
+            while (printListRunning && printList.Count > 0 && axes.All(a => !a.IsMoving(now)))
+            {
+                var point = printList.Dequeue();
+                for (int a = 0; a < 3; a++)
+                {
+                    axes[a].MoveTo(now, point[a], 0);
+                }
+                printListProcessed++;
+            }
+        }
+
+        /// <summary>One stage axis: a move runs from where the axis was to the target at the given speed.</summary>
+        private class Axis
+        {
+            private double from, to, speed, start;
+
+            public Axis(float max) => Max = max;
+
+            public float Max { get; }
+
+            public bool Initialized { get; private set; }
+
+            public bool Holds(double pos) => pos >= 0 && pos <= Max;
+
+            public void Home()
+            {
+                from = to = 0;
+                Initialized = true;
+            }
+
+            public void MoveTo(double now, double target, double speed)
+            {
+                from = Position(now);
+                to = target;
+                this.speed = speed;
+                start = now;
+            }
+
+            public void Stop(double now) => MoveTo(now, Position(now), 0);
+
+            public bool IsMoving(double now) => Position(now) != to;
+
+            public double Position(double now)
+            {
+                double travelled = speed * (now - start);
+                return speed <= 0 || travelled >= Math.Abs(to - from) ? to : from + Math.Sign(to - from) * travelled;
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the WinUSB transport "WinUsbDriver" (SetupDi lookup by interface GUID + winusb.dll pipes).
-// No USB is touched: a stand-in board attached under the device interface GUID (UsbBoards.Attach)
-// answers each written frame; with no board attached ConnectTo fails with "device not found".
+// No USB is touched: a stand-in board attached under the device interface GUID answers each written
+// frame. The controller board (AfmBoard) and the ZalneVik pressure controller (ZalneVikBoard) are
+// attached from the first use on, as if plugged in; a test may attach its own board or detach one
+// (UsbBoards.Attach/Detach), and with no board attached ConnectTo fails with "device not found".
 using System.Collections.Concurrent;
 using System.ComponentModel;
 
@@ -17,6 +19,13 @@ namespace Lanlefen
     public static class UsbBoards
     {
         private static readonly ConcurrentDictionary<Guid, IUsbBoard> boards = new ConcurrentDictionary<Guid, IUsbBoard>();
+
+        /// <summary>A program finds both boards plugged in when it first connects.</summary>
+        static UsbBoards()
+        {
+            Attach(AfmBoard.DeviceInterfaceGuid, new AfmBoard());
+            Attach(ZalneVikBoard.DeviceInterfaceGuid, new ZalneVikBoard());
+        }
 
         public static void Attach(Guid deviceInterfaceGuid, IUsbBoard board) => boards[deviceInterfaceGuid] = board;
 
