@@ -1,7 +1,11 @@
-// Stand-in for the PalmSens potentiostat SDK: only the members Telvanex calls. Discovery finds no
-// instrument, so the program runs as on a machine with no potentiostat attached.
+// Stand-in for the PalmSens potentiostat SDK: only the members Telvanex calls. Discovery finds one
+// stand-in instrument on USB: a cell of a fixed resistance (DummyCellOhm). Once opened and connected,
+// it keeps the cell switch, the current range and the potential set, and sends a status every status
+// interval: the potential set (0 V with the cell off) and the current it drives through the cell (µA),
+// flagged as an overload beyond the current range.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using PalmSens.Comm;
 using PalmSens.Devices;
@@ -17,6 +21,9 @@ namespace PalmSens
         public CurrentRange(CurrentRanges range) { Range = range; }
 
         public CurrentRanges Range { get; }
+
+        /// <summary>The largest current the range measures, in µA (1 nA for cr1nA, ten times more per step).</summary>
+        public double FullScale => 1e-3 * Math.Pow(10, (int)Range);
 
         public override string ToString() => Names[(int)Range];
     }
@@ -57,17 +64,27 @@ namespace PalmSens.Devices
 
 namespace PalmSens.Windows.Devices
 {
-    /// <summary>FTDI USB connection; no FTDI driver is present here, so none is found.</summary>
+    /// <summary>FTDI USB connection; discovery finds the one stand-in instrument.</summary>
     public class FTDIDevice : Device
     {
+        private static readonly FTDIDevice instrument = new FTDIDevice();
+
         public static Device[] DiscoverDevices(out string error)
         {
             error = string.Empty;
-            return Array.Empty<Device>();
+            return new Device[] { instrument };
         }
 
-        public override void Open() => throw new InvalidOperationException("No PalmSens instrument attached.");
-        public override void Close() { }
+        public bool IsOpen { get; private set; }
+
+        public override void Open()
+        {
+            if (IsOpen)
+                throw new InvalidOperationException("The instrument is already open.");
+            IsOpen = true;
+        }
+
+        public override void Close() => IsOpen = false;
     }
 }
 
@@ -117,9 +134,17 @@ namespace PalmSens.Comm
     /// <summary>Connection to an opened device: cell switch, current range and potential.</summary>
     public class CommManager : IDisposable
     {
+        /// <summary>Resistance of the stand-in instrument's cell.</summary>
+        public const double DummyCellOhm = 10000;
+
+        private readonly Timer statusTimer;
+
         public CommManager(Device device, int statusInterval)
         {
+            if (device is PalmSens.Windows.Devices.FTDIDevice ftdi && !ftdi.IsOpen)
+                throw new InvalidOperationException("The device is not open.");
             Device = device;
+            statusTimer = new Timer(_ => ReceiveStatus?.Invoke(this, new StatusEventArgs(ReadStatus())), null, statusInterval, statusInterval);
         }
 
         public Device Device { get; }
@@ -131,6 +156,23 @@ namespace PalmSens.Comm
         /// <summary>Raised with each status reading the instrument sends.</summary>
         public event EventHandler<StatusEventArgs> ReceiveStatus;
 
-        public void Dispose() => Device.Close();
+        /// <summary>The potential at the cell (V) and the current through it (µA), from the present settings.</summary>
+        private Status ReadStatus()
+        {
+            double potential = CellOn ? Potential : 0;
+            double current = potential / DummyCellOhm * 1e6;
+            var range = CurrentRange;
+            return new Status
+            {
+                PotentialReading = new Reading { Value = potential },
+                CurrentReading = new Reading { Value = current, ReadingStatus = Math.Abs(current) > range.FullScale ? ReadingStatus.Overload : ReadingStatus.OK },
+            };
+        }
+
+        public void Dispose()
+        {
+            statusTimer.Dispose();
+            Device.Close();
+        }
     }
 }
