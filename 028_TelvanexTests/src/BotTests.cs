@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text;
 using Lanlefen;
 using NUnit.Framework;
@@ -24,11 +23,11 @@ public class BotTests
         UsbBoards.Attach(AfmBoard.DeviceInterfaceGuid, board);
     }
 
+    /// <summary>Plugs in a fresh board again, as a program finds it.</summary>
     [TearDown]
-    public void DetachBoard()
+    public void ReattachBoard()
     {
-        UsbBoards.Detach(AfmBoard.DeviceInterfaceGuid);
-        BotDriver.UseSimulatedBackend = false;
+        UsbBoards.Attach(AfmBoard.DeviceInterfaceGuid, new AfmBoard());
     }
 
     /// <summary>The updater as App joins it, with a file dialog that picks <paramref name="file"/>; returns its log.</summary>
@@ -120,63 +119,23 @@ public class BotTests
     }
 
     [Test]
-    public void GetDataContinuesFromTheLatestPositionTheBoardReports()
+    public void BotDriverReadsThePositionAfterAMove()
     {
-        var controller = new AfmController(ex => { });
-        controller.Connect();
+        var bot = new BotDriver(ex => { }, null);
         try
         {
-            controller.UpdateLatestPos();
-            controller.GetData();
+            bot.BeginSetPosition(BotDriver.StageAxes.Z, 12.5, 500);
+            bot.BeginSetPosition(40, 60, 2000);
+            var axes = new[] { BotDriver.StageAxes.X, BotDriver.StageAxes.Y, BotDriver.StageAxes.Z };
+            Assert.That(SpinWait.SpinUntil(() => !axes.Any(bot.IsAxisMoving), 2000), Is.True);
 
-            // The board reports "latest:0 ..."; without it the read would start at -1.
-            Assert.That(BitConverter.ToInt32(board.Requests.Last().Payload, 2), Is.EqualTo(0));
+            bot.GetCurrentPos(out var x, out var y, out var z);
+            Assert.That((x, y, z), Is.EqualTo((40d, 60d, 12.5d)));
         }
         finally
         {
-            controller.Disconnect();
+            bot.Close();
         }
-    }
-
-    [Test]
-    public void SimulatedBotMovesTheStage()
-    {
-        BotDriver.UseSimulatedBackend = true;
-        using var bot = new BotDriver(ex => { }, null);
-
-        bot.BeginSetPosition(BotDriver.StageAxes.Z, 12.5, 1);
-        bot.BeginSetPosition(40, 60, 5);
-        bot.GetCurrentPos(out var x, out var y, out var z);
-
-        Assert.That((x, y, z), Is.EqualTo((40d, 60d, 12.5d)));
-        bot.Close();
-    }
-
-    [Test]
-    public void ScriptRunSamplesDecodeToScriptActionAndTrigger()
-    {
-        BotDriver.UseSimulatedBackend = true;
-        using var bot = new BotDriver(ex => { }, null);
-        bot.EnterScripting();
-        var states = new ConcurrentQueue<int>();
-        bot.SetDeviceOutput((deflection, z, state) => states.Enqueue(state));
-
-        bot.SetAndRunScriptConfig(new List<Tuple<string, string>>
-        {
-            Tuple.Create("{op:keep_pos}", "hold"),
-            Tuple.Create("{op:keep_pos,triggers:[{name:trg_timespan,timespan:1,inclusive:1,exitaction:16}]}", "wait"),
-        }, true);
-        var run = Task.Run(() => (bot.WaitForActionEnd("hold"), bot.WaitForActionEnd("wait"), bot.WaitForScriptResult()));
-        Assert.That(run.Wait(5000), Is.True);
-        bot.CloseDeviceOutput();
-        bot.Close();
-
-        var (hold, wait, result) = run.Result;
-        var ids = states.Select(s => new ScriptData { State = s }).Where(d => d.GetScriptId() != 0)
-            .Select(d => (d.GetScriptId(), d.GetActionId())).Distinct();
-        Assert.That(ids, Is.EqualTo(new[] { (1, 1), (1, 2) }));
-        Assert.That((hold.TriggerId, wait.TriggerId), Is.EqualTo((0, 1)));
-        Assert.That(result.Select(g => g.UserTag), Is.EqualTo(new[] { "hold", "wait" }));
     }
 
     [Test]

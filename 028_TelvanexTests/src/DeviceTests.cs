@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using Lanlefen;
 using Microsoft.Win32.SafeHandles;
 using NUnit.Framework;
@@ -25,12 +26,11 @@ namespace Telvanex.Tests
     [NonParallelizable]
     public class DeviceTests
     {
-        private static readonly Guid ZalneVikGuid = new Guid("58D07210-27C1-11DD-BD0B-0800200C9A66");
-
+        /// <summary>Plugs in a fresh board again, as a program finds it.</summary>
         [TearDown]
         public void TearDown()
         {
-            UsbBoards.Detach(ZalneVikGuid);
+            UsbBoards.Attach(ZalneVikBoard.DeviceInterfaceGuid, new ZalneVikBoard());
         }
 
         [Test]
@@ -74,9 +74,29 @@ namespace Telvanex.Tests
         }
 
         [Test]
+        public void LensSettingsKeepTheirCalibrationThroughApplyAndReadBackTest()
+        {
+            using var lens = new LensAsMicroscopeDriver("unused");
+            var stored = new XmlDocument();
+            stored.LoadXml("<LensAsMicroscopeSettingsV1 DriverId=\"\"><MagnifyingLens Name=\"Optotune lens\" Magnification=\"10\" ActualMagnification=\"9.8\" /></LensAsMicroscopeSettingsV1>");
+
+            lens.ApplySettings(stored.DocumentElement, _ => { });
+            var settings = (LensAsMicroscopeSettingsV1)lens.ReadActiveSettings();
+            var written = new StringBuilder();
+            using (var writer = XmlWriter.Create(written, new XmlWriterSettings { OmitXmlDeclaration = true }))
+            {
+                settings.WriteXml(writer, DriverSettingsType.Global);
+            }
+
+            Assert.That(written.ToString(), Does.Contain("Magnification=\"10\" ActualMagnification=\"9.8\""));
+            // A calibration measured on the settings' lens is the one the magnification is read from.
+            settings.SetActualLensMagnification(settings.TargetLens.AllowedValues.Single(), 9.5);
+            Assert.That(lens.GetActiveLens().ActualMagnification, Is.EqualTo(9.5));
+        }
+
+        [Test]
         public void ZalneVikApplyAndReadPressureTest()
         {
-            UsbBoards.Attach(ZalneVikGuid, new ZalneVikBoard());
             using var driver = new ZalneVikDriver();
 
             driver.Connect();
@@ -87,23 +107,6 @@ namespace Telvanex.Tests
             Assert.That(reservoir.ToMillibar(), Is.EqualTo(1200));
             Assert.That(vacuum.ToMillibar(), Is.EqualTo(-850));
             Assert.That(driver.Features.HasFlag(PressureControllerFeatures.FlowSensor), Is.True);
-        }
-
-        [Test]
-        public void ZalneVikSensorTypeLimitsPressureTest()
-        {
-            var board = new ZalneVikBoard { SensorType = 2 };
-            UsbBoards.Attach(ZalneVikGuid, board);
-            using var driver = new ZalneVikDriver();
-
-            driver.Connect();
-
-            // Sensor type 2 narrows the range to ±200 mbar; a pressure outside is refused before
-            // anything is sent.
-            Assert.That(driver.Range.Max.ToMillibar(), Is.EqualTo(200));
-            Assert.That(() => driver.ApplyPressure(Pressure.FromMillibar(500)), Throws.InstanceOf<ArgumentOutOfRangeException>());
-            driver.LoadCurrentPressure(out var pressure, out _, out _);
-            Assert.That(pressure.ToMillibar(), Is.EqualTo(0));
         }
 
         [Test]

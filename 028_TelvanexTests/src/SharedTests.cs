@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using NUnit.Framework;
 using Telvanex.Drivers;
+using Telvanex.Drivers.SollaNo;
+using Telvanex.Drivers.WatlowTemperatureController;
+using Telvanex.Drivers.ZalneVik;
 using Telvanex.Shared;
 using Telvanex.Shared.Logging;
 
@@ -12,9 +15,11 @@ namespace Telvanex.Tests
     public class SharedTests
     {
         [Test]
-        public void DllLoaderCreatesTheDriverInTheDriversNamespace()
+        public void DllLoaderFindsTheDriversInTheNamespacesUnderTheDriversNamespace()
         {
-            Assert.That(DllLoader.LoadDriver<IProbeDriver>(), Is.TypeOf<ProbeDriver>());
+            Assert.That(DllLoader.LoadDrivers<IPressureControllerDriver>().Select(d => d.GetType()),
+                Is.EquivalentTo(new[] { typeof(SollaNoDriver), typeof(ZalneVikDriver) }));
+            Assert.That(DllLoader.LoadDriver<ITemperatureController>(), Is.TypeOf<WatlowTemperatureControllerDriver>());
             Assert.That(DllLoader.TryLoadDriver(out IUnimplementedDriver missing), Is.False);
             Assert.That(missing, Is.Null);
             Assert.Throws<InvalidOperationException>(() => DllLoader.LoadDriver<IUnimplementedDriver>());
