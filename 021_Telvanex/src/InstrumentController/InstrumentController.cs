@@ -533,7 +533,8 @@ namespace Telvanex.InstrumentController
 
         private void HikrobotDriver_BmpSourceChange(BitmapSource obj)
         {
-            this.Video = obj;
+            // The grabber handled the bitmap first (it subscribed first) and holds it zoomed.
+            this.Video = frameGrabber?.VideoFeed ?? obj;
         }
 
         private void SetupOpticalChannels()

@@ -36,7 +36,7 @@ namespace Telvanex.Tools
             this.sharedFunctions = sharedFunctions;
             ResetOriginCmd = new DelegateCmdNoParam(() =>
             {
-                worktable.SetSubstrateOffsetAndAngle(Vector2D.Zero, Angle.FromRadians(0), true);
+                worktable.SetSubstrateOffsetAndAngle(worktable.DefaultSubstrateOffset, worktable.DefaultSubstrateAngle, true);
                 InitStageControl();
             });
             MoveCmd = new DelegateCmdNoParam(() =>

@@ -12,8 +12,8 @@ namespace Telvanex.VideoPipeline
 {
     /// <summary>
     /// Pipeline for Hikrobot cameras: their drivers grab on their own thread and hand out finished
-    /// bitmaps (BmpSourceChange), which the instrument controller shows directly. This grabber
-    /// only keeps the latest bitmap of the active camera for GetNextBinaryFrame.
+    /// bitmaps (BmpSourceChange). This grabber applies the digital zoom to them and keeps the
+    /// latest one, which the instrument controller shows and GetNextBinaryFrame returns.
     /// </summary>
     internal class HikrobotFrameGrabber : IFrameGrabber
     {
@@ -22,6 +22,7 @@ namespace Telvanex.VideoPipeline
         private BitmapSource lastFrame;
         private long frameCount;
         private bool running, paused;
+        private volatile float magnification = 1;
 
         public HikrobotFrameGrabber(VideoFeed feed, PipelineSettings settings, DeviceStatus status)
         {
@@ -92,12 +93,7 @@ namespace Telvanex.VideoPipeline
 
         public void Dispose() => Stop();
 
-        /// <summary>
-        /// Frames are passed on unscaled.
-        /// </summary>
-        public void SetDigitalMagnification(double magn)
-        {
-        }
+        public void SetDigitalMagnification(double magn) => magnification = (float)Math.Max(magn, 1);
 
         private void OnFrame(BitmapSource bmp)
         {
@@ -105,12 +101,31 @@ namespace Telvanex.VideoPipeline
             {
                 return;
             }
+            bmp = Zoom(bmp, magnification);
             lock (frameLock)
             {
                 lastFrame = bmp;
                 frameCount++;
                 Monitor.PulseAll(frameLock);
             }
+        }
+
+        /// <summary>
+        /// Enlarges the centre 1/magnification of the bitmap to its full size, as FrameGrabber does.
+        /// </summary>
+        private static BitmapSource Zoom(BitmapSource bmp, float magnification)
+        {
+            if (magnification <= 1)
+            {
+                return bmp;
+            }
+            int bpp = bmp.Format.BitsPerPixel / 8, stride = bmp.PixelWidth * bpp;
+            var data = new byte[stride * bmp.PixelHeight];
+            bmp.CopyPixels(data, stride, 0);
+            data = FrameGrabber.Zoom(data, bmp.PixelWidth, bmp.PixelHeight, bpp, magnification);
+            var zoomed = BitmapSource.Create(bmp.PixelWidth, bmp.PixelHeight, bmp.DpiX, bmp.DpiY, bmp.Format, bmp.Palette, data, stride);
+            zoomed.Freeze();
+            return zoomed;
         }
     }
 }

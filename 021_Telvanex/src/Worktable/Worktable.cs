@@ -76,6 +76,7 @@ namespace Telvanex.Worktable
             set
             {
                 leftPlate = value;
+                NotifyPropertyChanged(nameof(LeftPlate));
                 OnPlateChanged?.Invoke(this, new PlateChangedEventArgs(PlateLocation.Left, value));
             }
         }
@@ -86,6 +87,7 @@ namespace Telvanex.Worktable
             set
             {
                 rightPlate = value;
+                NotifyPropertyChanged(nameof(RightPlate));
                 OnPlateChanged?.Invoke(this, new PlateChangedEventArgs(PlateLocation.Right, value));
             }
         }
@@ -154,9 +156,24 @@ namespace Telvanex.Worktable
         }
 
         /// <summary>
-        /// Sets the substrate frame of a fresh (not yet aligned) substrate.
+        /// Offset of the substrate frame of a fresh (not yet aligned) substrate; "reset origin" returns to it.
         /// </summary>
-        public void SetDefaultSubstrateOffsetAndAngle(Vector2D offset, Angle angle, bool notify) => SetSubstrateOffsetAndAngle(offset, angle, notify);
+        public Vector2D DefaultSubstrateOffset { get; private set; }
+
+        /// <summary>
+        /// Angle of the substrate frame of a fresh (not yet aligned) substrate.
+        /// </summary>
+        public Angle DefaultSubstrateAngle { get; private set; }
+
+        /// <summary>
+        /// Sets and keeps the substrate frame of a fresh (not yet aligned) substrate.
+        /// </summary>
+        public void SetDefaultSubstrateOffsetAndAngle(Vector2D offset, Angle angle, bool notify)
+        {
+            DefaultSubstrateOffset = offset;
+            DefaultSubstrateAngle = angle;
+            SetSubstrateOffsetAndAngle(offset, angle, notify);
+        }
 
         public Vector2D GetSubstrateOriginInStage() => SubstrateCoordinates.Origin.To(StageCoordinates).ToVector2D();
 

@@ -58,6 +58,8 @@ namespace Telvanex.PlateEditor.Controls
                 }
                 customPath = value;
                 NotifyPropertyChanged();
+                // OK depends on IsCustomPath and CustomPath (CanComplete).
+                ((DelegateCmdBase)OkCmd).RaiseCanExecuteChanged(this);
             }
         }
 
@@ -72,6 +74,8 @@ namespace Telvanex.PlateEditor.Controls
                 }
                 isCustomPath = value;
                 NotifyPropertyChanged();
+                // OK depends on IsCustomPath and CustomPath (CanComplete).
+                ((DelegateCmdBase)OkCmd).RaiseCanExecuteChanged(this);
             }
         }
 
