@@ -39,7 +39,7 @@ namespace Telvanex.VideoPipeline
         public double FramesPerSecond { get; private set; }
 
         /// <summary>
-        /// The camera delivers ready bitmaps; nothing is processed in software.
+        /// The camera delivers ready bitmaps; only the digital zoom is done in software.
         /// </summary>
         public bool HWImplementationAvailable => true;
         public PipelineSettings Settings { get; }
