@@ -621,6 +621,11 @@ namespace Telvanex.Actions.Print3D
                 await ExecuteAsync(batchItem);
                 Complete(batchItem);
             }
+            catch (OperationCanceledException) when (batchItem.IsCanceled)
+            {
+                // A cancel command ended the item: it stays Canceled and the instruction the
+                // command left (run on, pause or abort) decides what follows.
+            }
             catch (Exception ex)
             {
                 Fail(batchItem, ex, recoveryStrategy);

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Telvanex.Actions.Print3D.Logging;
 using Telvanex.Classes;
 using Telvanex.Classes.Models;
+using Telvanex.CollisionChecking;
 using Telvanex.Settings;
 using Telvanex.Shared.Logging;
 using Telvanex.Shared.Units;
@@ -29,6 +30,17 @@ namespace Telvanex.Actions.Print3D
         private static readonly log4net.ILog logger = LogFactory.GetLogger(typeof(Printing3D));
         private Environment environment;
         private bool useTransformation;
+
+        // The time-out and tip-breathing values of the print jobs: from the settings, changed by parameter files.
+        private string timeOutAction;
+        private string tipBreathingTimeOutAction;
+        private Pressure tipBreathingNegativePressure;
+        private Pressure tipBreathingPositivePressure;
+        private Time tipBreathingNegativePressureHoldTime;
+        private Time tipBreathingPositivePressureHoldTime;
+        private uint tipBreathingMaxConsecutive;
+        private uint tipBreathingMaxPerProbe;
+        private uint tipBreathingMaxPerPrintList;
 
         /// <summary>
         /// Set by the view while it removes jobs, so the selection change does not reload the preview.
@@ -73,6 +85,8 @@ namespace Telvanex.Actions.Print3D
             }
             environment = e;
             MultiUsedFunctions = e.MultiUsedFunctions;
+            var validation = new PrintManager(e);
+            MultiUsedFunctions.ValidateIfStructureIsInSubstrate = item => ValidateStructure(item, e.Worktable, validation.Validate);
             Directory.CreateDirectory(settingsHandler.SystemSettings.PrintDataExportDirectory);
             Description = new Printing3DDescription { DataContext = this };
             CurrentState = "Drop print files into the list and press 'Print'.";
@@ -81,12 +95,17 @@ namespace Telvanex.Actions.Print3D
         protected override void PerformAction(Environment e)
         {
             base.PerformAction(e);
+            IList<string> problems = BatchProcessor.CheckIfActionJobsAreValidForProcessing();
+            if (problems.Count > 0)
+            {
+                throw new System.Exception(string.Join(System.Environment.NewLine, problems));
+            }
             MultiUsedFunctions.IsMappingOrPrintingInProgress?.Invoke(true);
             substrateNameClass.SubstrateEditingEnabled = false;
             try
             {
                 BatchProcessor.StartAsync(BatchRecoveryStrategies.Pause, e.StoringAndRestoringData, MultiUsedFunctions, e.PotentiostatVM,
-                                          _ => MultiUsedFunctions.CleanAndRecheckCollision()).GetAwaiter().GetResult();
+                                          _ => { if (CheckForCollisionBeforePrint) MultiUsedFunctions.CleanAndRecheckCollision(); }).GetAwaiter().GetResult();
             }
             finally
             {
@@ -125,13 +144,58 @@ namespace Telvanex.Actions.Print3D
                     job = printJob;
                 }
                 logger.Info("Job added: " + path);
-                BatchProcessor.Add(job);
+                var batchItem = new BatchItem<PrintJobBase>(job);
+                if (job is BaseParameterPrintJob)
+                {
+                    // The batch, the collision check and the store tell parameter and action jobs by their state.
+                    batchItem.InitialState = job is ActionPrintJob ? BatchItem<PrintJobBase>.States.ActionJob : BatchItem<PrintJobBase>.States.ParameterJob;
+                    batchItem.State = batchItem.InitialState;
+                }
+                BatchProcessor.AddBatchItem(batchItem);
             }
 
             if (CheckForCollisionBeforePrint)
             {
                 MultiUsedFunctions.CollisionCheckFromStart();
             }
+        }
+
+        /// <summary>
+        /// The collision check's first look at an item: action and parameter jobs keep their kind; a
+        /// print job whose start or bounds leave the sample area is not printed, one that validate
+        /// refuses is faulted, any other keeps its initial state.
+        /// </summary>
+        public static ValidationOutcome ValidateStructure(BatchItem<PrintJobBase> item, Worktable.Worktable worktable, System.Action<PrintJobBase> validate)
+        {
+            switch (item.Job)
+            {
+                case ActionPrintJob:
+                    return BatchItem<PrintJobBase>.States.ActionJob;
+                case BaseParameterPrintJob:
+                    return BatchItem<PrintJobBase>.States.ParameterJob;
+            }
+            try
+            {
+                Pos2D start = item.Job.GetStartPos();
+                IList<MoveInstruction> moves = item.Job.GetMoveInstructions();
+                // A file that could not be read has nothing to place: validate reports its error.
+                if (item.Job.ErrorException == null && moves.Count > 0)
+                {
+                    Length minX = Length.FromMicrometer(moves.Min(m => m.X)), maxX = Length.FromMicrometer(moves.Max(m => m.X));
+                    Length minY = Length.FromMicrometer(moves.Min(m => m.Y)), maxY = Length.FromMicrometer(moves.Max(m => m.Y));
+                    var corners = new[] { start, start.Translate(minX, minY), start.Translate(minX, maxY), start.Translate(maxX, minY), start.Translate(maxX, maxY) };
+                    if (!corners.All(worktable.IsStagePosInSampleArea))
+                    {
+                        return BatchItem<PrintJobBase>.States.NotInPrintingArea;
+                    }
+                }
+                validate(item.Job);
+            }
+            catch (System.Exception ex)
+            {
+                return new ValidationOutcome(BatchItem<PrintJobBase>.States.FaultedUnprocessed, ex);
+            }
+            return item.InitialState;
         }
 
         /// <summary>
@@ -219,11 +283,10 @@ namespace Telvanex.Actions.Print3D
                 printLogger.VoxelAdded += printJob.Preview3DVM.UpdateLatestVoxel;
             }
 
-            Printer3DSettingsV1 s = settingsHandler.InstrumentSettings.Printer3DSettings;
-            printJob.UpdateTimeoutConfiguration(TimeOutDuration.QuantifiedValue, CreateTimeOutAction(s.TimeOutAction),
-                TipBreathingTimeOutDuration.QuantifiedValue, CreateTimeOutAction(s.TipBreathingTimeoutAction),
-                s.TipBreathingNegativePressure, s.TipBreathingPositivePressure, s.TipBreathingNegativePressureHoldTime,
-                s.TipBreathingPositivePressureHoldTime, s.TipBreathingMaxConsecutive, s.TipBreathingMaxPerProbe, s.TipBreathingMaxPerPrintList);
+            printJob.UpdateTimeoutConfiguration(TimeOutDuration.QuantifiedValue, CreateTimeOutAction(timeOutAction),
+                TipBreathingTimeOutDuration.QuantifiedValue, CreateTimeOutAction(tipBreathingTimeOutAction),
+                tipBreathingNegativePressure, tipBreathingPositivePressure, tipBreathingNegativePressureHoldTime,
+                tipBreathingPositivePressureHoldTime, tipBreathingMaxConsecutive, tipBreathingMaxPerProbe, tipBreathingMaxPerPrintList);
             deviceManager.Bot.SetBuffer5Mode(PPI.Buffer5Mode.TrackingBuffer5Data);
             try
             {
@@ -276,6 +339,15 @@ namespace Telvanex.Actions.Print3D
             if (p.IsPresentInFile(nameof(p.MuteAfterStageMotion))) MuteAfterStageMotion.QuantifiedValue = p.MuteAfterStageMotion;
             if (p.IsPresentInFile(nameof(p.TimeoutDuration))) TimeOutDuration.QuantifiedValue = p.TimeoutDuration;
             if (p.IsPresentInFile(nameof(p.TipBreathingTimeoutDuration))) TipBreathingTimeOutDuration.QuantifiedValue = p.TipBreathingTimeoutDuration;
+            if (p.IsPresentInFile(nameof(p.TimeoutActionString))) timeOutAction = p.TimeoutActionString;
+            if (p.IsPresentInFile(nameof(p.TipBreathingTimeoutActionString))) tipBreathingTimeOutAction = p.TipBreathingTimeoutActionString;
+            if (p.IsPresentInFile(nameof(p.PressureNegative))) tipBreathingNegativePressure = p.PressureNegative;
+            if (p.IsPresentInFile(nameof(p.PressurePositive))) tipBreathingPositivePressure = p.PressurePositive;
+            if (p.IsPresentInFile(nameof(p.NegativePressureHoldTime))) tipBreathingNegativePressureHoldTime = Time.FromSeconds(p.NegativePressureHoldTime.TotalSeconds);
+            if (p.IsPresentInFile(nameof(p.PositivePressureHoldTime))) tipBreathingPositivePressureHoldTime = Time.FromSeconds(p.PositivePressureHoldTime.TotalSeconds);
+            if (p.IsPresentInFile(nameof(p.MaxConsecutiveTipBreaths))) tipBreathingMaxConsecutive = p.MaxConsecutiveTipBreaths;
+            if (p.IsPresentInFile(nameof(p.MaxPerProbeTipBreaths))) tipBreathingMaxPerProbe = p.MaxPerProbeTipBreaths;
+            if (p.IsPresentInFile(nameof(p.MaxPerPrintListTipBreaths))) tipBreathingMaxPerPrintList = p.MaxPerPrintListTipBreaths;
         }
 
         protected override void InitFields()
@@ -300,6 +372,15 @@ namespace Telvanex.Actions.Print3D
             WaitTimeBeforeApproach = new QuantifiedValueTime("Wait Time Before Approach", s.WaitTimeBeforeApproach, Printer3DSettingsV1.WaitTimeRange);
             TimeOutDuration = new QuantifiedValueTime("Time Out Duration", s.TimeOutDuration, Printer3DSettingsV1.TimeOutRange);
             TipBreathingTimeOutDuration = new QuantifiedValueTime("Tip Breathing Time Out Duration", s.TipBreathingTimeOutDuration, Printer3DSettingsV1.TimeOutRange);
+            timeOutAction = s.TimeOutAction;
+            tipBreathingTimeOutAction = s.TipBreathingTimeoutAction;
+            tipBreathingNegativePressure = s.TipBreathingNegativePressure;
+            tipBreathingPositivePressure = s.TipBreathingPositivePressure;
+            tipBreathingNegativePressureHoldTime = s.TipBreathingNegativePressureHoldTime;
+            tipBreathingPositivePressureHoldTime = s.TipBreathingPositivePressureHoldTime;
+            tipBreathingMaxConsecutive = s.TipBreathingMaxConsecutive;
+            tipBreathingMaxPerProbe = s.TipBreathingMaxPerProbe;
+            tipBreathingMaxPerPrintList = s.TipBreathingMaxPerPrintList;
         }
 
         protected override void UpdateTimeOutSummary(object sender, System.EventArgs e)

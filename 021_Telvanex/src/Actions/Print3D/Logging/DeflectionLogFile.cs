@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 
 namespace Telvanex.Actions.Print3D.Logging
 {
@@ -25,6 +26,14 @@ namespace Telvanex.Actions.Print3D.Logging
         public static string GetLogFileName(DateTime startTime, string printStructureName)
         {
             return startTime.ToString(FileDateFormat) + "_" + printStructureName + Suffix;
+        }
+
+        /// <summary>
+        /// Names the file after the job's export name, as <see cref="VoxelLogFile"/> does.
+        /// </summary>
+        public override void ChangeExportPath(DateTime startTime, string printStructureName)
+        {
+            ExportPath = Path.Combine(ExportDirectory, GetLogFileName(startTime, printStructureName));
         }
 
         public override void Append(PrintTick tick, Voxel voxel)
