@@ -31,7 +31,7 @@ namespace Telvanex.Actions.Print3D
         private Environment environment;
         private bool useTransformation;
 
-        // The time-out and tip-breathing values of the print jobs: from the settings, changed by parameter files.
+        // The time-out and tip-breathing values of the print jobs (see PerformAction and ApplyParameters).
         private string timeOutAction;
         private string tipBreathingTimeOutAction;
         private Pressure tipBreathingNegativePressure;
@@ -100,6 +100,17 @@ namespace Telvanex.Actions.Print3D
             {
                 throw new System.Exception(string.Join(System.Environment.NewLine, problems));
             }
+            // Each batch starts from the settings; its parameter files change what follows them.
+            Printer3DSettingsV1 s = settingsHandler.InstrumentSettings.Printer3DSettings;
+            timeOutAction = s.TimeOutAction;
+            tipBreathingTimeOutAction = s.TipBreathingTimeoutAction;
+            tipBreathingNegativePressure = s.TipBreathingNegativePressure;
+            tipBreathingPositivePressure = s.TipBreathingPositivePressure;
+            tipBreathingNegativePressureHoldTime = s.TipBreathingNegativePressureHoldTime;
+            tipBreathingPositivePressureHoldTime = s.TipBreathingPositivePressureHoldTime;
+            tipBreathingMaxConsecutive = s.TipBreathingMaxConsecutive;
+            tipBreathingMaxPerProbe = s.TipBreathingMaxPerProbe;
+            tipBreathingMaxPerPrintList = s.TipBreathingMaxPerPrintList;
             MultiUsedFunctions.IsMappingOrPrintingInProgress?.Invoke(true);
             substrateNameClass.SubstrateEditingEnabled = false;
             try
@@ -372,15 +383,6 @@ namespace Telvanex.Actions.Print3D
             WaitTimeBeforeApproach = new QuantifiedValueTime("Wait Time Before Approach", s.WaitTimeBeforeApproach, Printer3DSettingsV1.WaitTimeRange);
             TimeOutDuration = new QuantifiedValueTime("Time Out Duration", s.TimeOutDuration, Printer3DSettingsV1.TimeOutRange);
             TipBreathingTimeOutDuration = new QuantifiedValueTime("Tip Breathing Time Out Duration", s.TipBreathingTimeOutDuration, Printer3DSettingsV1.TimeOutRange);
-            timeOutAction = s.TimeOutAction;
-            tipBreathingTimeOutAction = s.TipBreathingTimeoutAction;
-            tipBreathingNegativePressure = s.TipBreathingNegativePressure;
-            tipBreathingPositivePressure = s.TipBreathingPositivePressure;
-            tipBreathingNegativePressureHoldTime = s.TipBreathingNegativePressureHoldTime;
-            tipBreathingPositivePressureHoldTime = s.TipBreathingPositivePressureHoldTime;
-            tipBreathingMaxConsecutive = s.TipBreathingMaxConsecutive;
-            tipBreathingMaxPerProbe = s.TipBreathingMaxPerProbe;
-            tipBreathingMaxPerPrintList = s.TipBreathingMaxPerPrintList;
         }
 
         protected override void UpdateTimeOutSummary(object sender, System.EventArgs e)
