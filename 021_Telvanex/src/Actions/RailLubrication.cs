@@ -42,6 +42,7 @@ namespace Telvanex.Actions
         private const int SleepTime = 5000;
         private const int UpdateInterval = 5000;
         private XmlDocument globalSettingsDocument;
+        private string globalSettingsPath;
         /// <summary>
         /// Static and created only once. The static WriteXml depends on it, so PrepareUI must have
         /// run first.
@@ -70,6 +71,7 @@ namespace Telvanex.Actions
             if (globalSettingsDocument == null)
             {
                 globalSettingsDocument = e.Settings.GetGlobalSettingsDocument();
+                globalSettingsPath = e.Settings.GetGlobalSettingsPath();
             }
 
             ceresSerialNumber = e.Settings.SystemSettings.CERESSerialNumber;
@@ -158,12 +160,12 @@ namespace Telvanex.Actions
             
             logger.Debug($"Writing the rail lubrication info into settings.xml");
             // The date is saved only after a complete run that was not aborted.
-            WriteXml(globalSettingsDocument);
+            WriteXml(globalSettingsDocument, globalSettingsPath);
 
             CurrentState = "Done";
         }
 
-        public static void WriteXml(XmlDocument globalSettingsDocument)
+        public static void WriteXml(XmlDocument globalSettingsDocument, string configPath)
         {
             // The root node must already exist. The lubrication node is created under it when it
             // is missing.
@@ -203,7 +205,6 @@ namespace Telvanex.Actions
 
             railLubricationSettingsNode.InnerXml = innerXmlSb.ToString();
 
-            var configPath = globalSettingsDocument.BaseURI.Substring("file:///".Length);
             using (var xtw = System.Xml.XmlWriter.Create(configPath, new System.Xml.XmlWriterSettings() { Indent = true }))
             {
                 globalSettingsDocument.WriteTo(xtw);

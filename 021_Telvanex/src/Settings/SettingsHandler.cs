@@ -82,6 +82,14 @@ namespace Telvanex.Settings
             return this.globalSettingsDoc;
         }
 
+        /// <summary>
+        /// The file the global settings document is written to, whether or not it existed at start.
+        /// </summary>
+        public string GetGlobalSettingsPath()
+        {
+            return this.globalSettingsPath;
+        }
+
         public XmlDocument GetUserSettingsDocument()
         {
             return this.userSettingsDoc;

@@ -287,7 +287,8 @@ namespace Telvanex.Settings
         /// <summary>
         /// The reader must start on the SystemSettings start tag. Each value element must hold
         /// exactly one text node: the first EnforceRead moves onto the text, and the second moves
-        /// onto the end tag that ReadEndElement consumes.
+        /// onto the end tag that ReadEndElement consumes. The serial (CERES) is read as element
+        /// content, so it may also be empty.
         /// </summary>
         public void ReadXml(XmlReader reader) {
             ConsumeHeader(reader);
@@ -315,10 +316,8 @@ namespace Telvanex.Settings
                         break;
 
                     case CERESSerialNumberTag:
-                        reader.EnforceRead();
-                        CERESSerialNumber = reader.Value;
-                        reader.EnforceRead();
-                        reader.ReadEndElement();
+                        // An empty serial is written as <CERES />, which has no text node.
+                        CERESSerialNumber = reader.ReadElementContentAsString();
                         break;
 
                     case PDBServerURLTag:

@@ -9,7 +9,7 @@ namespace Telvanex.StatusManager
     /// <summary>
     /// Status of one device in the status bar: its state and its open messages. An error message
     /// puts the device into Faulted, or into Fatal when the program cannot run without it; resolving
-    /// the last warning or error returns it to Running.
+    /// the last warning returns it to Running. A faulted device runs again only through its device step.
     /// </summary>
     public class DeviceStatus : IStatusMessageContainer, INotifyPropertyChanged
     {
@@ -52,7 +52,7 @@ namespace Telvanex.StatusManager
                 Dispatch(() =>
                 {
                     Messages.Remove(msg);
-                    if (msg.Resolved && (State == ComponentState.Faulted || State == ComponentState.Warning)
+                    if (msg.Resolved && State == ComponentState.Warning
                         && !Messages.Any(m => m.MessageType == MessageType.Error || m.MessageType == MessageType.Warning))
                         State = ComponentState.Running;
                 });
