@@ -49,8 +49,8 @@ namespace Telvanex.Tests
             {
                 Patterns = { new Pattern("Substrate", new Rectangle(new Size2D(Length.FromMillimeter(20), Length.FromMillimeter(20)))) { Position = new PlatePos2D(30, 30) } }
             });
+            worktable.LeftPlate = new EmptyPlate();
             worktable.RightPlate = plate;
-            worktable.Init();
             Pos2D center = worktable.GetAbsolutePosition(plate, new PlatePos2D(30, 30));
             var reader = new PrintStructureFileReader(worktable);
             BatchItem<PrintJobBase> Item(string name, double reachUm)
