@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Lanlefen;
 using NUnit.Framework;
 using Telvanex.Classes;
 using Telvanex.Devices;
@@ -18,14 +17,6 @@ namespace Telvanex.Tests
     [NonParallelizable]
     public class ToolsTests
     {
-        private static readonly Guid ZalneVikGuid = new Guid("58D07210-27C1-11DD-BD0B-0800200C9A66");
-
-        [TearDown]
-        public void TearDown()
-        {
-            UsbBoards.Detach(ZalneVikGuid);
-        }
-
         /// <summary>
         /// The pressure controller's driver is found by discovery (SollaNo and ZalneVik live in
         /// namespaces under Telvanex.Drivers) and chosen by the layout's default version, as
@@ -34,7 +25,6 @@ namespace Telvanex.Tests
         [Test]
         public void WashStepPressureReachesTheDiscoveredPressureController()
         {
-            UsbBoards.Attach(ZalneVikGuid, new ZalneVikBoard());
             var drivers = DllLoader.LoadDrivers<IPressureControllerDriver>();
             Assert.That(drivers.Select(d => d.GetVersionOfPressureController()), Is.EquivalentTo(new[] { "MFCS2", "MFCS3" }));
             using var pctrl = drivers.Single(d => d.GetVersionOfPressureController() == "MFCS2");
