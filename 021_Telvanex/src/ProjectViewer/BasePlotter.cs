@@ -230,12 +230,15 @@ namespace Telvanex.ProjectViewer
             }
         }
 
-        /// <summary> The pixel points of two components of a phase, y turned to count from the top. </summary>
+        /// <summary>
+        /// The pixel points of two components of a phase, y counting upwards as the analyser gives it: the
+        /// renderer turns curves, special points and offset lines alike to count from the top.
+        /// </summary>
         protected List<Point> DrawPhase(SharpPhase phase, PhaseComponent component)
         {
             List<double> h = component.HasFlag(PhaseComponent.tValues) ? phase.tValues : phase.xValues;
             List<double> v = component.HasFlag(PhaseComponent.yValues) ? phase.yValues : phase.xValues;
-            return h.Zip(v, (a, b) => new Point(a, plotRendererSize.Height - b)).ToList();
+            return h.Zip(v, (a, b) => new Point(a, b)).ToList();
         }
 
         /// <summary> Legend name of the n-th curve of a phase, e.g. "Approach 2". </summary>
