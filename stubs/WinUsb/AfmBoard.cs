@@ -3,7 +3,7 @@
 // with the payload AfmController reads, from the state it keeps:
 // - the three stage axes (X, Y, Z): initialised by the init command (homing to 0), ranges 0..150, 0..150, 0..50
 //   in the callers' unit, moves that run at the given speed (busy until the target is reached, stoppable);
-// - the AFM mode (idle/scripting), the script slots and a ring of samples that runs at the scripting rate
+// - the AFM mode (idle/scripting), the script slots (emptied on entering scripting) and a ring of samples that runs at the scripting rate
 //   (a run script gives, per action, samples tagged with its script and action id, then a script-id-0 sample);
 // - the print list: points added (up to its free space), processed once the list runs, moving the stage to each;
 // - the motion controller's retract handshake, the probe, the ADC values;
@@ -104,6 +104,11 @@ namespace Lanlefen
                     break;
 
                 case PrinterCommand.AfmStateControl:
+                    // Scripting is entered with empty script slots, so the first script stored takes slot 1.
+                    if (payload[0] != mode && (payload[0] == 2 || payload[0] == 4))
+                    {
+                        scripts.Clear();
+                    }
                     mode = payload[0];
                     break;
                 case PrinterCommand.AfmStateRequest:
