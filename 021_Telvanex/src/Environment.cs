@@ -283,7 +283,7 @@ namespace Telvanex
             // later does not affect these models.
             this.potentialOscilloscopeModel = new OscilloscopeModel(this.samplingFrequency / 8);
             this.temperatureControllerOscilloscopeModel = new OscilloscopeModel(1);
-            this.PotentiostatVM = new PotentiostatToolVM(this.Settings.GetGlobalSettingsDocument(), this.potentialOscilloscopeModel, this.EnvironmentModel);
+            this.PotentiostatVM = new PotentiostatToolVM(this.Settings.GetGlobalSettingsDocument(), this.Settings.GetGlobalSettingsPath(), this.potentialOscilloscopeModel, this.EnvironmentModel);
 
             this.Worktable = new Worktable.Worktable(this);
             this.StoringAndRestoringData = new StoringAndRestoringData();

@@ -181,7 +181,7 @@ namespace Telvanex
                 var oscilloscopeModel = new OscilloscopeModel(env.samplingFrequency);
                 // The view model is replaced on every such arrival. The tool is added only if the
                 // new view model finds a device.
-                env.PotentiostatVM = new PotentiostatToolVM(env.Settings.GetGlobalSettingsDocument(), oscilloscopeModel, env.EnvironmentModel);
+                env.PotentiostatVM = new PotentiostatToolVM(env.Settings.GetGlobalSettingsDocument(), env.Settings.GetGlobalSettingsPath(), oscilloscopeModel, env.EnvironmentModel);
                 if (env.PotentiostatVM.IsPotentiostatPresent)
                 {
                     Canvas canvas = new Canvas { Children = { new Path() { Data = rsDict["iconThunderG"] as Geometry } }, Height = 35, Width = 30 };

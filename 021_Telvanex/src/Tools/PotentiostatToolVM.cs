@@ -31,6 +31,7 @@ namespace Telvanex.Tools
         #region Data Members
 
         private XmlDocument GlobalSettingsDocument;
+        private readonly string globalSettingsPath;
         private readonly string potentiostatTag = "potentiostatTag";
         private readonly string printSolutionTag = "printSolutionTag";
         private readonly string potentiostatCellOnTag = "potentiostatCellOn";
@@ -843,8 +844,9 @@ namespace Telvanex.Tools
         #endregion
         #region Constructor
 
-        public PotentiostatToolVM(XmlDocument globalSettingsDocument, OscilloscopeModel potentialOscilloscopeModel, EnvironmentModel environmentModel)
+        public PotentiostatToolVM(XmlDocument globalSettingsDocument, string globalSettingsPath, OscilloscopeModel potentialOscilloscopeModel, EnvironmentModel environmentModel)
         {
+            this.globalSettingsPath = globalSettingsPath;
             this.ComboboxItems = EnumHelper.ToList(typeof(PrintingSolutions));
 
             if (environmentModel.Flavor != SoftwareFlavor.Development)
@@ -1000,10 +1002,8 @@ namespace Telvanex.Tools
             // written above.
             potNode.InnerXml = builder.ToString();
 
-            //we remove the first 8 characters (the "file:///" prefix) from the base URI
-            var filePathD = globalSettingsDocument.BaseURI.Substring(8);
             //gets an xml writer  
-            using (var writer = XmlWriter.Create(filePathD, new XmlWriterSettings() { Indent = true }))
+            using (var writer = XmlWriter.Create(this.globalSettingsPath, new XmlWriterSettings() { Indent = true }))
             {
                 //writes to file 
                 globalSettingsDocument.WriteTo(writer);
