@@ -8,7 +8,8 @@ namespace Telvanex.Base.Plates
 	/// <summary>
 	/// Loads the plates the control software offers: the empty plate holder, the plate files shipped
 	/// with the program (ShippedPlatesDirectory) and those the plate editor saved into
-	/// CustomPlatesDirectory. A plate file of type Probe opens as a ProbePlate.
+	/// CustomPlatesDirectory, which replace shipped ones of the same name. A plate file of type
+	/// Probe opens as a ProbePlate.
 	/// </summary>
 	public class PlateLoader
 	{
@@ -44,7 +45,10 @@ namespace Telvanex.Base.Plates
 					{
 						IPlate plate = UserPlate.Open(file);
 						plate = plate.Type == PlateType.Probe ? new ProbePlate((UserPlate)plate) : plate;
-						(plate.Type == PlateType.Debug ? DebugPlates : plates).Add(plate);
+						// A plate saved into CustomPlatesDirectory replaces the shipped one of its name.
+						var list = plate.Type == PlateType.Debug ? DebugPlates : plates;
+						list.RemoveAll(p => p.Name == plate.Name);
+						list.Add(plate);
 					}
 					catch (Exception e)
 					{
