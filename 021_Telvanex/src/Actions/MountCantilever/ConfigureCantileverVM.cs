@@ -155,9 +155,6 @@ namespace Telvanex.Actions.MountCantilever
         {
             HasError = false;
             bool hasGeometry = barcode.BarcodeDataVersion == "1";
-            SelectedAfmCantilever = new AfmCantilever(hasGeometry ? Length.FromMicrometer(barcode.Length) : null,
-                                                      hasGeometry ? Length.FromMicrometer(barcode.Width) : null,
-                                                      barcode.CantileverName, barcode.IontipId, barcode.LanlefenSerialNumber.ToString());
             var meta = hasGeometry
                 ? new[] { Node("Manufacturer", barcode.Manufacturer), Node("SpringConstant", barcode.SpringConstant, "N/m"),
                           Node("ResonanceAirFrequency", barcode.ResonanceAirFrequency, "Hz"), Node("ResonanceLiquidFrequency", barcode.ResonanceLiquidFrequency, "Hz"),
@@ -174,6 +171,10 @@ namespace Telvanex.Actions.MountCantilever
             {
                 LoadCantileverImage(hasGeometry ? barcode.ServerPath : null);
             }
+            // Set last: it enables OK, and the step stores the image and data only if they are there by then.
+            SelectedAfmCantilever = new AfmCantilever(hasGeometry ? Length.FromMicrometer(barcode.Length) : null,
+                                                      hasGeometry ? Length.FromMicrometer(barcode.Width) : null,
+                                                      barcode.CantileverName, barcode.IontipId, barcode.LanlefenSerialNumber.ToString());
             CurrentState = "Probe " + barcode.IontipId + " scanned.";
         }
 
