@@ -49,6 +49,7 @@ namespace Telvanex.Devices
             }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveSettings)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TargetLens)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(List)));
         }
 
         public void SetActualLensMagnification(LensInfo lensInfo, double? actualMagnification) => activeSettings.SetActualLensMagnification(lensInfo, actualMagnification);
