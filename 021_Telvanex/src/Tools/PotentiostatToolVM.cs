@@ -143,7 +143,20 @@ namespace Telvanex.Tools
             {OscillatorZoomFactor.X50, "x50" },
         };
 
-        public List<OscillationInfo> OscInfo { get { return oscInfo; } set { oscInfo = value; NotifyPropertyChanged(nameof(this.OscInfo)); } }
+        /// <summary>
+        /// The menu (MenuInfo) is read again only when the curves came or went, not on every batch.
+        /// </summary>
+        public List<OscillationInfo> OscInfo
+        {
+            get { return oscInfo; }
+            set
+            {
+                bool curvesChanged = oscInfo?.Count != value?.Count;
+                oscInfo = value;
+                NotifyPropertyChanged(nameof(this.OscInfo));
+                if (curvesChanged) NotifyPropertyChanged(nameof(MenuInfo));
+            }
+        }
         public List<OscCoordSys> LeftData
         {
             get

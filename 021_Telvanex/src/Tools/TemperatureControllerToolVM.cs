@@ -76,8 +76,14 @@ namespace Telvanex.Tools
             get => oscInfo;
             set
             {
+                // The menu is read again only when the curves came or went, not on every batch.
+                bool curvesChanged = oscInfo?.Count != value?.Count;
                 oscInfo = value;
                 NotifyPropertyChanged("OscInfo");
+                if (curvesChanged)
+                {
+                    NotifyPropertyChanged(nameof(MenuInfo));
+                }
             }
         }
 
