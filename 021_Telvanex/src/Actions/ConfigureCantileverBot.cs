@@ -108,7 +108,10 @@ namespace Telvanex.Actions
             // the default view shows the status meanwhile.
             if (scanTask != null && !scanTask.IsCompleted)
             {
-                Description = new DefaultDescription() { DataContext = this };
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    Description = new DefaultDescription() { DataContext = this };
+                });
                 CurrentState = "Shutting down the reader...";
                 scanTask.Wait();
                 CurrentState = string.Empty;

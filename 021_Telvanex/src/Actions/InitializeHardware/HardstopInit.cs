@@ -39,7 +39,9 @@ namespace Telvanex.Actions.InitializeHardware
             }
 
             BackDescriptionHeader = "Remove all objects from the worktable and close the lid. The stage and the head will move over their full range.";
-            AskUser("Start", new HardstopInitDescription { DataContext = this });
+            // PerformAction runs on the thread pool, so the view is built on the UI thread.
+            var view = System.Windows.Application.Current.Dispatcher.Invoke(() => new HardstopInitDescription { DataContext = this });
+            AskUser("Start", view);
             CurrentState = "Initializing the axes...";
             e.DeviceManager.Bot.InitializeStage();
             stateInfo.AxesInitialized = true;
