@@ -17,7 +17,7 @@ namespace Telvanex.Actions
         {
             base.PrepareUI(e);
             CurrentState = "Wash the head nose with the wash tool, then press OK.";
-            e.ToolPool.GetTool<WashUtensil>().Show();
+            e.ToolPool.GetTool<WashUtensil>().ShowForNoseCleaning();
         }
 
         protected override void ResetUI(Environment e)

@@ -53,6 +53,15 @@ namespace Telvanex.Tools
             }
         }
 
+        /// <summary>
+        /// Opens the tool with the nose-cleaning steps (A1, A2, A3) in place of the user's list.
+        /// </summary>
+        internal void ShowForNoseCleaning()
+        {
+            Show();
+            washTool.InitializeWashStepsForNoseCleaning();
+        }
+
         internal override DraggableContainer GetVisual()
         {
             // Each visual is new, but all share one view model, so the step list survives.
