@@ -34,6 +34,24 @@ namespace Telvanex.Tests
         }
 
         /// <summary>
+        /// The default plates of a new machine's plate settings are both shipped and distinct: the
+        /// printing chamber on the left, the probe holder on the right.
+        /// </summary>
+        [Test]
+        public void ShippedPlatesGiveDistinctDefaultsOnEachSide()
+        {
+            var loader = new PlateLoader();
+            Assert.That(loader.Init(), Is.Empty);
+            var settings = new PlateSettingsV1();
+
+            var left = loader.LeftPlates.Single(p => p.Name == settings.LeftPlateName);
+            var right = loader.RightPlates.Single(p => p.Name == settings.RightPlateName);
+
+            Assert.That(left, Is.Not.SameAs(right));
+            Assert.That(left.IsPrintingChamberPlate, Is.True);
+        }
+
+        /// <summary>
         /// A version-2 barcode carries no length or width, so the probe it gives sets none and the
         /// active cantilever keeps its own.
         /// </summary>
