@@ -59,10 +59,12 @@ namespace Telvanex.ProjectViewer
             Loaded += OnLoaded;
         }
 
-        /// <summary> Follows the renderer's size; the first size plots the contents set before it. </summary>
+        /// <summary> Takes the renderer's size (its first SizeChanged came before Loaded), plots the contents and follows the size. </summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             Loaded -= OnLoaded;
+            plotRendererSize = plotRenderer.RenderSize;
+            Queue(WorkerTasks.ChangeContents);
             plotRenderer.SizeChanged += (s, a) =>
             {
                 plotRendererSize = a.NewSize;
