@@ -48,8 +48,11 @@ namespace Telvanex.ProjectViewer
             get { return oscInfo; }
             private set 
             { 
+                // The menu is read again only when the curves came or went, not on every batch.
+                bool curvesChanged = oscInfo?.Count != value?.Count;
                 oscInfo = value;
                 Notify();
+                if (curvesChanged) Notify(nameof(MenuInfo));
             }
         }
 
