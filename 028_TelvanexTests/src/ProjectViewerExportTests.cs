@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CurveAnalysisAPI;
 using NUnit.Framework;
+using Telvanex.Controls.Dialogs;
 using Telvanex.Data;
 using Telvanex.Export;
 using Telvanex.ProjectViewer;
@@ -158,6 +159,24 @@ namespace Telvanex.Tests
             Assert.That(Reload(curveId).TypeHint, Is.EqualTo(DBTypesExtension.ProtoResultType.AcqCol));
             Assert.That(group.TypeHint, Is.EqualTo(DBTypesExtension.ProtoResultType.Empty));
             Assert.That(group.Childs.Select(c => c.TypeHint), Is.EqualTo(new[] { DBTypesExtension.ProtoResultType.AcqCol }));
+        }
+
+        [Test]
+        public void GroupExportWritesEachChildsFiles()
+        {
+            // As the export dialog does: each child goes to the registered format that supports it.
+            var spec = ExportManager.ExportFormats.OfType<SpecExportInfo>().FirstOrDefault();
+            if (spec == null)
+                ExportManager.RegisterExportInfo(spec = new SpecExportInfo());
+            spec.IsExportActive = true;
+            spec.SpecOps = SpecExportOptions.Time;
+            var helper = new ResultToDBHelper(new DBConnector(folder, false));
+            int groupId = helper.SaveEmptyGroup().Id;
+            int[] ids = Enumerable.Range(0, 2).Select(_ => helper.SaveResult(new SWResultWrapper { AcqCol = ForceCurve() }, groupId, null).Id).ToArray();
+
+            new GroupExportInfo().Export(Reload(groupId), folder, "group");
+
+            Assert.That(ids.Select(id => File.Exists(Path.Combine(folder, $"Group{groupId}", $"{id}.time.csv"))), Is.All.True);
         }
 
         [Test]

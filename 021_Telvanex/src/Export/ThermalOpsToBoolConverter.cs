@@ -10,13 +10,13 @@ namespace Telvanex.Export
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
       // Checked when the bound options contain the flag given as the converter parameter.
-      return ((ThermalExportOptions)value).HasFlag((ThermalExportOptions)parameter);
+      target = (ThermalExportOptions)value;
+      return target.HasFlag((ThermalExportOptions)parameter);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-      // Flips the parameter flag in this converter's own state, which all check boxes using this
-      // resource share.
+      // Flips the parameter flag in the options last read from the binding.
       target ^= (ThermalExportOptions)parameter;
       return target;
     }

@@ -39,13 +39,13 @@ namespace Telvanex.Controls.Dialogs
                     // group with nothing to export leaves no empty folder.
                     if (outputDir == null)
                     {
-                        // For example, group Id 42 under "out" gives "out/Group42". Every child is
-                        // written there with the same base file name.
+                        // For example, group Id 42 under "out" gives "out/Group42". Each child's files
+                        // are named by its own Id there.
                         outputDir = Path.Combine(directory, $"Group{dBResult.InnerResult.Id}");
                         Directory.CreateDirectory(outputDir);
                     }
 
-                    exportHandler.Export(child, outputDir, baseFileName);
+                    exportHandler.Export(child, outputDir, child.InnerResult.Id.ToString());
                 }
             }
         }
