@@ -138,6 +138,42 @@ public class BotTests
         }
     }
 
+    /// <summary>Align Beam: the beam centre from the head configuration lies where Bot accepts it (0..1000 µm).</summary>
+    [Test]
+    public void BotDriverReadsTheLaserCentreFromTheHeadConfiguration()
+    {
+        var bot = new BotDriver(ex => { }, null);
+        try
+        {
+            var (x, y) = bot.ReadLaserCenterPos();
+            Assert.That(new[] { x, y }, Has.All.GreaterThan(0f).And.LessThan(1000f));
+        }
+        finally
+        {
+            bot.Close();
+        }
+    }
+
+    /// <summary>Drop Probe, then Grip Probe: opening and closing the gripper mounts a probe again.</summary>
+    [Test]
+    public void ProbeIsPresentAgainOnceTheGripperClosesAfterADrop()
+    {
+        var bot = new BotDriver(ex => { }, null);
+        try
+        {
+            bot.ReleaseProbe();
+            Assert.That(bot.IsProbePresent().Item1, Is.False);
+
+            bot.GripperControl(true);
+            bot.GripperControl(false);
+            Assert.That(bot.IsProbePresent().Item1, Is.True);
+        }
+        finally
+        {
+            bot.Close();
+        }
+    }
+
     [Test]
     public void BarcodeParsesVersionOneAndTwoAndRefusesMalformed()
     {

@@ -1,12 +1,19 @@
 // Stand-in for the main controller board (USB VID_1CBE&PID_0003) behind WinUsbDriver. It answers the
 // frames CmdDispatcher sends, [size:int16][cmdId:int16][payload], with [size:int16][cmdId:int16][error:int32][payload],
 // with the payload AfmController reads, from the state it keeps:
-// - the three stage axes (X, Y, Z): initialised by the init command (homing to 0), ranges 0..150, 0..150, 0..50
-//   in the callers' unit, moves that run at the given speed (busy until the target is reached, stoppable);
+// - the three stage axes (X, Y, Z): initialised by the init command (X and Y homing to 0, Z to the top of its range,
+//   where it also starts), ranges 0..150, 0..150, 0..50 in the callers' unit, moves that run at the given speed
+//   (busy until the target is reached, stoppable);
 // - the AFM mode (idle/scripting), the script slots (emptied on entering scripting) and a ring of samples that runs at the scripting rate
 //   (a run script gives, per action, samples tagged with its script and action id, then a script-id-0 sample);
 // - the print list: points added (up to its free space), processed once the list runs, moving the stage to each;
-// - the motion controller's retract handshake, the probe, the ADC values;
+// - the motion controller's retract handshake; the probe, released by the auto release and present once the gripper closes;
+// - the ADC values (the laser's photodiode halves): both inside the laser-signal check's range with the probe free,
+//   the deflection (ADC1 - ADC0) / (ADC1 + ADC0) rising as Z goes below the contact height;
+// - the head memory (ReadFlash/WriteFlash), holding a valid head configuration block (HeadCfg's layout, version 4);
+// - the three aligner motors' positions (LaserX, LaserY, Mirror) and versions; a mirror sweep over the mirror's range,
+//   records (score, position, photodiode) peaking at the kept mirror optimum, leaving the mirror at the end of the sweep;
+// - the humidity sensor (temperature, humidity) and the I/O counters (frames received and answered);
 // - the updater's jobs: version info, writing files (firmware image, CRC reference), reboot.
 // Other commands are acknowledged without error or payload. Its identity texts are fixed.
 using System.Diagnostics;
@@ -27,9 +34,16 @@ namespace Lanlefen
         private const int RingSize = 256;
         private const int SamplesPerAction = 3;
         private const int PrintListSize = 64;
+        private const int HeadMemorySize = 256;
+        private const float MirrorRange = 2000;
+        private const float MirrorSweepStep = 50;
+        /// <summary>ADC counts the deflection moves per µm the stage goes below the contact height.</summary>
+        private const double CountsPerMicrometer = 2000;
 
         private readonly List<byte> fileBuffer = new List<byte>();
-        private readonly Axis[] axes = { new Axis(150), new Axis(150), new Axis(50) };
+        private readonly Axis[] axes = { new Axis(150, 0), new Axis(150, 0), new Axis(50, 50) };
+        private readonly float[] motors = new float[3];
+        private readonly byte[] headMemory = HeadConfiguration();
         private readonly Dictionary<byte, string> scripts = new Dictionary<byte, string>();
         private readonly Queue<int> scriptStates = new Queue<int>();
         private readonly (int State, float Deflection, double Z)[] ring = new (int, float, double)[RingSize];
@@ -40,6 +54,7 @@ namespace Lanlefen
         private byte mode = (byte)PrinterAfmStateRequestResponse.Idle;
         private bool printListRunning, retractSet;
         private int printListAdded, printListProcessed;
+        private int framesReceived, framesAnswered;
 
         /// <summary>Text GetErrInfo answers (the updater shows it as the version info).</summary>
         public string ErrInfo { get; set; } = "AFM controller stand-in, firmware 0.0";
@@ -51,9 +66,22 @@ namespace Lanlefen
 
         public bool ProbePresent { get; set; } = true;
 
-        /// <summary>What the two ADC channels (the laser's photodiode) read.</summary>
-        public int Adc0 { get; set; }
-        public int Adc1 { get; set; }
+        /// <summary>What the two ADC channels (the laser's photodiode) read with the probe free.</summary>
+        public int Adc0 { get; set; } = 640000;
+        public int Adc1 { get; set; } = 640000;
+
+        /// <summary>Stage Z (callers' unit, mm) below which the probe touches the surface and bends.</summary>
+        public double ContactZ { get; set; } = 10;
+
+        /// <summary>Mirror position [µm] where the beam's reflection is best.</summary>
+        public float MirrorOptimum { get; set; } = 1150;
+
+        /// <summary>Versions GetMotorVersion answers, by motor (LaserX, LaserY, Mirror).</summary>
+        public string[] MotorVersions { get; } = { "Squiggle 1.4", "Squiggle 1.4", "Squiggle 1.4" };
+
+        /// <summary>What the humidity sensor reads: °C and % relative humidity.</summary>
+        public float Temperature { get; set; } = 23.5f;
+        public float Humidity { get; set; } = 41f;
 
         /// <summary>Commands the board refuses, with the error it answers them with (a faulty board).</summary>
         public Dictionary<PrinterCommand, PrinterError> Errors { get; } = new Dictionary<PrinterCommand, PrinterError>();
@@ -65,11 +93,13 @@ namespace Lanlefen
                 var command = (PrinterCommand)BitConverter.ToInt16(frame, 2);
                 var payload = frame.Skip(4).ToArray();
                 var reply = Array.Empty<byte>();
+                framesReceived++;
                 // A refused command does nothing and answers only its error.
                 if (!Errors.TryGetValue(command, out var error))
                 {
                     (reply, error) = Execute(command, payload);
                 }
+                framesAnswered++;
                 return BitConverter.GetBytes((short)(8 + reply.Length))
                     .Concat(BitConverter.GetBytes((short)command))
                     .Concat(BitConverter.GetBytes((int)error))
@@ -147,12 +177,42 @@ namespace Lanlefen
                 case PrinterCommand.CtrlsaReadPosData:
                     return (axes.SelectMany(a => BitConverter.GetBytes((float)a.Position(now))).ToArray(), 0);
                 case PrinterCommand.ReadADCs:
-                    return (BitConverter.GetBytes(Adc0).Concat(BitConverter.GetBytes(Adc1)).ToArray(), 0);
+                    // Pressed below the contact height, the beam moves from channel 0 to channel 1.
+                    int bend = (int)Math.Clamp((ContactZ - axes[2].Position(now)) * 1000 * CountsPerMicrometer, 0, Adc0);
+                    return (BitConverter.GetBytes(Adc0 - bend).Concat(BitConverter.GetBytes(Adc1 + bend)).ToArray(), 0);
                 case PrinterCommand.IsProbePresent:
                     return (new[] { (byte)(ProbePresent ? 1 : 0), (byte)0, (byte)0 }, 0);
                 case PrinterCommand.GripperAutoGrip when payload.Length == 1:
                     ProbePresent = false;
                     break;
+                case PrinterCommand.GripperCtrl when payload[0] == 1:
+                    ProbePresent = true;
+                    break;
+
+                case PrinterCommand.ReadFlash:
+                    return (headMemory.Skip(BitConverter.ToUInt16(payload, 1)).Take(BitConverter.ToUInt16(payload, 3)).ToArray(), 0);
+                case PrinterCommand.WriteFlash:
+                    int at = BitConverter.ToUInt16(payload, 1);
+                    Array.Copy(payload, 5, headMemory, at, Math.Min(BitConverter.ToUInt16(payload, 3), HeadMemorySize - at));
+                    break;
+                case PrinterCommand.SetMotorPostion:
+                    motors[payload[0]] = BitConverter.ToSingle(payload, 1);
+                    break;
+                case PrinterCommand.SetMotor2Postion:
+                    motors[2] = BitConverter.ToSingle(payload, 0);
+                    break;
+                case PrinterCommand.GetMotorPostion:
+                    return (BitConverter.GetBytes(motors[payload[0]]), 0);
+                case PrinterCommand.GetMotor2Position:
+                    return (BitConverter.GetBytes(motors[2]), 0);
+                case PrinterCommand.GetMotorVersion:
+                    return (Encoding.ASCII.GetBytes(MotorVersions[payload[0]]), 0);
+                case PrinterCommand.MirrorSweep:
+                    return (SweepMirror(), 0);
+                case PrinterCommand.ReadRHSensors:
+                    return (BitConverter.GetBytes(Temperature).Concat(BitConverter.GetBytes(Humidity)).ToArray(), 0);
+                case PrinterCommand.ReadIoCounters:
+                    return (Encoding.ASCII.GetBytes($"frames received: {framesReceived}, answered: {framesAnswered}"), 0);
 
                 case PrinterCommand.FreeScriptSpace:
                     var free = Enumerable.Range(1, 15).Select(i => (byte)i).FirstOrDefault(i => !scripts.ContainsKey(i));
@@ -208,6 +268,31 @@ namespace Lanlefen
             }
             return (Array.Empty<byte>(), 0);
         }
+
+        /// <summary>
+        /// Sweeps the mirror from 0 to its range in steps: per step a record of score, position [µm] and photodiode
+        /// value (the order MirrorSweep reads), the photodiode following the reflection around the mirror optimum.
+        /// </summary>
+        private byte[] SweepMirror()
+        {
+            var records = new List<byte>();
+            for (float position = 0; position <= MirrorRange; position += MirrorSweepStep)
+            {
+                float score = (float)Math.Exp(-Math.Pow((position - MirrorOptimum) / 200, 2));
+                records.AddRange(new[] { score, position, (Adc0 + Adc1) * score }.SelectMany(BitConverter.GetBytes));
+                motors[2] = position;
+            }
+            return records.ToArray();
+        }
+
+        /// <summary>
+        /// A version 4 head configuration block (HeadCfg's layout) at the start of the head memory: header, format
+        /// version, type, serial, the squiggle ranges and centres [µm], the SLD consumption and the current sensor's resistance.
+        /// </summary>
+        private static byte[] HeadConfiguration() =>
+            Encoding.ASCII.GetBytes("TVXHEAD ").Concat(BitConverter.GetBytes(4)).Concat(Encoding.ASCII.GetBytes("STD "))
+                .Concat(BitConverter.GetBytes(1001L)).Concat(new[] { 2000f, 2000f, 480f, 520f, 40f, 0.1f }.SelectMany(BitConverter.GetBytes))
+                .Concat(new byte[HeadMemorySize - 48]).ToArray();
 
         /// <summary>
         /// Queues the samples of a run of the script: each top-level action of its JSON list gives
@@ -277,9 +362,15 @@ namespace Lanlefen
         /// <summary>One stage axis: a move runs from where the axis was to the target at the given speed.</summary>
         private class Axis
         {
+            private readonly double home;
             private double from, to, speed, start;
 
-            public Axis(float max) => Max = max;
+            /// <summary>The axis starts at its home position.</summary>
+            public Axis(float max, float home)
+            {
+                Max = max;
+                this.home = from = to = home;
+            }
 
             public float Max { get; }
 
@@ -289,7 +380,7 @@ namespace Lanlefen
 
             public void Home()
             {
-                from = to = 0;
+                from = to = home;
                 Initialized = true;
             }
 
