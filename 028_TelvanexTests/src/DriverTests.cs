@@ -216,6 +216,8 @@ namespace Telvanex.Tests
         [Test]
         public void KeepsOnlyCamerasAtTheStaticAddresses()
         {
+            var attached = MyCamera.Devices.ToArray();
+            MyCamera.Devices.Clear();
             MyCamera.Devices.AddRange([
                 Camera(MyCamera.MV_GIGE_DEVICE, 0xA9FE646F),   // 169.254.100.111
                 Camera(MyCamera.MV_GIGE_DEVICE, 0xA9FE6470),   // 169.254.100.112
@@ -229,6 +231,7 @@ namespace Telvanex.Tests
             finally
             {
                 MyCamera.Devices.Clear();
+                MyCamera.Devices.AddRange(attached);
             }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the device enumeration of the Hikrobot camera SDK (MyCamera, MvCamCtrl.NET), as
-// HikrobotCameraEnumerator (005) calls it. No camera is attached unless one is put into Devices.
+// HikrobotCameraEnumerator (005) calls it. A program finds one GigE camera attached, at 169.254.100.111 (an address
+// the enumerator keeps); a test may add its own cameras to Devices or remove them.
 using System.Runtime.InteropServices;
 
 namespace MvCamCtrl.NET
@@ -10,8 +11,8 @@ namespace MvCamCtrl.NET
         public const uint MV_USB_DEVICE = 0x00000004;
         public const uint MV_ACCESS_Exclusive = 1;
 
-        /// <summary>The cameras "attached" to this stand-in; empty by default.</summary>
-        public static readonly List<MV_CC_DEVICE_INFO> Devices = new List<MV_CC_DEVICE_INFO>();
+        /// <summary>The cameras "attached" to this stand-in: from the start, one GigE camera at 169.254.100.111.</summary>
+        public static readonly List<MV_CC_DEVICE_INFO> Devices = new List<MV_CC_DEVICE_INFO> { GigECamera(0x00111C02646F, 0xA9FE646F) };
 
         private static readonly List<IntPtr> enumerated = new List<IntPtr>();
 
@@ -58,6 +59,18 @@ namespace MvCamCtrl.NET
 
         /// <summary>Nothing else holds the stand-in's cameras, so each can be opened in any mode.</summary>
         public static bool MV_CC_IsDeviceAccessible_NET(ref MV_CC_DEVICE_INFO stDevInfo, uint nAccessMode) => true;
+
+        /// <summary>A GigE camera's device info: its MAC address and its current IP address (first octet in the high byte).</summary>
+        private static MV_CC_DEVICE_INFO GigECamera(ulong mac, uint ip)
+        {
+            var gigE = new byte[540];
+            BitConverter.GetBytes(ip).CopyTo(gigE, Marshal.OffsetOf<MV_GIGE_DEVICE_INFO>(nameof(MV_GIGE_DEVICE_INFO.nCurrentIp)).ToInt32());
+            return new MV_CC_DEVICE_INFO
+            {
+                nMacAddrHigh = (uint)(mac >> 32), nMacAddrLow = (uint)mac, nTLayerType = MV_GIGE_DEVICE, nReserved = new uint[4],
+                SpecialInfo = { stGigEInfo = gigE },
+            };
+        }
 
         public static object ByteToStruct(byte[] bytes, Type type)
         {
