@@ -11,7 +11,8 @@ namespace ProductionDatabaseServer
     /// GET api/version, api/operators, api/chambers: version.json, operators.json, chambers.json;
     /// POST api/events: the posted JSON object is appended as one line to events.jsonl;
     /// GET api/events: the events posted so far, as a JSON array;
-    /// GET /name: the file of that name (the update feed is updates.json); GET /: the names of the files.
+    /// GET /path: the file at that path under the data folder, as bytes (the update feed is updates.json, a probe's
+    /// image the path its barcode names); GET /: the names of the files.
     /// </summary>
     public sealed class Server : IDisposable
     {
@@ -52,46 +53,49 @@ namespace ProductionDatabaseServer
                 }
                 var request = context.Request;
                 string path = request.Url!.AbsolutePath.Trim('/');
-                (int status, string body) = (0, "");
+                (int status, byte[] body) = (0, []);
                 try
                 {
                     (status, body) = (request.HttpMethod, path) switch
                     {
                         ("POST", "api/events") => Append(new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd()),
-                        ("GET", "api/events") => (200, "[" + string.Join(",", File.Exists(EventsFile) ? File.ReadAllLines(EventsFile) : []) + "]"),
-                        ("GET", "") => (200, string.Join("\n", Directory.GetFiles(dataFolder).Select(Path.GetFileName))),
-                        ("GET", _) => ReadFile(path.StartsWith("api/") ? path.Substring(4) + ".json" : path),
-                        _ => (405, ""),
+                        ("GET", "api/events") => (200, Encoding.UTF8.GetBytes("[" + string.Join(",", File.Exists(EventsFile) ? File.ReadAllLines(EventsFile) : []) + "]")),
+                        ("GET", "") => (200, Encoding.UTF8.GetBytes(string.Join("\n", Directory.GetFiles(dataFolder).Select(Path.GetFileName)))),
+                        ("GET", _) => ReadFile(path.StartsWith("api/") ? path.Substring(4) + ".json" : Uri.UnescapeDataString(path)),
+                        _ => (405, []),
                     };
                 }
                 catch (JsonException e)
                 {
-                    (status, body) = (400, e.Message);
+                    (status, body) = (400, Encoding.UTF8.GetBytes(e.Message));
                 }
                 Console.WriteLine($"{request.HttpMethod} /{path}: {status}");
                 context.Response.StatusCode = status;
-                context.Response.ContentType = path.StartsWith("api/") || path.EndsWith(".json") ? "application/json; charset=utf-8" : "text/plain; charset=utf-8";
-                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                context.Response.ContentType = path.StartsWith("api/") || path.EndsWith(".json") ? "application/json; charset=utf-8"
+                    : path == "" ? "text/plain; charset=utf-8" : "application/octet-stream";
+                context.Response.OutputStream.Write(body);
                 context.Response.Close();
             }
         }
 
-        private (int, string) ReadFile(string name)
+        /// <summary>A file under the data folder by its relative path; nothing outside the folder is served.</summary>
+        private (int, byte[]) ReadFile(string name)
         {
-            string file = Path.Combine(dataFolder, name);
-            return name.IndexOfAny(['/', '\\']) < 0 && File.Exists(file) ? (200, File.ReadAllText(file)) : (404, "");
+            string folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataFolder)) + Path.DirectorySeparatorChar;
+            string file = Path.GetFullPath(Path.Combine(folder, name));
+            return file.StartsWith(folder) && File.Exists(file) ? (200, File.ReadAllBytes(file)) : (404, []);
         }
 
-        private (int, string) Append(string posted)
+        private (int, byte[]) Append(string posted)
         {
             using var doc = JsonDocument.Parse(posted);
             if (doc.RootElement.ValueKind != JsonValueKind.Object)
             {
-                return (400, "an event is a JSON object");
+                return (400, Encoding.UTF8.GetBytes("an event is a JSON object"));
             }
             string line = JsonSerializer.Serialize(doc.RootElement);
             File.AppendAllText(EventsFile, line + "\n");
-            return (201, line);
+            return (201, Encoding.UTF8.GetBytes(line));
         }
     }
 }
