@@ -1,9 +1,4 @@
-using System.Buffers.Binary;
-using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.Json;
+using DeviceServer;
 using MvCamCtrl.NET;
 using NUnit.Framework;
 using Telvanex.Drivers;
@@ -17,73 +12,18 @@ namespace Telvanex.Tests
     [TestFixture]
     public class SollaNoTests
     {
-        /// <summary>The SollaNo controller's HTTP API, as far as the driver's jobs use it, on 127.0.0.1.</summary>
-        private sealed class SollaNoDevice : IDisposable
+        /// <summary>The SollaNo controller from the device stand-in, on a free loopback port the driver is pointed at.</summary>
+        private static SollaNoDevice StartDevice()
         {
-            private readonly HttpListener listener = new HttpListener();
-            public string Mode = "idle";
-            public float Target;
-            public uint CurState;
-            public bool RangeFails;
-            public int TargetWrites;
-
-            public SollaNoDevice()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                SollaNoDriver.ApiServerUrl = $"http://127.0.0.1:{port}/";
-                listener.Prefixes.Add(SollaNoDriver.ApiServerUrl);
-                listener.Start();
-                Task.Run(Serve);
-            }
-
-            private async Task Serve()
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = await listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    string? reply = Answer(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath, body);
-                    context.Response.StatusCode = reply == null ? 500 : 200;
-                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply ?? ""));
-                    context.Response.Close();
-                }
-            }
-
-            private string? Answer(string request, string body)
-            {
-                switch (request)
-                {
-                    case "GET /api/config/version": return "{\"hw\":1,\"v\":3,\"m\":1,\"fw\":\"1.0\"}";
-                    case "GET /api/mode": return $"{{\"mode\":\"{Mode}\"}}";
-                    case "POST /api/mode": Mode = JsonDocument.Parse(body).RootElement.GetProperty("mode").GetString()!; return "{}";
-                    case "POST /api/config/flow": return "{}";
-                    case "GET /api/config/range": return RangeFails ? null : "{\"min\":-800,\"max\":1000}";
-                    case "GET /api/config/reservoir": return "{\"rpmin\":0,\"rpmax\":1200,\"rvmin\":-900,\"rvmax\":-100}";
-                    case "POST /api/pressure/target":
-                        TargetWrites++;
-                        Target = JsonDocument.Parse(body).RootElement.GetProperty("targetPressure").GetSingle();
-                        return "{}";
-                    case "GET /api/pressure":
-                        return string.Create(CultureInfo.InvariantCulture,
-                            $"{{\"curState\":{CurState},\"data\":[{{\"state\":0,\"tp\":{Target},\"fp\":{Target},\"flow\":3}}],\"count\":1,\"lastId\":0,\"lag\":0}}");
-                    case "GET /api/pressure/reservoir": return "{\"rp\":1100,\"rv\":-850}";
-                    case "GET /api/lasterror": return "{\"type\":1,\"msg\":\"wet\",\"code\":0}";
-                    default: return null;
-                }
-            }
-
-            public void Dispose() => listener.Close();
+            var device = new SollaNoDevice();
+            SollaNoDriver.ApiServerUrl = device.Url;
+            return device;
         }
 
         [Test]
         public void ConnectSetTargetAndReadPressure()
         {
-            using var device = new SollaNoDevice();
+            using var device = StartDevice();
             using (var driver = new SollaNoDriver())
             {
                 driver.Connect();
@@ -105,7 +45,7 @@ namespace Telvanex.Tests
         [Test]
         public void ErrorsReachTheCaller()
         {
-            using var device = new SollaNoDevice();
+            using var device = StartDevice();
             device.RangeFails = true;
             using (var failing = new SollaNoDriver())
             {
@@ -131,63 +71,11 @@ namespace Telvanex.Tests
     [TestFixture]
     public class WatlowTests
     {
-        /// <summary>A Watlow controller's Modbus-TCP server (function codes 3 and 16) on 127.0.0.1.</summary>
-        private sealed class WatlowDevice : IDisposable
-        {
-            public readonly ushort[] Registers = new ushort[65536];
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-
-            public WatlowDevice()
-            {
-                listener.Start();
-                WatlowTemperatureControllerDriver.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                Task.Run(Serve);
-            }
-
-            private async Task Serve()
-            {
-                using TcpClient client = await listener.AcceptTcpClientAsync();
-                NetworkStream stream = client.GetStream();
-                byte[] header = new byte[7];
-                while (stream.ReadAtLeast(header, 7, false) == 7)
-                {
-                    byte[] pdu = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4)) - 1];
-                    stream.ReadExactly(pdu);
-                    int start = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(1));
-                    int count = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(3));
-                    byte[] reply;
-                    if (pdu[0] == 3)
-                    {
-                        reply = new byte[2 + count * 2];
-                        reply[1] = (byte)(count * 2);
-                        for (int i = 0; i < count; i++)
-                        {
-                            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(2 + i * 2), Registers[start + i]);
-                        }
-                    }
-                    else
-                    {
-                        for (int i = 0; i < count; i++)
-                        {
-                            Registers[start + i] = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(6 + i * 2));
-                        }
-                        // The controller reports the closed-loop set point written at 2160 at 202.
-                        Array.Copy(Registers, 2160, Registers, 202, 2);
-                        reply = pdu[..5];
-                    }
-                    reply[0] = pdu[0];
-                    BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(4), (ushort)(reply.Length + 1));
-                    stream.Write([.. header, .. reply]);
-                }
-            }
-
-            public void Dispose() => listener.Stop();
-        }
-
         [Test]
         public void ReadTemperatureAndWriteSetpoint()
         {
             using var device = new WatlowDevice();
+            WatlowTemperatureControllerDriver.Port = device.Port;
             // 37.5 °C is 0x42160000: low word first.
             device.Registers[240] = 0x0000;
             device.Registers[241] = 0x4216;
