@@ -33,6 +33,24 @@ namespace Telvanex.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://169.254.100.134/")]
+        public global::System.Uri SollaNo_ServerUri {
+            get {
+                return ((global::System.Uri)(this["SollaNo_ServerUri"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("502")]
+        public int Watlow_Port {
+            get {
+                return ((int)(this["Watlow_Port"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://documentation.instrument-vendor.example/capa/{version}")]
         public global::System.Uri Documentation_ServerUri {
             get {
