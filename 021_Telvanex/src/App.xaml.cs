@@ -10,7 +10,6 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
 using Telvanex.Drivers.SollaNo;
-using Telvanex.Drivers.WatlowTemperatureController;
 using Telvanex.Shared;
 using Telvanex.Shared.Logging;
 using Telvanex.StatusManager;
@@ -53,9 +52,8 @@ namespace Telvanex
                 a.SetObserved();
             };
 
-            // The device addresses from the program's settings file, before any driver connects.
+            // The SollaNo controller's address from the program's settings file, before any driver connects.
             SollaNoDriver.ApiServerUrl = Telvanex.Properties.Settings.Default.SollaNo_ServerUri.ToString();
-            WatlowTemperatureControllerDriver.Port = Telvanex.Properties.Settings.Default.Watlow_Port;
 
             var env = new Environment(ParseFlavor(e.Args));
             var window = new MainWindow { DataContext = env };

@@ -2,7 +2,7 @@
 // tunable lens and the DS457 barcode imager each on a pseudo-terminal it opens (Linux) or on the serial port given, the
 // Watlow temperature controller (Modbus TCP) and the SollaNo pressure controller (HTTP) on 127.0.0.1 ports.
 // Start: dotnet run --project stubs/DeviceServer [-- lens=<port> barcode=<port> watlow=<tcp port> sollano=<tcp port>]
-// (defaults: pseudo-terminals, 5502, 5081). A line typed in the console is scanned by the DS457. Ctrl+C stops it.
+// (defaults: pseudo-terminals, 502 (the Modbus port the driver uses), 5081). A line typed in the console is scanned by the DS457. Ctrl+C stops it.
 namespace DeviceServer
 {
     public static class Program
@@ -19,8 +19,8 @@ namespace DeviceServer
             }
             var barcodeLine = Start("DS457 barcode imager (BarcodeReaderPort in instrument_layout.txt)", () => Open(Option("barcode"), 9600), line => line.Name);
             var imager = barcodeLine == null ? null : new DS457Peer(barcodeLine);
-            var watlow = Start("Watlow temperature controller (DeviceIPAddress 127.0.0.1 in the chamber settings, Watlow_Port)",
-                () => new WatlowDevice(int.Parse(Option("watlow") ?? "5502")), device => "127.0.0.1 port " + device.Port);
+            var watlow = Start("Watlow temperature controller (DeviceIPAddress 127.0.0.1 in the chamber settings)",
+                () => new WatlowDevice(int.Parse(Option("watlow") ?? "502")), device => "127.0.0.1 port " + device.Port);
             if (watlow != null)
             {
                 // Room temperature until a set point is written: 25 °C, low word first.

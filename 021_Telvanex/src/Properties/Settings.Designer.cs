@@ -42,15 +42,6 @@ namespace Telvanex.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("502")]
-        public int Watlow_Port {
-            get {
-                return ((int)(this["Watlow_Port"]));
-            }
-        }
-        
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://documentation.instrument-vendor.example/capa/{version}")]
         public global::System.Uri Documentation_ServerUri {
             get {
