@@ -97,7 +97,7 @@ namespace CurveAnalysisAPI
         private static List<double> Corrected(SharpPhase p, SharpMetaData meta)
         {
             double offset = (p.phaseName == Retract ? meta.sharpOffsetB : meta.sharpOffsetF) ?? 0.0;
-            return p.xValues.Select((x, i) => x - (p.yValues[i] - offset) * meta.sharpSensitivity.Value).ToList();
+            return p.xValues.Select((x, i) => x + (p.yValues[i] - offset) * meta.sharpSensitivity.Value).ToList();
         }
 
         internal static IEnumerable<SharpPhase> Spec(List<SharpPhase> phases, CalcOptions options, SharpMetaData meta, double? springConstant)

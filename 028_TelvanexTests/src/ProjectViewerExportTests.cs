@@ -141,6 +141,9 @@ namespace Telvanex.Tests
             Assert.That(meta.sharpOffsetB, Is.EqualTo(Offset).Within(0.01));
             Assert.That(meta.sharpAdhesionForce, Is.EqualTo(0.2 * 0.05 * S).Within(5e-11));
             Assert.That(meta.sharpAdhesionInterval, Is.EqualTo(2e-7).Within(2e-8));
+            // Past contact (z < 0) the tip rests on the sample: its position-corrected height is the contact height.
+            var approach = wrapper.GetData(CalcOptions.Force).sharpPhaseList.SharpSpec.First(p => p.phaseName == TagDefinitions.Phase_Fwd);
+            Assert.That(approach.xValues.Skip(201), Is.All.EqualTo(0).Within(1e-12));
         }
 
         private DBResultWrapper Reload(int id) => new DBResultWrapper { InnerResult = new DBConnector(folder, false).GetResultXml(id) };
