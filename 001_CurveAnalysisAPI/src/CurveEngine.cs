@@ -1,6 +1,6 @@
 // Stand-in for the native C++ curve analyser that the original CurveAnalysisAPI wrapped (it is not in the tree).
 // A plain managed version of what its callers need: force-curve views, sensitivity fit, adhesion, scaling to
-// pixels, special points and offset lines, and thermal tuning (spectra, resonance peak, Sader spring constant).
+// pixels, special points and offset lines, and thermal tuning (spectra, resonance fit, Sader spring constant).
 using System.Numerics;
 
 namespace CurveAnalysisAPI
@@ -312,7 +312,8 @@ namespace CurveAnalysisAPI
 
         /// <summary>
         /// Power spectra of the samples (shown as amplitude, V/sqrt(Hz)), their average, the average less its
-        /// white-noise floor, a resonance fit of that and the spring constant of the Sader model.
+        /// white-noise floor, a fit of the damped harmonic oscillator's spectrum over a floor to the average's full
+        /// resolution round its peak, and the spring constant of the Sader model.
         /// </summary>
         internal static ThermalAnalysis Thermal(List<SharpPhase> phases, SharpTuningParameters parameters)
         {
@@ -348,13 +349,64 @@ namespace CurveAnalysisAPI
             {
                 return t;
             }
-            double f0 = f[peak], q = f0 / (f[hi] - f[lo]), a = corr[peak] / (q * q);
-            t.Fit = Phase(FitPeak, LorentzFit, rate, f, f.Select(x => Math.Sqrt(a * Math.Pow(f0, 4) / (Math.Pow(x * x - f0 * f0, 2) + Math.Pow(x * f0 / q, 2)))));
+            // The fit round the blocks' peak is a resonance only when two frequency steps wide and ten times over its floor.
+            (double f0, double q, double noise, double h) = Resonance(freq, sum, f[peak], f[peak] / (f[hi] - f[lo]));
+            if (f0 / q < 2 * rate / n || !(h > 10 * noise))
+            {
+                return t;
+            }
+            t.Fit = Phase(FitPeak, LorentzFit, rate, f, Blocks(freq.Select(x => h * Shape(x, f0, q)).ToArray(), m).Select(Math.Sqrt));
             t.Meta.sharpResonantFreq = f0;
             t.Meta.sharpQualityFactor = q;
             t.Meta.sharpSpringConstant = Sader(parameters, f0, q);
             (t.Peak, t.Lo, t.Hi) = (peak, lo, hi);
             return t;
+        }
+
+        /// <summary>
+        /// Weighted least-squares fit of floor + h Shape(f, f0, q) to the power spectrum within ten estimated widths
+        /// of the estimated resonance: floor and h solved for each f0 and q of a grid that narrows round its best
+        /// point, each step weighting by the inverse square of the step before's fit (a spectrum scatters in proportion).
+        /// </summary>
+        private static (double f0, double q, double floor, double h) Resonance(double[] freq, double[] psd, double f0, double q)
+        {
+            int[] bins = Enumerable.Range(0, freq.Length).Where(k => Math.Abs(freq[k] - f0) < 10 * f0 / q).ToArray();
+            (double f0, double q, double floor, double h) fit = (f0, q, 0, 0);
+            for (double sf = 1 / q, sq = 1.5; sq > 1e-3; sf /= 2, sq /= 2)
+            {
+                var c = fit;
+                double[] w = bins.Select(k => c.h > 0 ? 1 / Math.Pow(Math.Abs(c.floor) + c.h * Shape(freq[k], c.f0, c.q), 2) : 1).ToArray();
+                double best = double.MinValue, sw = w.Sum(), sp = bins.Select((k, b) => w[b] * psd[k]).Sum();
+                for (int i = -4; i <= 4; i++)
+                {
+                    for (int j = -4; j <= 4; j++)
+                    {
+                        double fi = c.f0 * Math.Exp(sf * i / 4), qj = c.q * Math.Exp(sq * j / 4), sg = 0, sgg = 0, sgp = 0;
+                        for (int b = 0; b < bins.Length; b++)
+                        {
+                            double g = Shape(freq[bins[b]], fi, qj);
+                            sg += w[b] * g;
+                            sgg += w[b] * g * g;
+                            sgp += w[b] * g * psd[bins[b]];
+                        }
+                        double h = (sw * sgp - sg * sp) / (sw * sgg - sg * sg), floor = (sp - h * sg) / sw;
+                        // The weighted sum of squared residuals is the weighted sum of psd² less this.
+                        if (h > 0 && floor * sp + h * sgp > best)
+                        {
+                            best = floor * sp + h * sgp;
+                            fit = (fi, qj, floor, h);
+                        }
+                    }
+                }
+            }
+            return fit;
+        }
+
+        /// <summary> Power spectrum of a damped harmonic oscillator over that at its resonance f0: 1 at f0. </summary>
+        private static double Shape(double f, double f0, double q)
+        {
+            double d = f0 * f0 - f * f, e = f * f0 / q, p = f0 * f0 / q;
+            return p * p / (d * d + e * e);
         }
 
         private static SharpPhase Phase(string name, string refinement, double rate, IEnumerable<double> t, IEnumerable<double> y, IEnumerable<double> x = null)

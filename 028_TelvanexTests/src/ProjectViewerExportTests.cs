@@ -146,6 +146,31 @@ namespace Telvanex.Tests
             Assert.That(approach.xValues.Skip(201), Is.All.EqualTo(0).Within(1e-12));
         }
 
+        [Test]
+        public void ThermalFitGivesBackTheResonanceOfAHighQualityFactor()
+        {
+            // Four seconds of a resonator at 60 kHz with Q 300; white noise has no resonance.
+            var sweep = new AcqCol(AcqCol.Intentions.Sweep);
+            var noise = new AcqCol(AcqCol.Intentions.Sweep);
+            var random = new Random(0);
+            for (int i = 0; i < 4; i++)
+            {
+                sweep.Add(new AcqGrp(AcqGrp.TagFreqSweep, new[] { new AcqDat("d", Thermal(1e6, 60000, 300, 1 << 20, i)) }, 1e6));
+                noise.Add(new AcqGrp(AcqGrp.TagFreqSweep, new[] { new AcqDat("d", Enumerable.Range(0, 1 << 15).Select(_ => random.NextDouble()).ToArray()) }, 1e6));
+            }
+            using var wrapper = new CurveAnalyzerWrapper();
+            wrapper.LoadFromSharpAndInitCpp(HelperFunctions.LoadSweepPhase(sweep));
+
+            var fit = wrapper.Thermal(new SharpTuningParameters(36e-6, 200e-6, 295, 101500, SharpTuningEnvironment.Air), PlotterStrings.Unit_Thermal_x, PlotterStrings.Unit_Thermal_y).sharpMetaData;
+
+            Assert.That(fit.sharpResonantFreq, Is.EqualTo(60000).Within(0.1).Percent);
+            Assert.That(fit.sharpQualityFactor, Is.EqualTo(300).Within(5).Percent);
+            // Sader's k of this beam in air at 295 K, 60 kHz and Q 300 (its hydrodynamic function with exact Bessel functions).
+            Assert.That(fit.sharpSpringConstant, Is.EqualTo(2.806).Within(5).Percent);
+            new ThermalExportInfo { IsExportActive = true, ThermalOps = ThermalExportOptions.Fit }.Export(Store(noise), folder, "noise");
+            Assert.That(File.ReadAllText(Path.Combine(folder, "noise.fit.csv")), Does.Contain("could not be computed"));
+        }
+
         private DBResultWrapper Reload(int id) => new DBResultWrapper { InnerResult = new DBConnector(folder, false).GetResultXml(id) };
 
         [Test]
