@@ -9,6 +9,12 @@ namespace Telvanex.Drivers
     {
         public IList<IVideoDriver> DetectDevices()
         {
+            // Without the IDS runtime there are no IDS cameras, and the other enumerators still list theirs.
+            if (!IDSVideoDriver.IsVideoDriverInstalled)
+            {
+                return new IVideoDriver[0];
+            }
+
             int cameraCount = 0;
 
             int status = uEye.NativeMethods.is_GetNumberOfCameras(ref cameraCount);

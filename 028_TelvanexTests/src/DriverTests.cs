@@ -89,6 +89,20 @@ namespace Telvanex.Tests
             Assert.That((device.Registers[2160], device.Registers[2161]), Is.EqualTo(((ushort)bits, (ushort)(bits >> 16))));
             Assert.That(driver.GetTemperatureSetpoint(), Is.EqualTo(42.3f));
         }
+
+        [Test]
+        public void ControlModeFollowsTheSwitch()
+        {
+            using var device = new WatlowDevice();
+            WatlowTemperatureControllerDriver.Port = device.Port;
+            using var driver = new WatlowTemperatureControllerDriver();
+            driver.Connect("127.0.0.1");
+
+            driver.TurnTemperatureControlOn();
+            Assert.That(driver.IsControlModeActive(), Is.True);
+            driver.TurnTemperatureControlOff();
+            Assert.That(driver.IsControlModeActive(), Is.False);
+        }
     }
 
     [TestFixture]

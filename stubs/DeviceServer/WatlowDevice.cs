@@ -64,8 +64,9 @@ namespace DeviceServer
                         Registers[start + i] = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(6 + i * 2));
                     }
                     // The controller reports the closed-loop set point written at 2160 at 202, and the chamber
-                    // reaches it: the temperature at 240 follows.
+                    // reaches it: the temperature at 240 follows. The control mode written at 1880 is the active one at 1882.
                     Array.Copy(Registers, 2160, Registers, 202, 2);
+                    Array.Copy(Registers, 1880, Registers, 1882, 2);
                     Array.Copy(Registers, 2160, Registers, 240, 2);
                     reply = pdu[..5];
                 }

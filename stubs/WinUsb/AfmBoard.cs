@@ -4,7 +4,8 @@
 // - the three stage axes (X, Y, Z): initialised by the init command (X and Y homing to 0, Z to the top of its range,
 //   where it also starts), ranges 0..150, 0..150, 0..50 in the callers' unit, moves that run at the given speed
 //   (busy until the target is reached, stoppable);
-// - the AFM mode (idle/scripting), the script slots (emptied on entering scripting) and a ring of samples that runs at the scripting rate
+// - the AFM mode (idle/scripting), the script slots (emptied on entering scripting) and a ring of samples that runs at the scripting rate,
+//   each carrying the deflection of the ADC values below at its Z
 //   (a run script gives, per action, samples tagged with its script and action id, then a script-id-0 sample);
 // - the print list: points added (up to its free space), processed once the list runs, moving the stage to each;
 // - the motion controller's retract handshake; the probe, released by the auto release and present once the gripper closes;
@@ -177,9 +178,8 @@ namespace Lanlefen
                 case PrinterCommand.CtrlsaReadPosData:
                     return (axes.SelectMany(a => BitConverter.GetBytes((float)a.Position(now))).ToArray(), 0);
                 case PrinterCommand.ReadADCs:
-                    // Pressed below the contact height, the beam moves from channel 0 to channel 1.
-                    int bend = (int)Math.Clamp((ContactZ - axes[2].Position(now)) * 1000 * CountsPerMicrometer, 0, Adc0);
-                    return (BitConverter.GetBytes(Adc0 - bend).Concat(BitConverter.GetBytes(Adc1 + bend)).ToArray(), 0);
+                    (int adc0, int adc1) = Adcs(axes[2].Position(now));
+                    return (BitConverter.GetBytes(adc0).Concat(BitConverter.GetBytes(adc1)).ToArray(), 0);
                 case PrinterCommand.IsProbePresent:
                     return (new[] { (byte)(ProbePresent ? 1 : 0), (byte)0, (byte)0 }, 0);
                 case PrinterCommand.GripperAutoGrip when payload.Length == 1:
@@ -320,15 +320,25 @@ namespace Lanlefen
             scriptStates.Enqueue(0);
         }
 
+        /// <summary>The photodiode halves at stage height <paramref name="z"/>: pressed below the contact height, the beam moves from channel 0 to channel 1.</summary>
+        private (int Adc0, int Adc1) Adcs(double z)
+        {
+            int bend = (int)Math.Clamp((ContactZ - z) * 1000 * CountsPerMicrometer, 0, Adc0);
+            return (Adc0 - bend, Adc1 + bend);
+        }
+
         /// <summary>Writes the samples due since the last call (at the scripting rate) into the ring, script samples first.</summary>
         private void Sample(double now)
         {
             int due = (int)Math.Min(RingSize - 1, (now - sampledUntil) * ScriptingFrequency);
             sampledUntil = due == RingSize - 1 ? now : sampledUntil + (double)due / ScriptingFrequency;
             due = Math.Min(RingSize - 1, Math.Max(due, scriptStates.Count));
+            // Each sample carries the deflection of the ADC readings at its Z, (ADC1 - ADC0) / (ADC1 + ADC0) as 021's ADCValues.
+            double z = axes[2].Position(now);
+            (int adc0, int adc1) = Adcs(z);
             for (int i = 0; i < due; i++)
             {
-                ring[writeIndex] = (scriptStates.Count > 0 ? scriptStates.Dequeue() : 0, 0f, axes[2].Position(now));
+                ring[writeIndex] = (scriptStates.Count > 0 ? scriptStates.Dequeue() : 0, (float)(adc1 - adc0) / (adc1 + adc0), z);
                 writeIndex = (writeIndex + 1) % RingSize;
             }
         }
