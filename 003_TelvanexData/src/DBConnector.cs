@@ -19,8 +19,7 @@ namespace Telvanex.Data
     public class DBConnector
     {
         /// <summary>
-        /// Results and relation reads and result inserts take this lock; SaveSettingXml and
-        /// InsertRelationXml run without it.
+        /// Results, settings and relation reads and all inserts and saves take this lock.
         /// </summary>
         readonly object ioLock;
         string FilePath;
@@ -249,7 +248,7 @@ namespace Telvanex.Data
         public int AddProtoResultXml(ProtoResult result, int? parentResult = null){
             
             // Serialization runs before the lock so it does not hold up other readers.
-            byte[] imageData = result == null ? null : Serialize(result);
+            byte[] imageData = result == null ? new byte[0] : Serialize(result);
             lock (ioLock)
             {
                 int id;
@@ -284,6 +283,7 @@ namespace Telvanex.Data
         /// it on the passed object.
         /// </summary>
         public void SaveSettingXml(ResultSetting setting){
+            lock (ioLock){
             if (File.Exists(filePathSettings)){
                 xDocumentSettings = XDocument.Load(filePathSettings);
                 var settings = xDocumentSettings.Element(SettingsTag);
@@ -314,6 +314,7 @@ namespace Telvanex.Data
                                                 new XElement(DataTag, setting.Data),
                                                 new XAttribute(IDTag, setting.Id)));
             xDocumentSettings.Save(filePathSettings);
+            }
         }
         /// <summary>
         /// get input settings of given method
@@ -351,6 +352,7 @@ namespace Telvanex.Data
             if (resultId == 0 || settingId == 0)
                 throw new ArgumentException("Cannot create relation between unsaved objects.");
 
+            lock (ioLock){
             int id= 1;
             if (File.Exists(filePathRelations)){
                 // Relation ids follow the same newest-first plus one rule.
@@ -370,6 +372,7 @@ namespace Telvanex.Data
                                         new XElement(SettingIDTag, settingId),
                                         new XAttribute(IDTag, id)));
             xDocumentRelations.Save(filePathRelations);
+            }
 
         }
 
