@@ -75,12 +75,13 @@ namespace Telvanex.Data.Entities
 		/// </summary>
 		public void ClearDeep()
 		{
-			// Throws when the children were never loaded or were already cleared, because Children
-			// is null then.
-			foreach (var item in Children)
-			{
-				item.ClearDeep();
-			}
+			// Children is null when they were never loaded or were already cleared; nothing to
+			// recurse into then.
+			if (Children != null)
+				foreach (var item in Children)
+				{
+					item.ClearDeep();
+				}
 			ClearData();
 		}
 
