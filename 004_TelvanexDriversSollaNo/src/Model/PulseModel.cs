@@ -18,8 +18,14 @@ namespace Telvanex.Drivers.SollaNo.Model
         [JsonPropertyName("trg")] public TriggerModel trg { get; set; }
 
         /// <summary>
-        /// Sole constructor, so deserialization binds the trg and tp fields to _trigger and _tp by
-        /// case-insensitive name match.
+        /// Parameterless constructor; deserialization fills trg and tp through their setters.
+        /// </summary>
+        public PulseModel()
+        {
+        }
+
+        /// <summary>
+        /// Constructs a pulse from a trigger condition and a target pressure.
         /// </summary>
         public PulseModel(TriggerModel _trigger, float _tp)
         {
