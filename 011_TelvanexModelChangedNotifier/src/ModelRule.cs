@@ -34,14 +34,18 @@ public class ModelRule<T> : BaseReadValue<T>, IValueConsumer
             // "Look back": push ourselves to the stack so that we're available to all value sources produced by the rule,
             // as well as all their dependencies.
             Stack.Push(this);
-
-            // While the rule is running, all produced value sources will notify us.
-            Value = _rule();
-
-            // Restore the situation to before this rule was called, i.e. pop ourselves from the stack.
-            // Note that the popped value should always be ourselves. If not, something's fishy.
-            if (!Stack.TryPop(out var popped) || popped != this)
-                throw new Exception("Should always return what was pushed earlier.");
+            try
+            {
+                // While the rule is running, all produced value sources will notify us.
+                Value = _rule();
+            }
+            finally
+            {
+                // Restore the situation to before this rule was called, i.e. pop ourselves from the stack.
+                // Note that the popped value should always be ourselves. If not, something's fishy.
+                if (!Stack.TryPop(out var popped) || popped != this)
+                    throw new Exception("Should always return what was pushed earlier.");
+            }
 
             // Now the rule has a valid value.
             _isValid = true;
