@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Telvanex.MathLib;
 using System.IO;
+using System.Globalization;
 
 namespace Telvanex.TipCalibration
 {
@@ -27,10 +28,10 @@ namespace Telvanex.TipCalibration
             if (coefficients.Length != 4)
                 return 0;
 
-            return double.Parse(coefficients[0]) * v1 * v1 * v1 +
-                   double.Parse(coefficients[1]) * v1 * v1 +
-                   double.Parse(coefficients[2]) * v1 +
-                   double.Parse(coefficients[3]);
+            return double.Parse(coefficients[0], CultureInfo.InvariantCulture) * v1 * v1 * v1 +
+                   double.Parse(coefficients[1], CultureInfo.InvariantCulture) * v1 * v1 +
+                   double.Parse(coefficients[2], CultureInfo.InvariantCulture) * v1 +
+                   double.Parse(coefficients[3], CultureInfo.InvariantCulture);
         }
 
         double CustomValue(string key, double v1)
