@@ -27,7 +27,7 @@ namespace Telvanex.Drivers
 		private readonly ILog logger = LogFactory.GetLogger("OptotuneLensDriver.CommandDispatcher");
 
 		private readonly ResponseTree responseTree = new();
-		private readonly ConcurrentQueue<SynchronizationWrapper> commandQueue = new();
+		private ConcurrentQueue<SynchronizationWrapper> commandQueue = new();
 
 		private bool disposed;
 		private bool isFaulted;
@@ -81,6 +81,8 @@ namespace Telvanex.Drivers
 				// The worker creates commandSend itself, so the loop spins until it exists.
 				// SendReceiveInternal dereferences it, so the handshake must not be queued before
 				// then.
+				commandSend = null;
+				commandQueue = new();
 				Thread worker = new(ProcessCommands);
 				worker.Start();
 				while (commandSend == null && worker.IsAlive)
@@ -103,6 +105,9 @@ namespace Telvanex.Drivers
 				{
 					port.Close();
 				}
+
+				// Wakes the worker so it re-checks port.IsOpen and leaves its loop.
+				commandSend?.Set();
 
 				throw;
 			}
@@ -229,9 +234,12 @@ namespace Telvanex.Drivers
 		{
 			// The event is created on the worker thread and published to the field that Connect
 			// polls. The local keeps a reference for disposal after the field is cleared.
-			using (var commandSend = this.commandSend = new AutoResetEvent(false))
+			SerialPort port = this.port!;
+			ConcurrentQueue<SynchronizationWrapper> commandQueue = this.commandQueue;
+			AutoResetEvent commandSend = this.commandSend = new AutoResetEvent(false);
+			using (commandSend)
 			{
-				while (port!.IsOpen)
+				while (port.IsOpen)
 				{
 					commandSend.WaitOne();
 
@@ -281,12 +289,12 @@ namespace Telvanex.Drivers
 						}
 
 						// After this, late replies are only logged as unexpected or unknown.
-						activeCommand = null;
+						Interlocked.CompareExchange(ref activeCommand, null, command);
 					}
 				}
 			}
 
-			this.commandSend = null;
+			Interlocked.CompareExchange(ref this.commandSend, null, commandSend);
 		}
 
 		private void Port_DataReceived(object sender, SerialDataReceivedEventArgs e)
@@ -491,7 +499,14 @@ namespace Telvanex.Drivers
 					return true;
 				}
 
-				return responseEvent.Wait(timeoutMs);
+				try
+				{
+					return responseEvent.Wait(timeoutMs);
+				}
+				catch (ObjectDisposedException)
+				{
+					return true;
+				}
 			}
 
 			public bool SetResponse(ResponsePackage response)
