@@ -229,17 +229,23 @@ public sealed class LensAsMicroscopeDriver : IConnectableMicroscopeDriver, ILens
 
     public Action<Current>? OnLensCurrentChanged { get; set; } // argument: target current, called on a background thread right after the command is sent
 
+    private readonly object setCurrentLock = new();
+    private Task setCurrentTask = Task.CompletedTask;
+
 
     public void SetCurrent(Current c)
     {
         // The serial command runs off the calling thread, so SetCurrent returns before the lens
-        // has changed and calls can overlap in any order.
-        Task.Run(() =>
+        // has changed; commands are queued and sent one after another in call order.
+        lock (setCurrentLock)
         {
-            lensDriver!.SetCurrent(c);
-            OnLensCurrentChanged?.Invoke(c);
-            return c;
-        }).ContinueWith(SynchBack);
+            setCurrentTask = setCurrentTask.ContinueWith(_ =>
+            {
+                lensDriver!.SetCurrent(c);
+                OnLensCurrentChanged?.Invoke(c);
+                return c;
+            }, TaskScheduler.Default).ContinueWith(SynchBack);
+        }
     }
 
     private void ResetLens(Current resetCurrent)
