@@ -186,8 +186,14 @@ namespace Telvanex.Shared
                     throw new SerializationException($"Attribute '{QV_XML_ATTR_TITLE}' was not found on element '{QV_XML_ELEMENT}'");
                 }
 
-                // Requires exactly one text child. An entry saved with an empty value has no text
-                // node, and it is rejected on load.
+                // Requires at most one text child. An entry saved with an empty value has no text
+                // node, and it is loaded with an empty value.
+                if (qvNode.ChildNodes.Count == 0)
+                {
+                    this.AddProperty(titleAttribute.Value, string.Empty);
+                    continue;
+                }
+
                 if (qvNode.ChildNodes.Count != 1)
                 {
                     throw new SerializationException($"Unexpected number ( { qvNode.ChildNodes.Count}, expected: 1) of child nodes found on element '{QV_XML_ELEMENT}'");
