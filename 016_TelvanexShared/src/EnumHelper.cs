@@ -26,9 +26,10 @@ namespace Telvanex.Shared
 
             string description = value.ToString();
             // GetField(value.ToString()) returns null for combined flags or undefined numeric
-            // values, whose ToString is not a member name. The lookup then throws instead of
-            // returning a description.
-            EnumDescriptionAttribute[] attributes = (EnumDescriptionAttribute[])value.GetType().GetField(description).GetCustomAttributes(typeof(EnumDescriptionAttribute), false);
+            // values, whose ToString is not a member name. Those values keep their ToString text
+            // as the description.
+            FieldInfo field = value.GetType().GetField(description);
+            EnumDescriptionAttribute[] attributes = field == null ? null : (EnumDescriptionAttribute[])field.GetCustomAttributes(typeof(EnumDescriptionAttribute), false);
             if (attributes != null && attributes.Length > 0)
             {
                 description = attributes[0].Description;
