@@ -78,17 +78,17 @@ namespace Telvanex.Shared.Logging
                 DateTime = DateTime.Now,
                 Message = level + " " + Name + " - " + message,
                 Contents = [new LogEntry() {
-                    // A null exception makes ToString throw, so the entry is never added and the
-                    // caller's catch block reports the failure.
+                    // A null exception leaves the child entry's text empty while the top-level
+                    // entry is still added.
                     DateTime = DateTime.Now,
-                    Message = exception.ToString() }]
+                    Message = exception?.ToString() }]
             });
         }
 
         public void Debug(object message)
         {
-            // Failures here, such as a bad format string or a null exception, are caught so
-            // logging never throws back into the caller.
+            // Failures here, such as a bad format string, are caught so logging never throws back
+            // into the caller.
             try
             {
                 // The on-screen entry is added first; if it throws, the file write on the next

@@ -66,8 +66,8 @@ namespace Telvanex.Shared.Logging
         }
 
         /// <summary>
-        /// The exception text goes into a collapsible child entry; a null exception throws, and the
-        /// calling method's catch records it.
+        /// The exception text goes into a collapsible child entry; a null exception leaves that
+        /// entry's text empty.
         /// </summary>
         private void AddEntryWithException(string level, string message, Exception exception)
         {
@@ -77,7 +77,7 @@ namespace Telvanex.Shared.Logging
                 Message = level + " " + Name + " - " + message,
                 Contents = [new LogEntry() {
                         DateTime = DateTime.Now,
-                        Message = exception.ToString() }]
+                        Message = exception?.ToString() }]
             });
         }
 
