@@ -195,8 +195,8 @@ namespace Telvanex.Shared.Units
                 return new QuantifiedValueDate(tuple.Item1, dt);
             }
             // Fallback for other invariant forms: text without a zone is read as local time and
-            // turned into UTC, so its Kind differs from the two exact forms.
-            if (DateTime.TryParse(tuple.Item2, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out dt))
+            // kept local, as ToUnitString writes it back without a zone.
+            if (DateTime.TryParse(tuple.Item2, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out dt))
             {
                 return new QuantifiedValueDate(tuple.Item1, dt);
             }
@@ -217,7 +217,7 @@ namespace Telvanex.Shared.Units
             {
                 return dt;
             }
-            return DateTime.Parse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal);
+            return DateTime.Parse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
         }
 
         protected override string ToUnitString(DateTime t)
@@ -239,7 +239,7 @@ namespace Telvanex.Shared.Units
             {
                 return true;
             }
-            return DateTime.TryParse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out t);
+            return DateTime.TryParse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out t);
         }
     }
 }

@@ -186,9 +186,9 @@ namespace Telvanex.Shared.Units
             {
                 return new QuantifiedValueDateTime(tuple.Item1, dt);
             }
-            // Fallback: text without a zone is read as local time and turned into UTC, so its Kind
-            // differs from the two exact forms.
-            if (DateTime.TryParse(tuple.Item2, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out dt))
+            // Fallback: text without a zone is read as local time and kept local, as ToUnitString
+            // writes the wall time back without a zone.
+            if (DateTime.TryParse(tuple.Item2, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out dt))
             {
                 return new QuantifiedValueDateTime(tuple.Item1, dt);
             }
@@ -208,7 +208,7 @@ namespace Telvanex.Shared.Units
             {
                 return dt;
             }
-            return DateTime.Parse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal);
+            return DateTime.Parse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
         }
 
         protected override string ToUnitString(DateTime t)
@@ -229,7 +229,7 @@ namespace Telvanex.Shared.Units
             {
                 return true;
             }
-            return DateTime.TryParse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out t);
+            return DateTime.TryParse(unitString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out t);
         }
     }
 }
