@@ -89,7 +89,7 @@ namespace Telvanex.Base.Commands
 		{
 			// The cast runs only after the type check succeeds, so a parameter of the wrong type
 			// yields false instead of throwing.
-			return base.CanExecute(parameter) && condition((T)parameter);
+			return base.CanExecute(parameter) && (parameter != null || default(T) == null) && condition((T)parameter);
 		}
 	}
 }
