@@ -66,8 +66,8 @@ namespace Telvanex.Base.Controls
 			var pixelWidth = constraint.Width;
 			if(double.IsInfinity(pixelWidth))
 			{
-				// use the maximum width instead
-				pixelWidth = double.MaxValue;
+				// use the screen width instead
+				pixelWidth = SystemParameters.PrimaryScreenWidth;
 			}
 
 			double barWidthInMicrometers = pixelWidth * MicrometersPerPixel;
