@@ -146,7 +146,18 @@ namespace Telvanex.Drivers.ZalneVik
             data[0] = (byte)data.Length;
             data[1] = command.CommandId;
             Array.Copy(command.Payload, 0, data, HEADER_SIZE, command.Payload.Length);
-            usbDriver.Write(data, data.Length);
+            try
+            {
+                usbDriver.Write(data, data.Length);
+            }
+            catch
+            {
+                lock (pendingCommands)
+                {
+                    pendingCommands.Remove(command.CommandId);
+                }
+                throw;
+            }
 
         }
 
@@ -236,9 +247,12 @@ namespace Telvanex.Drivers.ZalneVik
                                 else
                                 {
                                     // inform log listeners
-                                    foreach (SynchronizationWrapper pendingCommand in pendingCommands.Values)
+                                    lock (pendingCommands)
                                     {
-                                        pendingCommand.AddMessage(message);
+                                        foreach (SynchronizationWrapper pendingCommand in pendingCommands.Values)
+                                        {
+                                            pendingCommand.AddMessage(message);
+                                        }
                                     }
                                     // Raised on the reader thread.
                                     MessageReceived?.Invoke(this, message);
@@ -260,7 +274,14 @@ namespace Telvanex.Drivers.ZalneVik
             {
                 // However the reader ends, the protocol is closed. Disconnect returns early if it
                 // is already closed.
-                Disconnect();
+                try
+                {
+                    Disconnect();
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn("Error while disconnecting after reader thread ended", ex);
+                }
             }
         }
 
@@ -312,6 +333,8 @@ namespace Telvanex.Drivers.ZalneVik
                     logger.Warn("Could not shutdown reader thread after 5secs");
                     // thread didn't end, try to cancel
                     cts.Cancel();
+                    cts.Dispose();
+                    cts = new CancellationTokenSource();
                 }
                 readerThread = null;
             }
