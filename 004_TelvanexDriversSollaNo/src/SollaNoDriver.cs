@@ -389,12 +389,13 @@ namespace Telvanex.Drivers.SollaNo
             // target is applied.
             cancellationTokenSource.Cancel();
             cancellationTokenSource = new System.Threading.CancellationTokenSource();
+            var token = cancellationTokenSource.Token;
 
             if (DoesChangePressureGradually)
             {
                 // The ramp runs without being awaited. Its errors reach the caller only through
                 // asyncErrorReporter.
-                Task.Run(() => ChangePressureGradually(newPressure, cancellationTokenSource.Token));
+                Task.Run(() => ChangePressureGradually(newPressure, token));
             }
             else
             {

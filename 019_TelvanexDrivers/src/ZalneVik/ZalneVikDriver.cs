@@ -265,8 +265,9 @@ namespace Telvanex.Drivers.ZalneVik
             // Stops any ramp that is still running before the new one begins.
             cancellationTokenSource.Cancel();
             cancellationTokenSource = new CancellationTokenSource();
+            var token = cancellationTokenSource.Token;
             if (DoesChangePressureGradually)
-                Task.Run(() => ChangePressureGradually(newPressure, cancellationTokenSource.Token));
+                Task.Run(() => ChangePressureGradually(newPressure, token));
             else
                 SetPressure(newPressure);
 
@@ -740,7 +741,8 @@ namespace Telvanex.Drivers.ZalneVik
 
         protected byte[] SendReceive(Commands command, byte[] payload)
         {
-            return protocol.SendReceive((byte)command, payload, COMMUNICATION_TIMEOUT);
+            lock (pressureCommLock)
+                return protocol.SendReceive((byte)command, payload, COMMUNICATION_TIMEOUT);
         }
 
         private byte[] SendReceive(Commands command)
