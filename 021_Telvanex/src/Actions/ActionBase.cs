@@ -271,7 +271,10 @@ namespace Telvanex.Actions
         {
             // An unavailable action returns without running PerformAction.
             if (!IsAvailable)
+            {
+                IsBusy = false;
                 return;
+            }
 
             try
             {
