@@ -177,7 +177,7 @@ namespace Telvanex.Actions
                     {
                         MessageBox.Show("A barcode scan is already in progress. Please wait for it to complete before starting a new scan.", "Scan In Progress", MessageBoxButton.OK, MessageBoxImage.Information);
                         scanCancelEvent.Set(); // Cancel the current scan
-                        while (!scanTask.IsCompleted)
+                        while (scanTask != null && !scanTask.IsCompleted)
                         {
                             if (scanTask != null && scanTask.IsCompleted)
                             {
