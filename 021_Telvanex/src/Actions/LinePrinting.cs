@@ -324,7 +324,14 @@ namespace Telvanex.Actions
             }
             finally
             {
-                bot.EnableBacklashCompensation();
+                try
+                {
+                    pressureController.SetPressure(idlePressure.QuantifiedValue);
+                }
+                finally
+                {
+                    bot.EnableBacklashCompensation();
+                }
             }
             // Cancellation is reported only after backlash compensation is restored. The exception
             // also stops the line loop in Print, so later lines and the return to origin are
