@@ -309,9 +309,9 @@ namespace Telvanex.Actions.Print3D
         {
             lock (stateLock)
             {
-                if (nextInstruction == Instructions.Abort)
+                if (nextInstruction == Instructions.Abort || nextInstruction == Instructions.Reset)
                 {
-                    // There must have been a previous request to abort, i.e. we must be terminating or terminated.
+                    // There must have been a previous request to abort or reset, i.e. we must be terminating or terminated.
                     return;
                 }
 
@@ -417,6 +417,9 @@ namespace Telvanex.Actions.Print3D
                         ResetItems();
                         break;
                     case States.Paused:
+                        nextInstruction = Instructions.Reset;
+                        pauseTcs?.TrySetResult(true);
+                        break;
                     case States.Running:
                         nextInstruction = Instructions.Reset;
                         break;
@@ -432,9 +435,9 @@ namespace Telvanex.Actions.Print3D
         /// </summary>
         private void PauseInternal(bool continueIfPaused)
         {
-            if (nextInstruction == Instructions.Abort)
+            if (nextInstruction == Instructions.Abort || nextInstruction == Instructions.Reset)
             {
-                // There must have been a previous request to abort, i.e. we must be terminating or terminated.
+                // There must have been a previous request to abort or reset, i.e. we must be terminating or terminated.
                 return;
             }
 
@@ -469,6 +472,10 @@ namespace Telvanex.Actions.Print3D
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (stateLock)
             {
+                if (nextInstruction != Instructions.Pause)
+                {
+                    return;
+                }
                 pauseTcs = tcs;
             }
 
