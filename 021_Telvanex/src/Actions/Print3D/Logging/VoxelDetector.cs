@@ -169,8 +169,12 @@ namespace Telvanex.Actions.Print3D.Logging
             else
             {
                 // A change in the low three state bits ends the voxel. Only a change counts, so a
-                // wrap from 7 to 0 works as well.
-                if (pointCounter != GetPointCounter(tick))
+                // wrap from 7 to 0 works as well. The run's first non-setpoint tick sets the counter.
+                if (!ticksCurrentVoxel.Exists(t => !IsSetpointReached(t)))
+                {
+                    pointCounter = GetPointCounter(tick);
+                }
+                else if (pointCounter != GetPointCounter(tick))
                 {
                     voxel = CreateVoxel();
                     VoxelPrintDuration = voxel.Duration;
