@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -304,10 +305,9 @@ namespace Telvanex.Actions.Print3D
                 _ => matlabOtherSolutionsCode
             };
 
-            // A missing reference setpoint is written as 0.0000. The number format uses the
-            // current culture.
-            printProperties.DepositionPotential = (potentiostatToolVM.ReferenceSetpoint ?? 0).ToString("0.0000");
-            printProperties.DepositionCurrent = (potentiostatToolVM.Current).ToString("0.0000");
+            // A missing reference setpoint is written as 0.0000, with a point as decimal separator.
+            printProperties.DepositionPotential = (potentiostatToolVM.ReferenceSetpoint ?? 0).ToString("0.0000", CultureInfo.InvariantCulture);
+            printProperties.DepositionCurrent = (potentiostatToolVM.Current).ToString("0.0000", CultureInfo.InvariantCulture);
             // Day without leading zero, the first three letters of the current culture's month
             // name, and the year, with no separators.
             printProperties.PrintedDate = printLogger.PrintStart.Day.ToString() +
@@ -1049,16 +1049,16 @@ namespace Telvanex.Actions.Print3D
                 Layout = printJob.PrintStructure.GetLayoutNameIfPresent(),
                 PrintfileDate = GetPrintfileDateOrEmptyString(printJob),
                 Substrate = StoringAndRestoringData.SubstrateName,
-                TimeoutDuration = printJob.TimeoutDuration.ToMinutes().ToString("F4"),
+                TimeoutDuration = printJob.TimeoutDuration.ToMinutes().ToString("F4", CultureInfo.InvariantCulture),
                 TimeoutAction = printJob.TimeOutAction?.ToString() ?? string.Empty,
                 TipBreathingTimeoutAction = printJob.TipBreathingTimeOutAction?.ToString() ?? "No",
-                TipBreathingTimeoutDuration = printJob.TipBreathingTimeoutDuration.ToMinutes().ToString("F4"),
-                TipBreathingNegativePressure = printJob.PressureNegative.ToMillibar().ToString("F4"),
+                TipBreathingTimeoutDuration = printJob.TipBreathingTimeoutDuration.ToMinutes().ToString("F4", CultureInfo.InvariantCulture),
+                TipBreathingNegativePressure = printJob.PressureNegative.ToMillibar().ToString("F4", CultureInfo.InvariantCulture),
                 TipBreathingNegativePressureHoldTime =
-                    printJob.NegativePressureHoldTime.TotalMinutes.ToString("F4"),
-                TipBreathingPositivePressure = printJob.PressurePositive.ToMillibar().ToString("F4"),
+                    printJob.NegativePressureHoldTime.TotalMinutes.ToString("F4", CultureInfo.InvariantCulture),
+                TipBreathingPositivePressure = printJob.PressurePositive.ToMillibar().ToString("F4", CultureInfo.InvariantCulture),
                 TipBreathingPositivePressureHoldTime =
-                    printJob.PositivePressureHoldTime.TotalMinutes.ToString("F4"),
+                    printJob.PositivePressureHoldTime.TotalMinutes.ToString("F4", CultureInfo.InvariantCulture),
                 TipBreathingMaxConsecutiveBreaths = printJob.MaxConsecutiveTipBreaths.ToString(),
                 TipBreathingMaxPerProbeBreaths = printJob.MaxPerProbeTipBreaths.ToString(),
                 TipBreathingMaxPerPrintListBreaths = printJob.MaxPerPrintListTipBreaths.ToString(),

@@ -2,6 +2,7 @@ using Telvanex.Actions.Print3D.Logging;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace Telvanex.Actions.Print3D.Logging
@@ -43,8 +44,8 @@ namespace Telvanex.Actions.Print3D.Logging
                     type = VoxelDetectionNames[voxel.Detection];
                 }
 
-                string durationString = voxel.Duration.ToString("F3");
-                string maxDeflection = voxel.MaxDeflection.ToString("F6");
+                string durationString = voxel.Duration.ToString("F3", CultureInfo.InvariantCulture);
+                string maxDeflection = voxel.MaxDeflection.ToString("F6", CultureInfo.InvariantCulture);
                 // Column order must match Header. The tick index is -1 when the voxel had no
                 // setpoint.
                 Append(String.Join(",", maxDeflection, durationString, type, voxel.SetpointTickIndex));
