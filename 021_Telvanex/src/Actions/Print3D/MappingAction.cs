@@ -63,7 +63,7 @@ namespace Telvanex.Actions.Print3D
         }
         private void ChamberInfo_IsChamberIDConfirmedChanged(bool obj)
         {
-            IsOkButtonEnabled = obj && substrateNameClass.IsSubstrateConfirmed && chamberInfo.IsChamberIDConfirmed;
+            IsOkButtonEnabled = obj && substrateNameClass.IsSubstrateConfirmed && !isMappingOrPrintingInProgress && chamberInfo.IsChamberIDConfirmed;
         }
 
 
@@ -180,40 +180,41 @@ namespace Telvanex.Actions.Print3D
             base.PerformAction(e);
             e.EnableDisableDropdowns(false);
             multiUsedFunctions.IsMappingOrPrintingInProgress.Invoke(true);
-            // The job is written to a temporary "mapfile.csv" and read back from there.
-            PrintJob printJob = GeneratePrintJob(e.Worktable.ActivePointSequence, SubstrateName, "mapfile.csv");
-
-            string mapFileDestination = settingsHandler.SystemSettings.SubstrateMapsExportDirectory;
-            string tmpDestination = dataManager.GetTmpDir().FullName;
-            VoxelDetector detector = new VoxelDetector(deviceManager.Bot.ScriptingSamplingFrequency, printJob.PrintStructure.GetMoveInstructions().Count);
-            DateTime beginning = DateTime.Now;
-            // All log file names share the same timestamp, beginning, so one run's files can be
-            // matched.
-            string mapFile = SubstrateName + "_mapfile";
-            List<PrintLogFile> logFiles = new List<PrintLogFile>
-            {
-                new MappingLogFile(mapFileDestination, tmpDestination, MappingLogFile.GenerateFileName(beginning, SubstrateName + "_mapdata.csv"), printJob.GetMoveInstructions(), printJob.GetStartPos(), printJob.PrintStructure.HashtagParameters),
-            };
-            logFiles.AddRange(new List<PrintLogFile>()
-            {
-                new PropertiesLogFile(mapFileDestination, tmpDestination, PropertiesLogFile.GetLogFileName(beginning, mapFile)),
-                new DeflectionLogFile(mapFileDestination, tmpDestination, DeflectionLogFile.GetLogFileName(beginning, mapFile), developmentModeActive)
-            });
-
-            PrintLogger logger = new PrintLogger(detector, printJob.GetMoveInstructions().Count, logFiles, beginning);
-
-            // Deflection tracking is on only during the run; both the failure path and finally
-            // switch it back to ignore.
-            e.DeviceManager.Bot.SetBuffer5Mode(Buffer5Mode.TrackingBuffer5Data);
-
-            // An inactivity timeout cancels the mapping, while the tip breathing timeout does
-            // nothing.
-            printJob.UpdateTimeoutConfiguration(TimeOutDuration.QuantifiedValue,
-                new TimeOutAction(() => Cancel()),
-                TipBreathingTimeOutDuration.QuantifiedValue,
-                new TimeOutAction(() => { }));
             try
             {
+                // The job is written to a temporary "mapfile.csv" and read back from there.
+                PrintJob printJob = GeneratePrintJob(e.Worktable.ActivePointSequence, SubstrateName, "mapfile.csv");
+
+                string mapFileDestination = settingsHandler.SystemSettings.SubstrateMapsExportDirectory;
+                string tmpDestination = dataManager.GetTmpDir().FullName;
+                VoxelDetector detector = new VoxelDetector(deviceManager.Bot.ScriptingSamplingFrequency, printJob.PrintStructure.GetMoveInstructions().Count);
+                DateTime beginning = DateTime.Now;
+                // All log file names share the same timestamp, beginning, so one run's files can be
+                // matched.
+                string mapFile = SubstrateName + "_mapfile";
+                List<PrintLogFile> logFiles = new List<PrintLogFile>
+                {
+                    new MappingLogFile(mapFileDestination, tmpDestination, MappingLogFile.GenerateFileName(beginning, SubstrateName + "_mapdata.csv"), printJob.GetMoveInstructions(), printJob.GetStartPos(), printJob.PrintStructure.HashtagParameters),
+                };
+                logFiles.AddRange(new List<PrintLogFile>()
+                {
+                    new PropertiesLogFile(mapFileDestination, tmpDestination, PropertiesLogFile.GetLogFileName(beginning, mapFile)),
+                    new DeflectionLogFile(mapFileDestination, tmpDestination, DeflectionLogFile.GetLogFileName(beginning, mapFile), developmentModeActive)
+                });
+
+                PrintLogger logger = new PrintLogger(detector, printJob.GetMoveInstructions().Count, logFiles, beginning);
+
+                // Deflection tracking is on only during the run; both the failure path and finally
+                // switch it back to ignore.
+                e.DeviceManager.Bot.SetBuffer5Mode(Buffer5Mode.TrackingBuffer5Data);
+
+                // An inactivity timeout cancels the mapping, while the tip breathing timeout does
+                // nothing.
+                printJob.UpdateTimeoutConfiguration(TimeOutDuration.QuantifiedValue,
+                    new TimeOutAction(() => Cancel()),
+                    TipBreathingTimeOutDuration.QuantifiedValue,
+                    new TimeOutAction(() => { }));
+
                 // Blocks until the job ends; GetResult rethrows the original exception rather than
                 // an AggregateException.
                 RunPrintJobAsync(printJob, logger, ProcessTypeEnum.MappingProcess).GetAwaiter().GetResult();
