@@ -196,8 +196,8 @@ namespace Telvanex.Actions.Print3D
             DrawObjectReturn draw = DrawObject(moveInstructions, printStructureHeight, printStructureWidth, printStructureMinX, printStructureMinY);
             g.Children.Add(draw.img);
 
-            Length height = printStructureHeight * draw.widthExpanded;
-            Length width = printStructureWidth * draw.heightExpanded;
+            Length height = printStructureHeight * draw.heightExpanded;
+            Length width = printStructureWidth * draw.widthExpanded;
 
             // Hit testing is off so the overlay does not take mouse input from controls beneath
             // it.
@@ -338,8 +338,8 @@ namespace Telvanex.Actions.Print3D
 
             // From here the margins are size factors: no margin gives 1, and a doubled 3000 px
             // margin gives 6000 / 1000 + 1 = 7.
-            drawReturn.widthExpanded = drawReturn.widthExpanded / 1000 + 1;
-            drawReturn.heightExpanded = drawReturn.heightExpanded / 1000 + 1;
+            drawReturn.widthExpanded = drawReturn.widthExpanded / size + 1;
+            drawReturn.heightExpanded = drawReturn.heightExpanded / size2 + 1;
 
             drawReturn.img = img;
             return drawReturn;
