@@ -34,6 +34,7 @@ namespace Telvanex.Actions.Print3D
         private MeshGeometry3D redundantGeometryInProgress;
         private MeshGeometry3D collisionGeometryInProgress;
         private MoveInstruction firstMoveInstruction;
+        private Task modelBuildTask;
         /// <summary>
         /// 0 draws every instruction and n draws every (n + 1)-th. Only UpdateModel sets it.
         /// </summary>
@@ -52,7 +53,7 @@ namespace Telvanex.Actions.Print3D
         private double percentsCompleted;
         /// <summary>
         /// Index of the instruction handled by the next UpdateLatestVoxel call; it returns to 0
-        /// after the last drawn voxel.
+        /// after the last instruction.
         /// </summary>
         private int latestProcessedVoxel;
         /// <summary>
@@ -391,7 +392,15 @@ namespace Telvanex.Actions.Print3D
                 FirstMoveInstruction = MoveInstructions.First();
 
                 // ---- Make initial model construction asynchronous ----
-                _ = Task.Run(() => UpdateModel(printData));
+                // A failed build resets the wait cursor that UpdateModel set. UpdateLatestVoxel
+                // waits on this continuation, which does not rethrow the failure.
+                modelBuildTask = Task.Run(() => UpdateModel(printData)).ContinueWith(t =>
+                {
+                    if (t.Exception != null)
+                    {
+                        Application.Current.Dispatcher.Invoke(() => Mouse.OverrideCursor = Cursors.Arrow);
+                    }
+                });
 
                 // Build the preview cursor cheaply (no full model build)
                 var meshCursor = new MeshGeometry3D();
@@ -411,6 +420,7 @@ namespace Telvanex.Actions.Print3D
         {
             //we got voxel from logger, lets saved the type.
             //if it was the first latest voxel, restart stopwatch (which starts counting before the print)
+            modelBuildTask?.Wait();
             if (latestProcessedVoxel == 0)
             {
                 // Replaces the frozen meshes left by UpdateModel, so the live view starts empty
@@ -517,22 +527,29 @@ namespace Telvanex.Actions.Print3D
                 }
                 else
                 {
-                    // At the end the cursor is cleared, the in-progress meshes are released and
-                    // the counter returns to 0 so a following print starts fresh. The return skips
-                    // the increment below, so the counter stays 0.
+                    // At the end the cursor is cleared and the in-progress meshes are released.
+                    // The counter returns to 0 once the last instruction has arrived, so a
+                    // following print starts fresh.
                     MeshGeometry3D meshEmpty = new MeshGeometry3D();
                     meshEmpty.Freeze();
                     Application.Current.Dispatcher.Invoke(() => StructureGeometryPlayMode = meshEmpty);
                     regularGeometryInProgress = null;
                     redundantGeometryInProgress = null;
                     collisionGeometryInProgress = null;
-                    latestProcessedVoxel = 0;
-                    return; //break through, don't continue - goodbye
+                    if (latestProcessedVoxel + 1 >= MoveInstructions.Count)
+                    {
+                        latestProcessedVoxel = 0;
+                        return; //break through, don't continue - goodbye
+                    }
                 }
             }
 
             //increment voxel counter, put is here for skip voxels option, to not cover it
             latestProcessedVoxel++;
+            if (latestProcessedVoxel >= MoveInstructions.Count)
+            {
+                latestProcessedVoxel = 0;
+            }
         }
 
         /// <summary>
