@@ -71,7 +71,11 @@ namespace Telvanex.Actions.Print3D
 
         public Preview3DVm(PrintStructure printData)
         {
-            Task.Run(() => UpdateModel(printData));
+            Task.Run(() => UpdateModel(printData)).ContinueWith(t =>
+            {
+                _ = t.Exception;
+                Application.Current.Dispatcher.Invoke(() => Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public void ModalDialogCancelled()
@@ -88,8 +92,8 @@ namespace Telvanex.Actions.Print3D
 
             var moveInstructions = printData.GetMoveInstructions();
             // Needs at least one move instruction, because First() throws on an empty sequence.
-            // This runs inside Task.Run with nothing observing it, so the wait cursor set above
-            // would not be reset.
+            // This runs inside Task.Run, so a fault is caught by the continuation in the constructor,
+            // which resets the wait cursor set above.
             var firstInstr = moveInstructions.First();
             MeshGeometry3D approachPoint = new MeshGeometry3D();
             AddSphere(new Point3D(firstInstr.X, firstInstr.Y, 0), approachPoint);
