@@ -341,7 +341,6 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
             throw new ArgumentOutOfRangeException("actionIndex", "Invalid action index.");
         }
 
-        UnloadAnyAction();
         var a = Actions.ElementAt(actionIndex);
         ChangeAction(a);
     }
