@@ -139,12 +139,12 @@ namespace Telvanex.Classes
 				int consecutive = 0;
 				int startX = -1;
 
-				for (int x = xStart; x < xEnd; x++)
+				for (int x = xStart; x <= xEnd; x++)
 				{
-					byte pixel = gray.At<byte>(y, x);
+					byte pixel = x < xEnd ? gray.At<byte>(y, x) : (byte)0;
 					// A run stops growing at 250, so a long dark band is split into 250-pixel
 					// pieces. A 250-pixel piece still counts, because the test below uses <= 250.
-					if (pixel <= darkThreshold && consecutive<250)
+					if (x < xEnd && pixel <= darkThreshold && consecutive<250)
 					{
 						if (consecutive == 0)
 							startX = x;
