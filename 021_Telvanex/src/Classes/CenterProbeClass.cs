@@ -128,9 +128,12 @@ namespace Telvanex.Classes
 
 			int centerX=0, centerY = 0;
 
-			// Convert to grayscale
+			// Convert to grayscale; a one-channel frame is gray already.
 			Mat gray = new Mat();
-			Cv2.CvtColor(input, gray, ColorConversionCodes.BGR2GRAY);
+			if (input.Channels() > 1)
+				Cv2.CvtColor(input, gray, ColorConversionCodes.BGR2GRAY);
+			else
+				input.CopyTo(gray);
 
 			bool found = false;
 

@@ -83,6 +83,7 @@ namespace Telvanex.Classes
                     double FirstSharpnessValue = double.MaxValue;
                     double SecondSharpnessValue = double.MaxValue;
                     double ThirdSharpnessValue = double.MaxValue;
+                    bool ThirdWonLastPass = false;
 
                     // Each pass halves rangeSize, so the loop stops once the window is 0.4 mA or
                     // less, or when the caller clears runWhile.
@@ -120,6 +121,7 @@ namespace Telvanex.Classes
                         // The window narrows towards the best quarter point. When the first or
                         // third point wins, its score becomes the middle score for the next pass,
                         // so only two new frames are needed per pass.
+                        ThirdWonLastPass = false;
                         if (FirstSharpnessValue >= SecondSharpnessValue && FirstSharpnessValue >= ThirdSharpnessValue)
                         {
                             // endRange is updated here, but the next probe points are derived from
@@ -136,6 +138,7 @@ namespace Telvanex.Classes
                         {
                             startRange = middleCurrent;
                             SecondSharpnessValue = ThirdSharpnessValue;
+                            ThirdWonLastPass = true;
                         }
                         rangeSize = rangeSize / 2;
                     }
@@ -153,7 +156,7 @@ namespace Telvanex.Classes
                         deviceManager.Microscope.LensCurrentAccessor.SetCurrent(Current.FromMilliAmp(firstCurrent));
                         return;
                     }
-                    if (SecondSharpnessValue >= FirstSharpnessValue && SecondSharpnessValue >= ThirdSharpnessValue)
+                    if (!ThirdWonLastPass && SecondSharpnessValue >= FirstSharpnessValue && SecondSharpnessValue >= ThirdSharpnessValue)
                     {
                         logger.Debug($"current={middleCurrent}, sharpness={SecondSharpnessValue}");
                         deviceManager.Microscope.LensCurrentAccessor.SetCurrent(Current.FromMilliAmp(middleCurrent));
@@ -287,8 +290,11 @@ namespace Telvanex.Classes
             var roiMat = new Mat(img, roi);
 
             Mat gray = new Mat();
-            // The conversion assumes a 3-channel BGR input.
-            Cv2.CvtColor(roiMat, gray, ColorConversionCodes.BGR2GRAY);
+            // A 3-channel BGR input is converted; a one-channel input is used as it is.
+            if (roiMat.Channels() > 1)
+                Cv2.CvtColor(roiMat, gray, ColorConversionCodes.BGR2GRAY);
+            else
+                roiMat.CopyTo(gray);
 
             int width = gray.Width;
             int height2 = gray.Height;
@@ -510,9 +516,8 @@ namespace Telvanex.Classes
                 catch (Exception ex)
                 {
                     logger?.Warn($"Sharpness measurement failed at current {current} mA", ex);
-                    // A failed frame resets bestSharpness, so any later frame that does score
-                    // becomes the new best. bestCurrent keeps its earlier value.
-                    bestSharpness = double.MinValue;
+                    // A failed frame is skipped; bestSharpness and bestCurrent keep their
+                    // earlier values.
                 }
             }
 
