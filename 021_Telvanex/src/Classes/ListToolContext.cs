@@ -533,8 +533,8 @@ namespace Telvanex.Classes
         {
             // Check if Device is in Maintenance Mode or in Operator Mode
             Enum.TryParse<IBotSettings.DisableEnableEnum>(((QuantifiedSelection<string>)(sender as QuantifiedEnumNames<IBotSettings.DisableEnableEnum>)).SelectedValue, out var setting);
-            // A Disable setting shows the maintenance components.
-            MaintenanceComponentsVisibility = (setting == IBotSettings.DisableEnableEnum.Disable) ? Visibility.Visible : Visibility.Collapsed;
+            // An enabled setting shows the maintenance components.
+            MaintenanceComponentsVisibility = (setting != IBotSettings.DisableEnableEnum.Disable) ? Visibility.Visible : Visibility.Collapsed;
         }
         #endregion
 
