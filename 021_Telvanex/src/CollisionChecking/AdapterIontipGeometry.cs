@@ -102,7 +102,7 @@ namespace Telvanex.CollisionChecking
                         clearance[i] = plasticholdermaxZ;
                     }
                 }
-                if (Math.Abs(distToCenter[i]) < (gluewidth / 2) && Ydeviated[i] <= gluedyup && Ydeviated[i] >= gluedydown)
+                if (Math.Abs(distToCenter[i]) < (gluewidth / 2) && Ydeviated[i] <= gluedyup && Ydeviated[i] >= chipydown)
                 {
                     // The strict > here and the <= below mean a point exactly at gluedydown takes
                     // the 600 reduction only.
