@@ -13,8 +13,8 @@ namespace Telvanex.Controls.Dialogs
         /// </summary>
         private static CustomMessageBox MessageBox;
         /// <summary>
-        /// Result is not reset per call. Closing the window without a button returns the last
-        /// stored value, which is No at start.
+        /// The Show methods reset Result to No before each box, so closing that window without a
+        /// button returns No.
         /// </summary>
         private static MessageBoxResult Result = MessageBoxResult.No;
         private static object Lockname = new object();
@@ -81,6 +81,7 @@ namespace Telvanex.Controls.Dialogs
             lock (Lockname)
             {
                 MessageBox = new CustomMessageBox();
+                Result = MessageBoxResult.No;
                 MessageBox.txtMsg.Text = text;
                 MessageBox.txtMainMsg.Text = mainText;
                 MessageBox.MessageTitle.Text = caption;
@@ -109,6 +110,7 @@ namespace Telvanex.Controls.Dialogs
                 MessageBox.MessageTitle.Text = caption;
                 SetVisibilityOfButtons(button, content);
                 SetImageOfMessageBox(image);
+                Result = MessageBoxResult.No;
                 // This overload has no details text, so the expander is hidden.
                 MessageBox.txtExpander.Visibility = Visibility.Collapsed;
                 MessageBox.ShowDialog();
@@ -140,6 +142,7 @@ namespace Telvanex.Controls.Dialogs
                             SetVisibilityOfButtons(MessageBoxButton.YesNo);
                             SetImageOfMessageBox(CustomMessageBoxImage.Error);
                             MessageBox.txtExpander.Visibility = Visibility.Collapsed;
+                            Result = MessageBoxResult.No;
                             MessageBox.ShowDialog();
                         });
 
