@@ -33,7 +33,7 @@ namespace Telvanex.Controls.Dialogs
             foreach (DBResultWrapper child in dBResult.Childs)
             {
                 var exportHandler = ExportManager.ExportFormats.FirstOrDefault(ei => ei.SupportsType(child));
-                if (exportHandler.IsExportActive)
+                if (exportHandler != null && exportHandler.IsExportActive)
                 {
                     // The folder is created only when the first child has an active exporter, so a
                     // group with nothing to export leaves no empty folder.
