@@ -50,6 +50,8 @@ namespace Telvanex.Controls.Dialogs
             // characters.
             if (parts.Count == 0)
             {
+                if (root.Length > maxLen)
+                    return "..." + stringValue.Substring(stringValue.Length - maxLen);
                 return root + "..." + stringValue.Substring(stringValue.Length + root.Length - maxLen);
             }
 
