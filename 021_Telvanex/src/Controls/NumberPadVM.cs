@@ -25,7 +25,7 @@ namespace Telvanex.Controls
         /// <summary>
         /// Read once when the type is first used, so later culture changes do not affect splitting.
         /// </summary>
-        private static readonly string DecimalSeperator = System.Threading.Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
+        private static readonly string DecimalSeperator = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
 
         private readonly ILog logger;
         private readonly QuantifiedValue quantifiedValue;
@@ -369,8 +369,8 @@ namespace Telvanex.Controls
             // This goes through text, so it depends on ToString producing something double.Parse
             // accepts in the current culture.
             this.qvToDouble = (x) => double.Parse(x.ToString()!);
-            // DoubleConverter converts the slider double back to the primitive T.
-            this.doubleToQv = (x) => converter.ConvertTo(x, typeof(T))!;
+            // The slider double is converted back to T, which may also be the non-primitive decimal.
+            this.doubleToQv = (x) => typeof(T).IsPrimitive ? converter.ConvertTo(x, typeof(T))! : Convert.ChangeType(x, typeof(T));
             this.InitSliderValues<T>(v);
         }
 
