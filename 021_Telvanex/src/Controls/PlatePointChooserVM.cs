@@ -156,6 +156,7 @@ namespace Telvanex.Controls
                 shapeRelX.PropertyChanged += Position_PropertyChanged;
                 shapeRelY = new PositionWrapper(Length.Zero, new Range<Length>(-yMax, yMax));
                 shapeRelY.PropertyChanged += Position_PropertyChanged;
+                UpdateCoordinates();
                 // The new wrappers start at zero, which is a valid value, so moving is allowed
                 // again.
                 moveCmd.SetCanExecute(true);
@@ -196,8 +197,8 @@ namespace Telvanex.Controls
         }
 
         /// <summary>
-        /// The same pattern index is restored under the new format. For numbered formats that can
-        /// map to a different cell.
+        /// The same list position is restored under the new format. That can map to a different
+        /// cell.
         /// </summary>
         private void UpdateNames()
         {
@@ -291,7 +292,8 @@ namespace Telvanex.Controls
 
         private void UpdateCoordinatesFromPoint()
         {
-            if (selectedPointIndex < 0 || selectedPointIndex >= pointPattern.XRepetition * pointPattern.YRepetition) return;
+            int patternIndex = ToPatternIndex(selectedPointIndex);
+            if (patternIndex < 0) return;
 
             int x;
             int y;
@@ -302,14 +304,14 @@ namespace Telvanex.Controls
                 case PlatePointNameFormat.RowFirstNumbered:
                     // Row-first: the first named row sits at the largest y cell. With 3 columns
                     // and 2 rows, index 4 gives x = 1, y = 2 - 1 - 1 = 0.
-                    x = selectedPointIndex % pointPattern.XRepetition;
-                    y = pointPattern.YRepetition - 1 - selectedPointIndex / pointPattern.XRepetition;
+                    x = patternIndex % pointPattern.XRepetition;
+                    y = pointPattern.YRepetition - 1 - patternIndex / pointPattern.XRepetition;
                     break;
                 case PlatePointNameFormat.ColumnFirstNumbered:
                     // Column-first: with 3 columns and 2 rows, index 4 gives x = 4 / 2 = 2, y = 1
                     // - 0 = 1.
-                    x = selectedPointIndex / pointPattern.YRepetition;
-                    y = pointPattern.YRepetition - 1 - selectedPointIndex % pointPattern.YRepetition;
+                    x = patternIndex / pointPattern.YRepetition;
+                    y = pointPattern.YRepetition - 1 - patternIndex % pointPattern.YRepetition;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(nameFormat));
@@ -319,6 +321,18 @@ namespace Telvanex.Controls
             Length yCoord = shapeOffset.Y + pointPattern.Position.Y + pointPattern.YSpacing * y;
             XPos.QuantifiedValue = xCoord;
             YPos.QuantifiedValue = yCoord;
+        }
+
+        /// <summary>
+        /// Returns the pattern index shown at the given position of the name list, or -1.
+        /// </summary>
+        private int ToPatternIndex(int listIndex)
+        {
+            int pointCount = pointPattern.XRepetition * pointPattern.YRepetition;
+            for (int index = 0; index < pointCount; index++)
+                if (CheckIfPointIsAttainable(index) && listIndex-- == 0)
+                    return index;
+            return -1;
         }
 
         /// <summary>
