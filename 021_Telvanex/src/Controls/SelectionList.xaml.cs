@@ -138,13 +138,16 @@ namespace Telvanex.Controls
         private void ActiveScript_UnloadRequested(object sender, EventArgs e)
         {
             // Unload changes SelectedContent, so it runs on the UI thread.
-            Application.Current.Dispatcher.Invoke(Unload);
-            // if scripts were not unloaded because of a size change during the animation. Unload cleared half of the currentSizeRegistrations
-            foreach (var registration in sizeChangedRegistrations)
+            Application.Current.Dispatcher.Invoke(() =>
             {
-                registration.SizeChanged -= OnSizeChanged;
-            }
-            sizeChangedRegistrations.Clear();
+                Unload();
+                // if scripts were not unloaded because of a size change during the animation. Unload cleared half of the currentSizeRegistrations
+                foreach (var registration in sizeChangedRegistrations)
+                {
+                    registration.SizeChanged -= OnSizeChanged;
+                }
+                sizeChangedRegistrations.Clear();
+            });
         }
 
         private void UnloadScript_Click(object sender, RoutedEventArgs e)
