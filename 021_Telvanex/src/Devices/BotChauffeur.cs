@@ -252,16 +252,16 @@ namespace Telvanex.Devices
         public static Pos2D MoveTipOrCam(IStageController sc, Worktable.Worktable wt, Pos2D pos, CancellationToken? ct = null)
         {
             // The top camera path lifts to travel height first. Any other camera moves the tip
-            // through RetractTipToXYContentHeight. The cancellation token is not passed on in
+            // through RetractTipToXYContentHeight. The cancellation token is passed on in
             // either branch.
             if (wt.ActiveCamera == CameraPositions.Top)
             {
-                ToTravelHeight(sc, wt);
-                return CamToXY(sc, wt, wt.ActiveCamera, pos, RetractCantileverOptions.Keep);
+                ToTravelHeight(sc, wt, ct);
+                return CamToXY(sc, wt, wt.ActiveCamera, pos, RetractCantileverOptions.Keep, ct);
             }
             else
             {
-                return RetractTipToXYContentHeight(sc, wt, pos);
+                return RetractTipToXYContentHeight(sc, wt, pos, ct);
             }
         }
 
