@@ -1,5 +1,6 @@
 using Telvanex.Shared.Units;
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Telvanex.Devices
@@ -52,14 +53,14 @@ namespace Telvanex.Devices
             {
                 triggerArg = $",triggers:[{string.Join(",", triggers)}]";
             }
-            return $"{{op:approach,axis:0," +
+            return string.Create(CultureInfo.InvariantCulture, $"{{op:approach,axis:0," +
                $"approach_pos:{approachPos.ToMillimeter()}," +
                $"speed_approach:{speedApproach.Distance.ToMillimeter()}," +
                $"retract_height:{retractHeight.ToMillimeter()}," +
                $"speed_retract:{speedRetract.Distance.ToMillimeter()}," +
                $"approach_pos_fast:{approachPosFast.ToMillimeter()}," +
                $"speed_approach_fast:{speedApproachFast.Distance.ToMillimeter()}" +
-               $"{triggerArg}}}";
+               $"{triggerArg}}}");
 
         }
 
@@ -74,22 +75,22 @@ namespace Telvanex.Devices
             {
                 triggerArg = $",triggers:[{string.Join(",", triggers)}]";
             }
-            return $"{{op:move_lin_abs,axis:0,targetpos:{pos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}{triggerArg}}}";
+            return FormattableString.Invariant($"{{op:move_lin_abs,axis:0,targetpos:{pos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}{triggerArg}}}");
         }
 
         public static string BeginMoveX(Length xpos, Velocity speed)
         {
-            return $"{{op:begin_move_lin_abs,axis:0,targetpos:{xpos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}";
+            return FormattableString.Invariant($"{{op:begin_move_lin_abs,axis:0,targetpos:{xpos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}");
         }
 
         public static string BeginMoveY(Length ypos, Velocity speed)
         {
-            return $"{{op:begin_move_lin_abs,axis:1,targetpos:{ypos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}";
+            return FormattableString.Invariant($"{{op:begin_move_lin_abs,axis:1,targetpos:{ypos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}");
         }
 
         public static string BeginMoveXY(Length xpos, Length ypos, Velocity speed)
         {
-            return $"{{op:begin_move_lin_abs_xy,targetposx:{xpos.ToMillimeter()},targetposy:{ypos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}";
+            return FormattableString.Invariant($"{{op:begin_move_lin_abs_xy,targetposx:{xpos.ToMillimeter()},targetposy:{ypos.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}}}");
         }
 
         public static string KeepSp(double sp, double p, double i, double d, params string[] triggers)
@@ -99,7 +100,7 @@ namespace Telvanex.Devices
             {
                 triggerArg = $",triggers:[{string.Join(",", triggers)}]";
             }
-            return $"{{op:keep_sp,setpoint:{sp},p:{p},i:{i},d:{d}{triggerArg}}}";
+            return FormattableString.Invariant($"{{op:keep_sp,setpoint:{sp},p:{p},i:{i},d:{d}{triggerArg}}}");
         }
 
         public static string LinRel(Length delta, Velocity speed, params string[] triggers)
@@ -109,7 +110,7 @@ namespace Telvanex.Devices
             {
                 triggerArg = $",triggers:[{string.Join(",", triggers)}]";
             }
-            return $"{{op:move_lin_rel,axis:0,delta:{delta.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}{triggerArg}}}";
+            return FormattableString.Invariant($"{{op:move_lin_rel,axis:0,delta:{delta.ToMillimeter()},speed:{speed.Distance.ToMillimeter()}{triggerArg}}}");
         }
 
         public static string KeepPos(params string[] triggers)
@@ -161,7 +162,7 @@ namespace Telvanex.Devices
                     throw new ArgumentOutOfRangeException("signal");
             }
 
-            return $"{{name:trg_limit,limit:{deflection},acceptwhilelower:1,signal:{sign},inclusive:1,exitaction:{exitaction}}}";
+            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:1,signal:{sign},inclusive:1,exitaction:{exitaction}}}");
         }
 
         public static string LimitTriggerIfLower(double deflection, LimitTriggerSignals signal)
@@ -180,7 +181,7 @@ namespace Telvanex.Devices
                     throw new ArgumentOutOfRangeException("signal");
             }
 
-            return $"{{name:trg_limit,limit:{deflection},acceptwhilelower:0,signal:{sign},inclusive:1,exitaction:{NextAction}}}";
+            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:0,signal:{sign},inclusive:1,exitaction:{NextAction}}}");
         }
 
         public static string RetractOnSignalTrigger()
@@ -201,12 +202,12 @@ namespace Telvanex.Devices
 
         public static string TimeTrigger(Time duration)
         {
-            return $"{{name:trg_timespan,timespan:{duration.ToSeconds()},inclusive:1,exitaction:{NextAction}}}";
+            return FormattableString.Invariant($"{{name:trg_timespan,timespan:{duration.ToSeconds()},inclusive:1,exitaction:{NextAction}}}");
         }
 
         public static string TimeoutAbortTrigger(Time duration)
         {
-            return $"{{name:trg_timespan,timespan:{duration.ToSeconds()},inclusive:1,exitaction:{JmpAbort()}}}";
+            return FormattableString.Invariant($"{{name:trg_timespan,timespan:{duration.ToSeconds()},inclusive:1,exitaction:{JmpAbort()}}}");
         }
 
         public static string DeltaLimitTrigger(double deflectionDelta, bool acceptWhileLower, uint window = 100)
@@ -217,7 +218,7 @@ namespace Telvanex.Devices
         public static string DeltaLimitTriggerEx(double deflectionDelta, bool acceptWhileLower, uint window, uint exitaction)
         {
             int accLow = acceptWhileLower == true ? 1 : 0;
-            return $"{{name:trg_dlimit,dlimit:{deflectionDelta},inclusive:1,acceptwhilelower:{accLow},window:{window},exitaction:{exitaction}}}";
+            return FormattableString.Invariant($"{{name:trg_dlimit,dlimit:{deflectionDelta},inclusive:1,acceptwhilelower:{accLow},window:{window},exitaction:{exitaction}}}");
         }
     }
 }
