@@ -185,7 +185,7 @@ namespace Telvanex.Devices
             set
             {
                 tipBreathingCallsPerPrintListCount = value;
-                TipBreathingCallsPerPrintListCountChanged.Invoke(tipBreathingCallsPerPrintListCount);
+                TipBreathingCallsPerPrintListCountChanged?.Invoke(tipBreathingCallsPerPrintListCount);
             }
         }
 
