@@ -894,7 +894,8 @@ namespace Telvanex
             catch (Exception ex) { this.logger?.Error("Error disposing ConsoleVM", ex); }
 
             // Persist shortcuts AND settings before immediate shutdown
-            this.Settings?.Persist();
+            try { this.Settings?.Persist(); }
+            catch (Exception ex) { logger?.Error("Error persisting settings", ex); }
             try { this.InstrumentController?.ImmediateShutdown(); }
             catch (Exception ex) { logger?.Error("Error during InstrumentController shutdown", ex); }
             try { DeviceManager?.ImmediateShutdown(); }
