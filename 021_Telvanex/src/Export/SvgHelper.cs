@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -501,8 +502,8 @@ namespace Telvanex.Export
                 if (is_in_plot(phase.xValues[i], pixelwidth) && is_in_plot(phase.yValues[i], pixelheight))
                     sw.WriteLine(
                         "\t\t\t\t\t" +
-                        (phase.xValues[i]        + this.leftMargin).ToString() + "," +
-                        (this.topMargin + pixelheight - phase.yValues[i]).ToString()
+                        (phase.xValues[i]        + this.leftMargin).ToString(CultureInfo.InvariantCulture) + "," +
+                        (this.topMargin + pixelheight - phase.yValues[i]).ToString(CultureInfo.InvariantCulture)
                         );
             }
             sw.WriteLine("\"/>");
@@ -527,8 +528,8 @@ namespace Telvanex.Export
                 if (is_in_plot(phase.tValues[i], pixelwidth) && is_in_plot(phase.xValues[i], pixelheight))
                     sw.WriteLine(
                         "\t\t\t\t\t" +
-                        (phase.tValues[i]        + this.leftMargin).ToString() + "," +
-                        (this.topMargin + pixelheight - phase.xValues[i]).ToString()
+                        (phase.tValues[i]        + this.leftMargin).ToString(CultureInfo.InvariantCulture) + "," +
+                        (this.topMargin + pixelheight - phase.xValues[i]).ToString(CultureInfo.InvariantCulture)
                         );
             }
             sw.WriteLine("\"/>");
@@ -553,8 +554,8 @@ namespace Telvanex.Export
                 if (is_in_plot(phase.tValues[i], pixelwidth) && is_in_plot(phase.yValues[i], pixelheight))
                     sw.WriteLine(
                         "\t\t\t\t\t" +
-                        (phase.tValues[i]        + this.leftMargin).ToString() + "," +
-                        (this.topMargin + pixelheight - phase.yValues[i]).ToString()
+                        (phase.tValues[i]        + this.leftMargin).ToString(CultureInfo.InvariantCulture) + "," +
+                        (this.topMargin + pixelheight - phase.yValues[i]).ToString(CultureInfo.InvariantCulture)
                         );
             }
             sw.WriteLine("\"/>");
