@@ -9,7 +9,7 @@ namespace Telvanex.Export
     public class ThermalOpsToBoolConverter : IValueConverter
     {
         /// <summary>
-        /// Holds the flags built up by ConvertBack across calls on this converter instance.
+        /// Holds the flags last seen by Convert, updated by ConvertBack on this converter instance.
         /// </summary>
         private ThermalExportOptions target;
 
@@ -17,14 +17,18 @@ namespace Telvanex.Export
         {
             // Both value and parameter must be ThermalExportOptions; the casts throw otherwise,
             // including on null.
-            return ((ThermalExportOptions)value).HasFlag((ThermalExportOptions)parameter);
+            target = (ThermalExportOptions)value;
+            return target.HasFlag((ThermalExportOptions)parameter);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // The incoming checkbox value is not read; each call flips the parameter's flag in the
+            // The incoming checkbox value sets or clears the parameter's flag in the
             // stored state.
-            target ^= (ThermalExportOptions)parameter;
+            if (value is bool && (bool)value)
+                target |= (ThermalExportOptions)parameter;
+            else
+                target &= ~(ThermalExportOptions)parameter;
             return target;
         }
     }
