@@ -89,9 +89,9 @@ namespace Telvanex.Initialization
         /// </summary>
         public IEnumerable<InitializationNode> GetUnresolvableNodes()
         {
-            // Only root nodes are checked. A node that has one met dependency and one dependency
-            // nobody provides is not reported here; it just never starts.
-            return Nodes.Where(i => !i.Previous.Any() && i.Dependencies != InitializationManager.Resources.None).ToList();
+            // A node is reported when the resources of its predecessors do not cover all of its
+            // dependencies.
+            return Nodes.Where(i => !i.Previous.Aggregate(InitializationManager.Resources.None, (acc, p) => acc | p.Resource).HasFlag(i.Dependencies)).ToList();
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Telvanex.Initialization
                 return false;
 
             var rootNodes = GetRootNodes().ToList();
-            // Any cycle that does not hang off a root is missed by the walk below. Example: if the
+            // The walk below starts from every node, so cycles not reachable from a root are found too. Example: if the
             // only nodes are A and B, and each depends on the other, there is no root at all, so
             // the graph is reported as cyclic.
             if (rootNodes.Count == 0)
@@ -121,11 +121,11 @@ namespace Telvanex.Initialization
 
             var marked = new List<InitializationNode>();
             bool allClear = true;
-            for (int i = 0; i < rootNodes.Count && allClear; i++)
+            for (int i = 0; i < Nodes.Count && allClear; i++)
             {
-                // The search is depth-first from each root and stops at the first cycle found. It
+                // The search is depth-first from each node and stops at the first cycle found. It
                 // does no memoization, so shared sub-graphs are walked once per path.
-                allClear &= MarkNodes(rootNodes[i], marked);
+                allClear &= MarkNodes(Nodes[i], marked);
             }
             return !allClear;
         }
@@ -193,21 +193,22 @@ namespace Telvanex.Initialization
         public void BeginInitializeNode(InitializationNode node)
         {
             bool canInitialize;
-            // This is only the dependency check; the lock does not cover the State test or the
-            // change below. Each predecessor that finishes calls this method, so two predecessors
-            // finishing together may both see Waiting.
+            // The lock covers the dependency check together with the State test and change.
+            // Each predecessor that finishes calls this method, so only one of them may start it.
             lock (syncObj)
             {
                 // check whether all dependencies are met
-                canInitialize = initState.HasFlag(node.Dependencies);
+                canInitialize = initState.HasFlag(node.Dependencies)
+                    && node.State == InitializationNode.InitState.Waiting;
+                // The state changes away from Waiting before the work is queued, so later calls
+                // from other predecessors skip this node.
+                if (canInitialize)
+                    node.State = InitializationNode.InitState.Initializing;
             }
-            if (canInitialize && node.State == InitializationNode.InitState.Waiting)
+            if (canInitialize)
             {
                 // everything initialized => can be initialized asynchronously
                 logger.Debug("Initializing " + node.UIName + "...");
-                // The state changes away from Waiting before the work is queued, so later calls
-                // from other predecessors skip this node.
-                node.State = InitializationNode.InitState.Initializing;
                 // The node's Initialize runs on a pool thread, so it must not touch WPF objects
                 // directly. Successors are tried only after it returns, whether it succeeded or
                 // failed.
@@ -265,29 +266,28 @@ namespace Telvanex.Initialization
             {
                 // check whether all reverse dependencies are met, i.e.
                 // nothing depends on this node anymore
-                canShutdown = node.Next.All(n => !initState.HasFlag(n.Resource));
+                // Nodes in the Initializing state are not shut down. They are also not passed on
+                // to the Waiting branch, so their predecessors may not be reached from this path.
+                canShutdown = node.Next.All(n => !initState.HasFlag(n.Resource))
+                    && (node.State == InitializationNode.InitState.Initialized
+                        || node.State == InitializationNode.InitState.InitializationFailed);
+                if (canShutdown)
+                    node.State = InitializationNode.InitState.ShuttingDown;
             }
 
             if (canShutdown)
             {
-                // Nodes in the Initializing state are not shut down. They are also not passed on
-                // to the Waiting branch, so their predecessors may not be reached from this path.
-                if (node.State == InitializationNode.InitState.Initialized
-                    || node.State == InitializationNode.InitState.InitializationFailed)
+                // everything initialized => can be shut down
+                logger.Debug("Shutting down " + node.UIName + "...");
+                ThreadPool.QueueUserWorkItem(state =>
                 {
-                    // everything initialized => can be shut down
-                    logger.Debug("Shutting down " + node.UIName + "...");
-                    node.State = InitializationNode.InitState.ShuttingDown;
-                    ThreadPool.QueueUserWorkItem(state =>
+                    ShutdownNode(node);
+                    foreach (var n in node.Previous)
                     {
-                        ShutdownNode(node);
-                        foreach (var n in node.Previous)
-                        {
-                            BeginShutdownNode(n);
-                        }
-                    });
-                    return;
-                }
+                        BeginShutdownNode(n);
+                    }
+                });
+                return;
             }
 
             // Nodes that never started still pass the shutdown on to their predecessors, so the
