@@ -74,11 +74,12 @@ namespace Telvanex.Initialization
         }
 
         /// <summary>
-        /// A node is listed only when no registered node supplies any of its dependency flags.
+        /// A node is listed when the resources of its predecessors do not cover all of its
+        /// dependency flags.
         /// </summary>
         public IEnumerable<InitializationNode> GetUnresolvableNodes()
         {
-            return Nodes.Where(i => !i.Previous.Any() && i.Dependencies != InitializationManager.Resources.None).ToList();
+            return Nodes.Where(i => !i.Previous.Aggregate(InitializationManager.Resources.None, (acc, p) => acc | p.Resource).HasFlag(i.Dependencies)).ToList();
         }
 
         public bool IsValid()
@@ -107,9 +108,10 @@ namespace Telvanex.Initialization
             List<InitializationNode> marked = new List<InitializationNode>();
             bool noCycle = true;
 
-            for(int i = 0; i < roots.Count && noCycle; i++)
+            // Every node starts a walk, so a cycle that no root reaches is found too.
+            for(int i = 0; i < Nodes.Count && noCycle; i++)
             {
-                noCycle &= MarkNodes(roots[i], marked);
+                noCycle &= MarkNodes(Nodes[i], marked);
             }
 
             return !noCycle;
@@ -171,15 +173,18 @@ namespace Telvanex.Initialization
             {
                 // HasFlag requires every dependency bit to be set. A root with Dependencies None
                 // always passes.
-                isInitialized = ((InitializationManager.Resources)initState).HasFlag(node.Dependencies);
+                isInitialized = ((InitializationManager.Resources)initState).HasFlag(node.Dependencies) && node.State == InitializationNode.InitState.Waiting;
+                if (isInitialized)
+                {
+                    node.State = InitializationNode.InitState.Initializing;
+                }
             }
 
             // Each finishing predecessor calls this again. The node starts only once its last
             // dependency is set and only while it is still Waiting.
-            if (isInitialized && node.State == InitializationNode.InitState.Waiting)
+            if (isInitialized)
             {
                 logger.Debug($"Initializing {node.UIName}...");
-                node.State = InitializationNode.InitState.Initializing;
 
                 ThreadPool.QueueUserWorkItem((state) =>
                 {
@@ -224,14 +229,18 @@ namespace Telvanex.Initialization
             {
                 // Shutdown proceeds only when no dependent still holds its resource bit, meaning
                 // every dependent has shut down or never initialized.
-                allAreShuttingDown = node.Next.All(n => !((InitializationManager.Resources)initState).HasFlag(n.Resource));
+                allAreShuttingDown = node.Next.All(n => !((InitializationManager.Resources)initState).HasFlag(n.Resource))
+                    && (node.State == InitializationNode.InitState.Initialized || node.State == InitializationNode.InitState.InitializationFailed);
+                if (allAreShuttingDown)
+                {
+                    node.State = InitializationNode.InitState.ShuttingDown;
+                }
             }
 
             // Nodes whose initialization failed still get their Shutdown action run.
-            if (allAreShuttingDown && (node.State == InitializationNode.InitState.Initialized || node.State == InitializationNode.InitState.InitializationFailed))
+            if (allAreShuttingDown)
             {
                 logger.Debug($"Shutting down {node.UIName}...");
-                node.State = InitializationNode.InitState.ShuttingDown;
 
                 ThreadPool.QueueUserWorkItem((state) =>
                 {
