@@ -250,7 +250,10 @@ namespace Telvanex.InstrumentController
             }
 
             IsCameraSwitchEnabled = false;
-            this.quickDigitalZoom.IsEnabled = false;
+            if (this.quickDigitalZoom != null)
+            {
+                this.quickDigitalZoom.IsEnabled = false;
+            }
             this.frameGrabber.Pause();
             this.DeviceManager.VideoFeed.ChangeActiveDevice(null);
         }
@@ -274,7 +277,10 @@ namespace Telvanex.InstrumentController
                 this.DeviceManager.VideoFeed.ActivateDefaultDevice();
             }
             this.frameGrabber.Resume();
-            this.quickDigitalZoom.IsEnabled = true;
+            if (this.quickDigitalZoom != null)
+            {
+                this.quickDigitalZoom.IsEnabled = true;
+            }
             IsCameraSwitchEnabled = true;
         }
 
@@ -353,6 +359,10 @@ namespace Telvanex.InstrumentController
                         }
                         catch (Exception x)
                         {
+                            lock (zoomLockObj)
+                            {
+                                continueApplyingZoom = false;
+                            }
                             var msg = $"Failed to set magnification to {percentage}";
                             LogFactory.GetLogger(typeof(InstrumentController)).Error(msg, x);
                             this.StatusManager.AddMessage(new StatusError(MessageType.Error, msg, x));
@@ -853,6 +863,10 @@ namespace Telvanex.InstrumentController
                         DeviceManager.VideoStatus.AddMessage(msg);
                     };
                     this.DataManager.AddResultAsync(result, rsettings, onError);
+                }
+                catch (Exception ex)
+                {
+                    DeviceManager.VideoStatus.AddMessage(StatusError.SaveError("image", ex));
                 }
                 finally
                 {
