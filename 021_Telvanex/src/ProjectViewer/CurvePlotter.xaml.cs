@@ -594,11 +594,12 @@ namespace Telvanex.ProjectViewer
 			
 			double? xMinimum = ranges.Select(x => x.PlotXmin).Min();
 			double? xMaximum = ranges.Select(x => x.PlotXmax).Max();
+			if (xMinimum == null || xMaximum == null)
+				return;
 
 			// The max is widened using the already lowered min, so the margins are not symmetric.
 			// Range 0..100: min becomes -5, then max becomes 100 + 0.05 * 105 = 105.25. The same
-			// applies to y below. At least one range must have non-null x bounds, or .Value
-			// throws.
+			// applies to y below. Without non-null x bounds, no coordinate system is added.
 			xMinimum -= 0.05 * (xMaximum.Value - xMinimum.Value);
 			xMaximum += 0.05 * (xMaximum.Value - xMinimum.Value); //widen bounds a little bit.
 
