@@ -54,9 +54,9 @@ namespace Telvanex.ProjectViewer
                 thermalPhases = phaselist.Where(x => x.phaseName == TagDefinitions.Phase_Thermal).ToList();
             }
 
-            // Every phase, not only the thermal ones, must match the first phase's length; an
+            // Every thermal phase must match the first thermal phase's length; an
             // empty collection passes because All never evaluates First.
-            if (!phaselist.All(x => x.tValues.Count == phaselist.First().tValues.Count))
+            if (!thermalPhases.All(x => x.tValues.Count == thermalPhases.First().tValues.Count))
             {
                 throw new ArgumentException("Thermal tuning samples have inconsistent lengths.");
             }
@@ -247,7 +247,7 @@ namespace Telvanex.ProjectViewer
             var distanceInterTicks = totalinterval / ticksApproximated;
             int fndIncr = FindIncr(distanceInterTicks);
             var exactDist = distanceInterTicks * Math.Pow(10, fndIncr);
-            if (Math.Abs(fndIncr) >= 25) throw new InvalidOperationException("TickMaker loop didn't terminate.");
+            if (Math.Abs(fndIncr) >= 20) throw new InvalidOperationException("TickMaker loop didn't terminate.");
             // --- Distance inter ticks computed.
 
             //We search for the first tick location that is greater than the value of interval.Min (so it is within 0, pixelNumber pixels)
