@@ -6,6 +6,7 @@ using Telvanex.Shared.Data;
 using Telvanex.Base.Controls;
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Linq;
@@ -169,8 +170,9 @@ namespace Telvanex.Export
             var pixelWidthTuple = imageMetaData.FirstOrDefault(t => t.Item1 == "ScaledPixelWidthInMicrometer");
             if (pixelWidthTuple == null)
                 return null;
-            // Parsed with the current culture.
-            if (!double.TryParse(pixelWidthTuple.Item2, out var pixelWidthInMicrometer))
+            // A dot value is parsed invariantly, any other with the current culture.
+            if (!double.TryParse(pixelWidthTuple.Item2, NumberStyles.Float, CultureInfo.InvariantCulture, out var pixelWidthInMicrometer)
+                && !double.TryParse(pixelWidthTuple.Item2, out pixelWidthInMicrometer))
                 return null;
 
             BitmapSource imageSource = WpfImageToRawBitmapConverter.ConvertBack(imageData);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -64,7 +65,10 @@ public partial class ImagePresenter : DataPresenter
 
         if (value is null) return false;
 
-        if (!double.TryParse(value.Item2, out double pw)) return false;
+        // The value is written with the writing thread's culture: a dot value is read
+        // invariantly, any other with the current culture.
+        if (!double.TryParse(value.Item2, NumberStyles.Float, CultureInfo.InvariantCulture, out double pw)
+            && !double.TryParse(value.Item2, out pw)) return false;
 
         imageUmPerPixel = pw;
         return true;
@@ -76,6 +80,7 @@ public partial class ImagePresenter : DataPresenter
     /// </summary>
     private void Imageholder_SizeChanged(object sender, SizeChangedEventArgs e)
     {
+        if (imageSource == null) return;
         var magnificationFactor = imageholder.ActualWidth / imageSource.PixelWidth;
         scalebar.MicrometersPerPixel = imageUmPerPixel / magnificationFactor;
     }
