@@ -175,6 +175,8 @@ namespace Telvanex.ProjectViewer
                 UpdateRulers(coordsys);
             }
 
+            Notify("LeftData");
+            Notify("RightData");
         }
 
         public System.Collections.Generic.List<OscCoordSys> LeftData
