@@ -408,9 +408,9 @@ namespace Telvanex.ProjectViewer
             private static int ToBitmapPoint(System.Windows.Point pt, int colorbytes, int stride, int pixelwidth, int pixelheight)
             {
                 // Bitmap rows run top to bottom while y grows upward, hence the flip. Example: x =
-                // 10, y = 0 lands on the bottom row at 4 * 10 + 560 * 79 = 44280. Convert.ToInt32
-                // rounds the double to the nearest integer, with midpoints going to even.
-                return System.Convert.ToInt32((colorbytes * (pt.X - 0)) + (stride * ((pixelheight - 1) - pt.Y)));
+                // 10, y = 0 lands on the bottom row at 4 * 10 + 560 * 79 = 44280. Each coordinate
+                // is truncated to its whole pixel before the index is formed.
+                return (colorbytes * (int)(pt.X - 0)) + (stride * ((pixelheight - 1) - (int)pt.Y));
             }
 
             /// <summary>
