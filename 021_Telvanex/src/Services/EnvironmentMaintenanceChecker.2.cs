@@ -79,9 +79,9 @@ namespace Telvanex.Services
                     }
 
                     string lastRailLubricationDate = railLubricationData[environmentModel.RailLubricationSettings.LastRailLubricationTag];
-                    // 'hh' is a 12-hour field with no AM/PM marker, so any hour above 12 fails the
-                    // parse and lands in the "status unknown" branch.
-                    if (DateTime.TryParseExact(lastRailLubricationDate, "dd/MM/yyyy hh:mm:ss",
+                    // 'HH' is a 24-hour field, so hours 00 to 23 parse; any other format lands in
+                    // the "status unknown" branch.
+                    if (DateTime.TryParseExact(lastRailLubricationDate, "dd/MM/yyyy HH:mm:ss",
                         CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                     {
                         // Compared against today at midnight, so a 10:00 timestamp from three days

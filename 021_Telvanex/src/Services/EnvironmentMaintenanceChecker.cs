@@ -81,12 +81,11 @@ namespace Telvanex.Services
                     }
 
                     DateTime lastMaintenance;
-                    // hh is the 12-hour field and the format has no AM/PM part, so a stored hour
-                    // above 12 fails to parse and yields the "status unknown" message. The slashes
-                    // are literal under the invariant culture.
+                    // HH is the 24-hour field, so hours 00 to 23 parse; any other format yields the
+                    // "status unknown" message. The slashes are literal under the invariant culture.
                     if (DateTime.TryParseExact(
                         settings[this.environmentModel.RailLubricationSettings.LastRailLubricationTag],
-                        "dd/MM/yyyy hh:mm:ss",
+                        "dd/MM/yyyy HH:mm:ss",
                         CultureInfo.InvariantCulture,
                         DateTimeStyles.None,
                         out lastMaintenance))
