@@ -137,7 +137,8 @@ namespace Telvanex.Settings
                 // The name is captured before Read, because afterwards the reader sits on the
                 // element's text and reader.Value is that text.
                 string localName = reader.Name;
-                if (!reader.Read())
+                bool isEmptyChild = reader.IsEmptyElement;
+                if (!isEmptyChild && !reader.Read())
                     throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper start tag");
 
                 switch (localName)
@@ -172,7 +173,7 @@ namespace Telvanex.Settings
                 if (!reader.Read())
                     throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper end tag");
 
-                if (reader.NodeType == XmlNodeType.EndElement)
+                if (!isEmptyChild && reader.NodeType == XmlNodeType.EndElement)
                     if (!reader.Read())
                         throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper end tag");
             }
