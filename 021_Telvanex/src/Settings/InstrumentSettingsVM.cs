@@ -92,7 +92,7 @@ namespace Telvanex.Settings
 			yield return PressureControllerSettings;
 			yield return VideoPipelineSettings;
 			yield return LayoutSettings;
-			yield return PressureControllerSettings;
+			yield return LocationsInFileSystemSettings;
 		}
 	}
 }
