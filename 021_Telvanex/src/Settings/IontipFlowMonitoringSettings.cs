@@ -66,6 +66,15 @@ namespace Telvanex.Settings
             do
             {
                 string localName = reader.Name;
+                if (reader.IsEmptyElement)
+                {
+                    if (localName == OutputFolderTag)
+                        OutputFolderPath = string.Empty;
+                    if (!reader.Read())
+                        throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper start tag");
+                    continue;
+                }
+
                 if (!reader.Read())
                     throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper start tag");
 
