@@ -121,6 +121,11 @@ namespace Telvanex.Settings
                     }
                     reader.ReadEndElement();
                 }
+                else if (reader.Name != RootTag)
+                {
+                    // An unknown child is stepped over.
+                    reader.Skip();
+                }
             } while (reader.Name != RootTag && reader.NodeType != XmlNodeType.EndElement);
             
         }

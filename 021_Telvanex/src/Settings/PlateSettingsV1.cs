@@ -72,7 +72,19 @@ namespace Telvanex.Settings
                         break;
 
                     default:
-                        reader.ReadEndElement();
+                        // On the root (an empty root, in either form) there is nothing more to read.
+                        if (reader.Name == ROOT_TAG)
+                        {
+                            break;
+                        }
+                        if (reader.NodeType == XmlNodeType.Element)
+                        {
+                            reader.Skip();
+                        }
+                        else
+                        {
+                            reader.ReadEndElement();
+                        }
                         break;
                 }
             }

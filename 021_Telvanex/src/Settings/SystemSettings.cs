@@ -386,7 +386,15 @@ namespace Telvanex.Settings
                         break;
 
                     default:
-                        reader.ReadEndElement();
+                        // An unknown child is skipped; on the root (an empty root) nothing is left.
+                        if (reader.Name == RootTag) {
+                            break;
+                        }
+                        if (reader.NodeType == XmlNodeType.Element) {
+                            reader.Skip();
+                        } else {
+                            reader.ReadEndElement();
+                        }
                         break;
                 }
             } while (reader.Name != RootTag && reader.NodeType != XmlNodeType.EndElement);
