@@ -911,7 +911,7 @@ namespace Telvanex.Settings
         {
             // If presets were never loaded, the stored presets node is left untouched so unloaded
             // presets are not erased.
-            if (this.presets == null || this.presets.Count == 0)
+            if (this.presets == null)
             {
                 return;
             }
