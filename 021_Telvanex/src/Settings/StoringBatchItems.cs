@@ -314,7 +314,7 @@ namespace Telvanex.Settings
                     throw new SerializationException("Unexpected end of stream detected when trying to consume wrapper end tag");
                 }
 
-            } while (reader.Name != RootTag || reader.NodeType != XmlNodeType.EndElement);
+            } while (reader.Name != RootParamTag || reader.NodeType != XmlNodeType.EndElement);
 
             return true;
         }
