@@ -339,6 +339,7 @@ namespace Telvanex.StatusManager
       var xy = pos.ToXY();
 
       posStatus.Text = $"(x,y,z): {xy.X.ToMillimeter():F3}mm, {xy.Y.ToMillimeter():F3}mm, {pos.Z.ToMillimeter():F3}mm";
+      UpdatePointName(pos);
     }
 
     /// <summary>
