@@ -171,7 +171,7 @@ namespace Telvanex.Tools
 
         private int CalcMaxPoints(double width, double height) 
         {
-            return (int)Math.Min(width * height, int.MaxValue);
+            return (int)Math.Min((Math.Floor(width) + 1) * (Math.Floor(height) + 1), int.MaxValue);
         }
 
         /// <summary>
