@@ -33,7 +33,8 @@ namespace Telvanex.Tools
         public void UpdateGridPanel(GridConfig config)
         {
             this.config = config;
-            DrawGridPanel(gridPreviewControl);
+            if (gridPreviewControl != null)
+                DrawGridPanel(gridPreviewControl);
         }
 
         internal override UIElement GetVisual()
@@ -53,6 +54,7 @@ namespace Telvanex.Tools
                     ClippedContent = gridPreviewControl // ... ContentScaler for scaling the content ...
                 };
             }
+            clipper.ClippedContent = gridPreviewControl;
             DrawGridPanel(gridPreviewControl);
             return clipper; // ... and a ContentClipper for clipping. 
         }
