@@ -301,7 +301,7 @@ namespace Telvanex.Tools
             {
                 xAxisSelection = value;
                 SelectionChangedX?.Invoke(XAxisSelection);
-                this.NotifyPropertyChanged(nameof(xAxisSelection));
+                this.NotifyPropertyChanged(nameof(XAxisSelection));
             }
         }
 
@@ -321,7 +321,7 @@ namespace Telvanex.Tools
             set
             {
                 yAxisSelection = value;
-                this.NotifyPropertyChanged(nameof(yAxisSelection));
+                this.NotifyPropertyChanged(nameof(YAxisSelection));
                 SelectionChangedY?.Invoke(YAxisSelection);
             }
         }
@@ -332,7 +332,7 @@ namespace Telvanex.Tools
             set
             {
                 isMappingFileLoaded = value;
-                NotifyPropertyChanged(nameof(isMappingFileLoaded));
+                NotifyPropertyChanged(nameof(IsMappingFileLoaded));
             }
         }
 
@@ -465,7 +465,7 @@ namespace Telvanex.Tools
             set
             {
                 this.areMappingToolButtonsEnabled = value;
-                this.NotifyPropertyChanged(nameof(this.areMappingToolButtonsEnabled));
+                this.NotifyPropertyChanged(nameof(this.AreMappingToolButtonsEnabled));
             }
         }
 
