@@ -204,7 +204,7 @@ namespace Telvanex.Tools
             {
                 xAxisSelection = value;
                 SelectionChangedX?.Invoke(XAxisSelection);
-                NotifyPropertyChanged(nameof(xAxisSelection));
+                NotifyPropertyChanged(nameof(XAxisSelection));
             }
         }
 
@@ -230,7 +230,7 @@ namespace Telvanex.Tools
             set
             {
                 yAxisSelection = value;
-                NotifyPropertyChanged(nameof(yAxisSelection));
+                NotifyPropertyChanged(nameof(YAxisSelection));
                 SelectionChangedY?.Invoke(YAxisSelection);
             }
         }
@@ -244,7 +244,7 @@ namespace Telvanex.Tools
             set
             {
                 isMappingFileLoaded = value;
-                NotifyPropertyChanged(nameof(isMappingFileLoaded));
+                NotifyPropertyChanged(nameof(IsMappingFileLoaded));
             }
         }
         #endregion
@@ -464,7 +464,7 @@ namespace Telvanex.Tools
             set
             {
                 areMappingToolButtonsEnabled = value;
-                NotifyPropertyChanged(nameof(areMappingToolButtonsEnabled));
+                NotifyPropertyChanged(nameof(AreMappingToolButtonsEnabled));
             }
         }
         private bool areMappingToolButtonsEnabled = true;
@@ -721,6 +721,7 @@ namespace Telvanex.Tools
             RemovePreview(); 
             rotationAngleStageControl = angle;
             printStructures = new List<PrintStructure>();
+            OrientedPrintJobs = new List<JobAndOrientation>();
             IsMappingFileLoaded = false;
             centerSubstrateCoordinateSystem = offset;
         }
