@@ -32,11 +32,12 @@ namespace Telvanex.Tools
             // The trigger starts disabled. It stays that way until OnPlatesInstalled sees both
             // plates installed.
             var cmd = new SwitchDelegateCommand(_ => Toggle(), false, Dispatcher.CurrentDispatcher);
+            Trigger = cmd;
             if (!cmd.Executable)
             {
                 worktable.PropertyChanged += OnPlatesInstalled;
+                OnPlatesInstalled(worktable, null);
             }
-            Trigger = cmd;
 
             //save the instance of the FunctionsForNavigation.
             FuncNavigation = funcNavigation;
