@@ -231,7 +231,7 @@ namespace Telvanex.Tools
             {
                 if (interval.Range > 0.002)
                 {
-                    return new ProjectViewer.Interval(meanValue - 0.05 * interval.Range, meanValue + 0.05 * interval.Range);
+                    return new ProjectViewer.Interval(interval.Min - 0.05 * interval.Range, interval.Max + 0.05 * interval.Range);
                 }
                 return new ProjectViewer.Interval(meanValue - 0.0001, meanValue + 0.0001);
             }
