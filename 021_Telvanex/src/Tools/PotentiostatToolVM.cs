@@ -908,6 +908,12 @@ namespace Telvanex.Tools
                     {
                         // A failed device is closed and the next one is tried. The loop stops at
                         // the first device that connects.
+                        if (this.comm != null)
+                        {
+                            this.comm.ReceiveStatus -= this.Comm_ReceiveStatus;
+                            this.comm.Dispose();
+                            this.comm = null;
+                        }
                         this.devices[i].Close();
                         IsPotentiostatPresent = false;
 
