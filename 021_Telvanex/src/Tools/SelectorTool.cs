@@ -29,12 +29,12 @@ namespace Telvanex.Tools
         }
 
         /// <summary>
-        /// Builds a fresh selector on every call and replaces any earlier one, so later offset
-        /// reads and writes act on the newest visual.
+        /// Builds the selector on the first call and reuses it afterwards, so settings made
+        /// before the view asked for it are kept.
         /// </summary>
         internal override UIElement GetVisual()
         {
-            CreateSelector();
+            CreateSelectorIfNull();
             return selector!;
         }
 
@@ -77,7 +77,7 @@ namespace Telvanex.Tools
 
         public void SetSelectorOffsetSafe(Vector2D offset)
         {
-            CreateSelectorIfNull();
+            Application.Current.Dispatcher.Invoke(() => CreateSelectorIfNull());
             // Invoke blocks until the UI thread has applied the offset, so the caller returns only
             // after the selector has moved.
             Application.Current.Dispatcher.Invoke(() => {
@@ -100,13 +100,13 @@ namespace Telvanex.Tools
 
         public void SetSelectionStyle(SelectorStyle style)
         {
-            CreateSelectorIfNull();
+            Application.Current.Dispatcher.Invoke(() => CreateSelectorIfNull());
             Application.Current.Dispatcher.Invoke(() => selector!.SelectorStyle = style);
         }
 
         public void SetIsMovable(bool isMovable)
         {
-            CreateSelectorIfNull();
+            Application.Current.Dispatcher.Invoke(() => CreateSelectorIfNull());
             Application.Current.Dispatcher.Invoke(() => selector!.IsMovable = isMovable);
         }
 
