@@ -56,6 +56,8 @@ namespace Telvanex.Tools.ShortcutTools
                 // this and no focusing is attempted.
                 if (RequiredByShortcuts.DeviceManager.Microscope.LensCurrentAccessor == null)
                 {
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
                     var toolTip = new ToolTip();
 
                     var sPanel = new StackPanel
@@ -65,6 +67,7 @@ namespace Telvanex.Tools.ShortcutTools
                     sPanel.Children.Add(CreateToolTipLine("Lens current editing is not available"));
                     toolTip.Content = sPanel;
                     this.btn.ToolTip = toolTip;
+                    });
                     return;
                 }
 
