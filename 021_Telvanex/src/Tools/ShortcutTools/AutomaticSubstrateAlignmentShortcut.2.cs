@@ -13,6 +13,7 @@ using Telvanex.Tools.FlowTool.WorkflowsCheckFlow;
 using log4net;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -58,6 +59,7 @@ namespace Telvanex.Tools.ShortcutTools
         /// ExecuteSubstrateAlignment read this copy, not the source itself.
         /// </summary>
         private CancellationToken cancellationTokenMeasureAngle;
+        private int alignmentRunning;
         private AutofocusShortcut autofocusShortcut;
         private Button ISAbtn;
         private Button CSAbtn;
@@ -110,9 +112,9 @@ namespace Telvanex.Tools.ShortcutTools
                             // ignored. The result is tied to the stage coordinate system of the
                             // passed worktable.
                             listOfMarkers.Add(new Pos2D(Length.FromMicrometer(
-                                    double.Parse(columns[2])),
+                                    double.Parse(columns[2], CultureInfo.InvariantCulture)),
                                 Length.FromMicrometer(
-                                    double.Parse(columns[3])),worktable.StageCoordinates));
+                                    double.Parse(columns[3], CultureInfo.InvariantCulture)),worktable.StageCoordinates));
                         }
                     }
                 }
@@ -392,6 +394,10 @@ namespace Telvanex.Tools.ShortcutTools
         /// <param name="e">Event arguments</param>
         private void Btn_Click(object? sender, RoutedEventArgs e)
         {
+            if (Interlocked.CompareExchange(ref alignmentRunning, 1, 0) != 0)
+            {
+                return;
+            }
             // Runs off the UI thread so the sleeps and stage moves do not freeze the window. Each
             // exception type is shown to the user through the dispatcher.
             Task.Run(() =>
@@ -444,6 +450,7 @@ namespace Telvanex.Tools.ShortcutTools
                 {
                     // Always hide cancel button when done
                     AlterVisibilityOfButton(CSAbtn, false);
+                    Interlocked.Exchange(ref alignmentRunning, 0);
                 }
             });
         }
@@ -466,9 +473,8 @@ namespace Telvanex.Tools.ShortcutTools
             // Detect first marker
             logger.Info("Detecting first marker...");
             
-            // Needs at least four markers, although ValidatePrerequisites only checks for two;
-            // with two or three this throws ArgumentOutOfRangeException, reported as an invalid
-            // argument. The template name passed here is not used by detection, which uses its own
+            // Needs at least four markers, which ValidatePrerequisites checks.
+            // The template name passed here is not used by detection, which uses its own
             // literal.
             var marker1 = DetectMarker(listOfMarkers[3], 1,false,"ReducedGrayscaleMarker.png");
             cancellationTokenMeasureAngle.ThrowIfCancellationRequested();
@@ -535,11 +541,11 @@ namespace Telvanex.Tools.ShortcutTools
                     "Please load a printing chamber plate before starting alignment.");
             }
 
-            // Only checks for two markers; the alignment itself reads index 3.
-            if (listOfMarkers.Count < 2)
+            // The alignment reads index 3, so four markers are needed.
+            if (listOfMarkers.Count < 4)
             {
                 throw new InvalidOperationException(
-                    $"At least 2 markers are required for alignment. " +
+                    $"At least 4 markers are required for alignment. " +
                     $"Currently loaded: {listOfMarkers.Count}");
             }
 
