@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,6 +27,7 @@ namespace Telvanex.Tools.ShortcutTools
         private List<(string id, Pos2D pos)> listOfMarkers = new();
         private CancellationTokenSource cancellationTokenSource;
         private CancellationToken cancellationTokenMeasureAngle = new CancellationToken();
+        private int isAlignmentRunning;
         private AutofocusShortcut autofocusShortcut;
 
         /// <summary>
@@ -88,11 +90,11 @@ namespace Telvanex.Tools.ShortcutTools
                     string markerId = trimmed[1].Trim();
 
                     // The coordinates are read as micrometres in stage coordinates. double.Parse
-                    // uses the current culture, and a non-numeric field throws FormatException out
+                    // uses the invariant culture, and a non-numeric field throws FormatException out
                     // of this handler.
                     Pos2D markerPosition = new Pos2D(
-                        Length.FromMicrometer(double.Parse(trimmed[2])),
-                        Length.FromMicrometer(double.Parse(trimmed[3])),
+                        Length.FromMicrometer(double.Parse(trimmed[2], CultureInfo.InvariantCulture)),
+                        Length.FromMicrometer(double.Parse(trimmed[3], CultureInfo.InvariantCulture)),
                         worktable.StageCoordinates);
 
                     listOfMarkers.Add((markerId, markerPosition));
@@ -367,6 +369,10 @@ namespace Telvanex.Tools.ShortcutTools
         {
             // Runs on a pool thread so the UI stays responsive during stage moves and sleeps. All
             // UI access below goes through the Dispatcher.
+            if (Interlocked.CompareExchange(ref isAlignmentRunning, 1, 0) != 0)
+            {
+                return;
+            }
             Task.Run(() =>
             {
                 try
@@ -409,6 +415,7 @@ namespace Telvanex.Tools.ShortcutTools
                     // Runs on success, cancel and failure alike, so the cancel button never stays
                     // visible after a run.
                     AlterVisibilityOfButton(CSAbtn, false);
+                    Interlocked.Exchange(ref isAlignmentRunning, 0);
                 }
             });
         }
