@@ -46,7 +46,7 @@ namespace Telvanex.Tools.ShortcutTools
 		private void ResetButton_Click(object sender, RoutedEventArgs e)
 		{
 			toolPool.TryGetTool(out stageControlTool);
-			if (stageControlTool.StageControlVM.ResetOriginCmd != null)
+			if (stageControlTool != null && stageControlTool.StageControlVM.ResetOriginCmd != null)
 			{
 				stageControlTool.StageControlVM.ResetOriginCmd.Execute(null);
 			}
