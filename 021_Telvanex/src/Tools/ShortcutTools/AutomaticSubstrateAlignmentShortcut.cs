@@ -89,12 +89,17 @@ namespace Telvanex.Tools.ShortcutTools
                 {
                     string markerId = trimmed[1].Trim();
 
-                    // The coordinates are read as micrometres in stage coordinates. double.Parse
-                    // uses the invariant culture, and a non-numeric field throws FormatException out
-                    // of this handler.
+                    // The coordinates are read as micrometres in stage coordinates, with the
+                    // invariant culture. A row whose x or y is not a number is skipped, as the
+                    // substrate features panel does.
+                    if (!double.TryParse(trimmed[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x)
+                        || !double.TryParse(trimmed[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y))
+                    {
+                        continue;
+                    }
                     Pos2D markerPosition = new Pos2D(
-                        Length.FromMicrometer(double.Parse(trimmed[2], CultureInfo.InvariantCulture)),
-                        Length.FromMicrometer(double.Parse(trimmed[3], CultureInfo.InvariantCulture)),
+                        Length.FromMicrometer(x),
+                        Length.FromMicrometer(y),
                         worktable.StageCoordinates);
 
                     listOfMarkers.Add((markerId, markerPosition));

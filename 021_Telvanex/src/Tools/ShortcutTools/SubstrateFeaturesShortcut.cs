@@ -8,6 +8,7 @@ using log4net;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -283,19 +284,25 @@ namespace Telvanex.Tools.ShortcutTools
                 for (int i = 1; i < fileData.Length; i++)
                 {
                     string[] parts = fileData[i].Split(',');
+                    double x = 0, y = 0;
+                    // A row whose x or y is not a number is skipped. Decimals use a dot.
+                    if (parts.Length == 4 && !(double.TryParse(parts[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x) && double.TryParse(parts[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y)))
+                    {
+                        continue;
+                    }
                     if (parts.Length == 4 && parts[0].ToLower().Trim() == "marker")
                     {
                         // The id is used untrimmed with a kind prefix, so "marker, 7" becomes "M
                         // 7".
-                        _ListOfMarkers.Add(new Tuple<String, Pos2D>("M" + parts[1], new Pos2D(Length.FromMicrometer(double.Parse(parts[2])), Length.FromMicrometer(double.Parse(parts[3])), Worktable.StageCoordinates)));
+                        _ListOfMarkers.Add(new Tuple<String, Pos2D>("M" + parts[1], new Pos2D(Length.FromMicrometer(x), Length.FromMicrometer(y), Worktable.StageCoordinates)));
                     }
                     else if (parts.Length == 4 && parts[0].ToLower().Trim() == "pad")
                     {
-                        _ListOfPads.Add(new Tuple<String, Pos2D>("P" + parts[1], new Pos2D(Length.FromMicrometer(double.Parse(parts[2])), Length.FromMicrometer(double.Parse(parts[3])), Worktable.StageCoordinates)));
+                        _ListOfPads.Add(new Tuple<String, Pos2D>("P" + parts[1], new Pos2D(Length.FromMicrometer(x), Length.FromMicrometer(y), Worktable.StageCoordinates)));
                     }
                     else if (parts.Length == 4 && parts[0].ToLower().Trim() == "dotmark")
                     {
-                        _ListOfDotmarks.Add(new Tuple<String, Pos2D>("D" + parts[1], new Pos2D(Length.FromMicrometer(double.Parse(parts[2])), Length.FromMicrometer(double.Parse(parts[3])), Worktable.StageCoordinates)));
+                        _ListOfDotmarks.Add(new Tuple<String, Pos2D>("D" + parts[1], new Pos2D(Length.FromMicrometer(x), Length.FromMicrometer(y), Worktable.StageCoordinates)));
                     }
                 }
 
@@ -346,7 +353,22 @@ namespace Telvanex.Tools.ShortcutTools
                 ((Button)sender).ToolTip = CreateLoadFileToolTip(Path.GetFileName(dlg.FileName));
                 // The whole file is read at once and handed to every subscriber of the shared
                 // delegate.
-                sharedFunctions.ShareFileDataForSubstrateFeatures(File.ReadAllLines(dlg.FileName), Worktable);
+                string[] lines;
+                try
+                {
+                    lines = File.ReadAllLines(dlg.FileName);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    Telvanex.Controls.Dialogs.CustomMessageBox.Show("Substrate features file not loaded",
+                        "The file could not be read",
+                        ex.Message,
+                        MessageBoxButton.OK,
+                        Telvanex.Controls.Dialogs.CustomMessageBoxImage.Warning,
+                        "");
+                    return;
+                }
+                sharedFunctions.ShareFileDataForSubstrateFeatures(lines, Worktable);
             }
         }
         public override void IsShortcutEnabled(bool isEnabled)
