@@ -85,7 +85,7 @@ namespace Telvanex.Tools
                         HSVColor hsv;
 
                         //DEFLECTION----------------------------
-                        hsv = GetHSV(oscillator.TryFindResource("PlotLine2"));
+                        hsv = oscillator.Dispatcher.Invoke(() => GetHSV(oscillator.TryFindResource("PlotLine2")));
                         PlotInput plotInput = new PlotInput(PlotterStrings.Unit_s, PlotterStrings.Unit_mV, "Deflection", "Deflection of cantilever", "d",
                             new HSVColor(hsv.hue, hsv.saturation, hsv.value), true, RenderingTypes.Lines);
 
@@ -94,7 +94,7 @@ namespace Telvanex.Tools
                         oscilloscopeModel.AddCurve(plotInput, displayScale, dm.Bot.DeflectionRange.Min * displayScale, dm.Bot.DeflectionRange.Max * displayScale);
 
                         //PRESSURE--------------------------------
-                        hsv = GetHSV(oscillator.TryFindResource("PlotLine1"));
+                        hsv = oscillator.Dispatcher.Invoke(() => GetHSV(oscillator.TryFindResource("PlotLine1")));
                         plotInput = new PlotInput(PlotterStrings.Unit_s, PlotterStrings.Unit_mBar, "Pressure", "Pressure applied", "p", new HSVColor(hsv.hue, hsv.saturation, hsv.value), true, RenderingTypes.Lines);
                         oscilloscopeModel.AddCurve(plotInput, 1, dm.PressureController.PressureRange.Min.ToMillibar(), dm.PressureController.PressureRange.Max.ToMillibar());
 

@@ -74,14 +74,14 @@ namespace Telvanex.Tools
                     if (!shouldUpdate && !this.osciloscopeModel.areCurvesAdded)
                     {
 
-                        var potcolor = GetHSV(ptt.TryFindResource("PlotLine4"));
+                        var potcolor = ptt.Dispatcher.Invoke(() => GetHSV(ptt.TryFindResource("PlotLine4")));
                         // Handles "l" and "c" must match the keys added below, and the units "V"
                         // and "μA" select the minimum spans in CalculateYRange.
                         var plotinput = new PlotInput(PlotterStrings.Unit_s, "V", "Potential", "Measured potential [V]", "l", new HSVColor(potcolor.hue, potcolor.saturation, potcolor.value), true, RenderingTypes.Lines);
                         int scalingFactor = 1;
                         osciloscopeModel.AddCurve(plotinput, scalingFactor, this.AllowedMinVoltage * scalingFactor, this.AllowedMaxVoltage * scalingFactor);
 
-                        potcolor = GetHSV(ptt.TryFindResource("PlotLine3"));
+                        potcolor = ptt.Dispatcher.Invoke(() => GetHSV(ptt.TryFindResource("PlotLine3")));
                         plotinput = new PlotInput(PlotterStrings.Unit_s, "μA", "Current", "Measured Current [μA]", "c", new HSVColor(potcolor.hue, potcolor.saturation, potcolor.value), true, RenderingTypes.Lines);
                         scalingFactor = 1;
                         osciloscopeModel.AddCurve(plotinput, scalingFactor, this.AllowedMinCurrent * scalingFactor, this.AllowedMaxCurrent * scalingFactor);

@@ -82,13 +82,13 @@ namespace Telvanex.Tools
                     // none yet. The flag on the model stops a second feed adding them again.
                     if (!addCurve && !this.osciloscopeModel.areCurvesAdded)
                     {
-                        HSVColor co = GetHSV(tct.TryFindResource("PlotLine4"));
+                        HSVColor co = tct.Dispatcher.Invoke(() => GetHSV(tct.TryFindResource("PlotLine4")));
                         PlotInput input = new PlotInput(PlotterStrings.Unit_s, "°C", "Temperature", "Measured temperature [°C]", "t", new HSVColor(co.hue, co.saturation, co.value), true, RenderingTypes.Lines);
                         // The axis ranges follow the allowed values: 20–45 °C for temperature and
                         // 0–100 for power.
                         this.osciloscopeModel.AddCurve(input, 1, AllowedMinTemp * 1, AllowedMaxTemp * 1);
                         
-                        HSVColor p = GetHSV(tct.TryFindResource("PlotLine3"));
+                        HSVColor p = tct.Dispatcher.Invoke(() => GetHSV(tct.TryFindResource("PlotLine3")));
                         input = new PlotInput(PlotterStrings.Unit_s, "%", "Percentage", "Used percentage of power [μA]", "p", new HSVColor(p.hue, p.saturation, p.value), true, RenderingTypes.Lines);
                         this.osciloscopeModel.AddCurve(input, 1, AllowedMinPercentage * 1, AllowedMaxPercentage * 1);
                         
