@@ -21,8 +21,11 @@ namespace Telvanex.Tools
             }
 
             var measurements = (ItemCollection)values[0];
-            // The last item is treated as the newest. An empty collection throws when it is
-            // indexed.
+            // The last item is treated as the newest. An empty collection yields empty text.
+            if (measurements.Count == 0)
+            {
+                return string.Empty;
+            }
             var last = ((DBResultWrapper)measurements[measurements.Count - 1]).InnerResult.Created;
             var now = (DateTime)values[1];
             TimeSpan diff = now - last;
