@@ -252,7 +252,11 @@ namespace Telvanex.Tools
                         BotChauffeur.FullyRetract(bot);
                         FailIfAborted();
                         if (!ShouldWashingWithoutProbeBeEnabled) { 
-                            cancelAction = bot.StopMoveX;
+                            cancelAction = () =>
+                            {
+                                bot.StopMoveX();
+                                bot.StopMoveY();
+                            };
                             bot.MoveXY(origCurrentStagePos);
                             FailIfAborted();
                             cancelAction = bot.StopMoveZ;
