@@ -280,7 +280,11 @@ namespace Telvanex.Tools
                         //enable restore pos only when probe is present
                         if (!ShouldWashingWithoutProbeBeEnabled)
                         {
-                            cancelAction = bot.StopMoveX;
+                            cancelAction = () =>
+                            {
+                                bot.StopMoveX();
+                                bot.StopMoveY();
+                            };
                             bot.MoveXY(restorePos);
                             FailIfAborted();
 
@@ -540,14 +544,14 @@ namespace Telvanex.Tools
                 }
 
                 // A wash plate with the same name rebinds the step. The well is remapped through
-                // IsMergedFrom, and Well becomes null when no well matches, yet the step is kept.
+                // IsMergedFrom; when no well matches, false is returned so the caller removes it.
                 // A null or non-wash plate marks the step Unknown and returns false, so the caller
                 // removes it.
                 if (newPlate is IWashPlate wp && Plate.Name == newPlate.Name)
                 {
                     Plate = wp;
                     Well = wp.WashWellSet.FirstOrDefault(w => w.IsMergedFrom(well));
-                    return true;
+                    return Well != null;
                 }
 
                 // well not found - let's destroy this step
