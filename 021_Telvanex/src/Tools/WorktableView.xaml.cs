@@ -490,7 +490,7 @@ namespace Telvanex.Tools
 
         private void UpdateWorktableSize(Worktable.Worktable wt)
         {
-            if (wt == null) return;
+            if (wt?.LeftPlate == null || wt.RightPlate == null) return;
 
             // The worktable is as wide as both plates together and as high as the taller plate.
             double wtWidth = (wt.LeftPlate.Size.X + wt.RightPlate.Size.X).ToMillimeter();
