@@ -242,7 +242,8 @@ namespace Telvanex.Drivers
                     // Bytes left from earlier traffic are drained so they neither signal a barcode
                     // nor get mixed into one.
                     ClearPreviouslyReadBytes();
-                    this.port.DataReceived += barcodeScanned;
+                    SerialPort waitPort = this.port;
+                    waitPort.DataReceived += barcodeScanned;
                     try
                     {
                         // WaitAny returns 0 for cancelWait, 1 for a barcode, and
@@ -252,7 +253,7 @@ namespace Telvanex.Drivers
                     }
                     finally
                     {
-                        this.port.DataReceived -= barcodeScanned;
+                        waitPort.DataReceived -= barcodeScanned;
                     }
 
                     // Dispose sets disposed before it signals barcodeDetected. A waiter woken that
