@@ -1343,16 +1343,19 @@ namespace Telvanex.Drivers
                 case 0:
                     return IDS_SUCCESS;
                 case 1:
-                    errorCode = captureStatus.adwCapStatusCnt_Detail[0];
+                    errorCode = Array.FindIndex(captureStatus.adwCapStatusCnt_Detail, c => c != 0);
                     logger.Warn("Capture status reported:" + errorCode);
                     return errorCode;
                 default:
                     logger.Warn("Capture status containing multiple errors:");
-                    for (int i = 0; i < captureStatus.dwCapStatusCnt_Total; i++)
+                    for (int i = 0; i < captureStatus.adwCapStatusCnt_Detail.Length; i++)
                     {
-                        logger.Warn($"Capture error: {captureStatus.adwCapStatusCnt_Detail[i]}");
+                        if (captureStatus.adwCapStatusCnt_Detail[i] != 0)
+                        {
+                            logger.Warn($"Capture error: {i} ({captureStatus.adwCapStatusCnt_Detail[i]})");
+                        }
                     }
-                    return captureStatus.adwCapStatusCnt_Detail[0];
+                    return Array.FindIndex(captureStatus.adwCapStatusCnt_Detail, c => c != 0);
             }
         }
         #endregion
