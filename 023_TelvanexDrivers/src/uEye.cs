@@ -879,7 +879,7 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Command value passed to is_DeviceInfo to fill a UEYE_ETH_DEVICE_INFO.
         /// </summary>
-        public const UInt32 IS_DEVICE_INFO_CMD_GET_DEVICE_INFO = 0x02011001;
+        public const UInt32 IS_DEVICE_INFO_CMD_GET_DEVICE_INFO = 0x02010001;
         /// <summary>
         /// Shared by the ToString methods of the nested Ethernet structs to print packed firmware
         /// and driver versions.
