@@ -173,7 +173,7 @@ namespace Telvanex.Drivers
 				// catch block dumps the queue.
 				movementLogQueue.Enqueue("Begin move to:" + StageAxes.Z.ToString() + " " + position + " at " + speedZ);
 				ctrl.BeginMove((int)StageAxes.Z, (float)position, (float)speedZ);
-				waitOrAbortZMovement.Invoke(ct);
+				waitOrAbortZMovement?.Invoke(ct);
 				return aborted;
 			}
 			catch
