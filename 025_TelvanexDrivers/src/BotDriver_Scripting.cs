@@ -52,6 +52,7 @@ namespace Telvanex.Drivers
 
         private bool recordScriptData;
         private readonly ManualResetEventSlim onScriptDataReceived = new ManualResetEventSlim();
+        private readonly object scriptCfgLock = new object();
 		private readonly List<Tuple<double, double>> actionData = new List<System.Tuple<double, double>>();
 		private ActionEndReason lastActionEnd = ActionEndReason.Null;
         public StreamDataAcquisitionFS DeflectionHistory { get; private set; } = null;
@@ -217,7 +218,8 @@ namespace Telvanex.Drivers
 					}
 
                     // Script tracking sees every sample, before the output callback runs.
-                    UpdateScriptingState(d);
+                    lock (scriptCfgLock)
+                        UpdateScriptingState(d);
 
 					if (this.doWriteStreamOutput == watch)
 						this.outputAction?.Invoke(d.Deflection, d.ZPos, d.State);
@@ -281,6 +283,8 @@ public void SetAndRunScriptConfig(IList<Tuple<string, string>> actionCfgs, bool 
     // The script is written before the old action infos are disposed. If writing throws, the
     // previous configuration stays in place.
     uint tryScriptId = SetScriptConfig(actionCfgs);
+    lock (scriptCfgLock)
+    {
     foreach(var info in activeScriptCfg)
     {
         info.Dispose();
@@ -304,6 +308,7 @@ public void SetAndRunScriptConfig(IList<Tuple<string, string>> actionCfgs, bool 
 
     // Lets UpdateScriptingState delete this script from the device once execution leaves it.
     scriptIdToClear = tryScriptId;
+    }
     logger.Debug($"Running script {tryScriptId}");
 
     ctrl.RunScript((byte)tryScriptId);
