@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Telvanex.Drivers;
 
 /// <summary>
@@ -82,15 +84,15 @@ public class CantileverBarcodeV1
             // throws FormatException or OverflowException here.
             LanlefenSerialNumber = uint.Parse(cantileverid.Item1!);
 
-            // Parsed with the current culture, so the decimal separator depends on the machine
-            // settings.
-            SpringConstant = double.Parse(springconstant.Item1!);
-            Length = double.Parse(length.Item1!);
-            Width = double.Parse(width.Item1!);
-            ResonanceAirFrequency = double.Parse(resoAir.Item1!);
-            ResonanceLiquidFrequency = double.Parse(resoLiquid.Item1!);
-            QAir = double.Parse(qAir.Item1!);
-            QLiquid = double.Parse(qLiquid.Item1!);
+            // Parsed with the invariant culture, so the decimal separator does not depend on the
+            // machine settings.
+            SpringConstant = double.Parse(springconstant.Item1!, CultureInfo.InvariantCulture);
+            Length = double.Parse(length.Item1!, CultureInfo.InvariantCulture);
+            Width = double.Parse(width.Item1!, CultureInfo.InvariantCulture);
+            ResonanceAirFrequency = double.Parse(resoAir.Item1!, CultureInfo.InvariantCulture);
+            ResonanceLiquidFrequency = double.Parse(resoLiquid.Item1!, CultureInfo.InvariantCulture);
+            QAir = double.Parse(qAir.Item1!, CultureInfo.InvariantCulture);
+            QLiquid = double.Parse(qLiquid.Item1!, CultureInfo.InvariantCulture);
         }
         else if (version.Item1 == "2")
         {
@@ -122,7 +124,7 @@ public class CantileverBarcodeV1
             // Version 2 takes the serial number from its own field rather than from the cantilever
             // id.
             LanlefenSerialNumber = uint.Parse(servicetag.Item1!);
-            AperatureSizeNanoMeters = double.Parse(aperatureSizeNanoMeters.Item1!);
+            AperatureSizeNanoMeters = double.Parse(aperatureSizeNanoMeters.Item1!, CultureInfo.InvariantCulture);
             AdapterLOT = adapterlot.Item1!;
             ManufacturedDate = manufacturedDate.Item1!;
             BarcodeDataVersion = version.Item1;
