@@ -142,7 +142,8 @@ namespace Telvanex.Drivers
                 }
                 if (readBytes < 2)
                 {
-                    throw new Exception("Msg size smaller than 2 bytes");
+                    asynchError(new Exception("Msg size smaller than 2 bytes"));
+                    continue;
                 }
                 // The leading size field must equal the full byte count read, including the size
                 // field itself.
