@@ -76,7 +76,7 @@ internal class JsonHelper
                 value = "";
                 mode = 1;
             }
-            else if (ch == ':')
+            else if (ch == ':' && mode != 2)
             {
                 if (string.IsNullOrEmpty(key))
                     throw new BotException("no key");
@@ -84,8 +84,10 @@ internal class JsonHelper
             }
             else if (ch == ',')
             {
-                // A repeated key makes Dictionary.Add throw ArgumentException.
-                result.Add(key, value);
+                // A repeated key makes Dictionary.Add throw ArgumentException; an empty key, as
+                // after a nested value, adds nothing.
+                if (key != "")
+                    result.Add(key, value);
 
                 key = "";
                 value = "";
