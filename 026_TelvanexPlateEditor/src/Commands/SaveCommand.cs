@@ -20,6 +20,7 @@ namespace Telvanex.PlateEditor.Commands {
         #region Members
 
         private UserPlate plate;
+        private bool hadChangesBeforeSave;
         #endregion members
 
         /// <summary>
@@ -80,6 +81,8 @@ namespace Telvanex.PlateEditor.Commands {
                 // An empty string means Save As with the plate's current name.
                 return SavePlateAs(parameter.Equals(string.Empty)? Plate.Name : parameter);
             } else {
+                hadChangesBeforeSave = Plate.HasChanges;
+                Plate.HasChanges = false;
                 Task.Run(() => {
                     // Saved in place; the false flag is passed as the second SaveTo argument.
                     Plate.SaveTo(Plate.FilePath, false);
@@ -100,12 +103,19 @@ namespace Telvanex.PlateEditor.Commands {
             SaveLocationChooserVM saveVM = new SaveLocationChooserVM(Telvanex.Base.Plates.PlateLoader.CustomPlatesDirectory, name);
             var saveDialog = new SaveLocationChooser(saveVM);
             string path = string.Empty;
+            hadChangesBeforeSave = false;
             Task.Run(() => {
                     // The overlay is shown from a worker thread and blocks it until the user picks
                     // a location.
                     object result = ModalOverlayManager.Instance.ShowOverlay("MainWindowOverlay", saveDialog, saveVM);
                     path = result as string;
                     if (!string.IsNullOrEmpty(path)) {
+                        // Cleared on the UI thread once a location is chosen, so closing the window
+                        // while the chooser is open still asks about the unsaved changes.
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => {
+                            hadChangesBeforeSave = Plate.HasChanges;
+                            Plate.HasChanges = false;
+                        });
                         string folder = System.IO.Path.GetDirectoryName(path);
 
                         // Saves into the custom plates folder do not change the remembered folder,
@@ -131,17 +141,20 @@ namespace Telvanex.PlateEditor.Commands {
         }
 
         /// <summary>
-        /// Only a successful save clears HasChanges and closes the dialog. A failure leaves both as
-        /// they were and reports the path.
+        /// HasChanges is cleared when the save starts (for Save As, once a location is chosen) and
+        /// restored if it fails, so edits made during the save stay unsaved. Only a successful save
+        /// closes the dialog. A failure reports the path.
         /// </summary>
         private void CompleteSave(Task<bool> saveTask, string path) {
             if (!saveTask.IsFaulted) {
                 if (saveTask.Result) {
-                    Plate.HasChanges = false;
                     OnAsyncCommandComplete();
                     MainWindowVM.StatusManager.ClearErrors(typeof(SaveCommand));
                 }
             } else {
+                if (hadChangesBeforeSave) {
+                    Plate.HasChanges = true;
+                }
                 MainWindowVM.StatusManager.SetError(typeof(SaveCommand), "Failed to save the plate to " + path, saveTask.Exception);
             }
         }
