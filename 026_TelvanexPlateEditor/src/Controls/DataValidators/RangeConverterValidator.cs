@@ -40,14 +40,14 @@ namespace Telvanex.PlateEditor.Controls.DataValidators {
         }
 
         /// <summary>
-        /// Only FormatException is caught. Overflow or a null input can still throw out of
-        /// Validate.
+        /// Format, overflow and cast failures (including a null input) are reported as a failed
+        /// conversion.
         /// </summary>
         protected virtual bool TryConvert(string value, out T typedValue) {
             try {
                 typedValue = (T)Convert.ChangeType(value, typeof(T));
                 return true;
-            } catch (FormatException) {
+            } catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is InvalidCastException) {
                 typedValue = default;
                 return false;
             }
