@@ -30,7 +30,7 @@ namespace Telvanex.PlateEditor.Controls
 
                 // The points offset counts from the pattern position and is clamped to
                 // MinVisibleYPos, so a far negative offset cannot push the canvas below it.
-                if (Pattern.Shape.Points != null)
+                if (Pattern.Shape?.Points != null)
                 {
                     // Value as set in the XML or valid when defined in the UI (will not be negative)
                     var definedHeight = Math.Max(Pattern.Shape.Points.YPosition.ToMillimeter(), MinVisibleYPos);
@@ -49,7 +49,7 @@ namespace Telvanex.PlateEditor.Controls
                 if (Pattern == null)
                     return 0;
 
-                if (Pattern.Shape.Points != null)
+                if (Pattern.Shape?.Points != null)
                 {
                     // Value as set in the XML or valid when defined in the UI (will not be negative)
                     var definedWidth = Math.Max(Pattern.Shape.Points.XPosition.ToMillimeter(), MinVisibleXPos);
