@@ -231,7 +231,7 @@ namespace Telvanex.PlateEditor
         /// </summary>
         private void OpenCmd_PlateOpened(object sender, PlateOpenedEventArgs e) {
             if (e.OpenedPlate != null) {
-                if (OnDiscard(() => { Plate = e.OpenedPlate; }, null)) {
+                if (OnDiscard(() => { Plate = e.OpenedPlate; lastPlate = Plate; }, null)) {
                     Plate = e.OpenedPlate;
                 }
                 lastPlate = Plate;
