@@ -35,7 +35,7 @@ namespace Controls
                 if (Pattern == null)
                     return 0;
 
-                if (Pattern.Shape.Points != null)
+                if (Pattern.Shape?.Points != null)
                 {
                     double ySize = System.Math.Max(Pattern.Shape.Points.YPosition.ToMillimeter(), MinVisibleYPos);
                     return Pattern.YPosition.ToMillimeter() + ySize;
@@ -55,7 +55,7 @@ namespace Controls
                 if (Pattern == null)
                     return 0;
 
-                if (Pattern.Shape.Points != null)
+                if (Pattern.Shape?.Points != null)
                 {
                     double xSize = System.Math.Max(Pattern.Shape.Points.XPosition.ToMillimeter(), MinVisibleXPos);
                     return Pattern.XPosition.ToMillimeter() + xSize;
