@@ -77,6 +77,25 @@ namespace Telvanex.Tests
         }
 
         /// <summary>
+        /// A voxel run whose first point counter is not 0, after setpoint ticks: the first counter
+        /// starts the first voxel.
+        /// </summary>
+        [Test]
+        public void VoxelDetectorStartsFromTheFirstCounterOfTheVoxelRun()
+        {
+            var detector = new VoxelDetector(1000, 10);
+            var states = new[] { 0, Scripting | Setpoint, 0, Scripting | Setpoint | 1, Scripting | 1, Scripting | 1, Scripting | 2 };
+            var found = new List<Voxel>();
+            foreach (int state in states)
+            {
+                if (detector.AddTick(new PrintTick(0, 3, state), out Voxel voxel)) found.Add(voxel);
+            }
+
+            Assert.That(found.Single().Detection, Is.EqualTo(VoxelDetection.EarlyCollision));
+            Assert.That(found.Single().Duration, Is.EqualTo(3).Within(1e-9));
+        }
+
+        /// <summary>
         /// Chamber log: lines are kept until Write (or the interval has passed) and appended to the
         /// file, which keeps its header across restarts.
         /// </summary>

@@ -1,12 +1,15 @@
+using System.Globalization;
 using System.Text;
 using Lanlefen;
 using NUnit.Framework;
 using Telvanex.BotInterfaces;
+using Telvanex.Devices;
 using Telvanex.Drivers;
 using Telvanex.FirmwareUpdater;
 using Telvanex.FirmwareUpdater.ViewModel;
 using Telvanex.PPI;
 using Telvanex.Shared.Exceptions;
+using Telvanex.Shared.Units;
 using Telvanex.ViewInterfaces;
 
 namespace Telvanex.Tests;
@@ -138,6 +141,35 @@ public class BotTests
         }
     }
 
+    /// <summary>Bot.Move's Z move: the driver goes to the sample centre, then starts Z with no wait delegate.</summary>
+    [Test]
+    public void BotDriverMovesZWithoutAWaitDelegate()
+    {
+        var bot = new BotDriver(ex => { }, (z, pos, ct) => false);
+        try
+        {
+            Assert.That(bot.BeginSetPositionZSpecial(10, 500, default), Is.False);
+            Assert.That(SpinWait.SpinUntil(() => !bot.IsAxisMoving(BotDriver.StageAxes.Z), 2000), Is.True);
+            bot.GetCurrentPos(out _, out _, out var z);
+            Assert.That(z, Is.EqualTo(10d));
+        }
+        finally
+        {
+            bot.Close();
+        }
+    }
+
+    /// <summary>The scripts the bot runs keep a point as decimal separator where the culture writes a comma.</summary>
+    [Test, SetCulture("de-DE")]
+    public void BotScriptsWriteNumbersWithAPointUnderACommaCulture()
+    {
+        var speed = Velocity.FromDistance(Length.FromMillimeter(0.5));
+        Assert.That(BotScriptingHelper.LinAbs(Length.FromMillimeter(1.5), speed), Is.EqualTo("{op:move_lin_abs,axis:0,targetpos:1.5,speed:0.5}"));
+        Assert.That(BotScriptingHelper.Approach(Length.FromMillimeter(1.5), Length.FromMillimeter(2), speed, speed, Length.FromMillimeter(0.25), speed),
+            Does.Contain("approach_pos:1.5,").And.Contain("retract_height:0.25,"));
+        Assert.That(BotScriptingHelper.LimitTrigger(0.25, BotScriptingHelper.LimitTriggerSignals.Deflection), Does.Contain("limit:0.25,"));
+    }
+
     /// <summary>Align Beam: the beam centre from the head configuration lies where Bot accepts it (0..1000 µm).</summary>
     [Test]
     public void BotDriverReadsTheLaserCentreFromTheHeadConfiguration()
@@ -186,6 +218,18 @@ public class BotTests
         var v2 = Parse("2<WAFER-01<T77<4321<300<LOT9<2024-05-01<");
         Assert.That((v2.WaferLongName, v2.IontipId, v2.LanlefenSerialNumber, v2.AperatureSizeNanoMeters, v2.ManufacturedDate),
             Is.EqualTo(("WAFER-01", "T77", 4321u, 300d, "2024-05-01")));
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.That(Parse("1<Lanlefen<probes/a<1234<Tip A<0.2<200<30<75000<30000<100<5<").SpringConstant, Is.EqualTo(0.2));
+            Assert.That(Parse("2<WAFER-01<T77<4321<300.5<LOT9<2024-05-01<").AperatureSizeNanoMeters, Is.EqualTo(300.5));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.Throws<ArgumentException>(() => Parse("1<Lanlefen<probes/a<"));
         Assert.Throws<ArgumentException>(() => Parse("3<x<"));

@@ -145,6 +145,13 @@ namespace Telvanex.Tests
         }
 
         [Test]
+        public void NullResultIsSavedAndLoadsAsAnEmptyResult()
+        {
+            int id = new DBConnector(folder, false).AddProtoResultXml(null);
+            Assert.That(new DBConnector(folder, false).GetResultXml(id).GetResultData(), Is.InstanceOf<Telvanex.DB.ProtoResult>());
+        }
+
+        [Test]
         public void UnknownResultIdIsReported()
         {
             var store = new DBConnector(folder, false);

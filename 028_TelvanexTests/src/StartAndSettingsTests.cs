@@ -132,5 +132,13 @@ namespace Telvanex.Tests
             Assert.That(user.IsUsingDefaultConsumableGeometry, Is.True);
             Assert.That(user.DescribeDefaultedConsumableGeometry(), Does.Contain("adapter version"));
         }
+
+        /// <summary>Empty tip fields are written as empty elements and read back empty, the fields after them kept.</summary>
+        [Test]
+        public void CantileverSettingsReadBackEmptyTipFields()
+        {
+            var user = Roundtrip(new CantileverSettings { IontipID = "", IoninkPreparationDate = "2020-01-01", LanlefenSerialNumber = "" }, DriverSettingsType.User);
+            Assert.That((user.IontipID, user.IoninkPreparationDate, user.LanlefenSerialNumber), Is.EqualTo(("", "2020-01-01", "")));
+        }
     }
 }

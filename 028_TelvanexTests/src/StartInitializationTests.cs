@@ -43,7 +43,7 @@ namespace Telvanex.Tests
 
         /// <summary>
         /// A step waiting for a resource nobody provides (the WPF resource before the main window
-        /// registers it) makes the graph invalid.
+        /// registers it), alone or beside one that is provided, makes the graph invalid.
         /// </summary>
         [Test]
         public void AStepWaitingForAMissingResourceStopsTheStart()
@@ -51,6 +51,11 @@ namespace Telvanex.Tests
             var manager = new InitializationManager(null);
             manager.Register("_internal_devInitProgress", R.DeviceInitDlg, R.WPF, () => { }, () => { });
             Assert.That(() => manager.BeginInitialize(), Throws.InvalidOperationException);
+
+            var partly = new InitializationManager(null);
+            partly.Register("_internal_wpf", R.WPF, R.None, () => { }, () => { });
+            partly.Register("camera", R.DevCamera, R.WPF | R.CoordinateSystems, () => { }, () => { });
+            Assert.That(() => partly.BeginInitialize(), Throws.InvalidOperationException);
         }
     }
 }
