@@ -128,9 +128,12 @@ namespace Telvanex.Classes
 
 			int centerX=0, centerY = 0;
 
-			// Convert to grayscale
+			// Convert to grayscale; a one-channel frame is gray already.
 			Mat gray = new Mat();
-			Cv2.CvtColor(input, gray, ColorConversionCodes.BGR2GRAY);
+			if (input.Channels() > 1)
+				Cv2.CvtColor(input, gray, ColorConversionCodes.BGR2GRAY);
+			else
+				input.CopyTo(gray);
 
 			bool found = false;
 
@@ -139,12 +142,12 @@ namespace Telvanex.Classes
 				int consecutive = 0;
 				int startX = -1;
 
-				for (int x = xStart; x < xEnd; x++)
+				for (int x = xStart; x <= xEnd; x++)
 				{
-					byte pixel = gray.At<byte>(y, x);
+					byte pixel = x < xEnd ? gray.At<byte>(y, x) : (byte)0;
 					// A run stops growing at 250, so a long dark band is split into 250-pixel
 					// pieces. A 250-pixel piece still counts, because the test below uses <= 250.
-					if (pixel <= darkThreshold && consecutive<250)
+					if (x < xEnd && pixel <= darkThreshold && consecutive<250)
 					{
 						if (consecutive == 0)
 							startX = x;

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,6 +27,7 @@ namespace Telvanex.Tools.ShortcutTools
         private List<(string id, Pos2D pos)> listOfMarkers = new();
         private CancellationTokenSource cancellationTokenSource;
         private CancellationToken cancellationTokenMeasureAngle = new CancellationToken();
+        private int isAlignmentRunning;
         private AutofocusShortcut autofocusShortcut;
 
         /// <summary>
@@ -87,12 +89,17 @@ namespace Telvanex.Tools.ShortcutTools
                 {
                     string markerId = trimmed[1].Trim();
 
-                    // The coordinates are read as micrometres in stage coordinates. double.Parse
-                    // uses the current culture, and a non-numeric field throws FormatException out
-                    // of this handler.
+                    // The coordinates are read as micrometres in stage coordinates, with the
+                    // invariant culture. A row whose x or y is not a number is skipped, as the
+                    // substrate features panel does.
+                    if (!double.TryParse(trimmed[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x)
+                        || !double.TryParse(trimmed[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y))
+                    {
+                        continue;
+                    }
                     Pos2D markerPosition = new Pos2D(
-                        Length.FromMicrometer(double.Parse(trimmed[2])),
-                        Length.FromMicrometer(double.Parse(trimmed[3])),
+                        Length.FromMicrometer(x),
+                        Length.FromMicrometer(y),
                         worktable.StageCoordinates);
 
                     listOfMarkers.Add((markerId, markerPosition));
@@ -367,6 +374,10 @@ namespace Telvanex.Tools.ShortcutTools
         {
             // Runs on a pool thread so the UI stays responsive during stage moves and sleeps. All
             // UI access below goes through the Dispatcher.
+            if (Interlocked.CompareExchange(ref isAlignmentRunning, 1, 0) != 0)
+            {
+                return;
+            }
             Task.Run(() =>
             {
                 try
@@ -409,6 +420,7 @@ namespace Telvanex.Tools.ShortcutTools
                     // Runs on success, cancel and failure alike, so the cancel button never stays
                     // visible after a run.
                     AlterVisibilityOfButton(CSAbtn, false);
+                    Interlocked.Exchange(ref isAlignmentRunning, 0);
                 }
             });
         }
