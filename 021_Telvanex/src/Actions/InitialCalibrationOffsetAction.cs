@@ -105,16 +105,16 @@ namespace Telvanex.Actions
 
                             // These bounds and the step size feed the coarse sweep. Its second
                             // result is the peak position and its third sets the fine window. For
-                            // example, maxPos 15 and temp2 5 give a fine pass from 10 to 20 with
+                            // example, maxPos 15 and step 5 give a fine pass from 10 to 20 with
                             // 10 as its third argument.
                             double lowerbound = -45;
-                            double upperbound = 60;
-                            int smallerStep = 10;
+                            double rangeSize = 60;
+                            int pointCount = 10;
 
-                            (double temp1, double maxPos, double temp2) = environment.ImageProcessingClass.FindPeakIndex_ElevenPoints(lowerbound, upperbound, smallerStep, SharpnessAlgorithm.BrightnessChange, ref runWhile);
+                            (_, double maxPos, double step) = environment.ImageProcessingClass.FindPeakIndexBySweep(lowerbound, rangeSize, pointCount, SharpnessAlgorithm.BrightnessChange, ref runWhile);
 
                             // Fine pass centred on the coarse peak.
-                            environment.ImageProcessingClass.FindPeakIndex(maxPos - temp2, (maxPos + temp2), 2 * temp2, SharpnessAlgorithm.BrightnessChange, ref runWhile);
+                            environment.ImageProcessingClass.FindPeakIndex(maxPos - step, (maxPos + step), 2 * step, SharpnessAlgorithm.BrightnessChange, ref runWhile);
                             if (environment.EnvironmentModel.Flavor == SoftwareFlavor.Development)
                             {
                                 TakeScreenshotVideoViewMarker(environment);

@@ -472,7 +472,7 @@ namespace Telvanex.Classes
         /// Sweeps the lens over evenly spaced currents and returns the best sharpness, its current
         /// and the step size. The lens is left at the last current reached, not at the best one.
         /// </summary>
-        public Tuple<double, double, double> FindPeakIndex_ElevenPoints(double startRange, double rangeSize,int intervals, SharpnessAlgorithm sharpnessAlgorithm, ref bool runWhile)
+        public Tuple<double, double, double> FindPeakIndexBySweep(double startRange, double rangeSize,int intervals, SharpnessAlgorithm sharpnessAlgorithm, ref bool runWhile)
         {
             if (deviceManager.Microscope.LensCurrentAccessor == null)
                 throw new InvalidOperationException("Lens current accessor is null");

@@ -36,7 +36,7 @@ namespace Telvanex.Actions.Print3D
 
         /// <summary>
         /// Start and size of the coarse bottom-camera autofocus range, passed as the first two
-        /// arguments of FindPeakIndex_ElevenPoints for the probe offset measurement.
+        /// arguments of FindPeakIndexBySweep for the probe offset measurement.
         /// </summary>
         private double startRangeAutofocusMiliAmp = -45;
         private double rangeSizeAutofocusMiliAmp = 60;
@@ -195,19 +195,19 @@ namespace Telvanex.Actions.Print3D
 
                                     BotChauffeur.ToContentHeightBottomCameraCoordinates(environment.EnvironmentModel.Bot, environment.Worktable);
                                 }
-                                bool SpeedOptimize = true;
+                                bool keepRunning = true;
 
                                 // Using Brightness change
                                 Pos2D PosZ = new Pos2D();
                                 int ImageNumber = 10;
                                 // Coarse autofocus pass with 10 images over the configured range,
                                 // scored by brightness change.
-                                var result = environment.ImageProcessingClass.FindPeakIndex_ElevenPoints(startRangeAutofocusMiliAmp, rangeSizeAutofocusMiliAmp, ImageNumber, SharpnessAlgorithm.BrightnessChange, ref SpeedOptimize);
+                                var result = environment.ImageProcessingClass.FindPeakIndexBySweep(startRangeAutofocusMiliAmp, rangeSizeAutofocusMiliAmp, ImageNumber, SharpnessAlgorithm.BrightnessChange, ref keepRunning);
                                 // Fine pass built from the coarse result: from Item2 - Item3 to
                                 // Item2 + Item3 with Item3 * 2 images. For example, Item2 = -20
-                                // and Item3 = 5 give -25, -15 and 10. SpeedOptimize is passed by
+                                // and Item3 = 5 give -25, -15 and 10. keepRunning is passed by
                                 // ref, so a value set by the first pass carries into this one.
-                                environment.ImageProcessingClass.FindPeakIndex(result.Item2 - result.Item3, result.Item2 + result.Item3, result.Item3 * 2, SharpnessAlgorithm.BrightnessChange, ref SpeedOptimize);
+                                environment.ImageProcessingClass.FindPeakIndex(result.Item2 - result.Item3, result.Item2 + result.Item3, result.Item3 * 2, SharpnessAlgorithm.BrightnessChange, ref keepRunning);
 
                                 // Needs to be at content height
 
@@ -360,12 +360,12 @@ namespace Telvanex.Actions.Print3D
 
                         Thread.Sleep(300); //Wait to settle, required for good image sharpness
 
-                        bool SpeedOptimize = true;
+                        bool keepRunning = true;
                         int ImageNumber = 16;
                         // Coarse Tenengrad autofocus with 16 images over the top-camera range,
                         // followed by the same fine pass as the probe offset case.
-                        var result = environment.ImageProcessingClass.FindPeakIndex_ElevenPoints(startRangeAutofocusMiliAmpTopCam, rangeSizeAutofocusMiliAmpTopCam, ImageNumber, SharpnessAlgorithm.Tenengrad, ref SpeedOptimize);
-                        environment.ImageProcessingClass.FindPeakIndex(result.Item2 - result.Item3, result.Item2 + result.Item3, result.Item3 * 2, SharpnessAlgorithm.Tenengrad, ref SpeedOptimize);
+                        var result = environment.ImageProcessingClass.FindPeakIndexBySweep(startRangeAutofocusMiliAmpTopCam, rangeSizeAutofocusMiliAmpTopCam, ImageNumber, SharpnessAlgorithm.Tenengrad, ref keepRunning);
+                        environment.ImageProcessingClass.FindPeakIndex(result.Item2 - result.Item3, result.Item2 + result.Item3, result.Item3 * 2, SharpnessAlgorithm.Tenengrad, ref keepRunning);
 
                         // Exporting the Screenshot
                         TakeScreenshotVideoView(environment);

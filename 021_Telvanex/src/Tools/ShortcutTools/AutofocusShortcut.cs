@@ -75,34 +75,34 @@ namespace Telvanex.Tools.ShortcutTools
                 // and each fine pass reuses the metric of its own coarse pass.
                 if (RequiredByShortcuts.InstrumentController.ActiveCamera == Settings.CameraPositions.Bottom)
                 {
-                    double startFineFocus = -45;
-                    double endFineFocus = 60;
+                    double coarseStart = -45;
+                    double coarseRangeSize = 60;
                     int numBins = 10;
-                    bool failureOccurred = true;
+                    bool keepRunning = true;
 
-                    var bestFocus = RequiredByShortcuts.ImageProcessingClass.FindPeakIndex_ElevenPoints(startFineFocus, endFineFocus, numBins,
-                        SharpnessAlgorithm.BrightnessChange, ref failureOccurred);
+                    var bestFocus = RequiredByShortcuts.ImageProcessingClass.FindPeakIndexBySweep(coarseStart, coarseRangeSize, numBins,
+                        SharpnessAlgorithm.BrightnessChange, ref keepRunning);
 
                     // The fine pass is centred on Item2 of the coarse result and spans Item3 to
                     // each side, using one bin per unit of width. For example, Item2 = 10 and
                     // Item3 = 5 gives a range of 5 to 15 with 10 bins.
                     RequiredByShortcuts.ImageProcessingClass.FindPeakIndex(bestFocus.Item2 - bestFocus.Item3, bestFocus.Item2 + bestFocus.Item3, 2 * bestFocus.Item3,
-                       SharpnessAlgorithm.BrightnessChange, ref failureOccurred);
+                       SharpnessAlgorithm.BrightnessChange, ref keepRunning);
                 }
                 else
                 {
-                    double startFineFocus = -180;
-                    double endFineFocus = 80;
+                    double coarseStart = -180;
+                    double coarseRangeSize = 80;
                     int numBins = 15;
-                    bool failureOccurred = true;
+                    bool keepRunning = true;
 
-                    var bestFocus = RequiredByShortcuts.ImageProcessingClass.FindPeakIndex_ElevenPoints(startFineFocus, endFineFocus, numBins,
-                        SharpnessAlgorithm.Tenengrad, ref failureOccurred);
+                    var bestFocus = RequiredByShortcuts.ImageProcessingClass.FindPeakIndexBySweep(coarseStart, coarseRangeSize, numBins,
+                        SharpnessAlgorithm.Tenengrad, ref keepRunning);
 
                     // Same centring as the other branch: range Item2 ± Item3 with 2 * Item3 bins,
                     // scored with Tenengrad to match the coarse pass.
                     RequiredByShortcuts.ImageProcessingClass.FindPeakIndex(bestFocus.Item2 - bestFocus.Item3, bestFocus.Item2 + bestFocus.Item3, 2 * bestFocus.Item3,
-                       SharpnessAlgorithm.Tenengrad, ref failureOccurred);
+                       SharpnessAlgorithm.Tenengrad, ref keepRunning);
                 }
             }
             catch (Exception ex)
