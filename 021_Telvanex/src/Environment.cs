@@ -357,7 +357,7 @@ namespace Telvanex
 
             this.EnvironmentModel.SystemInfoReporter = new SystemInfoReporter(this, this.Settings);
 
-            Telvanex.Base.Utils.HelpProvider.IsDevModeOn(flavor.HasFlag(SoftwareFlavor.Development));
+            Telvanex.Base.Utils.HelpProvider.SetDevMode(flavor.HasFlag(SoftwareFlavor.Development));
             // Class-level bindings on Window apply to every window in the process, and each
             // constructor call registers them again.
             RegisterCommandBindings();

@@ -7,7 +7,7 @@ namespace Telvanex.Base.Utils
     {
         public static bool DevMode { get; private set; }
 
-        public static void IsDevModeOn(bool isDevMode)
+        public static void SetDevMode(bool isDevMode)
         {
             DevMode = isDevMode;
         }

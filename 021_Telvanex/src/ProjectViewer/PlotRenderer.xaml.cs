@@ -559,10 +559,10 @@ namespace Telvanex.ProjectViewer
                 double heightOfGradient = (int)pix_resolveable_track.Max(x => x.Y) - minYcoord;
                 // The transparent stop sits at (Offset_B - minY) / (maxY - minY), clamped to [0,
                 // 0.99]. For example, minY 100, maxY 300 and Offset_B 250 give 0.75.
-                var graybrush = PlotRendererColors.SetTriLGB(Math.Max(Math.Min(0.99, (Offset_B.Value - minYcoord) / heightOfGradient), 0));
+                var gradientBrush = PlotRendererColors.CreateTriLGB(Math.Max(Math.Min(0.99, (Offset_B.Value - minYcoord) / heightOfGradient), 0));
 
                 // Draw the StreamGeometry to the DrawingVisual
-                visualcont.DrawGeometry(graybrush, null, streamGeometry);
+                visualcont.DrawGeometry(gradientBrush, null, streamGeometry);
             }
 
             visualcont.Close();

@@ -19,7 +19,7 @@ namespace Telvanex.ProjectViewer
         /// shown caller passes 0 to 0.99, which keeps the transparent stop below the orange one at
         /// 1.
         /// </summary>
-        internal static LinearGradientBrush SetTriLGB(double underOffset)
+        internal static LinearGradientBrush CreateTriLGB(double underOffset)
         {
             GradientStop TransGS = new GradientStop(Colors.Transparent, underOffset);
 
