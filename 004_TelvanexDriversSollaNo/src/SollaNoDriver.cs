@@ -134,11 +134,11 @@ namespace Telvanex.Drivers.SollaNo
             this.displayStatusWarning = displayStatusWarning;
             pullPressure = true;
 
-            // 1000 / 96 is about 10.42 ms per history sample.
-            const double stepSizeMs = 1000.0 / 96; 
-            PressureHistory = new StreamDataAcquisitionFS(stepSizeMs, 200);
-            PressureReservoirHistory = new StreamDataAcquisitionFS(stepSizeMs, 100);
-            VacuumReservoirHistory = new StreamDataAcquisitionFS(stepSizeMs, 100);
+            // One history sample each PRESSURE_READ_DELAY ms, about 10.42 samples per second.
+            const double samplingRate = 1000.0 / PRESSURE_READ_DELAY; 
+            PressureHistory = new StreamDataAcquisitionFS(samplingRate, 200);
+            PressureReservoirHistory = new StreamDataAcquisitionFS(samplingRate, 100);
+            VacuumReservoirHistory = new StreamDataAcquisitionFS(samplingRate, 100);
 
             // Runs until pullPressure is cleared by Disconnect or an exception ends the loop.
             System.Threading.ThreadPool.QueueUserWorkItem(_ => ObservePressure());
@@ -287,7 +287,7 @@ namespace Telvanex.Drivers.SollaNo
             {
                 // Requests up to maxTuples (300) tuples starting after LastIdForPressurePulling,
                 // at the current subsampling rate.
-                pressureReturnValue = APIRequestFunctions.GetPressure((uint)this.maxTuples, (int)LastIdForPressurePulling, Subsampling);
+                pressureReturnValue = APIRequestFunctions.GetPressure(this.maxTuples, LastIdForPressurePulling, Subsampling);
 
                 // Device errors thrown by HandleErrorProperly land in the catch below. They count
                 // toward the consecutive-error limit and are swallowed like transport failures
