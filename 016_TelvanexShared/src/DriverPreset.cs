@@ -106,7 +106,7 @@ namespace Telvanex.Shared
             var verAttr = doc.CreateAttribute(XML_ATTR_VERSION);
             // The version is written from the subclass's SerializationVersion and restored by
             // DeserializeContent before DeserializeSettings runs, so overrides can branch on it.
-            verAttr.Value = ((int) SerializationVersion).ToString();
+            verAttr.Value = SerializationVersion.ToString();
             presetElement.SetAttributeNode(verAttr);
 
             this.SerializeSettings(doc, presetElement);

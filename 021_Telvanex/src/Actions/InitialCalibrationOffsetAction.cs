@@ -149,11 +149,11 @@ namespace Telvanex.Actions
                             Pos2D aptPt;
                             if (environment.ImageProcessingClass.FindProbeCenter(ref PositionCenterOfProbe, out temp, out aptPt))
                             {
-                                logger.Info($"Calculated probe offset: {((Length)temp.X).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {((Length)temp.Y).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um. Calculated location of probe in stage coordinates: {((Length)PositionCenterOfProbe.X).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {((Length)PositionCenterOfProbe.Y).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um.");
+                                logger.Info($"Calculated probe offset: {temp.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {temp.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um. Calculated location of probe in stage coordinates: {PositionCenterOfProbe.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {PositionCenterOfProbe.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um.");
 
                                 var probeOrigin = environment.Worktable.ProbeCoordinates.Origin;
                                 var offsetFromProbeOffset = probeOrigin.To(environment.Worktable.StageCoordinates);
-                                logger.Info($"Probe offset from current settings: {((Length)offsetFromProbeOffset.X).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {((Length)offsetFromProbeOffset.Y).ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um");
+                                logger.Info($"Probe offset from current settings: {offsetFromProbeOffset.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {offsetFromProbeOffset.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um");
 
                                 // The crosshair is a WPF element, so it must be created on the UI
                                 // thread.

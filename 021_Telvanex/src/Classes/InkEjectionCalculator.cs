@@ -42,7 +42,7 @@ namespace Telvanex.Classes
 
         public void CalculateInkEjection()
         {
-            double pressure = (double)this.DeviceManager.PressureController.CurrentPressure.ToMillibar();
+            double pressure = this.DeviceManager.PressureController.CurrentPressure.ToMillibar();
             if (pressure > 0)
                 this.EI += (pressure * multiplier * 1);
         }

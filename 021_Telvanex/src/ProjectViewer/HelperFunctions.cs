@@ -226,7 +226,7 @@ namespace Telvanex.ProjectViewer
 
             interval *= Math.Pow(10.0, -iterfind);
 
-            return (int)iterfind;
+            return iterfind;
         }
 
         /// <summary>

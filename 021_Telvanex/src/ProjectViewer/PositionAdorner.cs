@@ -46,7 +46,7 @@ internal class PositionAdorner : Adorner
         SideInterval(drawingContext, coordsysbeta);
 
         var rectangleFill = new SolidColorBrush(Colors.WhiteSmoke) { Opacity = 0.2 };
-        var rectangleBorder = new Pen(new SolidColorBrush(Colors.WhiteSmoke), (double)1.5);
+        var rectangleBorder = new Pen(new SolidColorBrush(Colors.WhiteSmoke), 1.5);
         var topleft = new Point(currentPoint.X + 10, currentPoint.Y);
         var bottomright = new Point(currentPoint.X + 100, currentPoint.Y + 20 * (numberOfVisibleGraphs + 1));
         drawingContext.DrawRectangle(rectangleFill, rectangleBorder, new Rect(topleft, bottomright));

@@ -36,7 +36,7 @@ internal class RectangleZoomAdorner : Adorner
     protected override void OnRender(DrawingContext drawingContext)
     {
         var rectangleFill = new SolidColorBrush(Colors.YellowGreen) { Opacity = 0.5 };
-        var rectangleBorder = new Pen(new SolidColorBrush(Colors.GreenYellow), (double)1.5);
+        var rectangleBorder = new Pen(new SolidColorBrush(Colors.GreenYellow), 1.5);
         // The threshold is an area in square pixels: a 10 by 10 selection (100) fails a minimum of
         // 100 because the comparison is strict.
         var sufficientSize = rectOfInterest.Width * rectOfInterest.Height > minRegion;

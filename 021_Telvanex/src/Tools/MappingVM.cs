@@ -983,7 +983,7 @@ namespace Telvanex.Tools
                         float stepSize = VerticalLength / VerticalPoints;
                         for (int i = 0; i <= VerticalPoints; i++)
                         {
-                            Vmoves.Add(new MoveInstruction(0, -(VerticalLength / 2) + (float)stepSize * i, MapHeight.ToMicrometer(), 0, VoxelDetection.VoxelWasNotDetectedYet, 0, false));
+                            Vmoves.Add(new MoveInstruction(0, -(VerticalLength / 2) + stepSize * i, MapHeight.ToMicrometer(), 0, VoxelDetection.VoxelWasNotDetectedYet, 0, false));
                         }
                     }
 
@@ -996,7 +996,7 @@ namespace Telvanex.Tools
                         float stepSize = HorizontalLength / HorizontalPoints;
                         for (int i = 0; i <= HorizontalPoints; i++)
                         {
-                            Hmoves.Add(new MoveInstruction(-(HorizontalLength / 2) + (float)stepSize * i, 0, MapHeight.ToMicrometer(), 0, VoxelDetection.VoxelWasNotDetectedYet, 0, false));
+                            Hmoves.Add(new MoveInstruction(-(HorizontalLength / 2) + stepSize * i, 0, MapHeight.ToMicrometer(), 0, VoxelDetection.VoxelWasNotDetectedYet, 0, false));
                         }
                     }
 
