@@ -252,8 +252,7 @@ namespace Telvanex.Drivers
             IEnumerable<byte> response = SendReceive(PrinterCommand.EndRawSamplingCmd, payload);
             // Single throws unless the answer is exactly one byte, and ToFWBool throws unless that
             // byte is 0 or 1.
-            var res = ToFWBool(response.Single());
-            return res;
+            return ToFWBool(response.Single());
         }
 
         public bool IsInScripting()

@@ -21,8 +21,7 @@ namespace Telvanex.Shared.Units
         public static QuantifiedValueLength Deserialize(XmlReader reader)
         {
             var tuple = GetTitleValueAttributes<QuantifiedValueLength>(reader);
-            var qv = new QuantifiedValueLength(tuple.Item1, Length.FromUnitString(tuple.Item2));
-            return qv;
+            return new QuantifiedValueLength(tuple.Item1, Length.FromUnitString(tuple.Item2));
         }
 
         protected override Length FromUnitString(string unitString)

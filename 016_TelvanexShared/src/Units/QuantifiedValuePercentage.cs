@@ -19,8 +19,7 @@ namespace Telvanex.Shared.Units
         public static QuantifiedValuePercentage Deserialize(XmlReader reader)
         {
             var tuple = GetTitleValueAttributes<QuantifiedValuePercentage>(reader);
-            var qv = new QuantifiedValuePercentage(tuple.Item1, Percentage.FromUnitString(tuple.Item2));
-            return qv;
+            return new QuantifiedValuePercentage(tuple.Item1, Percentage.FromUnitString(tuple.Item2));
         }
 
         /// <summary>

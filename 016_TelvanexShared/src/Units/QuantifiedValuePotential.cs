@@ -23,8 +23,7 @@ namespace Telvanex.Shared.Units
         public static QuantifiedValuePotential Deserialize(XmlReader reader)
         {
             var tuple = GetTitleValueAttributes<QuantifiedValuePotential>(reader);
-            var qv = new QuantifiedValuePotential(tuple.Item1, Potential.FromUnitString(tuple.Item2));
-            return qv;
+            return new QuantifiedValuePotential(tuple.Item1, Potential.FromUnitString(tuple.Item2));
         }
 
         protected override Potential FromUnitString(string unitString)

@@ -19,11 +19,10 @@ namespace Telvanex.Shared.Units
         public static QuantifiedValuePressure Deserialize(XmlReader reader)
         {
             var tuple = GetTitleValueAttributes<QuantifiedValuePressure>(reader);
-            var qv = new QuantifiedValuePressure(
+            return new QuantifiedValuePressure(
                 tuple.Item1,
                 Pressure.FromUnitString(tuple.Item2),
                 SynchStrategies.None);
-            return qv;
         }
 
         /// <summary>

@@ -390,8 +390,7 @@ namespace Telvanex.Drivers.ZalneVik
                 .ToArray();
 
             var response = SendReceive(Commands.Compute, payload);
-            int value = BitConverter.ToInt32(response, 0);
-            return value;
+            return BitConverter.ToInt32(response, 0);
         }
 
         /// <summary>

@@ -1423,8 +1423,7 @@ namespace Telvanex.Devices
         {
             var dataRaw = driver.WaitForScriptResult();
 
-            var res = new SWResultWrapper() { AcqCol = dataRaw };
-            return res;
+            return new SWResultWrapper() { AcqCol = dataRaw };
         }
         #endregion
 

@@ -234,8 +234,7 @@ namespace Telvanex.ProjectViewer
         {
             get
             {
-                var content = OscInfo == null ? new List<OscillationInfo>() : OscInfo;
-                return content;
+                return OscInfo == null ? new List<OscillationInfo>() : OscInfo;
             }
         }
 

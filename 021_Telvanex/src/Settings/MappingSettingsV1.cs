@@ -71,9 +71,7 @@ public class MappingSettingsV1 : IDriverSettings, IXmlSerializable
             // the root tag.
             xmlNodeReader.EnforceRead();
             var serializer = new XmlSerializer(typeof(MappingSettingsV1));
-            var obj = (MappingSettingsV1)serializer.Deserialize(xmlNodeReader);
-
-            return obj;
+            return (MappingSettingsV1)serializer.Deserialize(xmlNodeReader);
         }
     }
 

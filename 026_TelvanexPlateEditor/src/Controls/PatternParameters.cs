@@ -27,14 +27,12 @@ namespace Telvanex.PlateEditor.Controls
         /// </summary>
         public bool Equals(PatternParameters other)
         {
-            var hc = OffsetX == other.OffsetX
+            return OffsetX == other.OffsetX
                         && OffsetY == other.OffsetY
                         && SpacingX == other.SpacingX
                         && SpacingY == other.SpacingY
                         && RepetitionX == other.RepetitionX
                         && RepetitionY == other.RepetitionY;
-
-            return hc;
         }
 
         public static bool operator ==(PatternParameters left, PatternParameters right)
