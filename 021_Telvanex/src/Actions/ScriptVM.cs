@@ -54,9 +54,8 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
         d = Application.Current.Dispatcher;
 
         uint i = 1;
-        foreach (var a1 in Actions)
+        foreach (var a in Actions)
         {
-            var a = a1;
             a.SequenceNumber = i++;
             // Execute and skip run on the thread pool, so a long action never blocks the
             // dispatcher. ExecuteInUI marshals the UI parts back.
