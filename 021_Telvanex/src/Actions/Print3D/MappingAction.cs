@@ -16,7 +16,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using PointSeqStyle = System.Windows.Application;
 
 namespace Telvanex.Actions.Print3D
 {
@@ -330,10 +329,10 @@ namespace Telvanex.Actions.Print3D
 
             var listView = new System.Windows.Controls.ListView
             {
-                ItemContainerStyle = PointSeqStyle.Current.Resources["ParametersWithSeparator"] as Style,
+                ItemContainerStyle = Application.Current.Resources["ParametersWithSeparator"] as Style,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                Background = PointSeqStyle.Current.Resources["ExaMenu2"] as Brush,
+                Background = Application.Current.Resources["ExaMenu2"] as Brush,
                 ItemsSource = settingsList
             };
 
