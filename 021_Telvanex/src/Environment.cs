@@ -673,7 +673,6 @@ namespace Telvanex
             // handler returns before the dialog closes.
             ResultExportDialog dlg = new ResultExportDialog { DataContext = resultExportDialogVM };
 
-            /* FIX for the ticket "#12017-1797| Crash when saving files" */
             System.Threading.Tasks.Task.Run(() =>
             {
                 // Exceptions are only logged. Nothing reaches the command caller because the task

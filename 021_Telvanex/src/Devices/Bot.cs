@@ -426,7 +426,6 @@ namespace Telvanex.Devices
                 // The preset is applied synchronously on the calling thread, and the returned task
                 // has already completed.
                 Task t = new Task(() => ApplyPreset(maybePreset));
-                //Bug: 15103
                 //We need to make sure the illumination is updated when applying a preset. But since the illumination is
                 //part of the config, a dialog showing will then override the preset values, which is wrong behavior.
                 //To solve this, we apply the preset ready to go into the GUI. Since the config is synchronized to the
