@@ -399,26 +399,26 @@ namespace Telvanex.ProjectViewer
 				// darker.
 				if (result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).xValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).xValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
 				}
 			}
 			else if (curveinfo.StaticInfo.PlotType == PlotTypes.ForceRoll)
 			{
 				if (result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).xValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).xValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
 				}
 
 			}
@@ -427,13 +427,13 @@ namespace Telvanex.ProjectViewer
 
 				if (result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).xValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).xValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, true);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, true);
 				}
 
 
@@ -468,8 +468,8 @@ namespace Telvanex.ProjectViewer
 			{
 				if (result.sharpSubSampledCurves.SubSampSens.Count > 0)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledCurves.SubSampSens.First(), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.HueToByte(CurvePlotterColors.Hue_Sens), curveinfo.StaticInfo.RenderingType, TagDefinitions.Refinement_SensFit, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledCurves.SubSampSens.First(), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.HueToByte(CurvePlotterColors.Hue_Sens), curveinfo.StaticInfo.RenderingType, TagDefinitions.Refinement_SensFit, false);
 				}
 			}
 			else if (curveinfo.StaticInfo.PlotType == PlotTypes.TimeZ)
@@ -479,10 +479,10 @@ namespace Telvanex.ProjectViewer
 				{
 					if (x.tValues.Count > 5)
 					{
-						var temp2 = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.xValues);
+						var drawnPhase = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.xValues);
 						// count only grows when a phase is drawn, so skipped short phases use up
 						// no name number and no colour step.
-						packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeZ, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
+						packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeZ, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
 					}
 				}
 			}
@@ -493,8 +493,8 @@ namespace Telvanex.ProjectViewer
 				{
 					if (x.tValues.Count > 5)
 					{
-						var temp2 = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.yValues);
-						packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeV, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
+						var drawnPhase = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.yValues);
+						packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeV, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
 					}
 				}
 			}
@@ -517,13 +517,13 @@ namespace Telvanex.ProjectViewer
 
 				if (result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).tValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).tValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampRaw.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Raw, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
 				}
 			}
 			else if (curveinfo.StaticInfo.PlotType == PlotTypes.ForceRoll)
@@ -532,13 +532,13 @@ namespace Telvanex.ProjectViewer
 
 				if (result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).tValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).tValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampRoll.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Roll, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, false);
 				}
 
 			}
@@ -548,13 +548,13 @@ namespace Telvanex.ProjectViewer
 
 				if (result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd).tValues.Count > 5)
 				{
-					var temp2 = DrawPhase(result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Fwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, 20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Fwd, false);
 				}
 				if (result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd).tValues.Count > 5)
 				{
-					var temp3 = DrawPhase(result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
-					packageToFill.AddCurveToRendering(temp3, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, true);
+					var drawnPhase = DrawPhase(result.sharpSubSampledFourier.SubSampReal.Single(x => x.phaseName == TagDefinitions.Phase_Bwd), PhaseComponent.xValues | PhaseComponent.yValues);
+					packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeBright(CurvePlotterColors.Hue_Real, -20), curveinfo.StaticInfo.RenderingType, TagDefinitions.Phase_Bwd, true);
 				}
 
 			}
@@ -567,8 +567,8 @@ namespace Telvanex.ProjectViewer
 				{
 					if (x.tValues.Count > 5)
 					{
-						var temp2 = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.xValues);
-						packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeZ, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
+						var drawnPhase = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.xValues);
+						packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeZ, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
 					}
 				}
 			}
@@ -580,8 +580,8 @@ namespace Telvanex.ProjectViewer
 				{
 					if (x.tValues.Count > 5)
 					{
-						var temp2 = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.yValues);
-						packageToFill.AddCurveToRendering(temp2, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeV, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
+						var drawnPhase = DrawPhase(x, PhaseComponent.tValues | PhaseComponent.yValues);
+						packageToFill.AddCurveToRendering(drawnPhase, ColorHelpers.ChangeSat(CurvePlotterColors.Hue_TimeV, (count - 1) * 15), curveinfo.StaticInfo.RenderingType, NameGenerator(x.phaseName, ++count), false);
 					}
 				}
 			}
