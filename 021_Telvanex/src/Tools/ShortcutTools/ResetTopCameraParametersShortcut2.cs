@@ -17,7 +17,7 @@ namespace Telvanex.Tools.ShortcutTools
 		DockPanel panel;
 		private readonly log4net.ILog logger;
 		IRequiredByShortcuts requiredByShortcuts;
-		Button btn2;
+		Button btn;
 
 		public ResetTopCameraParametersShortcut2(IRequiredByShortcuts requiredByShortcuts)
 		{
@@ -31,34 +31,34 @@ namespace Telvanex.Tools.ShortcutTools
 
 		public UIElement CreateControl()
 		{
-			btn2 = CreateShortcutButton("Reset Top Camera Parameters");
-			btn2.Click += Btn2_Click;
-			btn2.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
-			btn2.VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
+			btn = CreateShortcutButton("Reset Top Camera Parameters");
+			btn.Click += Btn_Click;
+			btn.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+			btn.VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
 
 			var toolTip = new ToolTip();
 			var stackPanel = new StackPanel { Orientation = Orientation.Vertical };
 			stackPanel.Children.Add(CreateToolTipLine("1. Disables auto gain and sets the gain to zero"));
 			stackPanel.Children.Add(CreateToolTipLine("2. Disables auto exposure and sets the exposure time"));
 			toolTip.Content = stackPanel;
-			btn2.ToolTip = toolTip;
+			btn.ToolTip = toolTip;
 
-			// The handler writes to btn2, so the subscription comes after btn2 is created.
+			// The handler writes to btn, so the subscription comes after btn is created.
 			requiredByShortcuts.InstrumentController.CameraChanged += InstrumentController_CameraChanged;
 
 			panel = new DockPanel();
 
 			// Swaps the tooltip to match the enabled state, so a disabled button explains why.
-			btn2.IsEnabledChanged += (s, e) =>
+			btn.IsEnabledChanged += (s, e) =>
 			{
-				if (btn2.IsEnabled)
+				if (btn.IsEnabled)
 				{
 					var toolTip = new ToolTip();
 					var stackPanel = new StackPanel { Orientation = Orientation.Vertical };
 					stackPanel.Children.Add(CreateToolTipLine("1. Disables auto gain and sets the gain to zero"));
 					stackPanel.Children.Add(CreateToolTipLine("2. Disables auto exposure and sets the exposure time"));
 					toolTip.Content = stackPanel;
-					btn2.ToolTip = toolTip;
+					btn.ToolTip = toolTip;
 				}
 				else
 				{
@@ -66,14 +66,14 @@ namespace Telvanex.Tools.ShortcutTools
 					var stackPanel = new StackPanel { Orientation = Orientation.Vertical };
 					stackPanel.Children.Add(CreateToolTipLine("1. Disabled when the top camera is inactive"));
 					toolTip.Content = stackPanel;
-					btn2.ToolTip = toolTip;
+					btn.ToolTip = toolTip;
 				}
 			};
 
 			// WPF shows no tooltip on a disabled control unless this is set.
-			ToolTipService.SetShowOnDisabled(btn2, true);
+			ToolTipService.SetShowOnDisabled(btn, true);
 
-			DockChildControl(panel, btn2);
+			DockChildControl(panel, btn);
 
 			return panel;
 		}
@@ -83,11 +83,11 @@ namespace Telvanex.Tools.ShortcutTools
 			// Invoke runs the update on the UI thread, whichever thread raises CameraChanged.
 			App.Current.Dispatcher.Invoke(() =>
 			{
-				btn2.IsEnabled = requiredByShortcuts.InstrumentController.ActiveCamera == CameraPositions.Top;
+				btn.IsEnabled = requiredByShortcuts.InstrumentController.ActiveCamera == CameraPositions.Top;
 			});
 		}
 
-		private void Btn2_Click(object sender, System.Windows.RoutedEventArgs e)
+		private void Btn_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			// Auto gain is turned off before the gain is set to zero. Auto exposure is disabled in
 			// the same call that sets 2.3 ms. Nothing is rolled back, so settings applied before
