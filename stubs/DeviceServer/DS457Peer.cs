@@ -1,4 +1,4 @@
-// Stand-in for the DS457 barcode imager (022's DS457 talks to it over a serial port): it answers the driver's commands
+// Stand-in for the DS457 barcode imager (Telvanex.Drivers.DS457's DS457 talks to it over a serial port): it answers the driver's commands
 // on the imager's SSI framing and sends the barcodes it is given as a scan.
 using System.Text;
 

@@ -1,4 +1,4 @@
-// Stand-in for the tunable lens's driver board (014's LensAsMicroscopeDriver talks to it over a serial port): it keeps
+// Stand-in for the tunable lens's driver board (Telvanex.Drivers.LensAsMicroscope's LensAsMicroscopeDriver talks to it over a serial port): it keeps
 // the output current the driver sets and answers the driver's commands from it.
 using System.Buffers.Binary;
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the devices the main program (021) reaches over a serial port or the network, all four at once: the
+// Stand-in for the devices the main program (Telvanex) reaches over a serial port or the network, all four at once: the
 // tunable lens and the DS457 barcode imager each on a pseudo-terminal it opens (Linux) or on the serial port given, the
 // Watlow temperature controller (Modbus TCP) and the SollaNo pressure controller (HTTP) on 127.0.0.1 ports.
 // Start: dotnet run --project stubs/DeviceServer [-- lens=<port> barcode=<port> watlow=<tcp port> sollano=<tcp port>]

@@ -1,4 +1,4 @@
-// Stand-in for the SollaNo pressure controller (004's SollaNoDriver talks to its HTTP API): an HTTP server on 127.0.0.1
+// Stand-in for the SollaNo pressure controller (Telvanex.Drivers.SollaNo's SollaNoDriver talks to its HTTP API): an HTTP server on 127.0.0.1
 // that keeps the mode and the target pressure the driver sets and reports the pressure as reached.
 using System.Globalization;
 using System.Net;

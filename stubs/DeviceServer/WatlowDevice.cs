@@ -1,4 +1,4 @@
-// Stand-in for the Watlow temperature controller (006's WatlowTemperatureControllerDriver talks Modbus TCP to it): a
+// Stand-in for the Watlow temperature controller (Telvanex.Drivers.WatlowTemperatureController's WatlowTemperatureControllerDriver talks Modbus TCP to it): a
 // Modbus-TCP server on 127.0.0.1 that keeps the registers the driver writes and reads.
 using System.Buffers.Binary;
 using System.Net;

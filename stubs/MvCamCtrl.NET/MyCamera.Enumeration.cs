@@ -1,5 +1,5 @@
 // Stand-in for the device enumeration of the Hikrobot camera SDK (MyCamera, MvCamCtrl.NET), as
-// HikrobotCameraEnumerator (005) calls it. A program finds one GigE camera attached, at 169.254.100.111 (an address
+// HikrobotCameraEnumerator (Telvanex.Drivers.Hikrobot) calls it. A program finds one GigE camera attached, at 169.254.100.111 (an address
 // the enumerator keeps); a test may add its own cameras to Devices or remove them.
 using System.Runtime.InteropServices;
 

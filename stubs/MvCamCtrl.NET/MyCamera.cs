@@ -1,8 +1,8 @@
 // Stand-in for the Hikrobot camera SDK class MyCamera (MvCamCtrl.NET): the members HikrobotVideoDriver
-// (016) calls, with the device info struct it is created from. A handle is created for a camera listed
+// (Telvanex.Shared) calls, with the device info struct it is created from. A handle is created for a camera listed
 // in Devices (by MAC address); each camera keeps its feature values (width, height, pixel format,
 // exposure, gain and their auto modes), which can be set and read back, and while it grabs, each frame is
-// a blank (black) BGR8 image of its width and height. The device enumeration members 005 calls are in
+// a blank (black) BGR8 image of its width and height. The device enumeration members Telvanex.Drivers.Hikrobot calls are in
 // MyCamera.Enumeration.cs.
 using System.Runtime.InteropServices;
 

@@ -1,4 +1,4 @@
-// Stand-in for two servers the main program (021) calls over HTTP, neither of which can be had: the production
+// Stand-in for two servers the main program (Telvanex) calls over HTTP, neither of which can be had: the production
 // database's REST API (ProductionDatabaseAPICaller, SystemSettings.PDBServerURL) and the update feed (UpdateHandler,
 // Properties.Settings Updates_ServerUri). Start: dotnet run --project stubs/ProductionDatabaseServer [-- port [data folder]]
 // (defaults: port 5080, the ProductionDatabaseData folder beside the program). Ctrl+C stops it.

@@ -333,7 +333,7 @@ namespace Lanlefen
             int due = (int)Math.Min(RingSize - 1, (now - sampledUntil) * ScriptingFrequency);
             sampledUntil = due == RingSize - 1 ? now : sampledUntil + (double)due / ScriptingFrequency;
             due = Math.Min(RingSize - 1, Math.Max(due, scriptStates.Count));
-            // Each sample carries the deflection of the ADC readings at its Z, (ADC1 - ADC0) / (ADC1 + ADC0) as 021's ADCValues.
+            // Each sample carries the deflection of the ADC readings at its Z, (ADC1 - ADC0) / (ADC1 + ADC0) as Telvanex's ADCValues.
             double z = axes[2].Position(now);
             (int adc0, int adc1) = Adcs(z);
             for (int i = 0; i < due; i++)
