@@ -80,7 +80,7 @@ namespace Telvanex.ProjectViewer
         return;
       }
       // Runs on a pool thread, so results arrive off the UI thread.
-      ThreadPool.QueueUserWorkItem((WaitCallback) (_ => vm.UpdateComputedResults()));
+      ThreadPool.QueueUserWorkItem(_ => vm.UpdateComputedResults());
     }
 
     private void dataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
