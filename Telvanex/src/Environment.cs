@@ -731,7 +731,7 @@ namespace Telvanex
             if (this.Settings.CantileverSettings.IsUsingDefaultConsumableGeometry)
             {
                 // We fell back to compile-time defaults - the operator should know which
-                // measurement this specific machine is actually relying on (TUBB2-767).
+                // measurement this specific machine is actually relying on.
                 logger.Warn("Collision check running on assumed consumable geometry: " +
                     this.Settings.CantileverSettings.DescribeDefaultedConsumableGeometry() +
                     ". State these in global_settings.xml under settings/cantilever.");
