@@ -29,7 +29,7 @@ public interface IRequiredByFirmwareCommander
     /// <summary>
     /// unsafeOn defaults to false, so callers must opt in explicitly.
     /// </summary>
-    void LaserCtrl(bool p1, bool unsafeOn = false);
+    void LaserCtrl(bool on, bool unsafeOn = false);
     void ManualInit(byte deviceId);
     byte[] ReadHeadEeprom(char offset, char count);
     void ReadPwrSensor(out float temperature, out float current);

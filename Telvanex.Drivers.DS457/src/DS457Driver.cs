@@ -273,7 +273,7 @@ namespace Telvanex.Drivers
                             return this.barcodeData;
                     }
                 }
-                while (returnCode == 258); // time out
+                while (returnCode == WaitHandle.WaitTimeout);
 
                 // This is reached only if WaitAny returns an index other than 0, 1 or the timeout
                 // value.
@@ -304,16 +304,16 @@ namespace Telvanex.Drivers
                 return;
             }
 
-            List<byte> words = new List<byte>();
+            List<byte> receivedBytes = new List<byte>();
 
             while (this.port.BytesToRead > 0)
             {
-                words.Add((byte)this.port.ReadByte());
+                receivedBytes.Add((byte)this.port.ReadByte());
             }
 
-            this.logger.Debug("Received interrupt data: " + String.Join(",", words));
+            this.logger.Debug("Received interrupt data: " + String.Join(",", receivedBytes));
 
-            this.barcodeData = words;
+            this.barcodeData = receivedBytes;
             this.barcodeDetected.Set();
         }
 
@@ -385,7 +385,7 @@ namespace Telvanex.Drivers
             byte opcodeValue = (byte)opcode;
             // Every command goes out with source 4 and status 0. Answers are only accepted with
             // source 0.
-            var serialData = BuildMessage(opcodeValue, (byte)4, (byte)0, data);
+            var serialData = BuildMessage(opcodeValue, 4, 0, data);
             this.logger.DebugFormat("Sending command to decoder: {0} {1}", opcode, String.Join(",", serialData));
             try
             {

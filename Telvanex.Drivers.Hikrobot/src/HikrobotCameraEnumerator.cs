@@ -7,8 +7,8 @@ namespace Telvanex.Drivers
 {
     public class HikrobotCameraEnumerator : Telvanex.Shared.IDeviceEnumerator<Telvanex.Shared.IVideoDriver>
     {
-        string StaticCameraPort1 = "169.254.100.111";
-        string StaticCameraPort2 = "169.254.100.110";
+        string StaticCameraIp1 = "169.254.100.111";
+        string StaticCameraIp2 = "169.254.100.110";
         public static MyCamera.MV_CC_DEVICE_INFO_LIST DeviceListAcq()
         {
             // ch:创建设备列表 | en:Create Device List
@@ -17,7 +17,7 @@ namespace Telvanex.Drivers
             // ch:枚举设备 | en:Enum device
             uint nLayerType = MyCamera.MV_GIGE_DEVICE | MyCamera.MV_USB_DEVICE;
             // The status code is not checked; on failure the list is returned as it stands.
-            int nRet = MyCamera.MV_CC_EnumDevices_NET(nLayerType, ref stDevList);
+            MyCamera.MV_CC_EnumDevices_NET(nLayerType, ref stDevList);
 
             return stDevList;
         }
@@ -49,7 +49,7 @@ namespace Telvanex.Drivers
 
                     // The comparison is by exact string, so the dotted form must match the field
                     // text without leading zeros.
-                    if (ip == StaticCameraPort1 || ip == StaticCameraPort2){
+                    if (ip == StaticCameraIp1 || ip == StaticCameraIp2){
                         drivers.Add(new Shared.HikrobotVideoDriver(stDevInfo));
                     }
                 }

@@ -18,7 +18,7 @@ namespace Telvanex.Drivers
             int cameraCount = 0;
 
             int status = uEye.NativeMethods.is_GetNumberOfCameras(ref cameraCount);
-            if (status != 0)
+            if (status != uEye.IS_SUCCESS)
             {
                 throw new Exception("Error in IDS driver (Status: " + status + ")");
             }
@@ -34,7 +34,7 @@ namespace Telvanex.Drivers
             // More than two cameras is rejected outright rather than partially returned.
             if (cameraCount > 2)
             {
-                throw new DriverException($"Too many cameras ({cameraCount}) connected", "IDS Camera Driver");
+                throw new DriverException($"Too many cameras ({cameraCount}) connected", IDSVideoDriver.ExceptionDriverName);
             }
 
             // Buffer is a 4-byte count header followed by one fixed-size record per camera; two
@@ -44,7 +44,7 @@ namespace Telvanex.Drivers
             BitConverter.GetBytes(cameraCount).CopyTo(rawCameraInfo, 0);
             status = uEye.NativeMethods.is_GetCameraList(rawCameraInfo);
 
-            if (status != 0)
+            if (status != uEye.IS_SUCCESS)
             {
                 throw new Exception("Error in IDS driver (Status: " + status + ")");
             }

@@ -128,7 +128,7 @@ namespace Telvanex.Drivers
             {
                 // With camera information, the device ID is combined with the UseDeviceID flag to
                 // select that camera; without it, the handle starts at 0.
-                cameraHandle = (camInfo == null ? 0 : (int)camInfo.DeviceID | (int)uEye.Defines.DeviceEnumeration.UseDeviceID);
+                cameraHandle = (camInfo == null ? 0 : camInfo.DeviceID | (int)uEye.Defines.DeviceEnumeration.UseDeviceID);
                 Check(NativeMethods.is_InitCamera(ref cameraHandle, appInstance));
             }
             catch
@@ -272,7 +272,7 @@ namespace Telvanex.Drivers
                         if (!LowerPixelClock())
                         {
                             throw new DriverException("USB data transfer error at lowest speed",
-                                                   "IDS Camera Driver");
+                                                   ExceptionDriverName);
                         }
                         transferErrors = 0;
                         successfulCaptures = 0;
@@ -401,7 +401,7 @@ namespace Telvanex.Drivers
             }
             UEYE_ETH_DEVICE_INFO deviceInfo = new UEYE_ETH_DEVICE_INFO();
             int structSize = Marshal.SizeOf(typeof(uEye.UEYE_ETH_DEVICE_INFO));
-            Check(uEye.NativeMethods.is_DeviceInfo((int)camInfo.DeviceID | (int)uEye.Defines.DeviceEnumeration.UseDeviceID, (uint) uEye.Defines.DeviceInfoCmd.GetDeviceInfo, ref deviceInfo, (uint) structSize));
+            Check(uEye.NativeMethods.is_DeviceInfo(camInfo.DeviceID | (int)uEye.Defines.DeviceEnumeration.UseDeviceID, (uint) uEye.Defines.DeviceInfoCmd.GetDeviceInfo, ref deviceInfo, (uint) structSize));
             logger.Info(deviceInfo.ToString());
         }
         #endregion
@@ -482,7 +482,7 @@ namespace Telvanex.Drivers
             {
                 if (disposing)
                 {
-                    ((IDisposable)this.waitHandle).Dispose();
+                    this.waitHandle.Dispose();
                 }
             }
 
@@ -808,15 +808,15 @@ namespace Telvanex.Drivers
             this.freezeErrors = 0;
         }
 
-        public void SetAutoExposure(OnOff b)
+        public void SetAutoExposure(OnOff mode)
         {
-            if (b == OnOff.On)
+            if (mode == OnOff.On)
             {
                 // A pending manual exposure change is dropped without sync-back, so that it does
                 // not override auto exposure once that is switched on.
                 exposureChanger.Cancel();
             }
-            autoExposureChanger.SetTargetValue(b);
+            autoExposureChanger.SetTargetValue(mode);
         }
 
         public void DoSetAutoExposure(OnOff b)
@@ -875,15 +875,15 @@ namespace Telvanex.Drivers
             }
         }
 
-        public void SetAutoGain(OnOff b)
+        public void SetAutoGain(OnOff mode)
         {
-            if (b == OnOff.On)
+            if (mode == OnOff.On)
             {
                 // A pending manual gain change is dropped, so that it does not override auto gain
                 // once that is switched on.
                 gainChanger.Cancel();
             }
-            autoGainChanger.SetTargetValue(b);
+            autoGainChanger.SetTargetValue(mode);
         }
 
         private void DoSetAutoGain(OnOff b)
@@ -970,8 +970,7 @@ namespace Telvanex.Drivers
         private void DoSetGain(int newGain)
         {
             GainRange.EnsureIsWithinRange(newGain);
-            int retGain = newGain;
-            logger.Debug("Set gain to" + retGain.ToString());
+            logger.Debug("Set gain to" + newGain.ToString());
             Check(NativeMethods.is_SetHardwareGain(cameraHandle, newGain, -1, -1, -1));
         }
 
@@ -1096,7 +1095,7 @@ namespace Telvanex.Drivers
         private void SetLongExposure(bool enable)
         {
             var size = 4;
-            int enableRequested = (int)(enable ? 1 : 0);
+            int enableRequested = enable ? 1 : 0;
             int isLongExposureEnabled = 0;
             Check(NativeMethods.is_Exposure(cameraHandle, (int)Defines.Exposure.CommandGetLongExposureEnable, ref isLongExposureEnabled, size));
 
@@ -1249,7 +1248,7 @@ namespace Telvanex.Drivers
             // The current clock has to be in the list, because activePixelClockIndex is the
             // starting point for lowering it.
             throw new DriverException("Reported pixel size (" + currentPixelClock + ") is not in list of supported ones",
-                "IDS Camera Driver");
+                ExceptionDriverName);
         }
 
 
@@ -1331,8 +1330,8 @@ namespace Telvanex.Drivers
 
             if (resetAfterRead)
             {
-                UEYE_CAPTURE_STATUS_INFO dmp = new UEYE_CAPTURE_STATUS_INFO();
-                Check(NativeMethods.is_CaptureStatus(cameraHandle, (uint)Defines.CaptureStatusCmd.Reset, ref dmp, (uint)Marshal.SizeOf(dmp)));
+                UEYE_CAPTURE_STATUS_INFO resetStatus = new UEYE_CAPTURE_STATUS_INFO();
+                Check(NativeMethods.is_CaptureStatus(cameraHandle, (uint)Defines.CaptureStatusCmd.Reset, ref resetStatus, (uint)Marshal.SizeOf(resetStatus)));
             }
 
             int errorCode;

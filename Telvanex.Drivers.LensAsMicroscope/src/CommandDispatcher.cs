@@ -150,7 +150,7 @@ namespace Telvanex.Drivers
 				throw new DriverException("No response received for command", "Optotune Lens Driver");
 			}
 
-			if (response.State != 0)
+			if (response.State != ResponseStates.Ok)
 			{
 				throw new DriverException($"Response contains an error: '{response.State}'", "Optotune Lens Driver");
 			}
@@ -361,7 +361,7 @@ namespace Telvanex.Drivers
 					command.SetCommunicationError(ex);
 					return;
 				}
-				else if (replyPackage?.State == 0)
+				else if (replyPackage?.State == ResponseStates.Ok)
 				{
 					logger.Error($"Received command error '{(CommandErrors)replyPackage.GetPayload()[0]}'. Last command was '{(lastCommandSent != null ? string.Join(" ", lastCommandSent) : "NA")}'");
 				}
@@ -414,9 +414,9 @@ namespace Telvanex.Drivers
 		{
 			// Every public static Response field of Responses is registered. A duplicate id makes
 			// Register throw, so the constructor fails.
-			foreach (var resp in typeof(Responses).GetFields(BindingFlags.Static | BindingFlags.Public).Where(f => f.FieldType == typeof(Response)))
+			foreach (var field in typeof(Responses).GetFields(BindingFlags.Static | BindingFlags.Public).Where(f => f.FieldType == typeof(Response)))
 			{
-				var response = (Response)resp.GetValue(null)!;
+				var response = (Response)field.GetValue(null)!;
 				responseTree.Register(response.GetResponseId(), response);
 			}
 		}

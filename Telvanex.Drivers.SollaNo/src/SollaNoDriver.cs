@@ -152,10 +152,10 @@ namespace Telvanex.Drivers.SollaNo
             {
                 while (pullPressure)
                 {
-                    LoadCurrentPressure(out var pressureReturnValue, out var o, out var p);
-                    PressureHistory.Add(pressureReturnValue.ToMillibar());
-                    PressureReservoirHistory.Add(o.ToMillibar());
-                    VacuumReservoirHistory.Add(p.ToMillibar());
+                    LoadCurrentPressure(out var currentPressure, out var pressureReservoir, out var vacuumReservoir);
+                    PressureHistory.Add(currentPressure.ToMillibar());
+                    PressureReservoirHistory.Add(pressureReservoir.ToMillibar());
+                    VacuumReservoirHistory.Add(vacuumReservoir.ToMillibar());
                     System.Threading.Thread.Sleep(PRESSURE_READ_DELAY);
                 }
             }
@@ -575,9 +575,9 @@ namespace Telvanex.Drivers.SollaNo
             TimeStepNegative = t;
         }
 
-        public void SetDoesChangePressureGradually(bool b)
+        public void SetDoesChangePressureGradually(bool changeGradually)
         {
-            DoesChangePressureGradually = b;
+            DoesChangePressureGradually = changeGradually;
         }
 
         public void Shutdown()
@@ -592,10 +592,10 @@ namespace Telvanex.Drivers.SollaNo
         public void GetControlLoopConfig(out float P, out float I, out float D)
         {
             logger.Debug("Get PID coefficients");
-            var testModel = APIRequestFunctions.GetPIDCoefficients();
-            P = testModel.kp;
-            I = testModel.ki;
-            D = testModel.kd;
+            var pidCoefficients = APIRequestFunctions.GetPIDCoefficients();
+            P = pidCoefficients.kp;
+            I = pidCoefficients.ki;
+            D = pidCoefficients.kd;
         }
 
         public string GetVersionOfPressureController()

@@ -345,8 +345,8 @@ namespace Telvanex.Drivers
             pos = ascii.IndexOf("size:");
             if (pos >= 0)
             {
-                var latestAscii = ascii.Skip(pos + "size:".Length).TakeWhile(char.IsDigit).ToArray();
-                ringSize = int.Parse(new string(latestAscii));
+                var sizeAscii = ascii.Skip(pos + "size:".Length).TakeWhile(char.IsDigit).ToArray();
+                ringSize = int.Parse(new string(sizeAscii));
             }
         }
 
@@ -441,24 +441,24 @@ namespace Telvanex.Drivers
         }
 
 
-        private IEnumerable<byte> SendReceive(PrinterCommand id, params byte[] px)
+        private IEnumerable<byte> SendReceive(PrinterCommand id, params byte[] payload)
         {
             // Command IDs go on the wire as 16-bit values.
             var rawId = (short)id;
-            return cmdDisp.SendReceive(rawId, px);
+            return cmdDisp.SendReceive(rawId, payload);
         }
 
-        public void SetUserSignal(uint p)
+        public void SetUserSignal(uint signalId)
         {
             // The signal number goes out as 4 bytes, followed by 1 to set or 0 to clear, on the
             // same command.
-            var payload = BitConverter.GetBytes(p).Concat(new byte[] { 1 }).ToArray();
+            var payload = BitConverter.GetBytes(signalId).Concat(new byte[] { 1 }).ToArray();
             SendReceive(PrinterCommand.SetClearUserSignal, payload);
         }
 
-        public void ClearUserSignal(uint p)
+        public void ClearUserSignal(uint signalId)
         {
-            var payload = BitConverter.GetBytes(p).Concat(new byte[] { 0 }).ToArray();
+            var payload = BitConverter.GetBytes(signalId).Concat(new byte[] { 0 }).ToArray();
             SendReceive(PrinterCommand.SetClearUserSignal, payload);
         }
 
@@ -606,9 +606,9 @@ namespace Telvanex.Drivers
 
 
         #region Other Commands
-        public void ManualInit(byte p)
+        public void ManualInit(byte deviceId)
         {
-            SendReceive(PrinterCommand.ManualInit, new byte[] { p });
+            SendReceive(PrinterCommand.ManualInit, new byte[] { deviceId });
         }
 
         public string GetDebugData(byte p)
@@ -626,33 +626,33 @@ namespace Telvanex.Drivers
             return ascii.ToString();
         }
 
-        public void DevicePresenceCheck(byte d)
+        public void DevicePresenceCheck(byte deviceMask)
         {
-            SendReceive(PrinterCommand.CheckDevicePresence, new byte[] { d });
+            SendReceive(PrinterCommand.CheckDevicePresence, new byte[] { deviceMask });
         }
 
-        public void SetMotorPos(int p1, float p2)
+        public void SetMotorPos(int axis, float target)
         {
             // Values 0 and 1 go through SetMotorPostion with the axis byte in front of the float.
             // Every other value selects the second motor command, which carries only the float, so
-            // p1 itself is not sent.
-            if (p1 == 0 || p1 == 1)
+            // axis itself is not sent.
+            if (axis == 0 || axis == 1)
             {
-                SendReceive(PrinterCommand.SetMotorPostion, new byte[] { (byte)p1 }.Concat(BitConverter.GetBytes(p2)).ToArray());
+                SendReceive(PrinterCommand.SetMotorPostion, new byte[] { (byte)axis }.Concat(BitConverter.GetBytes(target)).ToArray());
             }
             else
             {
-                SendReceive(PrinterCommand.SetMotor2Postion, BitConverter.GetBytes(p2).ToArray());
+                SendReceive(PrinterCommand.SetMotor2Postion, BitConverter.GetBytes(target).ToArray());
             }
         }
 
-        public float GetMotorPos(int p1)
+        public float GetMotorPos(int axis)
         {
             IEnumerable<byte> response;
             // Same split as SetMotorPos: for values other than 0 and 1, the axis is not sent.
-            if (p1 == 0 || p1 == 1)
+            if (axis == 0 || axis == 1)
             {
-                response = SendReceive(PrinterCommand.GetMotorPostion, new byte[] { (byte)p1 });
+                response = SendReceive(PrinterCommand.GetMotorPostion, new byte[] { (byte)axis });
             }
             else
             {
@@ -661,9 +661,7 @@ namespace Telvanex.Drivers
 
             if (response.Count() != 4) { throw new BotException("Expected 4 bytes, recevived " + response.Count()); }
 
-            var motorPos = BitConverter.ToSingle(response.ToArray(), 0);
-
-            return motorPos;
+            return BitConverter.ToSingle(response.ToArray(), 0);
         }
 
         public void GetMotorPosErrorThreshold(int axis, out byte flag, out int threshold)
@@ -677,26 +675,26 @@ namespace Telvanex.Drivers
             threshold = BitConverter.ToInt32(response.ToArray(), 1);
         }
 
-        public string GetMotorVersion(int p1)
+        public string GetMotorVersion(int axis)
         {
-            return new string(SendReceive(PrinterCommand.GetMotorVersion, new byte[] { (byte)p1 }).Select(b => (char)b).ToArray());
+            return new string(SendReceive(PrinterCommand.GetMotorVersion, new byte[] { (byte)axis }).Select(b => (char)b).ToArray());
         }
 
-        public void CalibrateMotor(int p1, int config)
+        public void CalibrateMotor(int axis, int config)
         {
-            SendReceive(PrinterCommand.CalibrateMotor, new byte[] { (byte)p1, (byte)config });
+            SendReceive(PrinterCommand.CalibrateMotor, new byte[] { (byte)axis, (byte)config });
         }
 
-        public void LaserCtrl(bool p1, bool unsafeOn = false)
+        public void LaserCtrl(bool on, bool unsafeOn = false)
         {
             byte payload;
             // With unsafeOn, "on" sends bits 1, 2 and 4, which is 0x16 (22). Plain "on" sends
             // 0x01, and "off" sends 0 whatever unsafeOn is.
-            if (p1 == true && unsafeOn == true)
+            if (on == true && unsafeOn == true)
             {
                 payload = 0x00 | (1 << 1) | (1 << 2) | (1 << 4);
             }
-            else if (p1 == true && unsafeOn == false)
+            else if (on == true && unsafeOn == false)
             {
                 payload = 1;
             }
@@ -708,9 +706,9 @@ namespace Telvanex.Drivers
             SendReceive(PrinterCommand.CtrlLaser, new[] { payload });
         }
 
-        public void LedCtrl(float p2)
+        public void LedCtrl(float illumination)
         {
-            SendReceive(PrinterCommand.CtrlLed, BitConverter.GetBytes(p2));
+            SendReceive(PrinterCommand.CtrlLed, BitConverter.GetBytes(illumination));
         }
 
         public void GripperCtrl(bool open)
@@ -1293,7 +1291,7 @@ namespace Telvanex.Drivers
 
         public void PrintingChamberTemperatureSensorInit()
         {
-            var resp = SendReceive(PrinterCommand.PtcSensor1Init).ToArray();
+            SendReceive(PrinterCommand.PtcSensor1Init);
         }
 
         public byte GetPrintingChamberTemperatureSensorVersion()
@@ -1318,16 +1316,16 @@ namespace Telvanex.Drivers
             var resp = SendReceive(PrinterCommand.CtrlbAcsGetApproachZ).ToArray();
             // The float from the firmware is widened to double. An answer shorter than 4 bytes is
             // reported as a general Exception with its length.
-            float zMicrons = 0f;
+            float zMillimeters = 0f;
             try
             {
-                zMicrons = BitConverter.ToSingle(resp, 0);
+                zMillimeters = BitConverter.ToSingle(resp, 0);
             }
             catch
             {
                 throw new Exception("Failed to convert: length=" + resp.Length);
             }
-            return zMicrons;
+            return zMillimeters;
         }
 
         public void AcsBeginPoPSetup()

@@ -459,9 +459,9 @@ namespace Telvanex.Drivers
 		/// </summary>
 		public string ReadPowerConsumption()
 		{
-			ctrl.ReadPwrSensor(out float temp, out float power);
+			ctrl.ReadPwrSensor(out float temp, out float current);
 			return $"Temperature: {temp}° Celsius\n" +
-			$"Current:     {power} Ampere";
+			$"Current:     {current} Ampere";
 		}
 
 		public string ReadHumidityAndTemperature()

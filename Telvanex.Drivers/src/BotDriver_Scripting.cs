@@ -18,7 +18,7 @@ namespace Telvanex.Drivers
 		/// State of the stream output: while it is watch, the outputAction is called for every sample.
 		/// closed requests the capture thread to detach the outputAction, which then sets the state to disappeared.
 		/// </summary>
-		int doWriteStreamOutput = disappeared;
+		int streamOutputState = disappeared;
 		/// <summary>
 		/// Transitions: SetDeviceOutput sets disappeared to watch. CloseDeviceOutput sets watch to
 		/// closed. The capture thread sets closed to disappeared. The start value disappeared lets
@@ -86,7 +86,7 @@ namespace Telvanex.Drivers
                 // DeflectionHistory from it.
                 ScriptingSamplingFreq = this.ctrl.ReadFreq(AfmController.SamplingFrequencies.ScriptingAveraged);
                 doUpdateDeflection = true;
-                updaterTask = Task.Run((Action)DeflectionUpdaterThread);
+                updaterTask = Task.Run(DeflectionUpdaterThread);
             }
             else
             {
@@ -95,7 +95,7 @@ namespace Telvanex.Drivers
 				if (!doUpdateDeflection)
                 {
 					doUpdateDeflection = true;
-					updaterTask = Task.Run((Action)DeflectionUpdaterThread);
+					updaterTask = Task.Run(DeflectionUpdaterThread);
 				}
             }
         }
@@ -143,7 +143,7 @@ namespace Telvanex.Drivers
                 throw new InvalidOperationException("Device is not in scripting mode");
 			// The state becomes watch before outputAction is assigned. A sample that arrives in
 			// between meets a null callback and is skipped by ?. in the capture loop.
-			if (Interlocked.Exchange(ref doWriteStreamOutput, watch) != disappeared)
+			if (Interlocked.Exchange(ref streamOutputState, watch) != disappeared)
                 throw new InvalidOperationException("Stream output is already active or about to be closed");
 			this.outputAction = delegate (double deflection, double zPosition, int state)
             {
@@ -162,7 +162,7 @@ namespace Telvanex.Drivers
 
         public void CloseDeviceOutput()
         {
-			if (Interlocked.Exchange(ref doWriteStreamOutput, closed) != watch)
+			if (Interlocked.Exchange(ref streamOutputState, closed) != watch)
 				throw new InvalidOperationException("Stream was not active");
             // Waits up to 50 × 100 ms = 5 s for the capture thread to move closed to disappeared.
             // On timeout the state stays closed, and SetDeviceOutput fails until the thread gets
@@ -170,7 +170,7 @@ namespace Telvanex.Drivers
             for (int i = 0; i < 50; i++) // Wait 5 secs max
             {
                 Thread.Sleep(100);
-                if (Thread.VolatileRead(ref doWriteStreamOutput) == closed)
+                if (Thread.VolatileRead(ref streamOutputState) == closed)
                     continue;
                 else
                     return;
@@ -186,10 +186,10 @@ namespace Telvanex.Drivers
         /// </summary>
         private void DeflectionUpdaterThread()
         {
-            const ushort numberOfChunkEmaValues = 12;
+            const ushort samplesPerHistoryEntry = 12;
 
 			// A new history is created each time the thread starts, so earlier history is dropped.
-			DeflectionHistory = new StreamDataAcquisitionFS(ScriptingSamplingFreq / numberOfChunkEmaValues, 200);
+			DeflectionHistory = new StreamDataAcquisitionFS(ScriptingSamplingFreq / samplesPerHistoryEntry, 200);
             double acc = 0;
             // Ignore nan and inf on ema calc
             int counter = 0, validCounter = 0;
@@ -198,9 +198,9 @@ namespace Telvanex.Drivers
 
 			while (doUpdateDeflection)
             {
-				var scriptDataBlockTimedOut = ctrl.GetData();
+				var samples = ctrl.GetData();
 
-				foreach (ScriptData d in scriptDataBlockTimedOut)
+				foreach (ScriptData d in samples)
 				{
 					if (!double.IsNaN(d.Deflection) && !double.IsInfinity(d.Deflection))
 					{
@@ -209,7 +209,7 @@ namespace Telvanex.Drivers
 					}
 
 					counter++;
-					if (counter == numberOfChunkEmaValues)
+					if (counter == samplesPerHistoryEntry)
 					{
 						DeflectionHistory.Add(validCounter > 0 ? acc / validCounter : double.NaN);
 						counter = 0;
@@ -221,14 +221,14 @@ namespace Telvanex.Drivers
                     lock (scriptCfgLock)
                         UpdateScriptingState(d);
 
-					if (this.doWriteStreamOutput == watch)
+					if (this.streamOutputState == watch)
 						this.outputAction?.Invoke(d.Deflection, d.ZPos, d.State);
-					else if (this.doWriteStreamOutput == closed)
+					else if (this.streamOutputState == closed)
 					{
 						// Cleared on the capture thread itself, so no callback runs after the
 						// state reaches disappeared.
 						this.outputAction = null;
-						Interlocked.Exchange(ref doWriteStreamOutput, disappeared);
+						Interlocked.Exchange(ref streamOutputState, disappeared);
 					}
 				}
 
@@ -551,10 +551,10 @@ public void SetAndRunScriptConfig(IList<Tuple<string, string>> actionCfgs, bool 
 
         private ActionInfo GetActionInfo(int scriptId, int actionId)
         {
-            foreach (var index in this.activeScriptCfg)
+            foreach (var info in this.activeScriptCfg)
             {
-                if (index.ActionPosition == actionId && index.ScriptId == scriptId)
-                    return index;
+                if (info.ActionPosition == actionId && info.ScriptId == scriptId)
+                    return info;
             }
             return null;
         }

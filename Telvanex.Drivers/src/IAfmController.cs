@@ -55,15 +55,15 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Test function for the mirror control
         /// </summary>
-        /// <param name="p1">1: set arbitrary voltage, 2: calibrate flip, 4: calibrate auto align</param>
+        /// <param name="axis">1: set arbitrary voltage, 2: calibrate flip, 4: calibrate auto align</param>
         /// <param name="config">Optionally second parameter...</param>
-        void CalibrateMotor(int p1, int config);
+        void CalibrateMotor(int axis, int config);
 
         /// <summary>
         /// Clear a user defined signal for the BUFFER2
         /// </summary>
-        /// <param name="p"></param>
-        void ClearUserSignal(uint p);
+        /// <param name="signalId"></param>
+        void ClearUserSignal(uint signalId);
 
         /// <summary>
         /// Connects the driver to the controller. Will call the callback registered with the driver
@@ -92,8 +92,8 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Check if any of these devices are present
         /// </summary>
-        /// <param name="d">0x1: Thermometer, 0x2: Power Sensor, 0x4: RH-Sensor</param>
-        void DevicePresenceCheck(byte d);
+        /// <param name="deviceMask">0x1: Thermometer, 0x2: Power Sensor, 0x4: RH-Sensor</param>
+        void DevicePresenceCheck(byte deviceMask);
 
         /// <summary>
         /// Tries to stop sampling operation. Closes the log streams
@@ -155,16 +155,16 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Return the current position
         /// </summary>
-        /// <param name="p1">Motor id</param>
+        /// <param name="axis">Motor id</param>
         /// <returns>Current motor position</returns>
-        float GetMotorPos(int p1);
+        float GetMotorPos(int axis);
 
         /// <summary>
         /// Gets the version and return it as a string
         /// </summary>
-        /// <param name="p1">Motor ID</param>
+        /// <param name="axis">Motor ID</param>
         /// <returns>String representation of the version</returns>
-        string GetMotorVersion(int p1);
+        string GetMotorVersion(int axis);
 
         /// <summary>
         /// Get the list of raw measurements
@@ -245,9 +245,9 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Query the control to either turn off or on the laser
         /// </summary>
-        /// <param name="p1">If true, turn on the laser, false, turn it off</param>
+        /// <param name="on">If true, turn on the laser, false, turn it off</param>
         /// <param name="unsafeOn">Set this flag to force switch on the laser (not advisable)</param>
-        void LaserCtrl(bool p1, bool unsafeOn = false);
+        void LaserCtrl(bool on, bool unsafeOn = false);
 
         /// <summary>
         /// Sweeps the laser aligner echo and returns the obtained data as tup
@@ -260,14 +260,14 @@ namespace Telvanex.Drivers
         /// <summary>
         /// LED status control
         /// </summary>
-        /// <param name="p2">Voltage</param>
-        void LedCtrl(float p2);
+        /// <param name="illumination">Voltage</param>
+        void LedCtrl(float illumination);
 
         /// <summary>
         /// Manually init the device
         /// </summary>
-        /// <param name="p"></param>
-        void ManualInit(byte p);
+        /// <param name="deviceId"></param>
+        void ManualInit(byte deviceId);
 
         /// <summary>
         /// Set the control mode for the mirror
@@ -437,9 +437,9 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Update the current motor position
         /// </summary>
-        /// <param name="p1">Motor ID</param>
-        /// <param name="p2">Newly updated motor position</param>
-        void SetMotorPos(int p1, float p2);
+        /// <param name="axis">Motor ID</param>
+        /// <param name="target">Newly updated motor position</param>
+        void SetMotorPos(int axis, float target);
 
         /// <summary>
         /// Mark a move to a valid position completed and waiting for a new position
@@ -450,8 +450,8 @@ namespace Telvanex.Drivers
         /// <summary>
         /// Send one auxiliary event via UDP in network mode
         /// </summary>
-        /// <param name="p">Code by which to distinguish the event</param>
-        void SetUserSignal(uint p);
+        /// <param name="signalId">Code by which to distinguish the event</param>
+        void SetUserSignal(uint signalId);
 
         /// <summary>
         /// Set network configuration

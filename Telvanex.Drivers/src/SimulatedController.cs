@@ -134,14 +134,14 @@ namespace Telvanex.Drivers
         #endregion
 
         #region Head, aligners, sensors
-        public void SetMotorPos(int p1, float p2) => motorPos[p1 == 0 || p1 == 1 ? p1 : 2] = p2;
-        public float GetMotorPos(int p1) => motorPos[p1 == 0 || p1 == 1 ? p1 : 2];
-        public string GetMotorVersion(int p1) => "simulated";
-        public void CalibrateMotor(int p1, int config) { }
-        public void ManualInit(byte p) { }
-        public void DevicePresenceCheck(byte d) { }
-        public void LaserCtrl(bool p1, bool unsafeOn = false) { }
-        public void LedCtrl(float p2) { }
+        public void SetMotorPos(int axis, float target) => motorPos[axis == 0 || axis == 1 ? axis : 2] = target;
+        public float GetMotorPos(int axis) => motorPos[axis == 0 || axis == 1 ? axis : 2];
+        public string GetMotorVersion(int axis) => "simulated";
+        public void CalibrateMotor(int axis, int config) { }
+        public void ManualInit(byte deviceId) { }
+        public void DevicePresenceCheck(byte deviceMask) { }
+        public void LaserCtrl(bool on, bool unsafeOn = false) { }
+        public void LedCtrl(float illumination) { }
         public void GripperCtrl(bool open) { }
         public void GripperAutoGrip(float fwdForce, float bwdForce) { }
         public void GripperAutoRelease() { }
@@ -169,8 +169,8 @@ namespace Telvanex.Drivers
         public byte GetPrintingChamberTemperatureSensorVersion() => 1;
         public float GetPrintingChamberTemperatureSensorRead() => 25;
         public void SetNetworkConfig(uint ip, uint netmask, uint xyzIP) { }
-        public void SetUserSignal(uint p) { }
-        public void ClearUserSignal(uint p) { }
+        public void SetUserSignal(uint signalId) { }
+        public void ClearUserSignal(uint signalId) { }
         #endregion
 
         #region Thresholds, motion controller, logs

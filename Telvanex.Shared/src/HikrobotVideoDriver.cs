@@ -143,22 +143,22 @@ namespace Telvanex.Shared
         /// On switches the camera to continuous auto mode (2), Off to off (0). Each setter reports
         /// the value back to the settings, whose values wait for that (SynchAndWaitForResynch).
         /// </summary>
-        public void SetAutoGain(OnOff b)
+        public void SetAutoGain(OnOff mode)
         {
-            Check(camera.MV_CC_SetEnumValue_NET("GainAuto", b == OnOff.On ? 2u : 0u));
-            AutoGain = b;
-            settings?.AutoGain?.SynchFromExtern(b);
+            Check(camera.MV_CC_SetEnumValue_NET("GainAuto", mode == OnOff.On ? 2u : 0u));
+            AutoGain = mode;
+            settings?.AutoGain?.SynchFromExtern(mode);
         }
 
         /// <summary>
         /// Switching auto exposure off makes the exposure it settled on the manual value.
         /// </summary>
-        public void SetAutoExposure(OnOff b)
+        public void SetAutoExposure(OnOff mode)
         {
-            Check(camera.MV_CC_SetEnumValue_NET("ExposureAuto", b == OnOff.On ? 2u : 0u));
-            AutoExposure = b;
-            settings?.AutoExposure?.SynchFromExtern(b);
-            if (b == OnOff.Off && settings != null)
+            Check(camera.MV_CC_SetEnumValue_NET("ExposureAuto", mode == OnOff.On ? 2u : 0u));
+            AutoExposure = mode;
+            settings?.AutoExposure?.SynchFromExtern(mode);
+            if (mode == OnOff.Off && settings != null)
             {
                 ReadExposure();
                 settings.UpdateExposureRange();

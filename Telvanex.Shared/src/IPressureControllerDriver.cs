@@ -147,8 +147,8 @@ namespace Telvanex.Shared {
         /// <summary>
         /// Sets if the pressure should be changed gradually or instantly
         /// </summary>
-        /// <param name="quantifiedValue"></param>
-        void SetDoesChangePressureGradually(bool quantifiedValue);
+        /// <param name="changeGradually"></param>
+        void SetDoesChangePressureGradually(bool changeGradually);
     }
 
     /// <summary>

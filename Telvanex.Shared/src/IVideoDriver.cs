@@ -73,13 +73,13 @@ namespace Telvanex.Shared {
         /// <summary>
         /// Set the auto-gain feature.
         /// </summary>
-        /// <param name="b"></param>
-        void SetAutoGain(OnOff b);
+        /// <param name="mode"></param>
+        void SetAutoGain(OnOff mode);
         /// <summary>
         /// Set the auto-exposure feature.
         /// </summary>
-        /// <param name="b"></param>
-        void SetAutoExposure(OnOff b);
+        /// <param name="mode"></param>
+        void SetAutoExposure(OnOff mode);
 
         /// <summary>
         /// Send a error function to the driver.

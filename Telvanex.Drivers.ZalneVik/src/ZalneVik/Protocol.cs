@@ -45,7 +45,7 @@ namespace Telvanex.Drivers.ZalneVik
                 if (!isClosed || readerThread != null)
                 {
                     logger.WarnFormat("Open declined: isClosed:{0}, readerThread: {1}", isClosed, readerThread);
-                    throw new DriverException("The protocol has already been opened", "ZalneVik");
+                    throw new DriverException("The protocol has already been opened", ZalneVikDriver.EXCEPTION_DRIVER_NAME);
                 }
                 // Wrappers left from an earlier session are disposed so no stale command id blocks
                 // a new Send.
@@ -83,7 +83,7 @@ namespace Telvanex.Drivers.ZalneVik
         internal byte[] SendReceive(byte commandId, byte[] payload, int timeoutMs)
         {
             if (isClosed)
-                throw new DriverException("The pressure protocol is not open", "ZalneVik");
+                throw new DriverException("The pressure protocol is not open", ZalneVikDriver.EXCEPTION_DRIVER_NAME);
             using (SynchronizationWrapper command = new SynchronizationWrapper(commandId, payload))
             {
                 Send(command);
@@ -98,7 +98,7 @@ namespace Telvanex.Drivers.ZalneVik
         internal byte[] SendLogReceive(byte commandId, byte[] payload, out IEnumerable<PressureControllerFwMessage> log, int timeoutMs)
         {
             if (isClosed)
-                throw new DriverException("The pressure protocol is not open", "ZalneVik");
+                throw new DriverException("The pressure protocol is not open", ZalneVikDriver.EXCEPTION_DRIVER_NAME);
             using (LoggingSynchronizationWrapper command = new LoggingSynchronizationWrapper(commandId, payload))
             {
                 Send(command);
@@ -111,7 +111,7 @@ namespace Telvanex.Drivers.ZalneVik
         internal void SendOnly(byte commandId, byte[] payload)
         {
             if (isClosed)
-                throw new DriverException("The pressure protocol is not open", "ZalneVik");
+                throw new DriverException("The pressure protocol is not open", ZalneVikDriver.EXCEPTION_DRIVER_NAME);
             using (SynchronizationWrapper command = new SynchronizationWrapper(commandId, payload))
             {
                 // The command is registered and then removed right after the write, so no reply is
@@ -139,7 +139,7 @@ namespace Telvanex.Drivers.ZalneVik
             lock (pendingCommands)
             {
                 if (pendingCommands.ContainsKey(command.CommandId))
-                    throw new DriverException("A command of type " + command.CommandId + " is already pending", "ZalneVik");
+                    throw new DriverException("A command of type " + command.CommandId + " is already pending", ZalneVikDriver.EXCEPTION_DRIVER_NAME);
                 pendingCommands[command.CommandId] = command;
             }
             byte[] data = new byte[HEADER_SIZE + command.Payload.Length];
@@ -175,7 +175,7 @@ namespace Telvanex.Drivers.ZalneVik
             }
             if (!success)
             {
-                throw new DriverException("No answer received for command " + command.CommandId + " within ms: " + timeout, "ZalneVik");
+                throw new DriverException("No answer received for command " + command.CommandId + " within ms: " + timeout, ZalneVikDriver.EXCEPTION_DRIVER_NAME);
             }
         }
 

@@ -478,10 +478,10 @@ namespace Telvanex.Drivers.ZalneVik
         /// </summary>
         public Guid ReadSerialNumber()
         {
-            var versionInfo = this.SendReceive(Commands.GetSerial);
-            if (versionInfo.Length != 36)
+            var serialBytes = this.SendReceive(Commands.GetSerial);
+            if (serialBytes.Length != 36)
                 throw new DriverException("Unexpected length of serial number", EXCEPTION_DRIVER_NAME);
-            return Guid.ParseExact(Encoding.ASCII.GetString(versionInfo), FIRMWARE_GUID_FORMAT);
+            return Guid.ParseExact(Encoding.ASCII.GetString(serialBytes), FIRMWARE_GUID_FORMAT);
         }
 
         /// <summary>
@@ -817,9 +817,9 @@ namespace Telvanex.Drivers.ZalneVik
             this.TimeStepNegative = t;
         }
 
-        public void SetDoesChangePressureGradually(bool b)
+        public void SetDoesChangePressureGradually(bool changeGradually)
         {
-            this.DoesChangePressureGradually = b;
+            this.DoesChangePressureGradually = changeGradually;
         }
 
         public void SetControlLoopConfig(float P, float I, float D)
