@@ -37,7 +37,7 @@ namespace CurveAnalysisAPI
             {
                 if (!analyzerConstructed)
                 {
-                    NativeModule.delete((void*)analyzerMemory, AnalyzerSize);
+                    NativeModule.delete(analyzerMemory, AnalyzerSize);
                 }
             }
             analyzer = newAnalyzer;
@@ -54,7 +54,7 @@ namespace CurveAnalysisAPI
             {
                 if (!resultConstructed)
                 {
-                    NativeModule.delete((void*)resultMemory, ResultSize);
+                    NativeModule.delete(resultMemory, ResultSize);
                 }
             }
             cppResults = newResult;
@@ -71,14 +71,14 @@ namespace CurveAnalysisAPI
             {
                 var native = analyzer;
                 NativeModule.DestroyCurveAnalyzer(native);
-                NativeModule.delete((void*)native, AnalyzerSize);
+                NativeModule.delete(native, AnalyzerSize);
                 analyzer = null;
             }
             if (cppResults != null)
             {
                 var native = cppResults;
                 NativeModule.DestroyCurveResult(native);
-                NativeModule.delete((void*)native, ResultSize);
+                NativeModule.delete(native, ResultSize);
                 cppResults = null;
             }
         }
@@ -89,23 +89,23 @@ namespace CurveAnalysisAPI
             {
                 var native = analyzer;
                 NativeModule.DestroyCurveAnalyzer(native);
-                NativeModule.delete((void*)native, AnalyzerSize);
+                NativeModule.delete(native, AnalyzerSize);
                 analyzer = null;
             }
             if (cppResults != null)
             {
                 var native = cppResults;
                 NativeModule.DestroyCurveResult(native);
-                NativeModule.delete((void*)native, ResultSize);
+                NativeModule.delete(native, ResultSize);
                 cppResults = null;
             }
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // Both branches free the same native objects, so a second Dispose is harmless.
-            if (A_0)
+            if (disposing)
             {
                 ReleaseNative();
             }
@@ -128,8 +128,7 @@ namespace CurveAnalysisAPI
                     return ranges[i];
                 }
             }
-            BetaPlotRanges plotBounds = new BetaPlotRanges(xunit, yunit);
-            return plotBounds;
+            return new BetaPlotRanges(xunit, yunit);
         }
 
         /// <summary>

@@ -175,7 +175,7 @@ namespace Telvanex.Data
                                 .Where(it => it.Element(ParentIDTag).Value == "");
                 
                     foreach (var item in list){
-                        int rid = Int32.Parse(item.Attribute(IDTag).Value);
+                        int resultId = Int32.Parse(item.Attribute(IDTag).Value);
                         bool isConnected = false;
                         if (File.Exists(filePathRelations)) { 
                             // The relations file is reloaded once per result; a result counts as
@@ -183,12 +183,12 @@ namespace Telvanex.Data
                             xDocumentRelations = XDocument.Load(filePathRelations);
                             if (xDocumentRelations.Element(RelationsTag)
                             .Descendants(RelationTag).Any(p 
-                            => p.Element(ResultIDTag).Value == rid.ToString()))
+                            => p.Element(ResultIDTag).Value == resultId.ToString()))
                             {
                                 isConnected = true;
                             }
                         }
-                        results.Add(new DBResult(rid, item.Element(DatatypeTag).Value, LoadResultXml, isConnected, GetSettingsByResultIdXml, DateTime.Parse(item.Element(CreatedTag).Value)));
+                        results.Add(new DBResult(resultId, item.Element(DatatypeTag).Value, LoadResultXml, isConnected, GetSettingsByResultIdXml, DateTime.Parse(item.Element(CreatedTag).Value)));
                     }
                 }
             }
@@ -236,10 +236,10 @@ namespace Telvanex.Data
         /// Returns the first element with that name in document order, which is the newest entry
         /// because inserts go first.
         /// </summary>
-        private XmlNode GetFirstNode(string node, string filePath){
+        private XmlNode GetFirstNode(string elementName, string filePath){
             XmlDocument xmlDoc = new XmlDocument(); 
             xmlDoc.Load(filePath); 
-            return xmlDoc.SelectNodes(@"//" + node)[0];
+            return xmlDoc.SelectNodes(@"//" + elementName)[0];
         }
         /// <summary>
         /// Id is the first (newest) entry's id plus one; for example, if the top Result has id 7,
@@ -248,7 +248,7 @@ namespace Telvanex.Data
         public int AddProtoResultXml(ProtoResult result, int? parentResult = null){
             
             // Serialization runs before the lock so it does not hold up other readers.
-            byte[] imageData = result == null ? new byte[0] : Serialize(result);
+            byte[] serializedResult = result == null ? new byte[0] : Serialize(result);
             lock (ioLock)
             {
                 int id;
@@ -273,7 +273,7 @@ namespace Telvanex.Data
                 if (!Directory.Exists(FilePath + @"//" + ImageFolderTag))
                     Directory.CreateDirectory(FilePath + @"//" + ImageFolderTag);
                 // The content file is written after the XML entry is saved.
-                File.WriteAllBytes(FilePath + @"//" + ImageFolderTag + @"//" + id.ToString() + ".txt", imageData); //result name is result ID, file is a txt with serialized proto result
+                File.WriteAllBytes(FilePath + @"//" + ImageFolderTag + @"//" + id.ToString() + ".txt", serializedResult); //result name is result ID, file is a txt with serialized proto result
                 
                 return id;
             }
@@ -307,8 +307,8 @@ namespace Telvanex.Data
                 xDocumentSettings = new XDocument(new XElement(SettingsTag, ""));
                 xDocumentSettings.Save(filePathSettings);
             }
-            XElement settings2 = xDocumentSettings.Element(SettingsTag);
-            settings2.AddFirst(new XElement(SettingTag,
+            XElement settingsRoot = xDocumentSettings.Element(SettingsTag);
+            settingsRoot.AddFirst(new XElement(SettingTag,
                                                 new XElement(NameTag, setting.Name),
                                                 new XElement(TypeTag, setting.Type),
                                                 new XElement(DataTag, setting.Data),
@@ -366,7 +366,6 @@ namespace Telvanex.Data
 
             xDocumentRelations = XDocument.Load(filePathRelations);
             XElement rel = xDocumentRelations.Element(RelationsTag);
-            rel.Descendants(RelationTag);
             rel.AddFirst(new XElement(RelationTag,
                                         new XElement(ResultIDTag, resultId),
                                         new XElement(SettingIDTag, settingId),

@@ -65,11 +65,11 @@ namespace Telvanex.Data
         {
             DB.CantileverInfo cInfo = ((global::Telvanex.DB.ProtoResult)InnerResult.GetResultData()).CantileverInfo;
             // Values not marked as specified become null instead of the default zero.
-            double? s = cInfo.springConstantSpecified ? cInfo.springConstant : default(double?);
+            double? springConstant = cInfo.springConstantSpecified ? cInfo.springConstant : default(double?);
             double? sens = cInfo.sensitivitySpecified ? cInfo.sensitivity : default(double?);
             CantileverInfo.ContactTypes type = cInfo.contactType;
             // Width and length are stored as micrometres.
-            return new CantileverInfo(cInfo.typeName, Length.FromMicrometer(cInfo.width), Length.FromMicrometer(cInfo.length), sens, s, type);
+            return new CantileverInfo(cInfo.typeName, Length.FromMicrometer(cInfo.width), Length.FromMicrometer(cInfo.length), sens, springConstant, type);
         }
 
         /// <summary>

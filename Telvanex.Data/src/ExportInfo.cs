@@ -28,8 +28,7 @@ namespace Telvanex.Data
         /// </summary>
         public virtual void Export(IResult result, string directory, string baseFileName)
         {
-            IExportStreamCreator fileCreator = new FileStreamCreator(directory, baseFileName);
-            Export(result, fileCreator);
+            Export(result, new FileStreamCreator(directory, baseFileName));
         }
     }
 }

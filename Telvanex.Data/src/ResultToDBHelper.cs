@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ex = Telvanex.DB;
+using DB = Telvanex.DB;
 using Telvanex.Data.Entities;
 using Telvanex.Shared.Data;
 using Telvanex.Shared;
@@ -49,10 +49,10 @@ namespace Telvanex.Data
 				insertedId = HelperAddAcqCol(swResult.AcqCol, parentId);
 				foreach (var swAcqGroup in swResult.AcqCol)
 				{
-					var iag = HelperAddAcqGrp(swAcqGroup, insertedId);
+					var groupId = HelperAddAcqGrp(swAcqGroup, insertedId);
 					foreach (var swAcqData in swAcqGroup.Channels)
 					{
-						HelperAddAcqDat(swAcqData, iag);
+						HelperAddAcqDat(swAcqData, groupId);
 					}
 				}
 			}
@@ -101,29 +101,29 @@ namespace Telvanex.Data
 		private int HelperAddAcqCol(AcqCol acqCol, int? parent)
 		{
 			//convert intention enum
-			Ex.AcqCol.Intentions intention;
+			DB.AcqCol.Intentions intention;
 			// The database and in-memory intention enums are separate types, so each value is
 			// mapped explicitly; a value added to only one enum throws here rather than being
 			// stored wrongly.
 			switch (acqCol.Intention)
 			{
 				case AcqCol.Intentions.Preview:
-					intention = Ex.AcqCol.Intentions.Preview;
+					intention = DB.AcqCol.Intentions.Preview;
 					break;
 				case AcqCol.Intentions.Recording:
-					intention = Ex.AcqCol.Intentions.Recording;
+					intention = DB.AcqCol.Intentions.Recording;
 					break;
 				case AcqCol.Intentions.ResonanceSpectrum:
-					intention = Ex.AcqCol.Intentions.ResonanceSpectrum;
+					intention = DB.AcqCol.Intentions.ResonanceSpectrum;
 					break;
 				case AcqCol.Intentions.Sweep:
-					intention = Ex.AcqCol.Intentions.Sweep;
+					intention = DB.AcqCol.Intentions.Sweep;
 					break;
 				case AcqCol.Intentions.Curve:
-					intention = Ex.AcqCol.Intentions.Curve;
+					intention = DB.AcqCol.Intentions.Curve;
 					break;
 				case AcqCol.Intentions.MultiMeasurementUnit:
-					intention = Ex.AcqCol.Intentions.MultiMeasurementUnit;
+					intention = DB.AcqCol.Intentions.MultiMeasurementUnit;
 					break;
 				default:
 					throw new ArgumentException("Unsupported intention");

@@ -5,6 +5,7 @@ using Telvanex.FirmwareUpdater.ViewModel;
 using Telvanex.FirmwareUpdater.View;
 using Telvanex.BotInterfaces;
 using Telvanex.Drivers;
+using Telvanex.Shared;
 
 namespace Telvanex.FirmwareUpdater
 {
@@ -21,7 +22,7 @@ namespace Telvanex.FirmwareUpdater
         {
             bool createdNew;
             // createdNew is false when another process already holds a mutex of this name.
-            mutex = new Mutex(true, "EC91FEB8-29F5-4D98-9BF5-898FBFD23B86", out createdNew);
+            mutex = new Mutex(true, MutexNames.SingleInstanceMutexName, out createdNew);
             if (!createdNew)
             {
                 MessageBox.Show("An instance of CAPA or FirmwareUpdater is already running.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -149,7 +149,7 @@ namespace Telvanex.PlateEditor
             var aboutWindow = new AboutDialog(aboutVM);
             // ShowOverlay yields the dialog's result, so it is called on a worker thread rather
             // than on the UI thread.
-            var showAboutTask = Task.Run(() => {
+            Task.Run(() => {
                 return ModalOverlayManager.Instance.ShowOverlay(OVERLAY_KEY, aboutWindow, aboutVM);
             });
         }

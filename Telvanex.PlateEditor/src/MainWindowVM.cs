@@ -66,12 +66,11 @@ namespace Telvanex.PlateEditor
         /// </summary>
         private IEnumerable<DialogButton> AskOnStartButtons {
             get {
-                var buttons = new[] {
+                return new[] {
                     new DialogButton(NEW_PLATE, NEW_PLATE_DESCRIPTION, newCmd),
                     new DialogButton(EXISTING_PLATE, EXISTING_PLATE_DESCRIPTION, openCmd, false),
                     new DialogButton(MANAGED_PLATE, MANAGED_PLATE_DESCRIPTION, openCmd, true)
                 };
-                return buttons;
             }
         }
 

@@ -110,8 +110,8 @@ namespace Telvanex.Shared
             IList<T> devices = new List<T>();
             foreach (var enumeratorType in enumeratorTypes)
             {
-                var enumerator = ((IDeviceEnumerator<T>)Activator.CreateInstance(enumeratorType)).DetectDevices();
-                foreach (var device in enumerator)
+                var detected = ((IDeviceEnumerator<T>)Activator.CreateInstance(enumeratorType)).DetectDevices();
+                foreach (var device in detected)
                 {
                     devices.Add(device);
                 }

@@ -213,8 +213,7 @@ namespace Telvanex.Shared
         /// </summary>
         protected virtual void AddProperty(string title, string value)
         {
-            var dpv = new QuantifiedDisplayValue(title, value);
-            this.DisplayList.Add(dpv);
+            this.DisplayList.Add(new QuantifiedDisplayValue(title, value));
         }
     }
 }

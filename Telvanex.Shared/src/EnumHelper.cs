@@ -52,9 +52,9 @@ namespace Telvanex.Shared
             foreach (var fi in typeof(T).GetFields())
             {
                 if (Attribute.GetCustomAttribute(fi,
-                    typeof(EnumDescriptionAttribute)) is EnumDescriptionAttribute attributes)
+                    typeof(EnumDescriptionAttribute)) is EnumDescriptionAttribute attribute)
                 {
-                    if (attributes.Description == description)
+                    if (attribute.Description == description)
                     {
                         return (T)fi.GetValue(null);
                     }

@@ -49,9 +49,9 @@ namespace Telvanex.Shared
         {
             double minMs = driver.ExposureRange.Min.ToMilliseconds();
             double maxMs = driver.ExposureRange.Max.ToMilliseconds();
-            double l1 = 0.02, l2 = 20;
-            Time lower = minMs < l1 && l1 < maxMs ? Time.FromMilliseconds(l1) : Time.FromMilliseconds(minMs);
-            Time upper = minMs < l2 && l2 < maxMs ? Time.FromMilliseconds(l2) : Time.FromMilliseconds(maxMs);
+            double quickMinMs = 0.02, quickMaxMs = 20;
+            Time lower = minMs < quickMinMs && quickMinMs < maxMs ? Time.FromMilliseconds(quickMinMs) : Time.FromMilliseconds(minMs);
+            Time upper = minMs < quickMaxMs && quickMaxMs < maxMs ? Time.FromMilliseconds(quickMaxMs) : Time.FromMilliseconds(maxMs);
 
             // The slider steps are 1 ms and 0.1 ms.
             return new Range<Time>(lower, upper, Time.FromMilliseconds(1), Time.FromMilliseconds(0.1));
@@ -151,14 +151,14 @@ namespace Telvanex.Shared
         {
             // Only a HikrobotVideoDriver can take these handlers. Any other driver throws
             // ArgumentException.
-            HikrobotVideoDriver? ccdDriver = driver as HikrobotVideoDriver;
-            if (ccdDriver == null)
+            HikrobotVideoDriver? hikrobotDriver = driver as HikrobotVideoDriver;
+            if (hikrobotDriver == null)
                 throw new ArgumentException("Driver " + driver + " is not of type " + typeof(HikrobotVideoDriver));
 
-            SettingsHelper.RegisterSyncHandler(AutoExposure, ccdDriver.SetAutoExposure, unregisterActions);
-            SettingsHelper.RegisterSyncHandler(ExposureTime!, ccdDriver.SetExposureTime, unregisterExposureTimeAction);
-            SettingsHelper.RegisterSyncHandler(AutoGain, ccdDriver.SetAutoGain, unregisterActions);
-            SettingsHelper.RegisterSyncHandler(Gain!, ccdDriver.SetGain, unregisterActions);
+            SettingsHelper.RegisterSyncHandler(AutoExposure, hikrobotDriver.SetAutoExposure, unregisterActions);
+            SettingsHelper.RegisterSyncHandler(ExposureTime!, hikrobotDriver.SetExposureTime, unregisterExposureTimeAction);
+            SettingsHelper.RegisterSyncHandler(AutoGain, hikrobotDriver.SetAutoGain, unregisterActions);
+            SettingsHelper.RegisterSyncHandler(Gain!, hikrobotDriver.SetGain, unregisterActions);
         }
         private void InvokeQuickSettings()
         {

@@ -93,14 +93,14 @@ public class InstrumentLayout
             //At the beginning, read all non-comment characters, so the parsing is much more error proof for comments
             string usedCharacters = new(line.TakeWhile(x => x != '#').ToArray());
 
-            var splitCharacters = usedCharacters.Split(new[] { '=' }, 2);
-            if (splitCharacters.Length != 2)
+            var parts = usedCharacters.Split(new[] { '=' }, 2);
+            if (parts.Length != 2)
             {
                 return null;
             }
 
-            var key = splitCharacters[0];
-            var value = splitCharacters[1];
+            var key = parts[0];
+            var value = parts[1];
 
             key = key.Trim();
             value = value.Trim();

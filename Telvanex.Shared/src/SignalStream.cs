@@ -26,7 +26,7 @@ public class SignalStream<T> where T : struct
 
         private readonly int bufferSize;
         private int bufferIndex;
-        private readonly List<T> doubleBuffer;
+        private readonly List<T> ringBuffer;
         private bool anyElementAdded;
         private readonly List<StreamClient<T>> streamClients;
 
@@ -39,7 +39,7 @@ public class SignalStream<T> where T : struct
             bufferSize = (int)Math.Ceiling(TotalBufferTime * streamfreq);
             // Filled with default values so that index assignment works before any data has
             // arrived.
-            doubleBuffer = new List<T>(new T[bufferSize]);
+            ringBuffer = new List<T>(new T[bufferSize]);
             streamClients = new List<StreamClient<T>>();
         }
 
@@ -121,14 +121,14 @@ public class SignalStream<T> where T : struct
                 if (!anyElementAdded)
                     return null;
                 else
-                    return doubleBuffer[bufferIndex == 0 ? doubleBuffer.Count - 1 : bufferIndex - 1];
+                    return ringBuffer[bufferIndex == 0 ? ringBuffer.Count - 1 : bufferIndex - 1];
             }
         }
 
         private void UpdateBuffer(T entry)
         {
             anyElementAdded = true;
-            doubleBuffer[bufferIndex] = entry;
+            ringBuffer[bufferIndex] = entry;
             bufferIndex = bufferIndex == bufferSize - 1 ? 0 : bufferIndex + 1;
         }
 
@@ -145,13 +145,13 @@ public class SignalStream<T> where T : struct
                         // Walks from the client's last position up to the write index, wrapping
                         // past the end of the ring.
                         for (int j = client.ChunkIndex; j % bufferSize != bufferIndex; j++)
-                            chunk.Add((double)(object)doubleBuffer[j % bufferSize]);
+                            chunk.Add((double)(object)ringBuffer[j % bufferSize]);
                         client.StreamCallback(ChunkAveraging(chunk));
                         break;
 
                     case ChoppingMode.NthElement:
-                        int prevIndex = bufferIndex == 0 ? doubleBuffer.Count - 1 : bufferIndex - 1;
-                        client.StreamCallback(ChunkNth(doubleBuffer[prevIndex]));
+                        int prevIndex = bufferIndex == 0 ? ringBuffer.Count - 1 : bufferIndex - 1;
+                        client.StreamCallback(ChunkNth(ringBuffer[prevIndex]));
                         break;
                 }
             }
@@ -178,14 +178,13 @@ public class SignalStream<T> where T : struct
         private ChoppedInfo<T> ChunkAveraging(List<double> chunk)
         {
             var avg = chunk.Average();
-            double stdev = 0;
+            double variance = 0;
 
-            // Population variance (divided by N), with no square root, even though the variable is
-            // named stdev.
+            // Population variance (divided by N), with no square root.
             foreach (var point in chunk)
-                stdev += Math.Pow(point - avg, 2) / chunk.Count;
+                variance += Math.Pow(point - avg, 2) / chunk.Count;
 
-            return new ChoppedInfo<T>((T)(object)avg, stdev);
+            return new ChoppedInfo<T>((T)(object)avg, variance);
         }
     }
 

@@ -165,7 +165,7 @@ namespace Telvanex.Base.Controls
         /// <summary>
         /// Called after either outcome so the bitmap no longer holds delegates to this view model.
         /// </summary>
-        private void DeregisterUnloadEvents(BitmapImage bitmap)
+        private void DeregisterDownloadEvents(BitmapImage bitmap)
         {
             bitmap.DownloadCompleted -= Bitmap_DownloadCompleted;
             bitmap.DownloadFailed -= Bitmap_DownloadFailed;
@@ -175,7 +175,7 @@ namespace Telvanex.Base.Controls
         {
             Logger.Debug($"Finished downloading {imageUri}");
             ImageLoaded = true;
-            DeregisterUnloadEvents(sender as BitmapImage);
+            DeregisterDownloadEvents(sender as BitmapImage);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Telvanex.Base.Controls
         {
             Logger.Error($"Downloading {imageUri} failed with exception:\n{e.ErrorException.Message}", e.ErrorException);
             RemoveBBAdorner();
-            DeregisterUnloadEvents(sender as BitmapImage);
+            DeregisterDownloadEvents(sender as BitmapImage);
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)

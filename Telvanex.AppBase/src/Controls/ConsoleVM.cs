@@ -258,10 +258,10 @@ namespace Telvanex.Base.Controls
 		{
 			// Swap before cancelling so a command started after this call gets a fresh token.
 			// Tokens taken earlier stay cancelled.
-			var tmp = cancelTokenSource;
+			var previousSource = cancelTokenSource;
 			cancelTokenSource = new CancellationTokenSource();
-			tmp.Cancel();
-			tmp.Dispose();
+			previousSource.Cancel();
+			previousSource.Dispose();
 		}
 		/// <summary>
 		/// Cancels the running command and prepares the console for shutdown. This should be called just before the app exits.
@@ -408,10 +408,10 @@ namespace Telvanex.Base.Controls
 		{
 			// At the oldest entry Previous is null, so the selection stays put. An empty history
 			// leaves Input unchanged.
-			var temp = this.historyCommand == null ? this.commandHistory.Last : this.historyCommand.Previous;
-			if(temp != null)
+			var candidate = this.historyCommand == null ? this.commandHistory.Last : this.historyCommand.Previous;
+			if(candidate != null)
 			{
-				this.historyCommand = temp;
+				this.historyCommand = candidate;
 			}
 
 			if(this.historyCommand != null)

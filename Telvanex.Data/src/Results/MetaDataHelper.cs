@@ -40,13 +40,12 @@ namespace Telvanex.Data.Results
 		public static ResultSetting ToResultMetaData(string metaDataName, IList<Tuple<string, string>> data)
 		{
 
-			var result = new ResultSetting
+			return new ResultSetting
 			{
 				Name = metaDataName,
 				Type = data.GetType().Name,
 				Data = SerializeStringTuple(data)
 			};
-			return result;
 		}
 
 		/// <summary>
@@ -74,11 +73,11 @@ namespace Telvanex.Data.Results
 		/// </summary>
 		public static IList<Tuple<string, string>> DeserializeStringTuple(ResultSetting resultSetting)
 		{
-			var serializedTuples = new List<Tuple<string, string>>();
+			var tuples = new List<Tuple<string, string>>();
 			try
 			{
-				var xelement = XDocument.Parse(resultSetting.Data);
-				var entries = xelement.Root.Elements(ELEMENT_ENTRY);
+				var document = XDocument.Parse(resultSetting.Data);
+				var entries = document.Root.Elements(ELEMENT_ENTRY);
 				foreach (var entry in entries)
 				{
 					var key = entry.Element(ELEMENT_KEY);
@@ -87,7 +86,7 @@ namespace Telvanex.Data.Results
 					var value = entry.Element(ELEMENT_VALUE);
 					if (value == null)
 						throw new SerializationException($"Missing '{ELEMENT_VALUE}' element in {resultSetting.Name} (Id: {resultSetting.Id}).");
-					serializedTuples.Add(Tuple.Create(key.Value, value.Value));
+					tuples.Add(Tuple.Create(key.Value, value.Value));
 				}
 			}
 			catch (SerializationException)
@@ -96,7 +95,7 @@ namespace Telvanex.Data.Results
 			{
 				throw new SerializationException($"Could not deserialize {resultSetting.Name} (Id: {resultSetting.Id}). See inner execption for details", e);
 			}
-			return serializedTuples;
+			return tuples;
 		}
 
 	}

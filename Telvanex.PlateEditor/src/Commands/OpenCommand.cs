@@ -37,8 +37,8 @@ namespace Telvanex.PlateEditor.Commands {
             // A true parameter means browsing the custom plates folder, which is only allowed when
             // that folder exists.
             bool fromCustomPlateDir = false;
-            if (parameter is bool param0) {
-                fromCustomPlateDir = param0;
+            if (parameter is bool isCustomPlateDir) {
+                fromCustomPlateDir = isCustomPlateDir;
             }
             return fromCustomPlateDir == false || System.IO.Directory.Exists(PlateLoader.CustomPlatesDirectory);
         }
@@ -46,8 +46,8 @@ namespace Telvanex.PlateEditor.Commands {
         /// <inheritdoc/>
         public bool DialogExecute(object parameter) {
             bool fromPlatesDir = false;
-            if (parameter is bool param0) {
-                fromPlatesDir = param0;
+            if (parameter is bool isPlatesDir) {
+                fromPlatesDir = isPlatesDir;
             }
             return DoOpenPlate(fromPlatesDir);
         }

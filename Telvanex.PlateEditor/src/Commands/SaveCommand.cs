@@ -107,7 +107,7 @@ namespace Telvanex.PlateEditor.Commands {
             Task.Run(() => {
                     // The overlay is shown from a worker thread and blocks it until the user picks
                     // a location.
-                    object result = ModalOverlayManager.Instance.ShowOverlay("MainWindowOverlay", saveDialog, saveVM);
+                    object result = ModalOverlayManager.Instance.ShowOverlay(MainWindow.OVERLAY_KEY, saveDialog, saveVM);
                     path = result as string;
                     if (!string.IsNullOrEmpty(path)) {
                         // Cleared on the UI thread once a location is chosen, so closing the window

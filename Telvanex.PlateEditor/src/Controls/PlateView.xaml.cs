@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Ex = Telvanex.PlateEditor.DataTypes;
+using DataTypes = Telvanex.PlateEditor.DataTypes;
 
 namespace Telvanex.PlateEditor.Controls
 {
@@ -40,9 +40,9 @@ namespace Telvanex.PlateEditor.Controls
         /// </summary>
         public class PatternClickedEventArgs : RoutedEventArgs
         {
-            public Ex.Pattern Pattern { get; }
+            public DataTypes.Pattern Pattern { get; }
 
-            public PatternClickedEventArgs(Ex.Pattern pattern)
+            public PatternClickedEventArgs(DataTypes.Pattern pattern)
                 : base(PatternClickedEvent)
             {
                 Pattern = pattern;

@@ -120,12 +120,12 @@ namespace Telvanex.PlateEditor.Controls
                 Directory.CreateDirectory(suggestedDir);
                 // An existing file at the suggested path, or an empty sanitized name, falls back
                 // to the save dialog, so an existing file is never chosen without the dialog.
-                string suggestedPath = File.Exists(SuggestedPath) || string.IsNullOrEmpty(fileName) ? FileUtils.FileSaveDialog(fileName, suggestedDir)
+                string chosenPath = File.Exists(SuggestedPath) || string.IsNullOrEmpty(fileName) ? FileUtils.FileSaveDialog(fileName, suggestedDir)
                     : SuggestedPath;
                 // A null result from the dialog leaves the overlay open with no close request.
-                if (suggestedPath != null)
+                if (chosenPath != null)
                 {
-                    RequestClose(suggestedPath);
+                    RequestClose(chosenPath);
                 }
             }
         }

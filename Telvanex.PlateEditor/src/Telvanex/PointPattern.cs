@@ -37,8 +37,8 @@ namespace Controls
 
                 if (Pattern.Shape?.Points != null)
                 {
-                    double ySize = System.Math.Max(Pattern.Shape.Points.YPosition.ToMillimeter(), MinVisibleYPos);
-                    return Pattern.YPosition.ToMillimeter() + ySize;
+                    double yOffset = System.Math.Max(Pattern.Shape.Points.YPosition.ToMillimeter(), MinVisibleYPos);
+                    return Pattern.YPosition.ToMillimeter() + yOffset;
                 }
                 else
                 {
@@ -57,8 +57,8 @@ namespace Controls
 
                 if (Pattern.Shape?.Points != null)
                 {
-                    double xSize = System.Math.Max(Pattern.Shape.Points.XPosition.ToMillimeter(), MinVisibleXPos);
-                    return Pattern.XPosition.ToMillimeter() + xSize;
+                    double xOffset = System.Math.Max(Pattern.Shape.Points.XPosition.ToMillimeter(), MinVisibleXPos);
+                    return Pattern.XPosition.ToMillimeter() + xOffset;
                 }
                 else
                 {
@@ -155,13 +155,13 @@ namespace Controls
         /// </summary>
         private static void BrushChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var This = d.GetDataContext<PointPattern>();
-            if (This == null)
+            var pointPattern = d.GetDataContext<PointPattern>();
+            if (pointPattern == null)
                 return;
 
             if (e.NewValue is Brush brush)
             {
-                This.SetPointBrush(brush);
+                pointPattern.SetPointBrush(brush);
             }
         }
 

@@ -38,22 +38,22 @@ public static class LogFactory
         }
 
         var lines = File.ReadAllLines(Path2SettingsLogging);
-        foreach (var l in lines)
+        foreach (var line in lines)
         {
-            string[] sl = l.Split(";");
-            if (sl.Length > 1)
+            string[] fields = line.Split(";");
+            if (fields.Length > 1)
             {
-                if (sl[1] == "0")
+                if (fields[1] == "0")
                 {
-                    UseFileLogger.Add(sl[0]);
+                    UseFileLogger.Add(fields[0]);
                 }
-                else if (sl[1] == "1")
+                else if (fields[1] == "1")
                 {
-                    UseViewLogger.Add(sl[0]);
+                    UseViewLogger.Add(fields[0]);
                 }
-                else if (sl[1] == "2")
+                else if (fields[1] == "2")
                 {
-                    UseNoLogger.Add(sl[0]);
+                    UseNoLogger.Add(fields[0]);
                 }
             }
         }

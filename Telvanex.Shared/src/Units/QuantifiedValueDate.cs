@@ -20,10 +20,10 @@ namespace Telvanex.Shared.Units
         /// </summary>
         private const string IsoRoundtripFormat = "o";
         /// <summary>
-        /// Date-only output format; despite the name it also drops hours and minutes, so text
-        /// written by this class carries no time of day.
+        /// Date-only output format: hours and minutes are dropped, so text written by this class
+        /// carries no time of day.
         /// </summary>
-        private const string IsoNoMillisecondsFormat = "yyyy-MM-dd";
+        private const string IsoDateFormat = "yyyy-MM-dd";
 
         /// <summary>
         /// Seeds the picker on each open; starts at the current local time and afterwards holds the
@@ -133,7 +133,7 @@ namespace Telvanex.Shared.Units
                         {
                             // Written as date-only text, so any time part chosen in the pad is
                             // dropped from Value.
-                            Value = dt.ToString(IsoNoMillisecondsFormat, CultureInfo.InvariantCulture);
+                            Value = dt.ToString(IsoDateFormat, CultureInfo.InvariantCulture);
                             lastSetDateTime = dt;
                         }
                         finally
@@ -190,7 +190,7 @@ namespace Telvanex.Shared.Units
             {
                 return new QuantifiedValueDate(tuple.Item1, dt);
             }
-            if (DateTime.TryParseExact(tuple.Item2, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
+            if (DateTime.TryParseExact(tuple.Item2, IsoDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
             {
                 return new QuantifiedValueDate(tuple.Item1, dt);
             }
@@ -213,7 +213,7 @@ namespace Telvanex.Shared.Units
             {
                 return dt;
             }
-            if (DateTime.TryParseExact(unitString, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
+            if (DateTime.TryParseExact(unitString, IsoDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
             {
                 return dt;
             }
@@ -222,7 +222,7 @@ namespace Telvanex.Shared.Units
 
         protected override string ToUnitString(DateTime t)
         {
-            return t.ToString(IsoNoMillisecondsFormat, CultureInfo.InvariantCulture);
+            return t.ToString(IsoDateFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Telvanex.Shared.Units
             {
                 return true;
             }
-            if (DateTime.TryParseExact(unitString, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t))
+            if (DateTime.TryParseExact(unitString, IsoDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t))
             {
                 return true;
             }

@@ -21,7 +21,7 @@ namespace Telvanex.Shared.Units
         /// Minute precision: seconds and milliseconds are dropped, e.g. 14:05:59 is written as
         /// "2024-03-07 14:05".
         /// </summary>
-        private const string IsoNoMillisecondsFormat = "yyyy-MM-dd HH:mm";
+        private const string IsoMinuteFormat = "yyyy-MM-dd HH:mm";
 
         /// <summary>
         /// Seeds the picker on each open; starts at the current local time and afterwards holds the
@@ -127,7 +127,7 @@ namespace Telvanex.Shared.Units
                         {
                             // Stored at minute precision while lastSetDateTime keeps the full
                             // value, so the next picker opening can show seconds that Value lacks.
-                            Value = dt.ToString(IsoNoMillisecondsFormat, CultureInfo.InvariantCulture);
+                            Value = dt.ToString(IsoMinuteFormat, CultureInfo.InvariantCulture);
                             lastSetDateTime = dt;
                         }
                         finally
@@ -182,7 +182,7 @@ namespace Telvanex.Shared.Units
             {
                 return new QuantifiedValueDateTime(tuple.Item1, dt);
             }
-            if (DateTime.TryParseExact(tuple.Item2, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
+            if (DateTime.TryParseExact(tuple.Item2, IsoMinuteFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
             {
                 return new QuantifiedValueDateTime(tuple.Item1, dt);
             }
@@ -204,7 +204,7 @@ namespace Telvanex.Shared.Units
             {
                 return dt;
             }
-            if (DateTime.TryParseExact(unitString, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
+            if (DateTime.TryParseExact(unitString, IsoMinuteFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dt))
             {
                 return dt;
             }
@@ -213,7 +213,7 @@ namespace Telvanex.Shared.Units
 
         protected override string ToUnitString(DateTime t)
         {
-            return t.ToString(IsoNoMillisecondsFormat, CultureInfo.InvariantCulture);
+            return t.ToString(IsoMinuteFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace Telvanex.Shared.Units
             {
                 return true;
             }
-            if (DateTime.TryParseExact(unitString, IsoNoMillisecondsFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t))
+            if (DateTime.TryParseExact(unitString, IsoMinuteFormat, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t))
             {
                 return true;
             }

@@ -8,9 +8,9 @@ public readonly struct ReciprocalLength : IComparable<ReciprocalLength>
 {
 	private readonly double onePerMeter;
 
-	private ReciprocalLength(double meterPerVolt)
+	private ReciprocalLength(double onePerMeter)
 	{
-		this.onePerMeter = meterPerVolt;
+		this.onePerMeter = onePerMeter;
 	}
 
 	public static ReciprocalLength FromSI(double onepermeter)
@@ -38,7 +38,7 @@ public readonly struct ReciprocalLength : IComparable<ReciprocalLength>
 		return onePerMeter * 0.001;
 	}
 
-	public double ToUmPerVolt()
+	public double ToOnePerUm()
 	{
 		return onePerMeter * 1e-6;
 	}

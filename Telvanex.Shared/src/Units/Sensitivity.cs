@@ -17,9 +17,9 @@ public readonly struct Sensitivity : IComparable<Sensitivity>
             return new Sensitivity(sensivityInSI);
         }
 
-        public static Sensitivity FromMmPerVolt(double meter)
+        public static Sensitivity FromMmPerVolt(double mmPerVolt)
         {
-            return FromSI(meter * 0.001);
+            return FromSI(mmPerVolt * 0.001);
         }
 
         public static Sensitivity FromUmPerVolt(double umPerVolt)

@@ -150,12 +150,12 @@ public struct SpringConstant : IComparable<SpringConstant>
 			multiplySi = 1e-6;
 			unitPart = unitString.Substring(0, unitString.Length - MICRONEWTON_PER_METER.Length);
 		}
-		else if (unitString.EndsWith("mN/m", StringComparison.InvariantCultureIgnoreCase))
+		else if (unitString.EndsWith(MILLINEWTON_PER_METER, StringComparison.InvariantCultureIgnoreCase))
 		{
 			multiplySi = 1e-3;
 			unitPart = unitString.Substring(0, unitString.Length - MILLINEWTON_PER_METER.Length);
 		}
-		else if (unitString.EndsWith("N/m", StringComparison.InvariantCultureIgnoreCase))
+		else if (unitString.EndsWith(NEWTON_PER_METER, StringComparison.InvariantCultureIgnoreCase))
 		{
 			multiplySi = 1.0;
 			unitPart = unitString.Substring(0, unitString.Length - NEWTON_PER_METER.Length);

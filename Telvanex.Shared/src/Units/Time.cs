@@ -315,13 +315,13 @@ public class TimeFormatter : FormatterBase
 
         // Rounds to whole milliseconds and splits into seconds and leftover milliseconds, for
         // example 3,723,500.4 ms gives 3723 s and 500 ms.
-        long secs = Math.DivRem((long)Math.Round(absMs, MidpointRounding.AwayFromZero), 1000, out long ticks);
+        long secs = Math.DivRem((long)Math.Round(absMs, MidpointRounding.AwayFromZero), 1000, out long remainingMilliseconds);
         int i = 0;
         var args = new List<object>();
         // The format string is built right to left; each larger unit is prepended with its own
         // argument index.
         string format = $"{{{i++}:.###}}";
-        args.Add(ticks / 1000.0d);
+        args.Add(remainingMilliseconds / 1000.0d);
         long mins = Math.DivRem(secs, 60, out long remSeconds);
         if (mins < 1)
         {
