@@ -145,11 +145,11 @@ namespace Telvanex.Actions
                             // Clear the previous crosshair first, so a failed search leaves no
                             // marker from an earlier run.
                             RemovePreview();
-                            Pos2D temp;
-                            Pos2D aptPt;
-                            if (environment.ImageProcessingClass.FindProbeCenter(ref PositionCenterOfProbe, out temp, out aptPt))
+                            Pos2D measuredProbeOffset;
+                            Pos2D differenceBetweenCenterOfStageAndProbeCenter;
+                            if (environment.ImageProcessingClass.FindProbeCenter(ref PositionCenterOfProbe, out measuredProbeOffset, out differenceBetweenCenterOfStageAndProbeCenter))
                             {
-                                logger.Info($"Calculated probe offset: {temp.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {temp.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um. Calculated location of probe in stage coordinates: {PositionCenterOfProbe.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {PositionCenterOfProbe.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um.");
+                                logger.Info($"Calculated probe offset: {measuredProbeOffset.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {measuredProbeOffset.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um. Calculated location of probe in stage coordinates: {PositionCenterOfProbe.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um, {PositionCenterOfProbe.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture)} um.");
 
                                 var probeOrigin = environment.Worktable.ProbeCoordinates.Origin;
                                 var offsetFromProbeOffset = probeOrigin.To(environment.Worktable.StageCoordinates);
@@ -183,9 +183,9 @@ namespace Telvanex.Actions
                             }
 
                             // These two lines run whether or not FindProbeCenter returned true,
-                            // and both use aptPt.
-                            selectorTool.SetSelectorOffsetSafe(aptPt.ToVector2D());
-                            StageToProbeOffset = environment.Worktable.CalculateStageToProbeOffset(aptPt.ToVector2D());
+                            // and both use differenceBetweenCenterOfStageAndProbeCenter.
+                            selectorTool.SetSelectorOffsetSafe(differenceBetweenCenterOfStageAndProbeCenter.ToVector2D());
+                            StageToProbeOffset = environment.Worktable.CalculateStageToProbeOffset(differenceBetweenCenterOfStageAndProbeCenter.ToVector2D());
 
                             if (e.EnvironmentModel.Flavor == SoftwareFlavor.Development)
                             {

@@ -155,7 +155,7 @@ namespace Telvanex.Actions
             if (MoveToPointCmd == null)
             {
                 // The command parameter is cast to Pos2D, so any other parameter type throws here.
-                MoveToPointCmd = new AfmCmd((_ => { }), ((_) => PerformStageMove((Pos2D)_, env.DeviceManager.Bot, env.Worktable)));
+                MoveToPointCmd = new AfmCmd((_ => { }), ((position) => PerformStageMove((Pos2D)position, env.DeviceManager.Bot, env.Worktable)));
             }
             // Added on every PrepareUI and removed in ResetUI; the null checks above ensure the
             // same instance is added and removed.

@@ -76,7 +76,7 @@ public class MeasureAngleAdvanced : MeasureAngle
         if (MoveToSubstrateCoordinateCmd == null)
         {
             MoveToSubstrateCoordinateCmd =
-                new AfmCmd(_ => { }, ((_) => MoveToMarker((Pos2D)_)));
+                new AfmCmd(_ => { }, ((marker) => MoveToMarker((Pos2D)marker)));
         }
 
         Description = new MeasureAngleAdvancedDescription { DataContext = this };

@@ -29,10 +29,10 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
     private Exception error;
 
     private readonly ILog logger;
-    private readonly Dispatcher d;
+    private readonly Dispatcher dispatcher;
     private readonly bool delayTransitions;
     private readonly bool autoUnloadScript;
-    private Environment e;
+    private Environment environment;
     private readonly Script script;
     private bool canExecute;
     private int? specificActionIndex;
@@ -40,7 +40,7 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
     public ScriptVM(Script s, Environment e, bool delayTransitions = true)
     {
         logger = LogManager.GetLogger("ScriptVM." + s.Name);
-        this.e = e;
+        this.environment = e;
         this.script = s;
 
         Name = s.Name;
@@ -51,7 +51,7 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
         CanExecute = true;
         Category = s.Category;
         DisplayOrder = s.DisplayOrder;
-        d = Application.Current.Dispatcher;
+        dispatcher = Application.Current.Dispatcher;
 
         uint i = 1;
         foreach (var a in Actions)
@@ -64,7 +64,7 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
             a.SkipCmd = new DelegateCommand(_ =>
                 ThreadPool.QueueUserWorkItem(AsyncSkip, a));
             a.RequestExecutionCmd = new SwitchDelegateCommand(_ =>
-                ChangeAction(a), false, d);
+                ChangeAction(a), false, dispatcher);
         }
 
         CanUnload = true;
@@ -259,9 +259,9 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
 
         try
         {
-            ExecuteInUI(d, () => a.DoPrepareBusyUI(e));
+            ExecuteInUI(dispatcher, () => a.DoPrepareBusyUI(environment));
             DisableOtherActions(a);
-            a.Execute(e);
+            a.Execute(environment);
 
             // A repeating action is prepared again without End being called first.
             if (a.RepeatThisAction)
@@ -436,7 +436,7 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
         a.IsReady = true;
         try
         {
-            ExecuteInUI(d, () => { a.DoPrepareUI(e); });
+            ExecuteInUI(dispatcher, () => { a.DoPrepareUI(environment); });
         }
         catch (Exception ex)
         {
@@ -463,7 +463,7 @@ public class ScriptVM : INotifyPropertyChanged, IErrorProvider
         try
         {
             logger.Debug("Unloading action: " + a.Name);
-            ExecuteInUI(d, () => { a.End(e); });
+            ExecuteInUI(dispatcher, () => { a.End(environment); });
         }
         catch (Exception ex)
         {

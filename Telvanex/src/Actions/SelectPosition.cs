@@ -86,8 +86,6 @@ public abstract class SelectPosition : ActionBase
         logger.DebugFormat("The selected position is {0}/{1} from the video center", selectorPosition.X, selectorPosition.Y);
         // The offset is measured from the video center and converted with the worktable's active
         // video coordinates.
-        var pos2D = Telvanex.Shared.Units.Pos2D.FromVector(selectorPosition, worktable.ActiveVideoCoordinates);
-
-        return pos2D;
+        return Telvanex.Shared.Units.Pos2D.FromVector(selectorPosition, worktable.ActiveVideoCoordinates);
     }
 }

@@ -856,30 +856,30 @@ namespace Telvanex.Actions
 
         private void SetInitialMode(SelectorMode initialMode)
         {
-            ActiveMode v;
+            ActiveMode mode;
             switch (initialMode)
             {
                 case SelectorMode.CrossHair:
-                    v = ActiveMode.CrossHair;
+                    mode = ActiveMode.CrossHair;
                     break;
                 case SelectorMode.MultiCrossHair:
-                    v = ActiveMode.MultiCrossHair;
+                    mode = ActiveMode.MultiCrossHair;
                     break;
                 case SelectorMode.Grid:
-                    v = ActiveMode.Grid;
+                    mode = ActiveMode.Grid;
                     break;
                 case SelectorMode.FreeForm:
-                    v = ActiveMode.FreeForm;
+                    mode = ActiveMode.FreeForm;
                     break;
                 // All is rejected because one starting mode is needed. Any other unlisted value
                 // starts in Grid mode.
                 case SelectorMode.All:
                     throw new ArgumentOutOfRangeException(nameof(initialMode));
                 default:
-                    v = ActiveMode.Grid;
+                    mode = ActiveMode.Grid;
                     break;
             }
-            this.lastActiveMode = v;
+            this.lastActiveMode = mode;
         }
 
         private IResult MoveToPrintChamberCenter()
@@ -890,20 +890,20 @@ namespace Telvanex.Actions
                 if (this.worktable.LeftPlate is Base.Plates.UserPlate lPlate && lPlate.Layers.SingleOrDefault()?.Patterns.SingleOrDefault() is Base.Plates.Pattern pattern && pattern.XRepetition == 1 && pattern.YRepetition == 1)
                 {
                     // cache results and protect from any changes during move
-                    var botTest = this.deviceManager.Bot;
-                    var topCamTest = this.instrumentController.ActiveCamera;
+                    var bot = this.deviceManager.Bot;
+                    var activeCamera = this.instrumentController.ActiveCamera;
                     // Switches from bright field to the top camera before the Bot is locked for
                     // the move.
-                    if (topCamTest == CameraPositions.Bottom)
+                    if (activeCamera == CameraPositions.Bottom)
                     {
                         this.instrumentController.ToTopCam();
                     }
 
                     // The Bot stays locked only for the duration of the move.
-                    using (botTest.Lock())
+                    using (bot.Lock())
                     {
                         var origin = this.worktable.GetAbsolutePosition(lPlate, pattern.GetOrigin(1, 1));
-                        BotChauffeur.CamToXY(sc: botTest, wt: this.worktable, cameraPos: CameraPositions.Top, pos: origin, retractOption: RetractCantileverOptions.Retract);
+                        BotChauffeur.CamToXY(sc: bot, wt: this.worktable, cameraPos: CameraPositions.Top, pos: origin, retractOption: RetractCantileverOptions.Retract);
                     }
                 }
                 else

@@ -297,7 +297,7 @@ namespace Telvanex.Classes
                 roiMat.CopyTo(gray);
 
             int width = gray.Width;
-            int height2 = gray.Height;
+            int grayHeight = gray.Height;
 
             // First, compute the average brightness for each column in the ROI
             double[] colAverages = new double[width];
@@ -305,11 +305,11 @@ namespace Telvanex.Classes
             for (int x = 0; x < width; x++)
             {
                 double colSum = 0;
-                for (int y = 0; y < height2; y++)
+                for (int y = 0; y < grayHeight; y++)
                 {
                     colSum += gray.At<byte>(y, x);
                 }
-                colAverages[x] = colSum / height2;
+                colAverages[x] = colSum / grayHeight;
             }
 
             // Then, compute the difference between each pair of columns, adjusting for the pixel gap

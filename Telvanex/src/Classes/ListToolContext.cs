@@ -389,15 +389,15 @@ namespace Telvanex.Classes
                     if (worktable.SrcPathAndHeightOfHighestPrintedStructure.Item1 == BatchItem.Job.SourceFile)                    
                     {
                         // get the latest structure from the processed file
-                        var s = ProcessedBatchItems.Select(x => x).Where(x => x.InitialState != BatchItem<PrintJobBase>.States.ParameterJob && x.InitialState != BatchItem<PrintJobBase>.States.ActionJob).ToList().Select(x=>new BatchItem<PrintJob>((PrintJob)x.Job, x.WasFileReloaded)).OrderByDescending(x => x.Job.ProcessedFileInfo.ProcessedHighestRelativeZ).Select(s=>s.Job).FirstOrDefault();
-                        // s is null when no printable job remains, and the marker then resets to
+                        var tallestJob = ProcessedBatchItems.Where(x => x.InitialState != BatchItem<PrintJobBase>.States.ParameterJob && x.InitialState != BatchItem<PrintJobBase>.States.ActionJob).ToList().Select(x=>new BatchItem<PrintJob>((PrintJob)x.Job, x.WasFileReloaded)).OrderByDescending(x => x.Job.ProcessedFileInfo.ProcessedHighestRelativeZ).Select(s=>s.Job).FirstOrDefault();
+                        // tallestJob is null when no printable job remains, and the marker then resets to
                         // "empty" with height 0. If jobs of 30 µm and 120 µm remain, the 120 µm
                         // job becomes the new highest structure.
-                        if (s != null)
+                        if (tallestJob != null)
                         {
                             // The marker now holds the source path and height of the tallest
                             // remaining structure.
-                            worktable.SrcPathAndHeightOfHighestPrintedStructure = new Tuple<string, Length>(s.SourceFile, s.ProcessedFileInfo.ProcessedHighestRelativeZ);
+                            worktable.SrcPathAndHeightOfHighestPrintedStructure = new Tuple<string, Length>(tallestJob.SourceFile, tallestJob.ProcessedFileInfo.ProcessedHighestRelativeZ);
                         }
                         else
                         {
@@ -449,10 +449,10 @@ namespace Telvanex.Classes
                     if (highestFileWasRemoved)
                     {
                         // get the latest structure from the processed file
-                        var s = ProcessedBatchItems.Select(x => x).Where(x => x.Job.GetType() == typeof(PrintJob)).ToList().Select(x => new BatchItem<PrintJob>((PrintJob)x.Job, x.WasFileReloaded)).OrderByDescending(x => x.Job.ProcessedFileInfo.ProcessedHighestRelativeZ).Select(s => s.Job).FirstOrDefault();
-                        if (s != null)
+                        var tallestJob = ProcessedBatchItems.Where(x => x.Job.GetType() == typeof(PrintJob)).ToList().Select(x => new BatchItem<PrintJob>((PrintJob)x.Job, x.WasFileReloaded)).OrderByDescending(x => x.Job.ProcessedFileInfo.ProcessedHighestRelativeZ).Select(s => s.Job).FirstOrDefault();
+                        if (tallestJob != null)
                         {
-                            worktable.SrcPathAndHeightOfHighestPrintedStructure = new Tuple<string, Length>(s.SourceFile, s.ProcessedFileInfo.ProcessedHighestRelativeZ);
+                            worktable.SrcPathAndHeightOfHighestPrintedStructure = new Tuple<string, Length>(tallestJob.SourceFile, tallestJob.ProcessedFileInfo.ProcessedHighestRelativeZ);
                         }
                         else
                         {
@@ -532,7 +532,7 @@ namespace Telvanex.Classes
         private void MaintenanceMode_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Check if Device is in Maintenance Mode or in Operator Mode
-            Enum.TryParse<IBotSettings.DisableEnableEnum>(((QuantifiedSelection<string>)(sender as QuantifiedEnumNames<IBotSettings.DisableEnableEnum>)).SelectedValue, out var setting);
+            Enum.TryParse<IBotSettings.DisableEnableEnum>((sender as QuantifiedEnumNames<IBotSettings.DisableEnableEnum>).SelectedValue, out var setting);
             // An enabled setting shows the maintenance components.
             MaintenanceComponentsVisibility = (setting != IBotSettings.DisableEnableEnum.Disable) ? Visibility.Visible : Visibility.Collapsed;
         }

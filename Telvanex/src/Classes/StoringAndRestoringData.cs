@@ -515,10 +515,10 @@ public class StoringAndRestoringData
                                 // The batch list is added to through the WPF dispatcher because a
                                 // list bound to the UI has to be changed on the UI thread, and
                                 // this method can run on another thread.
-                                Application.Current.Dispatcher.Invoke(new Action(() =>
+                                Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     processedBatchItems.Add(batchItem);
-                                }));
+                                });
                             }
                             else if (storingBatchItem.InitialState == BatchItem<PrintJobBase>.States.ParameterJob)
                             {
@@ -530,10 +530,10 @@ public class StoringAndRestoringData
                                 batchItem.Exception = storingBatchItem.Exception;
                                 batchItem.State = storingBatchItem.State;
                                 batchItem.InitialState = storingBatchItem.InitialState;
-                                Application.Current.Dispatcher.Invoke(new Action(() =>
+                                Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     processedBatchItems.Add(batchItem);
-                                }));
+                                });
                             }
                             else
                             {
@@ -585,10 +585,10 @@ public class StoringAndRestoringData
                                     worktable.SrcPathAndHeightOfHighestPrintedStructure = new Tuple<string, Length>
                                         (pj.SourceFile, pj.ProcessedFileInfo.ProcessedHighestRelativeZ);
                                 }
-                                Application.Current.Dispatcher.Invoke(new Action(() =>
+                                Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     processedBatchItems.Add(batchItem);
-                                }));
+                                });
                             }
                         }
                     }

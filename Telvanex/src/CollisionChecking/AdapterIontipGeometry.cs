@@ -83,7 +83,7 @@ namespace Telvanex.CollisionChecking
 
                 distToCenter[i] = itemsForCheck[i].X - itemsForCheck[itemsForCheck.Count() - 1].X;
                 Ydeviated[i] = itemsForCheck[i].Y - itemsForCheck[itemsForCheck.Count() - 1].Y;
-                clearance[i] = 10000;
+                clearance[i] = ClearanceModel.PaddingHigh;
                 double distToCenterT = Math.Pow(Math.Pow(distToCenter[i] - 0, 2) + Math.Pow(Ydeviated[i] - 0, 2), 0.5);
                 double distToKnobCenterT = Math.Pow(Math.Pow(distToCenter[i] - knobcenterx, 2) + Math.Pow(Ydeviated[i] - knobcentery, 2), 0.5);
                 double distToKnobCenterR = Math.Pow(Math.Pow(distToCenter[i] + knobcenterx, 2) + Math.Pow(Ydeviated[i] - knobcentery, 2), 0.5);

@@ -130,13 +130,13 @@ public partial class OrderableListBox
         if (dragAdorner != null)
         {
             //// Get current mouse position
-            Point posit = MouseUtilities.GetMousePosition(lstView);
+            Point mousePosition = MouseUtilities.GetMousePosition(lstView);
             // The preview follows the pointer's movement since drag start. For example, with the
             // item's top at 30, mouse-down at y 40 and the pointer now at 70, top = 30 + 70 - 40 =
             // 60.
-            double left = posit.X - ptMouseDown.X;
-            Point pt = draggedListViewItem.TranslatePoint(new Point(0, 0), lstView);
-            double top = pt.Y + posit.Y - ptMouseDown.Y;
+            double left = mousePosition.X - ptMouseDown.X;
+            Point itemTopLeft = draggedListViewItem.TranslatePoint(new Point(0, 0), lstView);
+            double top = itemTopLeft.Y + mousePosition.Y - ptMouseDown.Y;
             dragAdorner.SetOffsets(left, top);
         }
 
@@ -205,8 +205,8 @@ public partial class OrderableListBox
 
     private void Thumb_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        Thumb thmb = sender as Thumb;
-        lstView = FindAnchestor<OrderableListBox>(thmb);
+        Thumb thumb = sender as Thumb;
+        lstView = FindAnchestor<OrderableListBox>(thumb);
         lstView.DragEnter -= Thumb_DragEnter;
         lstView.DragOver -= lstView_DragOver;
         lstView.Drop -= Thumb_Drop;
@@ -233,7 +233,7 @@ public partial class OrderableListBox
                     return;
 
                 // Find the data behind the ListViewItem
-                var itemToMove = lstView.ItemContainerGenerator.ItemFromContainer(draggedListViewItem) as object;
+                var itemToMove = lstView.ItemContainerGenerator.ItemFromContainer(draggedListViewItem);
                 if (itemToMove == null)
                 {
                     return;

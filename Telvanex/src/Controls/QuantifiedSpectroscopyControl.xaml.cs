@@ -69,13 +69,13 @@ namespace Telvanex.Controls
                     if (builderConfigPair.Builder == null)
                         continue;
 
-                    var e = new SpectroscopyEditorVM(builderConfigPair.Builder, builderConfigPair.Config.Copy(), quantifiedValue.IsEditable);
-                    editors.Add(e);
+                    var editor = new SpectroscopyEditorVM(builderConfigPair.Builder, builderConfigPair.Config.Copy(), quantifiedValue.IsEditable);
+                    editors.Add(editor);
 
                     // Preselects the editor for the current builder, otherwise the first.
                     if (builderConfigPair.Builder == quantifiedValue.SelectedBuilder)
                     {
-                        selectedEditor = e;
+                        selectedEditor = editor;
                     }
                 }
 

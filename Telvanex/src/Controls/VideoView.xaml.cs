@@ -114,7 +114,7 @@ namespace Telvanex.Controls
                 var bitmap = new RenderTargetBitmap((int)Math.Max(1, ActualWidth), (int)Math.Max(1, ActualHeight), 96, 96, PixelFormats.Pbgra32);
                 bitmap.Render(this);
                 bitmap.Freeze();
-                return (BitmapSource)bitmap;
+                return bitmap;
             });
         }
     }

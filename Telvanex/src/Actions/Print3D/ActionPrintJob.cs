@@ -165,10 +165,9 @@ namespace Telvanex.Actions.Print3D
                         if (w.UIName == probeOffsetMeasurementTargetWellName)
                         {
                             var wellPlatePos = w.WashPosition;
-                            var wellPlate = plate;
                             // The absolute well position is fixed when the action is built. Later
                             // plate changes do not move it.
-                            var wellPosition = environment.Worktable.GetAbsolutePosition(wellPlate, wellPlatePos); // Calculated as absolute value
+                            var wellPosition = environment.Worktable.GetAbsolutePosition(plate, wellPlatePos); // Calculated as absolute value
                             ActionToPerform = (CancellationToken ct) => // upper bound function of the action class
                             {
                                 // The token is checked before each move, so a cancel takes effect
@@ -198,7 +197,7 @@ namespace Telvanex.Actions.Print3D
                                 bool keepRunning = true;
 
                                 // Using Brightness change
-                                Pos2D PosZ = new Pos2D();
+                                Pos2D probeCenter = new Pos2D();
                                 int ImageNumber = 10;
                                 // Coarse autofocus pass with 10 images over the configured range,
                                 // scored by brightness change.
@@ -212,11 +211,11 @@ namespace Telvanex.Actions.Print3D
                                 // Needs to be at content height
 
                                 // find center and set estimated tip center
-                                Pos2D countedPosition = new Pos2D();
+                                Pos2D calculatedProbeOffset = new Pos2D();
                                 Pos2D countedPositionPlate = new Pos2D();
                                 // If no probe centre is found, nothing is logged, but the action
                                 // still returns true.
-                                if (environment.ImageProcessingClass.FindProbeCenter(ref PosZ, out countedPosition, out countedPositionPlate))
+                                if (environment.ImageProcessingClass.FindProbeCenter(ref probeCenter, out calculatedProbeOffset, out countedPositionPlate))
                                 {
 
                                     Pos2D originXY = environment.Worktable.ProbeCoordinates.Origin;
@@ -229,8 +228,8 @@ namespace Telvanex.Actions.Print3D
                                     // log line.
                                     var measuredX = measuredPosition.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
                                     var measuredY = measuredPosition.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
-                                    var calculatedX = countedPosition.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
-                                    var calculatedY = countedPosition.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
+                                    var calculatedX = calculatedProbeOffset.X.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
+                                    var calculatedY = calculatedProbeOffset.Y.ToMicrometer().ToString("F3", CultureInfo.InvariantCulture);
                                     logger.Info($"Current probe offset (settings file): {measuredX} um, {measuredY} um. Calculated probe offset: {calculatedX} um, {calculatedY} um");
                                     if (BackgroundLogger != null)
                                         BackgroundLogger.Append($"{DateTime.Now}, {measuredX}, {measuredY}, {calculatedX}, {calculatedY}");
@@ -259,8 +258,7 @@ namespace Telvanex.Actions.Print3D
                         if (w.UIName == TargetWellName)
                         {
                             var wellPlatePos = w.WashPosition;
-                            var wellPlate = plate;
-                            var wellPosition = environment.Worktable.GetAbsolutePosition(wellPlate, wellPlatePos); // Calculated as absolute value
+                            var wellPosition = environment.Worktable.GetAbsolutePosition(plate, wellPlatePos); // Calculated as absolute value
                             ActionToPerform = (CancellationToken ct) => // upper bound function of the action class
                             {
                                 if (ct.IsCancellationRequested)

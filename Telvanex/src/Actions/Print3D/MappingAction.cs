@@ -55,14 +55,14 @@ namespace Telvanex.Actions.Print3D
         /// The Map button needs a confirmed substrate, a confirmed chamber ID and no mapping or
         /// printing in progress.
         /// </summary>
-        private void MultiUsedFunctions_ArePrintingAndMappingEnabled(bool obj)
+        private void MultiUsedFunctions_ArePrintingAndMappingEnabled(bool isInProgress)
         {
-            isMappingOrPrintingInProgress = obj;
+            isMappingOrPrintingInProgress = isInProgress;
             IsOkButtonEnabled = substrateNameClass.IsSubstrateConfirmed && !isMappingOrPrintingInProgress && chamberInfo.IsChamberIDConfirmed;
         }
-        private void ChamberInfo_IsChamberIDConfirmedChanged(bool obj)
+        private void ChamberInfo_IsChamberIDConfirmedChanged(bool isConfirmed)
         {
-            IsOkButtonEnabled = obj && substrateNameClass.IsSubstrateConfirmed && !isMappingOrPrintingInProgress && chamberInfo.IsChamberIDConfirmed;
+            IsOkButtonEnabled = isConfirmed && substrateNameClass.IsSubstrateConfirmed && !isMappingOrPrintingInProgress && chamberInfo.IsChamberIDConfirmed;
         }
 
 
@@ -160,7 +160,7 @@ namespace Telvanex.Actions.Print3D
             SafetyRetractDistance.PropertyChanged += UpdateParamSummary;
             ParamSummary = $"Approach: {ApproachDetectionThreshold.QuantifiedValue}, PRD: {PrintRetractDistance.QuantifiedValue}, SRD: {SafetyRetractDistance.QuantifiedValue}";
         }
-        protected virtual void UpdateParamSummary(object a, EventArgs __)
+        protected virtual void UpdateParamSummary(object sender, EventArgs e)
         {
             ParamSummary = $"Approach: {ApproachDetectionThreshold.QuantifiedValue}, PRD: {PrintRetractDistance.QuantifiedValue}, SRD: {SafetyRetractDistance.QuantifiedValue}";
         }
@@ -339,7 +339,7 @@ namespace Telvanex.Actions.Print3D
             ShowConfigDialog(listView, "Parameters");
         }
 
-        protected override void UpdateTimeOutSummary(object a, EventArgs __)
+        protected override void UpdateTimeOutSummary(object sender, EventArgs e)
         {
             // Shows the main timeout; the tip breathing timeout is not part of this text.
             TimeOutSummary = $"After {TimeOutDuration.Value} of inactivity, abort the mapping process.";

@@ -292,8 +292,8 @@ namespace Telvanex.Actions.Print3D
             // width.
             int stride = (wb.Format.BitsPerPixel + 7) / 8 * wb.PixelWidth;
             byte[] pixelData = new byte[stride * wb.PixelHeight];
-            int size = (int)(shownWidth * ratio + 0.5);
-            int size2 = (int)(shownHeight * ratio + 0.5);
+            int bitmapWidthPx = (int)(shownWidth * ratio + 0.5);
+            int bitmapHeightPx = (int)(shownHeight * ratio + 0.5);
             MoveInstruction? lastInstruction = null;
 
             for (int i = 0; i < moveInstructions.Count; i++)
@@ -318,10 +318,10 @@ namespace Telvanex.Actions.Print3D
                     for (int y = fromY; y < toY; y++)
                     {
                         //Schwarz
-                        pixelData[(x + (size2 - y - 1) * size) * 4] = 0;  //B
-                        pixelData[(x + (size2 - y - 1) * size) * 4 + 1] = 0; //G
-                        pixelData[(x + (size2 - y - 1) * size) * 4 + 2] = 0; //R
-                        pixelData[(x + (size2 - y - 1) * size) * 4 + 3] = 170; //A
+                        pixelData[(x + (bitmapHeightPx - y - 1) * bitmapWidthPx) * 4] = 0;  //B
+                        pixelData[(x + (bitmapHeightPx - y - 1) * bitmapWidthPx) * 4 + 1] = 0; //G
+                        pixelData[(x + (bitmapHeightPx - y - 1) * bitmapWidthPx) * 4 + 2] = 0; //R
+                        pixelData[(x + (bitmapHeightPx - y - 1) * bitmapWidthPx) * 4 + 3] = 170; //A
                     }
                 }
                 lastInstruction = moveInstructions[i];
@@ -338,8 +338,8 @@ namespace Telvanex.Actions.Print3D
 
             // From here the margins are size factors: no margin gives 1, and a doubled 3000 px
             // margin gives 6000 / 1000 + 1 = 7.
-            drawReturn.widthExpanded = drawReturn.widthExpanded / size + 1;
-            drawReturn.heightExpanded = drawReturn.heightExpanded / size2 + 1;
+            drawReturn.widthExpanded = drawReturn.widthExpanded / bitmapWidthPx + 1;
+            drawReturn.heightExpanded = drawReturn.heightExpanded / bitmapHeightPx + 1;
 
             drawReturn.img = img;
             return drawReturn;

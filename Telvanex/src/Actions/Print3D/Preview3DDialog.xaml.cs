@@ -363,9 +363,9 @@ namespace Telvanex.Actions.Print3D
         /// </summary>
         public bool IsValid(string str)
         {
-            if (int.TryParse(str, out int vrednost))
+            if (int.TryParse(str, out int voxelIndex))
             {
-                if (vrednost < 0 || vrednost >= MoveInstructions.Count)
+                if (voxelIndex < 0 || voxelIndex >= MoveInstructions.Count)
                 {
                     return false;
                 }

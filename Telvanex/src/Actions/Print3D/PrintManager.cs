@@ -552,7 +552,7 @@ namespace Telvanex.Actions.Print3D
             var retries = 0;
             var processed = 0;
             var processedBefore = 0;
-            var isExec = 0;
+            var addedCount = 0;
             var instructions = printJob.GetMoveInstructions();
             var printProgress = new PrintProgress(instructions);
 
@@ -701,13 +701,13 @@ namespace Telvanex.Actions.Print3D
                     }
 
                     // Drains the queue after the last point has been added. It runs at least once
-                    // and keeps polling every 100 ms while the controller's isExec value exceeds
+                    // and keeps polling every 100 ms while the controller's addedCount value exceeds
                     // the processed count and the list is still in progress. Per-voxel potential,
                     // pressure and timer handling repeat the streaming loop.
                     do
                     {
                         await Task.Delay(100);
-                        stageController.GetPrintListProgress(out isPrintInProgress, out isExec, out processed);
+                        stageController.GetPrintListProgress(out isPrintInProgress, out addedCount, out processed);
 
                         if ((processed - processedBefore) > 0)
                         {
@@ -729,15 +729,15 @@ namespace Telvanex.Actions.Print3D
                         printJob.SetInstructionsToProcessed(processed - processedBefore);
                         if ((processed - processedBefore) > 0) ChangePressure(printJob, instructions, processed);
                         processedBefore = processed;
-                    } while (isExec > processed && isPrintInProgress);
+                    } while (addedCount > processed && isPrintInProgress);
 
                     // Unless a cancel action already marked the run Aborted, the print list is
-                    // stopped explicitly. It counts as aborted during printing only when isExec
+                    // stopped explicitly. It counts as aborted during printing only when addedCount
                     // still exceeds processed.
                     if (State != IPrintManager.PrintManagerState.Aborted)
                     {
                         stageController.StopPrintList(); // stop bot from printing if there's still data to be executed
-                        if (isExec > processed)
+                        if (addedCount > processed)
                             State = IPrintManager.PrintManagerState.AbortedDuringPrinting;
                     }
 

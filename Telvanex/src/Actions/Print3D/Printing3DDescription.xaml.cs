@@ -65,10 +65,10 @@ namespace Telvanex.Actions.Print3D
                 OrderableListBox listBox = sender as OrderableListBox;
                 // e.OriginalSource is usually an element inside the row, so this walks up to the
                 // row container. It is null when the drop lands outside any row.
-                ListViewItem listBoxItem = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
-                if (listBoxItem == null)
+                ListViewItem listViewItem = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+                if (listViewItem == null)
                     return;
-                var droppedData = (BatchItem<PrintJobBase>)listBoxItem.Content;
+                var droppedData = (BatchItem<PrintJobBase>)listViewItem.Content;
                 // A running job is not a valid drop target, so the drop is ignored.
                 if (droppedData.State == BatchItem<PrintJobBase>.States.Running)
                     return;
@@ -181,10 +181,10 @@ namespace Telvanex.Actions.Print3D
             if (vm != null)
             {
                 OrderableListBox listBox = sender as OrderableListBox;
-                ListViewItem listBoxItem = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
-                if (listBoxItem != null)
+                ListViewItem listViewItem = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+                if (listViewItem != null)
                 {
-                    var draggedItem = (BatchItem<PrintJobBase>)listBoxItem.Content;
+                    var draggedItem = (BatchItem<PrintJobBase>)listViewItem.Content;
                     // Stores the pressed row's index for the later drop. A press outside any row
                     // keeps the previous value.
                     startDragIndex = listBox.Items.IndexOf(draggedItem);
@@ -211,10 +211,10 @@ namespace Telvanex.Actions.Print3D
         {
             // Setting Handled to true swallows the keystroke, so any text containing a non-digit
             // is rejected. This includes minus signs and decimal points.
-            e.Handled = IsTextNumeric(e.Text);
+            e.Handled = ContainsNonDigit(e.Text);
         }
 
-        private static bool IsTextNumeric(string str)
+        private static bool ContainsNonDigit(string str)
         {
             Regex reg = new Regex("[^0-9]");
             return reg.IsMatch(str);
@@ -222,11 +222,11 @@ namespace Telvanex.Actions.Print3D
 
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            TextBox t = sender as TextBox;
+            TextBox textBox = sender as TextBox;
             // A lone "0" is cleared to empty. Values such as "10" or "05" are left untouched.
-            if (t.Text == "0")
+            if (textBox.Text == "0")
             {
-                t.Text = "";
+                textBox.Text = "";
             }
         }
     }

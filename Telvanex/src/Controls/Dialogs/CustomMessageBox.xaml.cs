@@ -171,11 +171,11 @@ namespace Telvanex.Controls.Dialogs
                                 try
                                 {
                                     action.Invoke();
-                                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                                    Application.Current.Dispatcher.Invoke(() =>
                                     {
                                         MessageBox.txtMainMsg.Text = "The stage was initialized successfully !";
                                         MessageBox.btnOk.Visibility = Visibility.Visible;
-                                    }));
+                                    });
                                     // Read by the loop only after the user closes the success box.
                                     WasStageReinitialized = true;
                                 }
@@ -183,11 +183,11 @@ namespace Telvanex.Controls.Dialogs
                                 {
                                     // On failure the flag stays false, so after OK the Yes/No
                                     // prompt is shown again.
-                                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                                    Application.Current.Dispatcher.Invoke(() =>
                                     {
                                         MessageBox.txtMainMsg.Text = $"The stage failed to initialize ! Error: {ex.Message}";
                                         MessageBox.btnOk.Visibility = Visibility.Visible;
-                                    }));
+                                    });
                                 }
                             });
                             MessageBox.ShowDialog();

@@ -67,9 +67,9 @@ namespace Telvanex.Controls.Dialogs
             returnValueSet.Set();
         }
 
-        private void CloseRequested(bool obj)
+        private void CloseRequested(bool result)
         {
-            SetReturnValue(obj);
+            SetReturnValue(result);
         }
 
         private void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -54,12 +54,12 @@ namespace Telvanex.Controls.Dialogs
                     // the dispatcher because PropertyChanged may be raised off the UI thread.
                     if (action == ScriptVm.Actions.First())
                     {
-                        System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => action.ExecuteCmd.Execute(null)));
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => action.ExecuteCmd.Execute(null));
                         return;
                     }
                     if(action == ScriptVm.Actions.Last())
                     {
-                        System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => action.ExecuteCmd.Execute(null)));
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => action.ExecuteCmd.Execute(null));
                         return;
                     }
                 }

@@ -115,12 +115,12 @@ namespace Telvanex.Controls.Overlay {
       double nativeCameraCenterY = nativeVideoSize.Height / 2;
       switch (parentScaleMode) {
         case VideoToolMode.Scaled:
-          StageXPx = displayManager.DistanceToPxWidth(stageX * -1) + nativeCameraCenterX;
-          StageYPx = displayManager.DistanceToPxHeight(stageY * -1 * -1) + nativeCameraCenterY;
+          StageXPx = displayManager.DistanceToPxWidth(stageX * StageToSample) + nativeCameraCenterX;
+          StageYPx = displayManager.DistanceToPxHeight(stageY * StageToSample * Y_UI) + nativeCameraCenterY;
           break;
         case VideoToolMode.Unscaled:
-          StageXPx = displayManager.DistanceToActualPxWidth(stageX * -1) + displayManager.PxWidthToActualWidth(nativeCameraCenterX);
-          StageYPx = displayManager.DistanceToActualPxHeight(stageY * -1 * -1) + displayManager.PxHeightToActualHeight(nativeCameraCenterY);
+          StageXPx = displayManager.DistanceToActualPxWidth(stageX * StageToSample) + displayManager.PxWidthToActualWidth(nativeCameraCenterX);
+          StageYPx = displayManager.DistanceToActualPxHeight(stageY * StageToSample * Y_UI) + displayManager.PxHeightToActualHeight(nativeCameraCenterY);
           break;
         default:
           throw new ArgumentOutOfRangeException(nameof(parentScaleMode));
