@@ -357,12 +357,12 @@ namespace Telvanex
                 // Only one log viewer exists at a time. The command does nothing while it is open.
                 if (logViewerWindow == null)
                 {
-                    LogViewer logger = new LogViewer();
+                    LogViewer logViewer = new LogViewer();
                     logViewerWindow = new Window()
                     {
                         SizeToContent = SizeToContent.WidthAndHeight,
                         Title = "Log Viewer",
-                        Content = logger
+                        Content = logViewer
                     };
 
                     logViewerWindow.Closed += ShowLogViewCmd_Closed;
@@ -397,13 +397,13 @@ namespace Telvanex
                     console.WriteLine("Please close this window if opened unintentionally.");
                     console.WriteLine("");
 
-                    ConsoleView LogView = new ConsoleView(console);
+                    ConsoleView consoleView = new ConsoleView(console);
 
                     consoleWindow = new Window()
                     {
                         SizeToContent = SizeToContent.WidthAndHeight,
                         Title = this.Title + " Maintenance Console",
-                        Content = LogView
+                        Content = consoleView
                     };
 
                     consoleWindow.Closed += ConsoleWindow_Closed;
@@ -632,7 +632,7 @@ namespace Telvanex
             Actions.ScriptVM script = null;
 
             // Single throws when no script, or more than one, has that name.
-            script = Scripts.Single(x => x.Name == parameter.ToString()); ;
+            script = Scripts.Single(x => x.Name == parameter.ToString());
 
             // A running script is never replaced by another workflow.
             if (ActiveScript != null && ActiveScript.IsActive)

@@ -1200,7 +1200,7 @@ namespace Telvanex.Devices
             cmdLockControl = lm.Lock(LockManager.LockResources.Bot);
 
             DisableOtherCmds(cmdToSkip);
-            cmdLockControl.AddUnlockAction(new Action(EnableCmds));
+            cmdLockControl.AddUnlockAction(EnableCmds);
 
         }
 
@@ -1215,7 +1215,7 @@ namespace Telvanex.Devices
         {
             var lc = lm.Lock(LockManager.LockResources.Bot);
             DisableCmds();
-            lc.AddUnlockAction(new Action(EnableCmds));
+            lc.AddUnlockAction(EnableCmds);
             return lc;
         }
 
@@ -1223,7 +1223,7 @@ namespace Telvanex.Devices
         {
             var lc = lm.Lock(LockManager.LockResources.Bot);
             DisableOtherCmds(cmd);
-            lc.AddUnlockAction(new Action(EnableCmds));
+            lc.AddUnlockAction(EnableCmds);
             return lc;
         }
 
@@ -1231,7 +1231,7 @@ namespace Telvanex.Devices
         {
             if (!lm.TryLock(LockManager.LockResources.Bot, out lc)) return false;
             DisableCmds();
-            lc.AddUnlockAction(new Action(EnableCmds));
+            lc.AddUnlockAction(EnableCmds);
             return true;
         }
 
@@ -1239,7 +1239,7 @@ namespace Telvanex.Devices
         {
             if (!lm.TryLock(LockManager.LockResources.Bot, out lc)) return false;
             DisableOtherCmds(cmd);
-            lc.AddUnlockAction(new Action(EnableCmds));
+            lc.AddUnlockAction(EnableCmds);
             return true;
         }
 
@@ -1337,13 +1337,13 @@ namespace Telvanex.Devices
 
             // LinTrIgnore and BotImage => nothing
 
-            foreach (var i in specCfgs)
+            foreach (var specItem in specCfgs)
             {
                 // A position or setpoint item at index 0 starts the script with the "fwd" limit
                 // action.
-                if (i is BotSpecItems.AbsPosSpec ||
-                    i is BotSpecItems.RelPosSpec ||
-                    i is BotSpecItems.ToSpSpec)
+                if (specItem is BotSpecItems.AbsPosSpec ||
+                    specItem is BotSpecItems.RelPosSpec ||
+                    specItem is BotSpecItems.ToSpSpec)
                 {
                     if (idx == 0)
                         limitAction = "fwd";
@@ -1351,16 +1351,16 @@ namespace Telvanex.Devices
 
                 // Any later absolute or relative position item switches the limit action to "bwd".
                 // A setpoint item after index 0 leaves the action unchanged.
-                if (i is BotSpecItems.AbsPosSpec ||
-                    i is BotSpecItems.RelPosSpec)
+                if (specItem is BotSpecItems.AbsPosSpec ||
+                    specItem is BotSpecItems.RelPosSpec)
                 {
                     if (idx > 0)
                         limitAction = "bwd";
                 }
 
                 // Keep items always use "pause", whatever their position in the script.
-                if (i is BotSpecItems.KeepPosSpec ||
-                    i is BotSpecItems.KeepSpSpec)
+                if (specItem is BotSpecItems.KeepPosSpec ||
+                    specItem is BotSpecItems.KeepSpSpec)
                 {
                     limitAction = "pause";
                 }
@@ -1368,7 +1368,7 @@ namespace Telvanex.Devices
                 // An item that matches none of the kinds above inherits the limit action of the
                 // item before it. If the very first item is such an item, its action is null.
                 // Every item must be a BotSpec, or the cast throws.
-                scriptData.Add(Tuple.Create(((BotSpecItems.BotSpec)i).ToScript(), limitAction));
+                scriptData.Add(Tuple.Create(((BotSpecItems.BotSpec)specItem).ToScript(), limitAction));
                 idx++;
             }
 
@@ -1537,10 +1537,9 @@ namespace Telvanex.Devices
                 {  
                     var posBuffer = GetCurrentStagePos();
 
-                    BotDriver botDriverCache =driver;
                     // A true result means the special Z move ran, and the stage is then driven
                     // back to the XY position recorded before the move.
-                    if (botDriverCache.BeginSetPositionZSpecial(pos.ToMillimeter(), speed, posBuffer))
+                    if (driver.BeginSetPositionZSpecial(pos.ToMillimeter(), speed, posBuffer))
                     {
                         var currxyPos = posBuffer.ToXY();                        
                         MoveXY(currxyPos);
@@ -1567,8 +1566,8 @@ namespace Telvanex.Devices
         {
             var probePos = new Telvanex.Shared.Units.Pos2D(posStage.X, posStage.Y, worktable.ProbeCoordinates);
             var posCopy = probePos.To(worktable.StageCoordinates);
-            var platePos = worktable.GetPlateFromPos(posCopy, out PlatePos2D platePos2D);
-            if (platePos == worktable.LeftPlate && platePos.IsPointInSampleArea(platePos2D))
+            var plate = worktable.GetPlateFromPos(posCopy, out PlatePos2D platePos2D);
+            if (plate == worktable.LeftPlate && plate.IsPointInSampleArea(platePos2D))
             {
                 return (platePos2D, true);
             }
@@ -1592,17 +1591,17 @@ namespace Telvanex.Devices
             {
                 var probePos = new Telvanex.Shared.Units.Pos2D(currentStagePos.X, currentStagePos.Y, worktable.ProbeCoordinates);
                 var posCopy = probePos.To(worktable.StageCoordinates);
-                var platePos = worktable.GetPlateFromPos(posCopy, out PlatePos2D platePos2D);
-                if (platePos == worktable.LeftPlate && platePos.IsPointInSampleArea(platePos2D))
+                var plate = worktable.GetPlateFromPos(posCopy, out PlatePos2D platePos2D);
+                if (plate == worktable.LeftPlate && plate.IsPointInSampleArea(platePos2D))
                 {
                     //Get Sample content height
-                    var substrateSurfaceHeight = platePos.GetHeightFromPos(platePos2D);
+                    var substrateSurfaceHeight = plate.GetHeightFromPos(platePos2D);
 
                     // The probe-dock level is the substrate surface height plus the plate-holder
                     // level.
-                    Length levelOfProbeDockInCollisionFreePosition = substrateSurfaceHeight + worktable.PlateHolderLevel; ;
+                    Length levelOfProbeDockInCollisionFreePosition = substrateSurfaceHeight + worktable.PlateHolderLevel;
                     // distance substrate + 'normal' printing height of objects + highest shape that was printed so far 
-                    Length minDistanceForCollisionFreeMovement = substrateSurfaceHeight + platePos.ContentOffset + worktable.PlateHolderLevel
+                    Length minDistanceForCollisionFreeMovement = substrateSurfaceHeight + plate.ContentOffset + worktable.PlateHolderLevel
                         + worktable.SrcPathAndHeightOfHighestPrintedStructure.Item2;
                     //20 mm: (from  `worktable.AbsolutePositionOfLeftTip.z + worktable.MaxPrintingZ`)
                     Length levelAboveProbeDockInCollisionFreePosition = levelOfProbeDockInCollisionFreePosition + Length.FromMillimeter(20);
@@ -1628,8 +1627,8 @@ namespace Telvanex.Devices
                     {
                         // The position is snapped into the sample area before the move, so the
                         // probe lands inside the sample area of the left plate.
-                        worktable.SnapIntoSampleArea(platePos, ref platePos2D);
-                        Pos2D position = worktable.GetAbsolutePosition(platePos, platePos2D);
+                        worktable.SnapIntoSampleArea(plate, ref platePos2D);
+                        Pos2D position = worktable.GetAbsolutePosition(plate, platePos2D);
                         position = position.To(worktable.ProbeCoordinates);
 
                         try
@@ -1777,8 +1776,8 @@ namespace Telvanex.Devices
 
         public Pos3D GetCurrentStagePos()
         {
-            driver.GetCurrentPos(out var tmpX, out var tmpY, out var tmpZ);
-            return new Pos3D(Length.FromMillimeter(tmpX), Length.FromMillimeter(tmpY), Length.FromMillimeter(tmpZ), CoordinateSystem);
+            driver.GetCurrentPos(out var xMm, out var yMm, out var zMm);
+            return new Pos3D(Length.FromMillimeter(xMm), Length.FromMillimeter(yMm), Length.FromMillimeter(zMm), CoordinateSystem);
         }
 
         public Length GetCurrentZ()
@@ -2448,11 +2447,11 @@ namespace Telvanex.Devices
             // With fromCache set, the driver's cached state may be used. When any axis is not
             // ready, a dialog is shown until the stage has been reinitialised, and if that fails
             // the method throws with the state of each axis.
-            bool ok1 = driver.IsAxisInitialized(StageAxes.X, fromCache);
-            bool ok2 = driver.IsAxisInitialized(StageAxes.Y, fromCache);
-            bool ok3 = driver.IsAxisInitialized(StageAxes.Z, fromCache);
+            bool xReady = driver.IsAxisInitialized(StageAxes.X, fromCache);
+            bool yReady = driver.IsAxisInitialized(StageAxes.Y, fromCache);
+            bool zReady = driver.IsAxisInitialized(StageAxes.Z, fromCache);
 
-            if (ok1 && ok2 && ok3)
+            if (xReady && yReady && zReady)
                 return;
             driver.LogEnqueuedItems();
 
@@ -2462,7 +2461,7 @@ namespace Telvanex.Devices
             {
                 //Do not reattempt here as initialize might throw bot exceptions that should be handled externally
                 //(i.e when used within a script) fallback exception
-                throw new BotException($"Axis not operational (x:{ToText(ok1)}, y:{ToText(ok2)}, z:{ToText(ok3)})");
+                throw new BotException($"Axis not operational (x:{ToText(xReady)}, y:{ToText(yReady)}, z:{ToText(zReady)})");
             }           
         }
 
@@ -2606,7 +2605,7 @@ namespace Telvanex.Devices
 
             // The setpoint exists only after this binding, and DefaultSetpoint stays null until
             // BindSettings has run.
-            currentSettings.DefaultSetpoint = new QuantifiedValueDeflection("Approach Setpoint", DefaultSetpoint);
+            currentSettings.DefaultSetpoint = new QuantifiedValueDeflection(BotSettingsV1.ApproachSetpointTitle, DefaultSetpoint);
 
             // Synch requests for the illumination setting are forwarded to the device.
             currentSettings.Illumination!.SynchRequired += SetIllumination;

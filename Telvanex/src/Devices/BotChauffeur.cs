@@ -125,9 +125,9 @@ namespace Telvanex.Devices
         {
             // Returns the target converted to stage coordinates, which is the position that was
             // actually commanded.
-            var oldPos = pos.To(wt.StageCoordinates);
-            sc.MoveXY(oldPos, ct);
-            return oldPos;
+            var stageTarget = pos.To(wt.StageCoordinates);
+            sc.MoveXY(stageTarget, ct);
+            return stageTarget;
         }
 
 
@@ -146,13 +146,13 @@ namespace Telvanex.Devices
 
         public static Pos2D StageToXYSlow(IStageController sc, Worktable.Worktable wt, DisplayManager displayManager, Pos2D pos, CancellationToken? ct = null)
         {
-            var oldPos = pos.To(wt.StageCoordinates);
+            var stageTarget = pos.To(wt.StageCoordinates);
 
             Velocity slowCalculated = CalculateSlowVelocity(displayManager);
 
-            sc.MoveXY(oldPos, slowCalculated, ct);
+            sc.MoveXY(stageTarget, slowCalculated, ct);
 
-            return oldPos;
+            return stageTarget;
         }
 
         public static Pos2D StageToXYSameWell(IStageController sc, Worktable.Worktable wt, Pos2D pos, AfmCmd lockCmd, CancellationToken? ct = null)

@@ -136,9 +136,9 @@ namespace Telvanex.Devices
                 throw new ArgumentException("triggers");
             string triggerArg = $",triggers:[{string.Join(",", triggers)}]";
 
-            Func<bool?, int> myVal = new Func<bool?, int>((b) => b.HasValue ? (b.Value ? 2 : 1) : 0);
+            Func<bool?, int> outputLevelCode = (b) => b.HasValue ? (b.Value ? 2 : 1) : 0;
 
-            return $"{{op:set_dout,start:{myVal(highOnStart)},end:{myVal(highOnExit)}{triggerArg}}}";
+            return $"{{op:set_dout,start:{outputLevelCode(highOnStart)},end:{outputLevelCode(highOnExit)}{triggerArg}}}";
         }
 
         public static string LimitTrigger(double deflection, LimitTriggerSignals signal)
@@ -148,40 +148,40 @@ namespace Telvanex.Devices
 
         public static string LimitTriggerEx(double deflection, LimitTriggerSignals signal, uint exitaction)
         {
-            string sign;
+            string signalCode;
             switch (signal)
             {
                 case LimitTriggerSignals.Deflection:
-                    sign = "d";
+                    signalCode = "d";
                     break;
                 case LimitTriggerSignals.ZPosition:
-                    sign = "z";
+                    signalCode = "z";
                     break;
 
                 default:
                     throw new ArgumentOutOfRangeException("signal");
             }
 
-            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:1,signal:{sign},inclusive:1,exitaction:{exitaction}}}");
+            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:1,signal:{signalCode},inclusive:1,exitaction:{exitaction}}}");
         }
 
         public static string LimitTriggerIfLower(double deflection, LimitTriggerSignals signal)
         {
-            string sign;
+            string signalCode;
             switch (signal)
             {
                 case LimitTriggerSignals.Deflection:
-                    sign = "d";
+                    signalCode = "d";
                     break;
                 case LimitTriggerSignals.ZPosition:
-                    sign = "z";
+                    signalCode = "z";
                     break;
 
                 default:
                     throw new ArgumentOutOfRangeException("signal");
             }
 
-            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:0,signal:{sign},inclusive:1,exitaction:{NextAction}}}");
+            return FormattableString.Invariant($"{{name:trg_limit,limit:{deflection},acceptwhilelower:0,signal:{signalCode},inclusive:1,exitaction:{NextAction}}}");
         }
 
         public static string RetractOnSignalTrigger()
@@ -196,8 +196,8 @@ namespace Telvanex.Devices
 
         public static string MoveFinishedTrigger(bool x, bool y, bool z)
         {
-            Func<bool, int> myVal = (b) => b ? 1 : 0;
-            return $"{{name:trg_movefinished,waitx:{myVal(x)},waity:{myVal(y)},waitz:{myVal(z)},exitaction:{NextAction}}}";
+            Func<bool, int> waitFlag = (b) => b ? 1 : 0;
+            return $"{{name:trg_movefinished,waitx:{waitFlag(x)},waity:{waitFlag(y)},waitz:{waitFlag(z)},exitaction:{NextAction}}}";
         }
 
         public static string TimeTrigger(Time duration)

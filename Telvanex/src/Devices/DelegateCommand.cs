@@ -8,7 +8,7 @@ namespace Telvanex.Devices
 
 		private readonly Action<object> action;
 
-		public DelegateCommand(Action<object> a) => this.action = a;
+		public DelegateCommand(Action<object> action) => this.action = action;
 
 
 		/// <summary>

@@ -475,17 +475,17 @@ namespace Telvanex.Devices
         /// <returns>The pressure to apply to the chamber.</returns>
         public Pressure ApplyPressureCorrection(Pressure voxelPressure)
         {
-            bool printing;
+            bool applyCorrection;
             Pressure correction;
             lock (correctionLock)
             {
                 // Both flags and the correction are read under one lock so they are consistent
                 // with each other. Voxel pressures change only when correction is enabled and a
                 // print is in progress.
-                printing = isPressureCorrectionEnabled && isPrintInProgress;
+                applyCorrection = isPressureCorrectionEnabled && isPrintInProgress;
                 correction = pressureCorrection;
             }
-            if (!printing)
+            if (!applyCorrection)
             {
                 return voxelPressure;
             }

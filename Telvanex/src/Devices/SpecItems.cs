@@ -155,8 +155,8 @@ namespace Telvanex.Devices
 			 * until the deflection-setpoint is reached, then stop and, if necessary, retract.
 			 */
 			public override string ToScript()
-			{	double mvolt = mkAbsDeflection(setpoint.QuantifiedValue).ToVolts();
-				return BotScriptingHelper.LinAbs(minPos, speed.QuantifiedValue, LimitTrigger(mvolt, LimitTriggerSignals.Deflection), RetractOnSignalTrigger());
+			{	double setpointVolts = mkAbsDeflection(setpoint.QuantifiedValue).ToVolts();
+				return BotScriptingHelper.LinAbs(minPos, speed.QuantifiedValue, LimitTrigger(setpointVolts, LimitTriggerSignals.Deflection), RetractOnSignalTrigger());
 			}
 		}
 

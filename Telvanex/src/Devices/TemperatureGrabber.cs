@@ -36,7 +36,7 @@ namespace Telvanex.Devices
         private float temperatureMinSetpointCelsius = 20;
         private float temperatureMaxSetpointCelsius = 45;
         private System.Timers.Timer timer;
-        private BackgroundLogger CTB;
+        private BackgroundLogger chamberTemperatureLog;
         private readonly Action<Exception> displayStatusWarning;
         private bool isControlModeActive;
 
@@ -54,7 +54,7 @@ namespace Telvanex.Devices
             {
                 // The logger must exist before the rest of init, because StopGrabbing and the
                 // timer handler write through it.
-                CTB = new BackgroundLogger((systemSettings.BaseExportDirectory + "\\Background log"), "T_background_log.txt", 1, "ChamberLog", "Temperature [°C], Time [Unix]", 600000);
+                chamberTemperatureLog = new BackgroundLogger((systemSettings.BaseExportDirectory + "\\Background log"), "T_background_log.txt", 1, "ChamberLog", "Temperature [°C], Time [Unix]", 600000);
 
                 TemperatureErrorTolerance = chamberSettings.TemperatureErrorTolerance;
                 temperatureMinSetpointCelsius = (float)chamberSettings.TemperatureMinSetpoint.ToCelsius();
@@ -74,7 +74,7 @@ namespace Telvanex.Devices
 
                 GrabberThread = new Thread(GrabLoop);
                 // Opened before grabbing starts so the first timer tick has a log to append to.
-                CTB.Open();
+                chamberTemperatureLog.Open();
                 StartGrabbing();
 
                 // Read after polling starts; if the read fails the setpoint is NaN, and
@@ -119,7 +119,7 @@ namespace Telvanex.Devices
                     logger.Error("The grabbing thread did not stop in time");
 
                 // Written once here after the timer is stopped.
-                CTB.Write();
+                chamberTemperatureLog.Write();
             }
         }
 
@@ -243,14 +243,14 @@ namespace Telvanex.Devices
             //Allow logging
             timer.Enabled = true;
             timer.AutoReset = true;
-            timer.Elapsed += new ElapsedEventHandler(Timer_Elapsed);
+            timer.Elapsed += Timer_Elapsed;
             timer.Start();
         }
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Two decimals and Unix seconds, matching the header "Temperature [°C], Time [Unix]".
-            CTB.Append($"{string.Format("{0:F2}",MeasuredTemperatureCelsious)}, {DateTimeOffset.Now.ToUnixTimeSeconds()}");
+            chamberTemperatureLog.Append($"{string.Format("{0:F2}",MeasuredTemperatureCelsious)}, {DateTimeOffset.Now.ToUnixTimeSeconds()}");
         }
 
         public void Dispose()

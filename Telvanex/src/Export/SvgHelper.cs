@@ -95,9 +95,9 @@ namespace Telvanex.Export
             // Only ranges[0] is used; it supplies both the x and y tick scales.
             if (ranges.Count <= 0) throw new ApplicationException("Not enough plot ranges to draw a Thermal spectrum");
 
-            using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, SpectrumSuffix + SvgSuffix))
+            using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, SpectrumSuffix + SvgSuffix))
             {
-                StreamWriter sw = f2.Writer;
+                StreamWriter sw = writerWrapper.Writer;
 
                 WriteHeader(sw, pixelwidth, pixelheight);
                 // The frame is written before the curves so the curves paint over it, since SVG
@@ -147,9 +147,9 @@ namespace Telvanex.Export
                     x => x.phaseName == TagDefinitions.Description_NoiseCorrection
                     );
 
-                using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, FitSuffix + SvgSuffix))
+                using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, FitSuffix + SvgSuffix))
                 {
-                    StreamWriter sw = f2.Writer;
+                    StreamWriter sw = writerWrapper.Writer;
 
                     WriteHeader(sw, pixelwidth, pixelheight);
                     DrawFrame(sw, pixelwidth, pixelheight);
@@ -217,9 +217,9 @@ namespace Telvanex.Export
             // rotated unit text at x = 0.
             this.leftMargin = 75;
 
-            using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, TimeSuffix + SvgSuffix))
+            using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, TimeSuffix + SvgSuffix))
             {
-                StreamWriter sw = f2.Writer;
+                StreamWriter sw = writerWrapper.Writer;
 
                 WriteHeader(sw, pixelwidth, pixelheight);
                 DrawFrame(sw, pixelwidth, pixelheight);
@@ -290,9 +290,9 @@ namespace Telvanex.Export
             SharpPhase fwd = raw.First(x => x.phaseName == TagDefinitions.Phase_Fwd);
             SharpPhase bwd = raw.First(x => x.phaseName == TagDefinitions.Phase_Bwd);
 
-            using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, RawSuffix + SvgSuffix))
+            using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, RawSuffix + SvgSuffix))
             {
-                StreamWriter sw = f2.Writer;
+                StreamWriter sw = writerWrapper.Writer;
 
                 WriteHeader(sw, pixelwidth, pixelheight);
                 DrawFrame(sw, pixelwidth, pixelheight);
@@ -353,9 +353,9 @@ namespace Telvanex.Export
             SharpPhase fwd = real.First(x => x.phaseName == TagDefinitions.Phase_Fwd);
             SharpPhase bwd = real.First(x => x.phaseName == TagDefinitions.Phase_Bwd);
 
-            using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, RealSuffix + SvgSuffix))
+            using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, RealSuffix + SvgSuffix))
             {
-                StreamWriter sw = f2.Writer;
+                StreamWriter sw = writerWrapper.Writer;
 
                 WriteHeader(sw, pixelwidth, pixelheight);
                 DrawFrame(sw, pixelwidth, pixelheight);
@@ -403,7 +403,7 @@ namespace Telvanex.Export
             // same margins, which keeps them aligned.
             sw.WriteLine("<rect x=\"" + this.leftMargin.ToString() + "\" y=\"" + this.topMargin.ToString() + "\"");
             sw.WriteLine("      width=\"" + pixelwidth.ToString() + "\" height=\"" + pixelheight.ToString() + "\"");
-            sw.WriteLine("      style=\"fill:none;stroke:black;stroke-width:" + FrameStrokeWidth.ToString() + "\" />");
+            sw.WriteLine("      style=\"fill:none;stroke:" + FrameStrokeColor + ";stroke-width:" + FrameStrokeWidth.ToString() + "\" />");
         }
 
         private void DrawTicks_X (StreamWriter sw, uint pixelwidth, uint pixelheight, BetaPlotRanges ranges, bool drawGrid)
@@ -419,7 +419,7 @@ namespace Telvanex.Export
                 // with its label 20 px below the frame.
                 sw.WriteLine("<line x1=\"" + (this.leftMargin + tick.Item2).ToString() + "\" y1=\"" + (this.topMargin + pixelheight - 11).ToString() + "\"");
                 sw.WriteLine("      x2=\"" + (this.leftMargin + tick.Item2).ToString() + "\" y2=\"" + (this.topMargin + pixelheight - 1).ToString() + "\"");
-                sw.WriteLine("      style=\"stroke:black;stroke-width:" + TickStrokeWidth.ToString() + "\" />");
+                sw.WriteLine("      style=\"stroke:" + TickStrokeColor + ";stroke-width:" + TickStrokeWidth.ToString() + "\" />");
                 // The cast to int keeps the subtraction signed. With leftMargin 0 and a tick at
                 // pixel 10, 0 + 10 - 25 would wrap around as uint; here it gives -15, which is
                 // then raised to 0.
@@ -454,7 +454,7 @@ namespace Telvanex.Export
                     // outside it. The +5 on y roughly centres the text baseline on the tick.
                     sw.WriteLine("<line x1=\"" + (this.leftMargin + pixelwidth - 11).ToString() + "\" y1=\"" + (this.topMargin + tick.Item2).ToString() + "\"");
                     sw.WriteLine("      x2=\"" + (this.leftMargin + pixelwidth - 1).ToString() + "\" y2=\"" + (this.topMargin + tick.Item2).ToString() + "\"");
-                    sw.WriteLine("      style=\"stroke:black;stroke-width:" + TickStrokeWidth.ToString() + "\" />");
+                    sw.WriteLine("      style=\"stroke:" + TickStrokeColor + ";stroke-width:" + TickStrokeWidth.ToString() + "\" />");
                     sw.WriteLine("<text x=\"" + (this.leftMargin + pixelwidth + 10).ToString() + "\" y=\"" + (this.topMargin + tick.Item2 + 5).ToString() + "\"");
                     sw.WriteLine("      fill=\"black\">" + tick.Item1.ToString() + " </text>");
                 }
@@ -462,7 +462,7 @@ namespace Telvanex.Export
                 {
                     sw.WriteLine("<line x1=\"" + (this.leftMargin + 1).ToString() + "\" y1=\"" + (this.topMargin + tick.Item2).ToString() + "\"");
                     sw.WriteLine("      x2=\"" + (this.leftMargin + 11).ToString() + "\" y2=\"" + (this.topMargin + tick.Item2).ToString() + "\"");
-                    sw.WriteLine("      style=\"stroke:black;stroke-width:" + TickStrokeWidth.ToString() + "\" />");
+                    sw.WriteLine("      style=\"stroke:" + TickStrokeColor + ";stroke-width:" + TickStrokeWidth.ToString() + "\" />");
                     // Left labels sit at a fixed x = 11 whatever leftMargin is. They have room
                     // only when leftMargin leaves space, as DrawTime's 75 does.
                     sw.WriteLine("<text x=\"" + 11.ToString() + "\" y=\"" + (this.topMargin + tick.Item2 + 5).ToString() + "\"");
@@ -643,9 +643,9 @@ namespace Telvanex.Export
         {
             // The note keeps the ".svg" name so it replaces the expected plot file, but its
             // content is plain text, not SVG.
-            using (StreamWriterWrapper f2 = new StreamWriterWrapper(f, suffix + SvgSuffix))
+            using (StreamWriterWrapper writerWrapper = new StreamWriterWrapper(f, suffix + SvgSuffix))
             {
-                StreamWriter sw = f2.Writer;
+                StreamWriter sw = writerWrapper.Writer;
                 sw.WriteLine(E_NotForceCapable1);
                 sw.WriteLine(E_NotForceCapable2);
             }

@@ -263,7 +263,7 @@ namespace Telvanex.Export
       }
 
       // Load sweepdata from Singleresult to hand to the tuning helper
-      Shared.Data.AcqCol sweepdata = ((ProtoResultWrapper)((DBResultWrapper)r)).LoadAsAcqCol();
+      Shared.Data.AcqCol sweepdata = ((DBResultWrapper)r).LoadAsAcqCol();
 
       using ThermalTuningHelper thermalHelper = new ThermalTuningHelper(sweepdata, cantWidth, cantLength, roomTemp, roomPress, cantMedium);
 
@@ -320,7 +320,7 @@ namespace Telvanex.Export
 
       foreach (CurveAnalysisAPI.SharpPhase phase in powerspectra)
       {
-        using StreamWriterWrapper sw = new StreamWriterWrapper(f, $"{SpectrumSuffix}.csv");
+        using StreamWriterWrapper sw = new StreamWriterWrapper(f, SpectrumSuffix + CsvSuffix);
 
         ValuePrinter(sw.Writer, new CurveAnalysisAPI.SharpMetaData(), phase.sampRateT);
         PhasePrinter(sw.Writer, powerspectra);
@@ -334,7 +334,7 @@ namespace Telvanex.Export
       // Single throws unless exactly one fit phase carries the Lorentz-fit refinement tag.
       CurveAnalysisAPI.SharpPhase fitsingle = fitdata.sharpPhaseList.SharpThermalFit.Single(x => x.refinement == TagDefinitions.Refinement_LorentzFit);
 
-      using StreamWriterWrapper sw = new StreamWriterWrapper(f, ".fit.csv");
+      using StreamWriterWrapper sw = new StreamWriterWrapper(f, FitSuffix + CsvSuffix);
       // Without a spring constant no fit table is written; the file holds only a notice.
       if (meta.sharpSpringConstant.HasValue)
       {

@@ -27,7 +27,7 @@ namespace Telvanex.Initialization
         /// Bitmask of resources whose nodes have finished initializing. It is read and written only
         /// under syncObj.
         /// </summary>
-        private InitializationManager.Resources initState = 0;
+        private InitializationManager.Resources initState = InitializationManager.Resources.None;
 
         public List<InitializationNode> Nodes { get; } = new List<InitializationNode>();
 
@@ -168,13 +168,13 @@ namespace Telvanex.Initialization
 
         public void BeginInitializeNode(InitializationNode node)
         {
-            bool isInitialized;
+            bool canStart;
             lock (syncObj)
             {
                 // HasFlag requires every dependency bit to be set. A root with Dependencies None
                 // always passes.
-                isInitialized = ((InitializationManager.Resources)initState).HasFlag(node.Dependencies) && node.State == InitializationNode.InitState.Waiting;
-                if (isInitialized)
+                canStart = initState.HasFlag(node.Dependencies) && node.State == InitializationNode.InitState.Waiting;
+                if (canStart)
                 {
                     node.State = InitializationNode.InitState.Initializing;
                 }
@@ -182,7 +182,7 @@ namespace Telvanex.Initialization
 
             // Each finishing predecessor calls this again. The node starts only once its last
             // dependency is set and only while it is still Waiting.
-            if (isInitialized)
+            if (canStart)
             {
                 logger.Debug($"Initializing {node.UIName}...");
 
@@ -224,21 +224,21 @@ namespace Telvanex.Initialization
 
         public void BeginShutdownNode(InitializationNode node)
         {
-            bool allAreShuttingDown;
+            bool canShutDown;
             lock (syncObj)
             {
                 // Shutdown proceeds only when no dependent still holds its resource bit, meaning
                 // every dependent has shut down or never initialized.
-                allAreShuttingDown = node.Next.All(n => !((InitializationManager.Resources)initState).HasFlag(n.Resource))
+                canShutDown = node.Next.All(n => !initState.HasFlag(n.Resource))
                     && (node.State == InitializationNode.InitState.Initialized || node.State == InitializationNode.InitState.InitializationFailed);
-                if (allAreShuttingDown)
+                if (canShutDown)
                 {
                     node.State = InitializationNode.InitState.ShuttingDown;
                 }
             }
 
             // Nodes whose initialization failed still get their Shutdown action run.
-            if (allAreShuttingDown)
+            if (canShutDown)
             {
                 logger.Debug($"Shutting down {node.UIName}...");
 
@@ -281,7 +281,7 @@ namespace Telvanex.Initialization
                 logger.Error($"Failed to initialize {node.UIName}: {ex.ToString()}");
                 // Errors from reflection-invoked actions arrive wrapped, so the inner message is
                 // shown when there is one.
-                if ((ex as TargetInvocationException) is TargetInvocationException tie)
+                if (ex is TargetInvocationException tie)
                 {
                     node.OnInitError?.Invoke(node, ex, tie.InnerException != null ? tie.InnerException.Message : tie.Message);
                 }
@@ -455,32 +455,32 @@ namespace Telvanex.Initialization
         /// <summary>
         /// Called on a thread-pool thread from the catch in InitializationGraph.InitializeNode.
         /// </summary>
-        private void HandleException(InitializationNode i, Exception ex, string message)
+        private void HandleException(InitializationNode node, Exception ex, string message)
         {
             try
             {
                 StatusAction[] actions = null;
 
-                if (i.AllowInitRetry)
+                if (node.AllowInitRetry)
                 {
                     actions = new StatusAction[]
                     {
-                        new DelegateStatusAction("Retry", "retry initialization", msg => Reinitialize(i, msg))
+                        new DelegateStatusAction("Retry", "retry initialization", msg => Reinitialize(node, msg))
                     };
                 }
 
                 // Device-bound errors go to that device's status. Others go to the global
                 // publisher, prefixed with the node name for context.
-                IStatusMessageContainer statusReceiver = (i.DeviceStatus ?? (IStatusMessageContainer)messagePublisher);
+                IStatusMessageContainer statusReceiver = (node.DeviceStatus ?? (IStatusMessageContainer)messagePublisher);
 
                 StatusMessage errorMessage;
-                if (i.DeviceStatus != null)
+                if (node.DeviceStatus != null)
                 {
                     errorMessage = new StatusError(MessageType.Error, message, ex, false, actions);
                 }
                 else
                 {
-                    errorMessage = new StatusError(MessageType.Error, i.UIName + ": " + message, ex, false, actions);
+                    errorMessage = new StatusError(MessageType.Error, node.UIName + ": " + message, ex, false, actions);
                 }
                 statusReceiver?.AddMessage(errorMessage);
 
@@ -488,7 +488,7 @@ namespace Telvanex.Initialization
                 // node's device is in the Fatal state.
                 ActionHelper.Dispatch(Application.Current, () =>
                 {
-                    if (i.DeviceStatus?.State == ComponentState.Fatal)
+                    if (node.DeviceStatus?.State == ComponentState.Fatal)
                     {
                         if (ex is BotException be)
                             CustomMessageBox.Show("Fatal error", ex.StackTrace ?? "No stack trace available.", $"Error code: {be.ErrorCode}. CAPA could not connect to the Controller. Try following the instructions on: {Environment.LinkToCapaManual}/troubleshooting/TS_tips/#timeoutErr", MessageBoxButton.OK, CustomMessageBoxImage.Error, "Exit");
@@ -510,28 +510,28 @@ namespace Telvanex.Initialization
         /// <summary>
         /// Closes the error message before retrying; a renewed failure posts a new message.
         /// </summary>
-        private void Reinitialize(InitializationNode i, StatusMessage msg)
+        private void Reinitialize(InitializationNode node, StatusMessage msg)
         {
             msg.Close(true);
-            initGraph.BeginReinitializeNode(i);
+            initGraph.BeginReinitializeNode(node);
         }
 
-        private void AddToPendingList(InitializationNode i)
+        private void AddToPendingList(InitializationNode node)
         {
             // The collection is bound to the UI and must change on its thread, while callers run
             // on pool threads.
             ActionHelper.Dispatch(Application.Current, () =>
             {
-                InitializingDevices.Add(i.UIName);
+                InitializingDevices.Add(node.UIName);
             });
         }
 
-        private void RemoveFromPendingList(InitializationNode i)
+        private void RemoveFromPendingList(InitializationNode node)
         {
             ActionHelper.Dispatch(Application.Current, () =>
             {
                 // Removes the first entry with this name.
-                InitializingDevices.Remove(i.UIName);
+                InitializingDevices.Remove(node.UIName);
             });
         }
     }

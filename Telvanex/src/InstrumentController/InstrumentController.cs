@@ -267,10 +267,10 @@ namespace Telvanex.InstrumentController
 
             // Restores the device of the current position. With no matching channel, as in a
             // single-camera setup where cameraInfos is empty, the default device is used.
-            var aci = cameraInfos.Find(c => c.Position == this.activeCamera);
-            if (aci != null)
+            var channel = cameraInfos.Find(c => c.Position == this.activeCamera);
+            if (channel != null)
             {
-                this.DeviceManager.VideoFeed.ChangeActiveDevice(aci.CameraId);
+                this.DeviceManager.VideoFeed.ChangeActiveDevice(channel.CameraId);
             }
             else
             {
@@ -415,9 +415,8 @@ namespace Telvanex.InstrumentController
             this.quickDigitalZoom = new QuickSettingT<Percentage>(this.DigitalZoom, p => p.Percent, Percentage.FromPercent, this.DigitalZoom.Range, true);
             qat.Add(this.quickDigitalZoom);
 
-            // BotSettings is cast with as, and the null filter drops any source that is missing or
-            // does not implement IHaveQuickSettings.
-            foreach (var qs in new IHaveQuickSettings[] { DeviceManager.Settings.BotSettings as IHaveQuickSettings, DeviceManager.Settings.CameraSettings, DeviceManager.Settings.MicroscopeSettings, DeviceManager.Microscope }.Where(qs => qs != null))
+            // The null filter drops any source that is missing.
+            foreach (var qs in new IHaveQuickSettings[] { DeviceManager.Settings.BotSettings, DeviceManager.Settings.CameraSettings, DeviceManager.Settings.MicroscopeSettings, DeviceManager.Microscope }.Where(qs => qs != null))
             {
                 foreach (var q in qs.QuickSettings)
                 {
@@ -466,7 +465,7 @@ namespace Telvanex.InstrumentController
         {
             // Handlers are detached even when the tool is missing, so sources no longer call back
             // into this controller.
-            foreach (var qs in new IHaveQuickSettings[] { DeviceManager.Settings.BotSettings as IHaveQuickSettings, DeviceManager.Settings.CameraSettings, DeviceManager.Settings.MicroscopeSettings, DeviceManager.Microscope }.Where(qs => qs != null))
+            foreach (var qs in new IHaveQuickSettings[] { DeviceManager.Settings.BotSettings, DeviceManager.Settings.CameraSettings, DeviceManager.Settings.MicroscopeSettings, DeviceManager.Microscope }.Where(qs => qs != null))
             {
                 qs.QuickSettingsChanged -= this.OnQuickSettingsChanged;
             }
@@ -541,10 +540,10 @@ namespace Telvanex.InstrumentController
             this.DigitalZoom.SynchRequired += DigitalZoom_SynchRequired;
         }
 
-        private void HikrobotDriver_BmpSourceChange(BitmapSource obj)
+        private void HikrobotDriver_BmpSourceChange(BitmapSource bitmap)
         {
             // The grabber handled the bitmap first (it subscribed first) and holds it zoomed.
-            this.Video = frameGrabber?.VideoFeed ?? obj;
+            this.Video = frameGrabber?.VideoFeed ?? bitmap;
         }
 
         private void SetupOpticalChannels()
@@ -642,23 +641,23 @@ namespace Telvanex.InstrumentController
             // stays as it was and CameraChanged is not raised.
             if (this.frameGrabber.IsReadyForSwap)
             {
-                var aci = cameraInfos.Find(c => c.Position == camPos);
-                if (aci == null)
+                var channel = cameraInfos.Find(c => c.Position == camPos);
+                if (channel == null)
                 {
                     throw new InvalidOperationException("There's no camera with position: " + camPos.ToString());
                 }
 
-                this.frameGrabber.SwitchDevice(aci.CameraId);
+                this.frameGrabber.SwitchDevice(channel.CameraId);
 
                 // An explicit lens id is preferred. Without one, the lens is found by
                 // magnification, and ActivateLens throws unless exactly one allowed lens has it.
-                if (!string.IsNullOrEmpty(aci.LensId))
+                if (!string.IsNullOrEmpty(channel.LensId))
                 {
-                    this.DeviceManager.Microscope.ChangeActiveDevice(aci.LensId);
+                    this.DeviceManager.Microscope.ChangeActiveDevice(channel.LensId);
                 }
                 else
                 {
-                    var mag = aci.Magnification;
+                    var mag = channel.Magnification;
                     this.ActivateLens(mag);
                 }
 

@@ -166,8 +166,7 @@ namespace Telvanex.ProjectViewer
 		protected override WpfBaseState InitCurrentState()
 		{
 			//set to wpf state, start it up, done.
-			WpfCurveState state = new WpfCurveState(base.InitCurrentState(), new List<CurvePlotContent>(), ComputableParameters, PlotDomains.Absolute, PlotShapes.Time);
-			return state;
+			return new WpfCurveState(base.InitCurrentState(), new List<CurvePlotContent>(), ComputableParameters, PlotDomains.Absolute, PlotShapes.Time);
 		}
 
 		protected override void DoParametersChange(WpfBaseState state, ref List<CurveInfo> toBeDisplayed)

@@ -227,8 +227,7 @@ namespace Telvanex.ProjectViewer
 
     private void CopyParameters()
     {
-      var computableParameters = new ComputableParameters(this.AnalysisParameters);
-      this.ComputableParameters = computableParameters;
+      this.ComputableParameters = new ComputableParameters(this.AnalysisParameters);
     }
 
     public void ComputeStats()
@@ -268,7 +267,7 @@ namespace Telvanex.ProjectViewer
       double num = vectorX.Sum (x => Math.Pow (x - avg1, 2.0));
       // This is the sample deviation, dividing by n-1. For {1,3}: the mean is 2 and the squared
       // sum is 2, so the result is sqrt(2/1) ≈ 1.414. A single value gives 0.
-      return vectorX.Count > 1 ? Math.Sqrt (num / (double) (vectorX.Count - 1)) : 0.0;
+      return vectorX.Count > 1 ? Math.Sqrt (num / (vectorX.Count - 1)) : 0.0;
     }
     
     public void UpdateComputedResults()
@@ -344,7 +343,7 @@ namespace Telvanex.ProjectViewer
       PropertyChangedEventHandler? propertyChanged = this.PropertyChanged;
       if (propertyChanged == null)
         return;
-      propertyChanged((object) this, new PropertyChangedEventArgs(propertyName));
+      propertyChanged(this, new PropertyChangedEventArgs(propertyName));
     }
   }
 }

@@ -10,13 +10,13 @@ namespace Telvanex.ProjectViewer
     {
       // Returns true only when every flag in parameter is set in value. Both must be PlotDomains,
       // or the cast throws.
-      return ((PlotDomains) value).HasFlag((Enum) (PlotDomains) parameter);
+      return ((PlotDomains) value).HasFlag((PlotDomains) parameter);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
       // Checking writes back parameter; unchecking leaves the source unchanged.
-      return !value.Equals((object) true) ? Binding.DoNothing : parameter;
+      return !value.Equals(true) ? Binding.DoNothing : parameter;
     }
   }
 }

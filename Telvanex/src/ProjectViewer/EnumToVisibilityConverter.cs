@@ -11,12 +11,12 @@ namespace Telvanex.ProjectViewer
     {
       // Visible only when all flags of parameter are set. Otherwise Collapsed, which takes no
       // layout space.
-      return ((ControlVisibility) value).HasFlag((Enum) (ControlVisibility) parameter) ? Visibility.Visible : Visibility.Collapsed;
+      return ((ControlVisibility) value).HasFlag((ControlVisibility) parameter) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-      return !value.Equals((object) true) ? Binding.DoNothing : parameter;
+      return !value.Equals(true) ? Binding.DoNothing : parameter;
     }
   }
 }

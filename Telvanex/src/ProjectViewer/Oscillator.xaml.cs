@@ -82,26 +82,23 @@ namespace Telvanex.ProjectViewer
         {
             foreach (var coordsys in oscilloscopeModel.coordSystems)
             {
-                var coordsys1 = coordsys;
                 // Streams with no raw points are skipped. A coordinate system whose curves are all
                 // empty therefore keeps its previous plotted ranges.
                 foreach (var pointstream in
-                                oscilloscopeModel.sources.Where(x => x.rawPoints.Any() && coordsys1.Handles.Contains(x.curveHandle)))
+                                oscilloscopeModel.sources.Where(x => x.rawPoints.Any() && coordsys.Handles.Contains(x.curveHandle)))
                 {
-                    var pointStream = pointstream;
-
-                    var zoomFactor = coordsys1.WhichSide == GraphSide.Left
+                    var zoomFactor = coordsys.WhichSide == GraphSide.Left
                         ? LeftZoom : RightZoom;
 
-                    coordsys1.PlottedXRange = oscilloscopeModel.CalculateXRange(coordsys1);
-                    coordsys1.PlottedYRange = oscilloscopeModel.CalculateYRange(coordsys1, zoomFactor);
+                    coordsys.PlottedXRange = oscilloscopeModel.CalculateXRange(coordsys);
+                    coordsys.PlottedYRange = oscilloscopeModel.CalculateYRange(coordsys, zoomFactor);
                     // A zero or NaN Y range aborts the whole update with an exception before any
                     // Rescale runs, and the exception propagates out of AddAtCurves.
-                    if (coordsys1.PlottedYRange.Range == 0) throw new InvalidOperationException("Null range in oscillator");
-                    if (Double.IsNaN(coordsys1.PlottedYRange.Range)) throw new InvalidOperationException("Invalid range in oscillator");
+                    if (coordsys.PlottedYRange.Range == 0) throw new InvalidOperationException("Null range in oscillator");
+                    if (Double.IsNaN(coordsys.PlottedYRange.Range)) throw new InvalidOperationException("Invalid range in oscillator");
                     // Single throws unless exactly one OscillationInfo has this stream's handle.
-                    Rescale(pointStream, coordsys1,
-                        oscilloscopeModel.dynOscInfo.Single(x => x.Handle == pointStream.curveHandle));
+                    Rescale(pointstream, coordsys,
+                        oscilloscopeModel.dynOscInfo.Single(x => x.Handle == pointstream.curveHandle));
                 }
             }
         }

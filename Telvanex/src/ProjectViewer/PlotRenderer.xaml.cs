@@ -67,8 +67,8 @@ namespace Telvanex.ProjectViewer
             DrawingVisual drawingVisual = new DrawingVisual();
 
             var renderCont = drawingVisual.RenderOpen();
-            var myBrush = ActualHeight * ActualWidth > 0 ? PlotRendererColors.OutlineOn : PlotRendererColors.OutlineOff;
-            renderCont.DrawRectangle(PlotRendererColors.Bgnd, new Pen(myBrush, 1), new Rect(0.0, 0.0, ActualWidth, ActualHeight));
+            var outlineBrush = ActualHeight * ActualWidth > 0 ? PlotRendererColors.OutlineOn : PlotRendererColors.OutlineOff;
+            renderCont.DrawRectangle(PlotRendererColors.Bgnd, new Pen(outlineBrush, 1), new Rect(0.0, 0.0, ActualWidth, ActualHeight));
 
             renderCont.Close();
             return drawingVisual;
@@ -217,16 +217,16 @@ namespace Telvanex.ProjectViewer
         }
         private void ProcessOffsets(List<int> offsets, DrawOrientations draworientation)
         {
-            var offsfor = OrientateOffsets(offsets, draworientation);
+            var orientedOffsets = OrientateOffsets(offsets, draworientation);
             // Offset_B is the second oriented entry, so at least two offsets are needed or
             // indexing throws. It is stored even when the lines are not drawn, because
             // CreateAdhesionGraph uses it as its baseline.
-            Offset_B = offsfor[1];
+            Offset_B = orientedOffsets[1];
             // The offset lines appear only above 300000 px² of area. For example, 640×480 = 307200
             // passes, while 600×500 = 300000 does not.
             if (ActualHeight * ActualWidth > 300000)
             {
-                containerVisual.Children.Add(DrawOffsets(offsfor));
+                containerVisual.Children.Add(DrawOffsets(orientedOffsets));
             }
         }
 
@@ -333,20 +333,20 @@ namespace Telvanex.ProjectViewer
                 SolidColorBrush colbrush = ColorHelpers.BytesToBrush(renderinfo.RenderingBrush);
 
                 StreamGeometry streamGeometry = new StreamGeometry();
-                var transpls = OrientateCurve(ptlist, DrawOrientations.Standard);
+                var orientedPoints = OrientateCurve(ptlist, DrawOrientations.Standard);
 
                 // An empty list leaves the geometry empty, so the pen draws nothing. PolyLineTo
                 // repeats the first point, which adds a zero-length segment.
-                if (transpls.Any())
+                if (orientedPoints.Any())
                 {
                     // Opening the DrawingContext for the StreamGeometry
                     using (StreamGeometryContext geometryContext = streamGeometry.Open())
                     {
                         // Start a new figure at the first point
-                        geometryContext.BeginFigure(transpls.First(), true, false);
+                        geometryContext.BeginFigure(orientedPoints.First(), true, false);
 
                         // Draw lines to all subsequent points
-                        geometryContext.PolyLineTo(transpls, true, true);
+                        geometryContext.PolyLineTo(orientedPoints, true, true);
                     }
                 }
 
@@ -574,10 +574,10 @@ namespace Telvanex.ProjectViewer
         /// Y, VGA keeps points as they are, invertedVZ mirrors X, and invertedZ and any other value
         /// mirror both axes.
         /// </summary>
-        private List<Point> OrientateCurve(List<Point> myList, DrawOrientations draworientation)
+        private List<Point> OrientateCurve(List<Point> points, DrawOrientations draworientation)
         {
-            var newList = new List<Point>(myList.Count);
-            foreach (var point in myList)
+            var newList = new List<Point>(points.Count);
+            foreach (var point in points)
             {
                 if (point != new Point(0, 0))
                 {
@@ -608,10 +608,10 @@ namespace Telvanex.ProjectViewer
             return newList;
         }
 
-        private List<int> OrientateOffsets(List<int> myList, DrawOrientations draworientation)
+        private List<int> OrientateOffsets(List<int> offsets, DrawOrientations draworientation)
         {
-            var newList = new List<int>(myList.Count);
-            foreach (var value in myList)
+            var newList = new List<int>(offsets.Count);
+            foreach (var value in offsets)
             {
                 switch (draworientation)
                 {

@@ -410,7 +410,7 @@ namespace Telvanex.ProjectViewer
                 // Bitmap rows run top to bottom while y grows upward, hence the flip. Example: x =
                 // 10, y = 0 lands on the bottom row at 4 * 10 + 560 * 79 = 44280. Each coordinate
                 // is truncated to its whole pixel before the index is formed.
-                return (colorbytes * (int)(pt.X - 0)) + (stride * ((pixelheight - 1) - (int)pt.Y));
+                return (colorbytes * (int)pt.X) + (stride * ((pixelheight - 1) - (int)pt.Y));
             }
 
             /// <summary>

@@ -184,13 +184,13 @@ namespace Telvanex.ProjectViewer
         public class UseSpringConstCommand : ICommand
         {
             readonly SweepPresenterVM swpVm;
-            readonly ProjectSummaryVM? mainW;
+            readonly ProjectSummaryVM? projectSummary;
             bool isExecuteEnabled = false;
 
-            public UseSpringConstCommand(SweepPresenterVM swpvm, ProjectSummaryVM? mainw)
+            public UseSpringConstCommand(SweepPresenterVM swpvm, ProjectSummaryVM? projectSummary)
             {
                 swpVm = swpvm;
-                mainW = mainw;
+                this.projectSummary = projectSummary;
             }
 
             public bool CanExecute(object? parameter)
@@ -208,7 +208,7 @@ namespace Telvanex.ProjectViewer
             {
                 // Passes the spring constant in SI units, N/m. With no project summary nothing
                 // happens.
-                mainW?.SetSpringConstant(swpVm.ComputableParameters!.ProjSpringConst!.Value.ToSI(), null);
+                projectSummary?.SetSpringConstant(swpVm.ComputableParameters!.ProjSpringConst!.Value.ToSI(), null);
             }
         }
     }

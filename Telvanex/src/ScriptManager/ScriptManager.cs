@@ -115,9 +115,9 @@ public class ScriptManager
     /// True enables Prepare System and false disables it; the script stays in the active list
     /// either way.
     /// </summary>
-    private void SubstrateNameClass_SubstrateConfirmationChanged(bool obj)
+    private void SubstrateNameClass_SubstrateConfirmationChanged(bool isConfirmed)
     {
-        if (obj)
+        if (isConfirmed)
         {
             prepareSystemScript.Enable();
         }

@@ -160,9 +160,9 @@ namespace Telvanex.Services
                 {
                 	// Clear defaults and populate with API data
                     defaultChambers.Clear();
-                    foreach (var op in chambers)
+                    foreach (var chamber in chambers)
                     {
-                        defaultChambers.Add(op);
+                        defaultChambers.Add(chamber);
                     }
                     // Update the 'first' reference to the first chamber *as retrieved from the API*
                     first = defaultChambers.FirstOrDefault();

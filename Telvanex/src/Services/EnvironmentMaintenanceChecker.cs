@@ -66,15 +66,15 @@ namespace Telvanex.Services
                         return;
                     }
 
-                    var settings = new Dictionary<string, string>();
+                    var lubricationValues = new Dictionary<string, string>();
                     foreach (XmlNode childNode in lubricationSettingsNode.ChildNodes)
                     {
                         // If a child name repeats, the last value wins.
-                        settings[childNode.Name] = childNode.InnerText;
+                        lubricationValues[childNode.Name] = childNode.InnerText;
                     }
 
-                    if (!settings.ContainsKey(this.environmentModel.RailLubricationSettings.LastRailLubricationTag) ||
-                        !settings.ContainsKey(this.environmentModel.RailLubricationSettings.MinimumDaysBeforeWarningTag))
+                    if (!lubricationValues.ContainsKey(this.environmentModel.RailLubricationSettings.LastRailLubricationTag) ||
+                        !lubricationValues.ContainsKey(this.environmentModel.RailLubricationSettings.MinimumDaysBeforeWarningTag))
                     {
                         this.logger.Warn("Required rail lubrication settings are missing");
                         return;
@@ -84,7 +84,7 @@ namespace Telvanex.Services
                     // HH is the 24-hour field, so hours 00 to 23 parse; any other format yields the
                     // "status unknown" message. The slashes are literal under the invariant culture.
                     if (DateTime.TryParseExact(
-                        settings[this.environmentModel.RailLubricationSettings.LastRailLubricationTag],
+                        lubricationValues[this.environmentModel.RailLubricationSettings.LastRailLubricationTag],
                         "dd/MM/yyyy HH:mm:ss",
                         CultureInfo.InvariantCulture,
                         DateTimeStyles.None,
@@ -96,7 +96,7 @@ namespace Telvanex.Services
                         double daysSinceLubrication = (DateTime.Today - lastMaintenance).TotalDays;
                         // A non-numeric limit throws here and ends up in the catch below.
                         int minWarningAfterDays = int.Parse(
-                            settings[this.environmentModel.RailLubricationSettings.MinimumDaysBeforeWarningTag]);
+                            lubricationValues[this.environmentModel.RailLubricationSettings.MinimumDaysBeforeWarningTag]);
                         
                         // The comparison is strictly greater: with a limit of 9 the 9.75 days
                         // above warn, and with a limit of 10 they do not.

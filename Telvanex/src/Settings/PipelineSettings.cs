@@ -37,12 +37,12 @@ public class PipelineSettings : IDriverSettings, IXmlSerializable
         {
             xmlNodeReader.EnforceRead();
             var serializer = new XmlSerializer(typeof(PipelineSettings));
-            var obj = (PipelineSettings)serializer.Deserialize(xmlNodeReader);
+            var settings = (PipelineSettings)serializer.Deserialize(xmlNodeReader);
 
             //loaded from XML config, global config unchanged
-            obj.GlobalConfigChanged = false;
+            settings.GlobalConfigChanged = false;
 
-            return obj;
+            return settings;
         }
     }
 
@@ -128,10 +128,10 @@ public class PipelineSettings : IDriverSettings, IXmlSerializable
                 case "Rotation":
                 {
                     reader.EnforceRead();
-                    var value = Enum.TryParse<RotationSettings>(reader.Value, out RotationSettings rotation);
+                    var parsed = Enum.TryParse<RotationSettings>(reader.Value, out RotationSettings rotation);
                     // TryParse accepts any integer, even one with no named member, so IsDefined is
                     // needed to refuse those.
-                    if (!value || !Enum.IsDefined(typeof(RotationSettings), rotation))
+                    if (!parsed || !Enum.IsDefined(typeof(RotationSettings), rotation))
                         throw new SerializationException("Unable to interprete Rotation field " + reader.Value);
                     Rotation = rotation;
                     reader.EnforceRead();
@@ -176,27 +176,27 @@ public class PipelineSettings : IDriverSettings, IXmlSerializable
         if (Cameras.Count == 0)
             return;
 
-        var cisz = new XmlSerializer(typeof(CameraInfo));
+        var cameraSerializer = new XmlSerializer(typeof(CameraInfo));
         var ns = new XmlSerializerNamespaces();
         // An empty namespace mapping stops the serializer from adding xsi and xsd declarations to
         // each CameraInfo.
         ns.Add("", "");
 
         foreach (var ci in Cameras)
-            cisz.Serialize(writer, ci, ns);
+            cameraSerializer.Serialize(writer, ci, ns);
     }
 
     private List<CameraInfo> ReadCamerasXml(XmlReader reader)
     {
         var cameras = new List<CameraInfo>();
-        var cisz = new XmlSerializer(typeof(CameraInfo));
+        var cameraSerializer = new XmlSerializer(typeof(CameraInfo));
 
         // Reads consecutive CameraInfo elements until the serializer returns null.
-        var ci = cisz.Deserialize(reader) as CameraInfo;
+        var ci = cameraSerializer.Deserialize(reader) as CameraInfo;
         while (ci != null)
         {
             cameras.Add(ci);
-            ci = cisz.Deserialize(reader) as CameraInfo;
+            ci = cameraSerializer.Deserialize(reader) as CameraInfo;
         }
 
         return cameras;

@@ -786,8 +786,8 @@ namespace Telvanex.Settings
                 var locationsInFileSystemSettingsChanged = vm.LocationsInFileSystemSettings != null && vm.LocationsInFileSystemSettings.GlobalConfigChanged;
                 var chamberChanged = this.ChamberSettings != null && this.ChamberSettings.GlobalConfigChanged;
                 var cantileverChanged = this.CantileverSettings != null && this.CantileverSettings.GlobalConfigChanged;
-                var iontipFlowMonitoringSettings = this.IontipFlowMonitoringSettings != null && this.IontipFlowMonitoringSettings.GlobalConfigChanged;
-                return microscopeChanged || cameraChanged || pipelineChanged || sysChanged || botChanged || printer3DChanged || mappingChanged || layoutChanged || platesChanged || pressureControllerChanged || locationsInFileSystemSettingsChanged || chamberChanged || cantileverChanged || iontipFlowMonitoringSettings;
+                var iontipFlowMonitoringChanged = this.IontipFlowMonitoringSettings != null && this.IontipFlowMonitoringSettings.GlobalConfigChanged;
+                return microscopeChanged || cameraChanged || pipelineChanged || sysChanged || botChanged || printer3DChanged || mappingChanged || layoutChanged || platesChanged || pressureControllerChanged || locationsInFileSystemSettingsChanged || chamberChanged || cantileverChanged || iontipFlowMonitoringChanged;
             }
         }
 

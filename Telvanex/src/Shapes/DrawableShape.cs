@@ -15,8 +15,7 @@ namespace Telvanex.Shapes
 
     protected override Geometry DefiningGeometry
     {
-      get {Geometry geometry = new EllipseGeometry(new System.Windows.Point(50,50), 45,20);
-      return geometry;
+      get {return new EllipseGeometry(new System.Windows.Point(50,50), 45,20);
       }
     }
 

@@ -72,7 +72,7 @@ namespace Telvanex.StatusManager
     }
     Environment environment;
     log4net.ILog logger = log4net.LogManager.GetLogger(typeof(SystemInfoReporter));
-    bool flag = true;
+    bool logNextAdcWarning = true;
     readonly int LaserLowerLimitValue = 300000;
     readonly int LaserUpperLimitValue = 980000;
 
@@ -110,9 +110,9 @@ namespace Telvanex.StatusManager
         currentStatus.State = ComponentState.Running;
     }
 
-    internal void UpdateInkEjection(double ei)
+    internal void UpdateInkEjection(double ejectedInk)
     {
-      this.ejectedInkStatus.Text = $"Ejected Ink: {Math.Round(ei, 2)}";    }
+      this.ejectedInkStatus.Text = $"Ejected Ink: {Math.Round(ejectedInk, 2)}";    }
 
     internal void UpdateTemperatureReadingValue(float tempCelsious, float percentageUsedPower)
     {
@@ -433,20 +433,20 @@ namespace Telvanex.StatusManager
         (adc0 > LaserLowerLimitValue && adc0 < LaserUpperLimitValue) &&
         (adc1 > LaserLowerLimitValue && adc1 < LaserUpperLimitValue)
         ) | zero | warnLimit | warnDelta;
-      // flag makes sure only the first update of a warning episode is logged. It is re-armed once
+      // logNextAdcWarning makes sure only the first update of a warning episode is logged. It is re-armed once
       // a clean reading arrives.
-      if (warning && flag)
+      if (warning && logNextAdcWarning)
       {
         logger.Error("adc0: " + adc0.ToString() + " adc1: " + adc1.ToString() + 
           " ADCLIMIT: " + 1048425.ToString() + "  adcmin.ADC0: " + adcmin.ADC0.ToString() + 
           " this.adcmin.ADC1: " + adcmin.ADC1.ToString() + 
           " Math.Max(adc0, adc1): " + Math.Max(adc0, adc1).ToString() + 
           " Math.Abs(adc0 - adc1): " + Math.Abs(adc0 - adc1).ToString());
-        flag = false;
+        logNextAdcWarning = false;
       }
-      if(!warning && !flag)
+      if(!warning && !logNextAdcWarning)
       {
-        flag = true;
+        logNextAdcWarning = true;
       }
       adcStatus.State = warning ? ComponentState.Faulted : ComponentState.Running;
 

@@ -21,8 +21,7 @@ namespace Telvanex.Tools
 
         public void Execute(string argString)
         {
-            string result = stageController.GetRs232Stats();
-            console.WriteLine(result);
+            console.WriteLine(stageController.GetRs232Stats());
         }
     }
 }

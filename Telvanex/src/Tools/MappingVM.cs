@@ -729,10 +729,10 @@ namespace Telvanex.Tools
         /// <summary>
         /// disables or enables the start mapping and go to map button
         /// </summary>
-        /// <param name="obj"></param>
-        private void MultiUsedFunctions_ArePrintingAndMappingEnabled(bool obj)
+        /// <param name="isInProgress"></param>
+        private void MultiUsedFunctions_ArePrintingAndMappingEnabled(bool isInProgress)
         {
-            AreMappingToolButtonsEnabled = !obj;
+            AreMappingToolButtonsEnabled = !isInProgress;
         }
 
         /// <summary>

@@ -14,8 +14,8 @@ namespace Telvanex.Tools
     public class PotentiostatFeed : IDisposable
     {
         bool pollData;
-        private readonly PotentiostatToolVM psv;
-        PotentiostatTool ptt;
+        private readonly PotentiostatToolVM toolVM;
+        PotentiostatTool tool;
         private readonly OscilloscopeModel osciloscopeModel;
         /// <summary>
         /// These limits become each curve's full Y range: −1.5 to 0.5 V and ±20000 μA.
@@ -24,13 +24,13 @@ namespace Telvanex.Tools
         private readonly double AllowedMinVoltage = -1.5;
         private readonly double AllowedMaxCurrent = 20000;
         private readonly double AllowedMinCurrent = -20000;
-        public PotentiostatFeed(PotentiostatToolVM psv, PotentiostatTool tool, OscilloscopeModel oscillatorModel) 
+        public PotentiostatFeed(PotentiostatToolVM toolVM, PotentiostatTool tool, OscilloscopeModel oscillatorModel) 
         {
             osciloscopeModel = oscillatorModel;
-            this.psv = psv;
-            ptt = tool;
+            this.toolVM = toolVM;
+            this.tool = tool;
             pollData = true;
-            System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(this.UpdateLoop));
+            System.Threading.ThreadPool.QueueUserWorkItem(this.UpdateLoop);
         }
 
         /// <summary>
@@ -63,37 +63,37 @@ namespace Telvanex.Tools
 
         private void UpdateLoop(object o) 
         {
-            bool shouldUpdate = false;
+            bool firstPassDone = false;
             while (this.pollData)
             {
                 var values = new List<Tuple<string, double>>();
-                if (psv.IsPotentiostatPresent)
+                if (toolVM.IsPotentiostatPresent)
                 {
                     // Curves are registered only on the first pass; if no potentiostat is present
                     // then, this loop never registers them.
-                    if (!shouldUpdate && !this.osciloscopeModel.areCurvesAdded)
+                    if (!firstPassDone && !this.osciloscopeModel.areCurvesAdded)
                     {
 
-                        var potcolor = ptt.Dispatcher.Invoke(() => GetHSV(ptt.TryFindResource("PlotLine4")));
+                        var potcolor = tool.Dispatcher.Invoke(() => GetHSV(tool.TryFindResource("PlotLine4")));
                         // Handles "l" and "c" must match the keys added below, and the units "V"
                         // and "μA" select the minimum spans in CalculateYRange.
                         var plotinput = new PlotInput(PlotterStrings.Unit_s, "V", "Potential", "Measured potential [V]", "l", new HSVColor(potcolor.hue, potcolor.saturation, potcolor.value), true, RenderingTypes.Lines);
                         int scalingFactor = 1;
                         osciloscopeModel.AddCurve(plotinput, scalingFactor, this.AllowedMinVoltage * scalingFactor, this.AllowedMaxVoltage * scalingFactor);
 
-                        potcolor = ptt.Dispatcher.Invoke(() => GetHSV(ptt.TryFindResource("PlotLine3")));
+                        potcolor = tool.Dispatcher.Invoke(() => GetHSV(tool.TryFindResource("PlotLine3")));
                         plotinput = new PlotInput(PlotterStrings.Unit_s, "μA", "Current", "Measured Current [μA]", "c", new HSVColor(potcolor.hue, potcolor.saturation, potcolor.value), true, RenderingTypes.Lines);
                         scalingFactor = 1;
                         osciloscopeModel.AddCurve(plotinput, scalingFactor, this.AllowedMinCurrent * scalingFactor, this.AllowedMaxCurrent * scalingFactor);
                         this.osciloscopeModel.areCurvesAdded = true;
                     }
 
-                    double value = psv.PotentialForReading;
+                    double value = toolVM.PotentialForReading;
                     if (!double.IsNaN(value))
                     {
                         values.Add(Tuple.Create("l", value));
                     }
-                    value = psv.Current;
+                    value = toolVM.Current;
                     if (!double.IsNaN(value))
                     {
                         values.Add(Tuple.Create("c", value));
@@ -102,10 +102,10 @@ namespace Telvanex.Tools
 
                 if (values.Any())
                 {
-                    this.psv.AddAtCurves(values);
+                    this.toolVM.AddAtCurves(values);
                 }
 
-                shouldUpdate = true;
+                firstPassDone = true;
 
                 // One sample per pass; 3 Hz truncates to a 333 ms sleep.
                 Thread.Sleep((int)(1000 / this.osciloscopeModel.SampFreq));

@@ -89,12 +89,12 @@ namespace Telvanex.Tools
         /// </summary>
         private float potential = float.MinValue;
 
-        private int PCH;
-        private int PCL;
-        private int TTS;
-        private int TTM;
-        private int TH;
-        private int TL;
+        private int potentialCorrectionHighMv;
+        private int potentialCorrectionLowMv;
+        private int targetSeconds;
+        private int targetMinutes;
+        private int thresholdHighS;
+        private int thresholdLowS;
 
         public event Action<ReadingStatus> CurrentStatusChanged;
         public event Action<double, PrintingSolutions> PotentialValueChanged;
@@ -340,16 +340,16 @@ namespace Telvanex.Tools
                         return;
                     }
 
-                    // TryParse writes straight into PCH, PCL, TH, TL, TTS and TTM. The fields
-                    // change even when a range check below rejects the input, and a failed parse
+                    // TryParse writes straight into the correction, threshold and target fields.
+                    // The fields change even when a range check below rejects the input, and a failed parse
                     // stores 0. && stops at the first failed parse, so the fields after it keep
                     // their old values.
-                    if (Int32.TryParse(this.PotentialCorrectionHigh, out this.PCH) && Int32.TryParse(this.PotentialCorrectionLow, out this.PCL)
-                        && Int32.TryParse(this.ThresholdHigh, out this.TH) && Int32.TryParse(this.ThresholdLow, out this.TL)
-                        && Int32.TryParse(this.TargetTimeSeconds, out this.TTS) && Int32.TryParse(this.TargetTimeMinutes, out this.TTM))
+                    if (Int32.TryParse(this.PotentialCorrectionHigh, out this.potentialCorrectionHighMv) && Int32.TryParse(this.PotentialCorrectionLow, out this.potentialCorrectionLowMv)
+                        && Int32.TryParse(this.ThresholdHigh, out this.thresholdHighS) && Int32.TryParse(this.ThresholdLow, out this.thresholdLowS)
+                        && Int32.TryParse(this.TargetTimeSeconds, out this.targetSeconds) && Int32.TryParse(this.TargetTimeMinutes, out this.targetMinutes))
                     {
                         // Thresholds are accepted from 1 to 150 s.
-                        if (this.TL > 150 || this.TL <= 0)
+                        if (this.thresholdLowS > 150 || this.thresholdLowS <= 0)
                         {
                             Logger.Warn("The input value for Low Threshold is not valid, Print Speed Control will not be applied!");
                             App.Current.Dispatcher.Invoke(() =>
@@ -358,7 +358,7 @@ namespace Telvanex.Tools
                             });
                             return;
                         }
-                        if (this.TH > 150 || this.TH <= 0)
+                        if (this.thresholdHighS > 150 || this.thresholdHighS <= 0)
                         {
                             Logger.Warn("The input value for High Threshold is not valid, Print Speed Control will not be applied!");
                             App.Current.Dispatcher.Invoke(() =>
@@ -369,7 +369,7 @@ namespace Telvanex.Tools
                         }
                         // The target time must be at most 60 minutes and 0 to 59 seconds, and not
                         // both zero.
-                        if (this.TTM > 60 || this.TTS >= 60 || (this.TTM + this.TTS) == 0)
+                        if (this.targetMinutes > 60 || this.targetSeconds >= 60 || (this.targetMinutes + this.targetSeconds) == 0)
                         {
                             Logger.Warn("The input value for Target time is not valid, Print Speed Control will not be applied!");
                             App.Current.Dispatcher.Invoke(() =>
@@ -407,21 +407,23 @@ namespace Telvanex.Tools
             // device was found.
             if (ReferenceSetpoint.HasValue)
             {
-                // The target is TTM*60+TTS seconds. Past target+TH the potential moves by PCH mV,
-                // and before target−TL it moves by PCL mV. For example, TTM=2, TTS=30, TH=10,
-                // TL=20 gives a target of 150 s: at 160 s or later PCH applies, below 130 s PCL
-                // applies, and in between nothing changes.
-                if (ts.TotalSeconds >= this.TTM * 60 + this.TTS + this.TH)
+                // The target is targetMinutes*60+targetSeconds seconds. Past target+thresholdHighS
+                // the potential moves by potentialCorrectionHighMv mV, and before
+                // target−thresholdLowS it moves by potentialCorrectionLowMv mV. For example,
+                // targetMinutes=2, targetSeconds=30, thresholdHighS=10, thresholdLowS=20 gives a
+                // target of 150 s: at 160 s or later the high correction applies, below 130 s the
+                // low correction applies, and in between nothing changes.
+                if (ts.TotalSeconds >= this.targetMinutes * 60 + this.targetSeconds + this.thresholdHighS)
                 {
                     // SetPotentialFull also moves ReferenceSetpoint, so each call that stays
                     // outside the band adds another correction on top of the last one.
-                    SetPotentialFull(ReferenceSetpoint.GetValueOrDefault() + this.PCH / 1000.0f);
+                    SetPotentialFull(ReferenceSetpoint.GetValueOrDefault() + this.potentialCorrectionHighMv / 1000.0f);
                 }
-                else if (ts.TotalSeconds < this.TTM * 60 + this.TTS - this.TL)
+                else if (ts.TotalSeconds < this.targetMinutes * 60 + this.targetSeconds - this.thresholdLowS)
                 {
-                    // PCH and PCL are in millivolts. For example, PCL=15 adds 0.015 V to the
-                    // reference.
-                    SetPotentialFull(ReferenceSetpoint.GetValueOrDefault() + this.PCL / 1000.0f);
+                    // Both corrections are in millivolts. For example, potentialCorrectionLowMv=15
+                    // adds 0.015 V to the reference.
+                    SetPotentialFull(ReferenceSetpoint.GetValueOrDefault() + this.potentialCorrectionLowMv / 1000.0f);
                 }
             }
         }

@@ -37,13 +37,13 @@ namespace Telvanex.Tools
 
         internal override DraggableContainer GetVisual()
         {
-            var bx = new List<ISpectroscopyBuilder>();
+            var builders = new List<ISpectroscopyBuilder>();
             // Only the stage controller's builder is offered.
-            bx.Add(stageController.SpectroscopyBuilder);
+            builders.Add(stageController.SpectroscopyBuilder);
 
             // Each call creates a new view model that registers itself as result callback on the
             // shared SpecCmd; specVM keeps the latest one for cleanup.
-            specVM = new SpectroscopyControlVM(stageController.ActiveCantilever, stageController.SpecCmd, bx, (IResult r) => {
+            specVM = new SpectroscopyControlVM(stageController.ActiveCantilever, stageController.SpecCmd, builders, (IResult r) => {
                 Action<Exception> callbackOnError = (Exception ex) =>
                 {
                     var s = StatusError.SaveError("Spectroscopy data", ex);

@@ -22,8 +22,7 @@ namespace Telvanex.Tools
         /// </summary>
         public void Execute(string argString)
         {
-            var s = this.stageController.ReadSquiggleFirmwareVersion();
-            console.WriteLine(s);
+            console.WriteLine(this.stageController.ReadSquiggleFirmwareVersion());
         }
     }
 }

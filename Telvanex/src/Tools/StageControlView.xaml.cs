@@ -12,10 +12,10 @@ namespace Telvanex.Tools
         /// <summary>
         /// Only keeps the view model. The caller sets DataContext.
         /// </summary>
-        public StageControlView(StageControl ST)
+        public StageControlView(StageControl stageControl)
         {
             InitializeComponent();
-            StageControlVM = ST;
+            StageControlVM = stageControl;
         }
     }
 }

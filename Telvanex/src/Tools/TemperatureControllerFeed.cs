@@ -22,7 +22,7 @@ namespace Telvanex.Tools
         private bool pollData;
 
         private readonly TemperatureControllerToolVM vm;
-        private readonly TemperatureControllerTool tct;
+        private readonly TemperatureControllerTool tool;
         private readonly OscilloscopeModel osciloscopeModel;
         private readonly double AllowedMinPercentage = 0;
         private readonly double AllowedMaxTemp = 45;
@@ -31,11 +31,11 @@ namespace Telvanex.Tools
 
         #endregion
 
-        public TemperatureControllerFeed(TemperatureControllerTool tt, TemperatureControllerToolVM tv, OscilloscopeModel om)
+        public TemperatureControllerFeed(TemperatureControllerTool tool, TemperatureControllerToolVM toolVM, OscilloscopeModel oscilloscopeModel)
         {
-            osciloscopeModel = om;
-            vm = tv;
-            tct = tt;
+            osciloscopeModel = oscilloscopeModel;
+            vm = toolVM;
+            this.tool = tool;
             pollData = true;
             // Polling starts here. Dispose only clears pollData, so the loop ends after its
             // current pass and sleep.
@@ -62,7 +62,7 @@ namespace Telvanex.Tools
             var max = Math.Max(color.R, Math.Max(color.G, color.B));
             var min = Math.Min(color.R, Math.Min(color.G, color.B));
 
-            retVal.hue = Convert.ToInt32(Math.Round((double)color.GetHue(), 2));
+            retVal.hue = Convert.ToInt32(Math.Round(color.GetHue(), 2));
             // Black (max 0) gets saturation 0 instead of a division by zero.
             retVal.saturation = (max == 0 ? 0 : 1d - (1d* min / max)) * 100;
             retVal.saturation = Math.Round(retVal.saturation, 2);
@@ -72,7 +72,7 @@ namespace Telvanex.Tools
         }
         private void UpdateLoop(object? o)
         {
-            bool addCurve = false;
+            bool firstPassDone = false;
             while (pollData)
             {
                 List<Tuple<string, double>> retValues = new List<Tuple<string, double>>();
@@ -80,27 +80,27 @@ namespace Telvanex.Tools
                 {
                     // Curves are added only on the first pass, and only if the shared model has
                     // none yet. The flag on the model stops a second feed adding them again.
-                    if (!addCurve && !this.osciloscopeModel.areCurvesAdded)
+                    if (!firstPassDone && !this.osciloscopeModel.areCurvesAdded)
                     {
-                        HSVColor co = tct.Dispatcher.Invoke(() => GetHSV(tct.TryFindResource("PlotLine4")));
-                        PlotInput input = new PlotInput(PlotterStrings.Unit_s, "°C", "Temperature", "Measured temperature [°C]", "t", new HSVColor(co.hue, co.saturation, co.value), true, RenderingTypes.Lines);
+                        HSVColor temperatureColor = tool.Dispatcher.Invoke(() => GetHSV(tool.TryFindResource("PlotLine4")));
+                        PlotInput input = new PlotInput(PlotterStrings.Unit_s, "°C", "Temperature", "Measured temperature [°C]", "t", new HSVColor(temperatureColor.hue, temperatureColor.saturation, temperatureColor.value), true, RenderingTypes.Lines);
                         // The axis ranges follow the allowed values: 20–45 °C for temperature and
                         // 0–100 for power.
                         this.osciloscopeModel.AddCurve(input, 1, AllowedMinTemp * 1, AllowedMaxTemp * 1);
                         
-                        HSVColor p = tct.Dispatcher.Invoke(() => GetHSV(tct.TryFindResource("PlotLine3")));
-                        input = new PlotInput(PlotterStrings.Unit_s, "%", "Percentage", "Used percentage of power [μA]", "p", new HSVColor(p.hue, p.saturation, p.value), true, RenderingTypes.Lines);
+                        HSVColor powerColor = tool.Dispatcher.Invoke(() => GetHSV(tool.TryFindResource("PlotLine3")));
+                        input = new PlotInput(PlotterStrings.Unit_s, "%", "Percentage", "Used percentage of power [μA]", "p", new HSVColor(powerColor.hue, powerColor.saturation, powerColor.value), true, RenderingTypes.Lines);
                         this.osciloscopeModel.AddCurve(input, 1, AllowedMinPercentage * 1, AllowedMaxPercentage * 1);
                         
                         this.osciloscopeModel.areCurvesAdded = true;
                     }
-                    var e = vm.CurrentTemperature;
+                    var reading = vm.CurrentTemperature;
                     // NaN readings are skipped. A pass may then send one series or none, and
                     // AddAtCurves runs only when at least one value is present.
-                    if (!double.IsNaN(e)) { retValues.Add(Tuple.Create("t", e)); }
+                    if (!double.IsNaN(reading)) { retValues.Add(Tuple.Create("t", reading)); }
 
-                    e = vm.PowerPercentage;
-                    if (!double.IsNaN(e)) { retValues.Add(Tuple.Create("p", e)); }
+                    reading = vm.PowerPercentage;
+                    if (!double.IsNaN(reading)) { retValues.Add(Tuple.Create("p", reading)); }
 
                 }
                 // Add to curves
@@ -109,7 +109,7 @@ namespace Telvanex.Tools
                     vm.AddAtCurves(retValues);
                 }
 
-                addCurve = true;
+                firstPassDone = true;
                 // The period is 1000 / SampFreq ms, so 10 Hz gives 100 ms. The int cast truncates,
                 // and a rate above 1000 Hz gives no sleep.
                 Thread.Sleep((int)(1000.0 / osciloscopeModel.SampFreq));

@@ -29,7 +29,7 @@ namespace Telvanex.Utilities
       mouse = new Win32Point();
       GetCursorPos(ref mouse);
 
-      return relativeTo.PointFromScreen(new Point((double)mouse.X, (double)mouse.Y));
+      return relativeTo.PointFromScreen(new Point(mouse.X, mouse.Y));
     }
   }
 }

@@ -143,27 +143,27 @@ namespace Telvanex.Tools.ShortcutTools
         public UIElement CreateControl()
         {
             Button btnLoadSubstrateFeatures = CreateShortcutButton("Load Substrate Features...");
-            btnLoadSubstrateFeatures.Click += new RoutedEventHandler(this.BtnLoad_Click);
+            btnLoadSubstrateFeatures.Click += this.BtnLoad_Click;
             btnLoadSubstrateFeatures.ToolTip = CreateLoadFileToolTip("<no file loaded>");
             btnLoadSubstrateFeatures.HorizontalAlignment = HorizontalAlignment.Stretch;
             btnLoadSubstrateFeatures.HorizontalContentAlignment = HorizontalAlignment.Center;
 
             DockPanel markerDockPanel = new DockPanel();
-            _BtnMoveToMarker = CreateBtn("View Marker", new RoutedEventHandler(this.BtnMoveToMarker_Click));
+            _BtnMoveToMarker = CreateBtn("View Marker", this.BtnMoveToMarker_Click);
             _BtnMoveToMarker.ToolTip = CreateMoveToMarkerToolTip();
             markerDockPanel.Children.Add(_BtnMoveToMarker);
             _ListOfMarkersComboBox = CreateComboBox();
             markerDockPanel.Children.Add(_ListOfMarkersComboBox);
 
             DockPanel padDockPanel = new DockPanel();
-            _BtnMoveToPad = CreateBtn("View Pad", new RoutedEventHandler(this.BtnMoveToPad_Click));
+            _BtnMoveToPad = CreateBtn("View Pad", this.BtnMoveToPad_Click);
             _BtnMoveToPad.ToolTip = CreateMoveToPadToolTip();
             padDockPanel.Children.Add(_BtnMoveToPad);
             _ListOfPadsComboBox = CreateComboBox();
             padDockPanel.Children.Add(_ListOfPadsComboBox);
 
             DockPanel dotmarkPanel = new DockPanel();
-            _BtnMoveToDotmark = CreateBtn("View Dotmark", new RoutedEventHandler(this.BtnMoveToDotmark_Click));
+            _BtnMoveToDotmark = CreateBtn("View Dotmark", this.BtnMoveToDotmark_Click);
             _BtnMoveToDotmark.ToolTip = CreateMoveToDotmarkToolTip();
             dotmarkPanel.Children.Add(_BtnMoveToDotmark);
             _ListOfDotmarksComboBox = CreateComboBox();

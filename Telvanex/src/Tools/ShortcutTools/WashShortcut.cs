@@ -47,7 +47,7 @@ namespace Telvanex.Tools.ShortcutTools
             DockPanel dockPanel = new DockPanel();
 
             btn = CreateShortcutButton("Run Wash List");
-            btn.Click += new RoutedEventHandler(this.Btn_Click);
+            btn.Click += this.Btn_Click;
             btn.ToolTip = CreateToolTip();
             ToolTipService.SetShowOnDisabled(btn, true);
             btn.HorizontalContentAlignment = HorizontalAlignment.Center;
