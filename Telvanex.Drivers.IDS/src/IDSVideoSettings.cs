@@ -221,12 +221,8 @@ namespace Telvanex.Drivers
 
         private void Invalidate()
         {
-            // The cached list is cleared only while a PropertyChanged handler is attached.
-            if (PropertyChanged != null)
-            {
-                list = null;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(List)));
-            }
+            list = null;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(List)));
         }
 
         void AutoExposure_PropertyChanged(object sender, PropertyChangedEventArgs e)

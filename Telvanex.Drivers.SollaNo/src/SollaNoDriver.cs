@@ -299,8 +299,8 @@ namespace Telvanex.Drivers.SollaNo
 
                 int numberOfTuplesToIgnore = (int)pressureReturnValue.count;
 
-                //overflow vom subsampling handeling
-                if (pressureReturnValue.lag > 0 || this.Subsampling > 1)
+                //overflow vom subsampling handeling; a pull without new tuples keeps the rate
+                if ((pressureReturnValue.lag > 0 || this.Subsampling > 1) && numberOfTuplesToIgnore > 0)
                 {
                     numberOfTuplesToIgnore *= (int)Subsampling;
                     this.Subsampling = ((uint)(numberOfTuplesToIgnore + pressureReturnValue.lag) / (uint)(numberOfTuplesToIgnore));

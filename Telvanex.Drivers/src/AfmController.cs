@@ -1236,7 +1236,7 @@ namespace Telvanex.Drivers
         public float GetAdvancedTriggerEstimate()
         {
             var response = SendReceive(PrinterCommand.AdvCtrlTrigerEstimationThresholdGet, new byte[0]).ToArray();
-            return BitConverter.ToSingle(response, 0);
+            return BitConverter.ToUInt16(response, 0);
         }
 
         public void SetDetectionWindowStandard(byte defaultWindow)

@@ -105,7 +105,7 @@ namespace Telvanex.Drivers
             return ctrl.GetAdvancedMaxThreshold();
         }
         /// <summary>
-        /// The setter takes a ushort while GetAdvancedTriggerEstimate returns a float.
+        /// The setter takes a ushort, which GetAdvancedTriggerEstimate reads back as a float.
         /// </summary>
         public void SetAdvancedTriggerEstimate(ushort advancedTickEstimate)
         {

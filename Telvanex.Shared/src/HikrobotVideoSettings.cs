@@ -167,13 +167,9 @@ namespace Telvanex.Shared
 
         private void Invalidate()
         {
-            // The cached list is dropped only when there is a subscriber to tell.
-            if (PropertyChanged != null)
-            {
-                list = null;
+            list = null;
 
-                PropertyChanged?.Invoke(this, new(nameof(List)));
-            }
+            PropertyChanged?.Invoke(this, new(nameof(List)));
         }
 
         /// <exception cref="DriverException"></exception>

@@ -92,9 +92,9 @@ public class SignalStream<T> where T : struct
                 if (!streamClients.Any())
                     return;
                 UpdateBuffer(entry);
-                // Copies the reference, not the list, so the loop below runs outside the lock on
-                // the live list.
-                clients = streamClients;
+                // A copy, so the loop below runs outside the lock while clients are added or
+                // deleted.
+                clients = streamClients.ToList();
             }
 
             // Iterates backwards because PopInfo can remove the current client after its callback

@@ -66,6 +66,23 @@ namespace Telvanex.Tests
             }
             Assert.That(() => driver.LoadCurrentPressure(out _, out _, out _), Throws.TypeOf<FatalException>());
         }
+
+        /// <summary>After a lagging pull raised the subsampling, pulls without new tuples are no errors.</summary>
+        [Test]
+        public void PullsWithoutNewTuplesAfterALagAreNoErrors()
+        {
+            using var device = StartDevice();
+            using var driver = new SollaNoDriver();
+            driver.Connect();
+            device.Lag = 2;
+            driver.LoadCurrentPressure(out _, out _, out _);
+
+            device.Count = 0;
+            for (int i = 0; i < 10; i++)
+            {
+                driver.LoadCurrentPressure(out _, out _, out _);
+            }
+        }
     }
 
     [TestFixture]

@@ -76,6 +76,12 @@ namespace Telvanex.Tests
                 stream.AddData(i);
             }
             Assert.That(calls, Is.EqualTo(1));
+
+            // A callback may remove clients while AddData hands out the sample.
+            var other = new SignalStream<int>(100);
+            other.AddClient(100, _ => { });
+            other.AddClient(100, _ => other.DeleteAllClients());
+            Assert.DoesNotThrow(() => other.AddData(1));
         }
 
         [Test]

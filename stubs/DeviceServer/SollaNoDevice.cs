@@ -17,6 +17,8 @@ namespace DeviceServer
         public uint CurState;
         public bool RangeFails;
         public int TargetWrites;
+        /// <summary>The new tuples and the lag a pressure pull reports.</summary>
+        public uint Count = 1, Lag;
 
         /// <summary>Port 0: a free one.</summary>
         public SollaNoDevice(int port = 0)
@@ -68,7 +70,7 @@ namespace DeviceServer
                     return "{}";
                 case "GET /api/pressure":
                     return string.Create(CultureInfo.InvariantCulture,
-                        $"{{\"curState\":{CurState},\"data\":[{{\"state\":0,\"tp\":{Target},\"fp\":{Target},\"flow\":3}}],\"count\":1,\"lastId\":0,\"lag\":0}}");
+                        $"{{\"curState\":{CurState},\"data\":[{{\"state\":0,\"tp\":{Target},\"fp\":{Target},\"flow\":3}}],\"count\":{Count},\"lastId\":0,\"lag\":{Lag}}}");
                 case "GET /api/pressure/reservoir": return "{\"rp\":1100,\"rv\":-850}";
                 case "GET /api/lasterror": return "{\"type\":1,\"msg\":\"wet\",\"code\":0}";
                 default: return null;
