@@ -210,6 +210,12 @@ namespace Telvanex.Actions
                     stageController.XYZPos.AddClient(stageController.XYZPos.StreamFreq, this.UpdateZPos);
                     this.AskUser("Continue", okResponse);
                 }
+                catch
+                {
+                    // A cancelled or aborted prompt must not leave Z disabled.
+                    stageController.EnableZ();
+                    throw;
+                }
                 finally
                 {
                     stageController.XYZPos.DeleteClient(this.UpdateZPos);

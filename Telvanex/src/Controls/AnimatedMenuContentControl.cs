@@ -57,7 +57,7 @@ namespace Telvanex.Controls
             // The first content assignment only sets the flag, so animation starts with the second
             // change.
             if (hasContentChanged)  // Do animation only if we have an existing content and a new one to create the animation...
-                if (paintArea != null && mainContent != null)   // ...and afterwards exit if we do NOT have visual parts from the data template!
+                if (paintArea != null && mainContent != null && (int)ActualWidth > 0 && (int)ActualHeight > 0)   // ...and afterwards exit if we do NOT have visual parts from the data template, or no size to take a snapshot of!
                 {
                     // Create a visual brush from the old item content.
                     paintArea.Fill = CreateBrushFromVisual(mainContent);

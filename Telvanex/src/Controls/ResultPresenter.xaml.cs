@@ -411,13 +411,13 @@ namespace Telvanex.Controls
         {
             // The curve presenter is used only when there is at least one child, every child is
             // AcqCol, and every child loads as a curve (Curve or MultiMeasurementUnit). Anything
-            // else, zero children included, falls back to the group presenter.
+            // else, zero children included, falls back to the group presenter. The children are
+            // loaded first, since they are unknown until then.
+            dbresultWrapper.LoadChilds();
             var acqCount = dbresultWrapper.Childs.Count(c => c.TypeHint == DBTypesExtension.ProtoResultType.AcqCol);
 
             if (acqCount > 0 && acqCount == dbresultWrapper.Childs.Count())
             {
-                dbresultWrapper.LoadChilds();
-
                 foreach (var dbrw in dbresultWrapper.Childs)
                 {
                     // Loads each child in turn and stops at the first one that is not a curve.

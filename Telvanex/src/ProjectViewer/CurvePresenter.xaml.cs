@@ -31,8 +31,9 @@ namespace Telvanex.ProjectViewer
         this.selectedContents = value;
 
         // The plotter receives the list later, on the UI thread, so this setter can run on any
-        // thread; PropertyChanged fires before the plotter has the new list.
-        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.innerCurvePlotter.PlottedContents = value), null);
+        // thread; PropertyChanged fires before the plotter has the new list. A plotter that
+        // Dispose has cleared by then gets nothing.
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.innerCurvePlotter?.PlottedContents = value), null);
         
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof (SelectedContents)));
       }

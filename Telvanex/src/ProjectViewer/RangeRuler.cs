@@ -194,10 +194,9 @@ public class RangeRuler : FrameworkElement
 
     private void SetTextColor()
     {
-        // The three change handlers share the same guards: no redraw while orientation, text
-        // colour or range still hold their registered defaults.
+        // The three change handlers share the same guards: no redraw while orientation or range
+        // still hold their registered defaults.
         if (RulerOrientation == AxisOrientation.Center) return;
-        if (RulerTextColor == Brushes.WhiteSmoke) return;
         if (PlottedRange == nullInterval) return;
         InvalidateVisual();
     }
@@ -205,7 +204,6 @@ public class RangeRuler : FrameworkElement
     private void OrientateRuler()
     {
         if (RulerOrientation == AxisOrientation.Center) return;
-        if (RulerTextColor == Brushes.WhiteSmoke) return;
         if (PlottedRange == nullInterval) return;
         InvalidateVisual();
     }
@@ -213,7 +211,6 @@ public class RangeRuler : FrameworkElement
     private void InitializeRange()
     {
         if (RulerOrientation == AxisOrientation.Center) return;
-        if (RulerTextColor == Brushes.WhiteSmoke) return;
         if (PlottedRange == nullInterval) return;
         InvalidateVisual();
     }

@@ -30,18 +30,14 @@ namespace Telvanex.Settings
 
         public IEnumerable<QuantifiedValue> List => new QuantifiedValue[] { };
 
-        /// <summary>
-        /// Returns a Printer3DSettingsV1, not a LocationsInFileSystem, so it does not build this
-        /// class from XML.
-        /// </summary>
-        public static Printer3DSettingsV1 Deserialize(XmlNode node)
+        public static LocationsInFileSystem Deserialize(XmlNode node)
         {
             if (node == null) throw new System.ArgumentNullException(nameof(node));
             using (XmlNodeReader reader = new XmlNodeReader(node))
             {
                 reader.EnforceRead();
-                XmlSerializer serializer = new XmlSerializer(typeof(Printer3DSettingsV1));
-                return (Printer3DSettingsV1)serializer.Deserialize(reader);
+                XmlSerializer serializer = new XmlSerializer(typeof(LocationsInFileSystem));
+                return (LocationsInFileSystem)serializer.Deserialize(reader);
             }
         }
 

@@ -31,7 +31,7 @@ namespace Telvanex.Settings
         private const string PrinterSaveParametersTag = "PrinterSaveParameters";
         private const string PrinterLoadPrintfilesTag = "PrinterLoadPrintfiles";
 
-        public static Printer3DSettingsV1 Deserialize(XmlNode node)
+        public static LocationsInFileSystem Deserialize(XmlNode node)
 		{
 			if (node == null)
 			{
@@ -40,8 +40,8 @@ namespace Telvanex.Settings
 			using (XmlNodeReader stream = new XmlNodeReader(node))
 			{
 				stream.EnforceRead("");
-				XmlSerializer ser = new XmlSerializer(typeof(Printer3DSettingsV1));
-				return (Printer3DSettingsV1)ser.Deserialize(stream);
+				XmlSerializer ser = new XmlSerializer(typeof(LocationsInFileSystem));
+				return (LocationsInFileSystem)ser.Deserialize(stream);
 			}
 		}
 

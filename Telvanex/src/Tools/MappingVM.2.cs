@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -884,24 +885,24 @@ namespace Telvanex.Tools
 
                     // Each pass overwrites the values, so after the loop pointX/pointY hold the
                     // last TargetPoint, and the line lengths and counts hold the last VerticalLine
-                    // and HorizontalLine in the file. float.Parse and int.Parse use the current
-                    // culture's number format and throw on a missing attribute, which the outer
+                    // and HorizontalLine in the file. Numbers are read with a point as the decimal
+                    // separator whatever the culture. A missing attribute throws, which the outer
                     // catch reports as "Error loading map".
                     foreach (XElement point in points)
                     {
-                        pointX = float.Parse(point.Attribute("X").Value);
-                        pointY = float.Parse(point.Attribute("Y").Value);
+                        pointX = float.Parse(point.Attribute("X").Value, CultureInfo.InvariantCulture);
+                        pointY = float.Parse(point.Attribute("Y").Value, CultureInfo.InvariantCulture);
                         verticalLength = 0;
                         verticalPoints = 0;
                         foreach (var vert in vertLines)
                         {
-                            verticalLength = float.Parse(vert.Attribute("Length").Value);
+                            verticalLength = float.Parse(vert.Attribute("Length").Value, CultureInfo.InvariantCulture);
                             verticalPoints = int.Parse(vert.Attribute("NumberOfPoints").Value);
                         }
 
                         foreach (var horz in horLines)
                         {
-                            horizontalLength = float.Parse(horz.Attribute("Length").Value);
+                            horizontalLength = float.Parse(horz.Attribute("Length").Value, CultureInfo.InvariantCulture);
                             horizontalPoints = int.Parse(horz.Attribute("NumberOfPoints").Value);
                         }
 

@@ -69,8 +69,8 @@ namespace Telvanex.Tools
                 var values = new List<Tuple<string, double>>();
                 if (toolVM.IsPotentiostatPresent)
                 {
-                    // Curves are registered only on the first pass; if no potentiostat is present
-                    // then, this loop never registers them.
+                    // Curves are registered only on the first pass that finds the potentiostat
+                    // present.
                     if (!firstPassDone && !this.osciloscopeModel.areCurvesAdded)
                     {
 
@@ -87,6 +87,7 @@ namespace Telvanex.Tools
                         osciloscopeModel.AddCurve(plotinput, scalingFactor, this.AllowedMinCurrent * scalingFactor, this.AllowedMaxCurrent * scalingFactor);
                         this.osciloscopeModel.areCurvesAdded = true;
                     }
+                    firstPassDone = true;
 
                     double value = toolVM.PotentialForReading;
                     if (!double.IsNaN(value))
@@ -104,8 +105,6 @@ namespace Telvanex.Tools
                 {
                     this.toolVM.AddAtCurves(values);
                 }
-
-                firstPassDone = true;
 
                 // One sample per pass; 3 Hz truncates to a 333 ms sleep.
                 Thread.Sleep((int)(1000 / this.osciloscopeModel.SampFreq));

@@ -78,8 +78,9 @@ namespace Telvanex.Tools
                 List<Tuple<string, double>> retValues = new List<Tuple<string, double>>();
                 if (vm.IsTCPresent)
                 {
-                    // Curves are added only on the first pass, and only if the shared model has
-                    // none yet. The flag on the model stops a second feed adding them again.
+                    // Curves are added only on the first pass that finds the controller present, and
+                    // only if the shared model has none yet. The flag on the model stops a second
+                    // feed adding them again.
                     if (!firstPassDone && !this.osciloscopeModel.areCurvesAdded)
                     {
                         HSVColor temperatureColor = tool.Dispatcher.Invoke(() => GetHSV(tool.TryFindResource("PlotLine4")));
@@ -94,6 +95,7 @@ namespace Telvanex.Tools
                         
                         this.osciloscopeModel.areCurvesAdded = true;
                     }
+                    firstPassDone = true;
                     var reading = vm.CurrentTemperature;
                     // NaN readings are skipped. A pass may then send one series or none, and
                     // AddAtCurves runs only when at least one value is present.
@@ -109,7 +111,6 @@ namespace Telvanex.Tools
                     vm.AddAtCurves(retValues);
                 }
 
-                firstPassDone = true;
                 // The period is 1000 / SampFreq ms, so 10 Hz gives 100 ms. The int cast truncates,
                 // and a rate above 1000 Hz gives no sleep.
                 Thread.Sleep((int)(1000.0 / osciloscopeModel.SampFreq));

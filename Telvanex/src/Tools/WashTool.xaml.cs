@@ -341,10 +341,9 @@ namespace Telvanex.Tools {
                 if (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance) {
                     // Get the source ListBoxItem that is being dragged.
                     ListBoxItem listBoxItem = FindAnchestor<ListBoxItem>((DependencyObject)e.OriginalSource);
-                    WashPlateList = FindAnchestor<ListBox>(listBoxItem);
-                    // WashPlateList is looked up before the null check. The check prevents the
-                    // ItemContainerGenerator call below from running on a missing item.
+                    // A press outside any item (empty space, the scrollbar) starts no drag.
                     if (listBoxItem == null) return;
+                    WashPlateList = FindAnchestor<ListBox>(listBoxItem);
 
                     // For non-ListBox, but for example ListView, get the item yourself.
                     object item = WashPlateList.ItemContainerGenerator.ItemFromContainer(listBoxItem);

@@ -405,7 +405,7 @@ namespace Telvanex.Actions.Print3D
                 // Build the preview cursor cheaply (no full model build)
                 var meshCursor = new MeshGeometry3D();
                 AddSphere(
-                    new Point3D(FirstMoveInstruction.X, FirstMoveInstruction.Y, FirstMoveInstruction.Z),
+                    new Point3D(0, 0, FirstMoveInstruction.Z),
                     meshCursor, 1.0, SphereComplexity.Normal);
                 meshCursor.Freeze();
                 // The cursor mesh is frozen first so it can be assigned on the UI thread.
@@ -652,7 +652,9 @@ namespace Telvanex.Actions.Print3D
             }
 
             var approachPoint = new MeshGeometry3D();
-            AddSphere(new Point3D(firstMoveInstruction.X, firstMoveInstruction.Y, 0), approachPoint, 0.5,
+            // The approach point lies under the first instruction, which the structure below puts
+            // at X = Y = 0.
+            AddSphere(new Point3D(0, 0, 0), approachPoint, 0.5,
                 sphereComplexity);
             approachPoint.Freeze();
 

@@ -96,7 +96,9 @@ namespace Telvanex.Actions.Print3D
             // which resets the wait cursor set above.
             var firstInstr = moveInstructions.First();
             MeshGeometry3D approachPoint = new MeshGeometry3D();
-            AddSphere(new Point3D(firstInstr.X, firstInstr.Y, 0), approachPoint);
+            // The approach point lies under the first instruction, which the structure below puts
+            // at X = Y = 0.
+            AddSphere(new Point3D(0, 0, 0), approachPoint);
             // A Freezable built on this worker thread can only be read on the UI thread once it is
             // frozen. All three meshes are frozen before the dispatcher hands them over.
             approachPoint.Freeze();

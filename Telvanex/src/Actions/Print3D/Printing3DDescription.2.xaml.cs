@@ -53,7 +53,9 @@ namespace Telvanex.Actions.Print3D
 
 		private void jobList_PreviewDrop(object sender, DragEventArgs e)
 		{
-			if (DataContext is Printing3D vm)
+			// Only a row dragged within the list (an "object" payload) is a reorder; dropped files
+			// are left to FileDropped.
+			if (DataContext is Printing3D vm && e.Data.GetDataPresent("object"))
 			{
 
 				var listBox = sender as Telvanex.Controls.OrderableListBox;
@@ -74,7 +76,7 @@ namespace Telvanex.Actions.Print3D
 				}
 
 				dropIndex = listBox.Items.IndexOf(item);
-				if (startDragIndex == dropIndex)
+				if (startDragIndex == dropIndex || startDragIndex < 0)
 				{
 					return;
 				}

@@ -51,8 +51,7 @@ namespace Telvanex.Actions.Print3D
         }
 
         /// <summary>
-        /// A value of -1 means no row has been pressed yet. DoRelocationInList ignores negative
-        /// indices.
+        /// A value of -1 means no row has been pressed yet, and a drop then moves nothing.
         /// </summary>
         private int startDragIndex = -1;
         private int dropIndex = -1;
@@ -60,7 +59,9 @@ namespace Telvanex.Actions.Print3D
         private void jobList_PreviewDrop(object sender, DragEventArgs e)
         {
             Printing3D vm = this.DataContext as Printing3D;
-            if (vm != null)
+            // Only a row dragged within the list (an "object" payload) is a reorder; dropped
+            // files are left to FileDropped.
+            if (vm != null && e.Data.GetDataPresent("object"))
             {
                 OrderableListBox listBox = sender as OrderableListBox;
                 // e.OriginalSource is usually an element inside the row, so this walks up to the
@@ -73,7 +74,7 @@ namespace Telvanex.Actions.Print3D
                 if (droppedData.State == BatchItem<PrintJobBase>.States.Running)
                     return;
                 dropIndex = listBox.Items.IndexOf(droppedData);
-                if (startDragIndex == dropIndex)
+                if (startDragIndex == dropIndex || startDragIndex < 0)
                 {
                     return;
                 }
